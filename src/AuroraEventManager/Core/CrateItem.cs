@@ -1,0 +1,8 @@
+namespace AuroraEventManager.Core
+{
+    public class CrateItem
+    {
+        public string PrefabName;
+        public int Amount;
+    }
+}

@@ -1,0 +1,80 @@
+using System.Collections.Generic;
+using UnityEngine;
+using AuroraEventManager.Core;
+
+namespace AuroraEventManager.Events
+{
+    /// <summary>
+    /// Free Teleport to Colosseum - Type 'GO' to teleport to Colosseum
+    /// </summary>
+    public class FreeTeleportColosseumEvent : BaseEvent
+    {
+        public override string EventId => "teleport_colosseum";
+        public override string EventName => "Free Teleport to Colosseum";
+
+        private float _eventEndTime;
+        private HashSet<string> _teleportedPlayers = new HashSet<string>();
+        private bool _isAccepting = false;
+
+        // Colosseum position
+        private static readonly Vector3 ColosseumPosition = new Vector3(-4587f, 105f, -16777f);
+
+        public FreeTeleportColosseumEvent()
+        {
+        }
+
+        protected override void OnEventStart()
+        {
+            _teleportedPlayers.Clear();
+            // Time.time is scaled game time, so this window is 15 seconds only while the game runs
+            // at normal speed.
+            _eventEndTime = Time.time + 15f; // 15 second window
+            _isAccepting = true;
+
+            string message = "<color=#FF00FF>[FREE TELEPORT]</color> Free teleport to <color=#FFD700>Colosseum</color>! <color=#FFFF00>SHOUT 'GO' to travel!</color> You have <color=#FF6600>15 seconds!</color>";
+            
+            SendEventShout(message);
+            Debug.Log($"[AuroraEventManager] Free Teleport to Colosseum started");
+        }
+
+        protected override void OnEventUpdate()
+        {
+            if (Time.time >= _eventEndTime)
+            {
+                Stop();
+            }
+        }
+
+        protected override void OnEventStop()
+        {
+            // Cleared first so a "GO" that arrives after the end is not accepted.
+            _isAccepting = false;
+            
+            string message = $"<color=#FF00FF>[FREE TELEPORT]</color> Teleport to Colosseum has ended. {_teleportedPlayers.Count} vikings traveled!";
+            SendEventShout(message);
+        }
+
+        public override void OnPlayerChat(string playerName, string message)
+        {
+            if (!_isAccepting) return;
+            
+            // The null-conditional means a null message yields null and is ignored; matching
+            // ignores case and spaces at the edges.
+            string upperMsg = message?.Trim()?.ToUpper();
+            if (upperMsg == "GO")
+            {
+                // Each name is teleported at most once per run.
+                if (_teleportedPlayers.Contains(playerName)) return;
+                
+                _teleportedPlayers.Add(playerName);
+                RewardHandler.TeleportPlayerByName(playerName, ColosseumPosition);
+                Debug.Log($"[AuroraEventManager] Teleported {playerName} to Colosseum");
+            }
+        }
+
+        /// <summary>
+        /// Needs at least one player besides the base conditions.
+        /// </summary>
+        public override bool CanTrigger() => base.CanTrigger() && HasMinPlayers(1);
+    }
+}

@@ -1,0 +1,12 @@
+namespace BriraVio.Data
+{
+    /// <summary>
+    /// The kinds of objective.
+    /// </summary>
+    public enum ObjectiveType
+    {
+        KillMonsters,
+        GatherResources,
+        PayMaterials
+    }
+}

@@ -1,0 +1,164 @@
+using System;
+using System.Collections.Generic;
+using RenriVan.Episode3.Capital;
+using RenriVan.Episode3.Companions;
+using RenriVan.Episode3.ExtraInventory;
+using RenriVan.Episode3.Items;
+using RenriVan.Episode3.Market;
+using RenriVan.Episode3.Payout;
+using RenriVan.Episode3.SkillTree;
+using RenriVan.Episode3.Stability;
+using RenriVan.Episode3.Trade;
+using RenriVan.Episode3.UI;
+using RenriVan.Episode3.Unions;
+using RenriVan.Episode3.War;
+using BepInEx;
+using BepInEx.Configuration;
+using BepInEx.Logging;
+using HarmonyLib;
+using UnityEngine;
+
+namespace RenriVan.Episode3
+{
+	public class Episode3Core : MonoBehaviour
+	{
+		public static Episode3Core Instance { get; private set; }
+
+		internal static ManualLogSource Log;
+
+		internal ConfigFile Config;
+
+		private Harmony _harmony;
+
+		/// <summary>
+		/// Wires up every Episode III system on this object; server-only and client-only parts
+		/// split on ctx.IsDedicatedServer.
+		/// </summary>
+		public void Boot(CoreContext ctx)
+		{
+			Instance = this;
+			Log = BepInEx.Logging.Logger.CreateLogSource("Episode3");
+			// saveOnInit writes the defaults to disk on first run, so the file exists for editing
+			// after a single boot.
+			Config = new ConfigFile(AuroraPaths.ConfigFile("aurora.episode3.cfg"), saveOnInit: true);
+			Episode3Config.Init(Config);
+			// With the master switch off, nothing below runs: no components, no Harmony patches,
+			// no item or command registration.
+			if (!Episode3Config.Enabled.Value)
+			{
+				Log.LogWarning((object)"Episode III systems are disabled in config — skipping.");
+				return;
+			}
+			((Component)this).gameObject.AddComponent<Episode3Manager>();
+			((Component)this).gameObject.AddComponent<CapitalManager>();
+			((Component)this).gameObject.AddComponent<DynamicCostManager>();
+			((Component)this).gameObject.AddComponent<SundayPayoutManager>();
+			((Component)this).gameObject.AddComponent<TradeManager>();
+			((Component)this).gameObject.AddComponent<RenriVan.Episode3.Debugging.ItemDumpLogger>();
+			((Component)this).gameObject.AddComponent<RenriVan.Episode3.Debugging.InstanceProbe>();
+			// The War manager is kept in a local only so its HUD flag can be set; a dedicated
+			// server has no screen to draw on.
+			WarManager warManager = ((Component)this).gameObject.AddComponent<WarManager>();
+			warManager.ShowHud = !ctx.IsDedicatedServer;
+			((Component)this).gameObject.AddComponent<RenriVan.Episode3.War.WarRPC>();
+			((Component)this).gameObject.AddComponent<RenriVan.Episode3.Territory.UnionInfluenceRPC>();
+			((Component)this).gameObject.AddComponent<ClashManager>();
+			((Component)this).gameObject.AddComponent<RenriVan.Episode3.Unions.UnionVaultRPC>();
+			((Component)this).gameObject.AddComponent<RenriVan.Episode3.Sync.LeaderboardSync>();
+			((Component)this).gameObject.AddComponent<RenriVan.Episode3.Echoes.EchoSystem>();
+			((Component)this).gameObject.AddComponent<RenriVan.Episode3.Web.LeaderboardExporter>();
+			((Component)this).gameObject.AddComponent<RenriVan.Episode3.Web.BoatLinkGrant>();
+			((Component)this).gameObject.AddComponent<global::AuroraBlueprints.ServerBlueprintRescan>();
+			((Component)this).gameObject.AddComponent<RenriVan.Episode3.Events.DungeonDelveManager>();
+			((Component)this).gameObject.AddComponent<RenriVan.Episode3.Events.CapitalSurgeManager>();
+			((Component)this).gameObject.AddComponent<RenriVan.Episode3.Events.DungeonRegenManager>();
+			((Component)this).gameObject.AddComponent<RenriVan.Episode3.Events.RunOnceCommand>();
+			((Component)this).gameObject.AddComponent<RotatingBiomeManager>();
+			((Component)this).gameObject.AddComponent<RenriVan.Episode3.World.LootJanitor>();
+			((Component)this).gameObject.AddComponent<RenriVan.Episode3.World.SpawnJanitor>();
+			((Component)this).gameObject.AddComponent<RenriVan.Episode3.World.WorldSaveGuard>();
+			((Component)this).gameObject.AddComponent<RenriVan.Episode3.World.RailPurge>();
+			((Component)this).gameObject.AddComponent<RenriVan.Episode3.Integrations.DiscordFeedManager>();
+			((Component)this).gameObject.AddComponent<RenriVan.Episode3.Shop.DrataniaShop>();
+			((Component)this).gameObject.AddComponent<RenriVan.Episode3.Market.MarketIndexExporter>();
+			((Component)this).gameObject.AddComponent<RenriVan.Episode3.Market.PlayerMarketManager>();
+			((Component)this).gameObject.AddComponent<RenriVan.Episode3.Market.MarketPhantomCleanup>();
+			((Component)this).gameObject.AddComponent<RenriVan.Episode3.Security.ModGuard>();
+			// All patches in the Episode3 namespace share this one Harmony id, and
+			// GuardInfinityHammer reuses the same instance.
+			_harmony = new Harmony("aurora.engine.episode3");
+			RenriVan.Episode3.HarmonyUtil.PatchAllInNamespace(_harmony, "RenriVan.Episode3");
+			// The hammer guard is retried from a coroutine rather than applied once here, since
+			// Apply can report false and is tried again.
+			if (!ctx.IsDedicatedServer)
+			{
+				((MonoBehaviour)this).StartCoroutine(GuardInfinityHammer());
+			}
+			// These registrations run on both server and client, after the patches are in place.
+			PortalScroll.Register();
+			FleetCharter.Register();
+			RenriVan.Episode3.Altar.FavorItem.Register();
+			RenriVan.Episode3.SkillTree.BuildingSkill.Register();
+			RenriVan.Episode3.Episode3Commands.Register();
+			// Everything in this block is UI, input or client-side effect, so a dedicated server
+			// skips it.
+			if (!ctx.IsDedicatedServer)
+			{
+				((Component)this).gameObject.AddComponent<RenriVan.Episode3.Unions.UnionGate>();
+				((Component)this).gameObject.AddComponent<RenriVan.Episode3.Unions.UnionBuffManager>();
+				((Component)this).gameObject.AddComponent<RenriVan.Episode3.Unions.RunnerGuardianPower>();
+				((Component)this).gameObject.AddComponent<Episode3HUD>();
+				((Component)this).gameObject.AddComponent<RenriVan.Episode3.Market.MarketUI>();
+				((Component)this).gameObject.AddComponent<RenriVan.Episode3.SkillTree.SpecialSkillRunner>();
+				((Component)this).gameObject.AddComponent<AuroraEquipmentManager>();
+				((Component)this).gameObject.AddComponent<RenriVan.Episode3.ExtraInventory.ContainerPanelDrag>();
+				((Component)this).gameObject.AddComponent<RenriVan.Episode3.Loot.BiomeLootClient>();
+				((Component)this).gameObject.AddComponent<RenriVan.Episode3.Loot.BiomeLootBeacons>();
+				((Component)this).gameObject.AddComponent<FleetPickerUI>();
+				((Component)this).gameObject.AddComponent<RenriVan.Episode3.Unions.GrandModifierUI>();
+				((Component)this).gameObject.AddComponent<RenriVan.Episode3.HelsSpell.HelsSpellManager>();
+				((Component)this).gameObject.AddComponent<RenriVan.Episode3.HelsSpell.HelsSpellUI>();
+				((Component)this).gameObject.AddComponent<RenriVan.Episode3.World.MidgardMusic>();
+				RenriVan.Episode3.World.AdminBuild.RegisterCommand();
+				((Component)this).gameObject.AddComponent<RenriVan.Episode3.Unions.UnionChat>();
+				// The Landlord HUD and the Episode III HUD share F4, so any Landlord HUD already
+				// in the scene is switched off.
+				try
+				{
+					global::BriraVio.UI.LandlordHUD[] array = UnityEngine.Object.FindObjectsOfType<global::BriraVio.UI.LandlordHUD>();
+					foreach (global::BriraVio.UI.LandlordHUD val in array)
+					{
+						// Unity's overloaded null check also catches components that have been
+						// destroyed but are still referenced.
+						if ((UnityEngine.Object)val != (UnityEngine.Object)null)
+						{
+							((Behaviour)val).enabled = false;
+						}
+					}
+					Log.LogInfo((object)"Legacy Landlord HUD disabled — Episode III HUD owns F4.");
+				}
+				catch (Exception ex)
+				{
+					Log.LogWarning((object)("Could not disable Landlord HUD: " + ex.Message));
+				}
+			}
+			Log.LogInfo((object)("Episode III: Hel's Ledger — content layer online. " + $"{UnionRegistry.Count} Trade Unions registered."));
+		}
+
+		/// <summary>
+		/// Tries InfinityHammerGuard.Apply up to 20 times, 2 s apart, about 40 s in all, and stops
+		/// at the first success. After the last failure it gives up without logging.
+		/// </summary>
+		private System.Collections.IEnumerator GuardInfinityHammer()
+		{
+			for (int attempt = 0; attempt < 20; attempt++)
+			{
+				if (InfinityHammerGuard.Apply(_harmony))
+				{
+					yield break;
+				}
+				yield return new WaitForSeconds(2f);
+			}
+		}
+	}
+}
