@@ -18,8 +18,11 @@ namespace AuroraMainMenu
         public const string PluginName    = "Aurora Main Menu";
         public const string PluginVersion = "2.0.11";
 
-        public const string ServerAddress = "203.0.113.10";
-        public const int    ServerPort    = 2470;
+        // The server the "Play Aurora" button joins: [Server] Address and Port in the config.
+        internal static ConfigEntry<string> ServerAddressEntry;
+        internal static ConfigEntry<int>    ServerPortEntry;
+        public static string ServerAddress => ServerAddressEntry.Value;
+        public static int    ServerPort    => ServerPortEntry.Value;
 
         private const string ServerPassword = "SERVER_PASSWORD";
 
@@ -46,6 +49,9 @@ namespace AuroraMainMenu
             // in it.
             Config   = new ConfigFile(AuroraPaths.ConfigFile(PluginGUID + ".cfg"), true);
             Instance = this;
+
+            ServerAddressEntry = Config.Bind("Server", "Address", "203.0.113.10", "Address of the server the \"Play Aurora\" button joins.");
+            ServerPortEntry    = Config.Bind("Server", "Port", 2470, "Port of the server the \"Play Aurora\" button joins.");
 
             // Values outside 0 to 1 are clamped by the acceptable range.
             LoginVolume = Config.Bind("Audio", "LoginVolume", 0.5f,

@@ -79,6 +79,10 @@ namespace AuroraProjectButter
             Logger.LogInfo("── Ghost Chat Bypass + Player Injector patches ──");
             try { _harmony.PatchAll(typeof(Chat_RPC_ChatMessage_GhostPatch)); Logger.LogInfo("  OK: Chat.RPC_ChatMessage (ghost chat bypass)"); }
             catch (Exception e) { Logger.LogWarning($"  FAILED: Chat_RPC_ChatMessage_GhostPatch: {e.Message}"); }
+            try { _harmony.PatchAll(typeof(Terminal_AddString_NestedColorFix)); Logger.LogInfo("  OK: Terminal.AddString (nested color fix)"); }
+            catch (Exception e) { Logger.LogWarning($"  FAILED: Terminal_AddString_NestedColorFix: {e.Message}"); }
+            try { _harmony.PatchAll(typeof(RelationsManager_CheckPermissionAsync_GhostFilter)); Logger.LogInfo("  OK: RelationsManager.CheckPermissionAsync (ghost filter)"); }
+            catch (Exception e) { Logger.LogWarning($"  FAILED: RelationsManager_CheckPermissionAsync_GhostFilter: {e.Message}"); }
 
             // Ghost player injector: F2 menu + map pins
             try { _harmony.PatchAll(typeof(GhostPlayerInjector.ZNet_RPC_PlayerList_Patch)); Logger.LogInfo("  OK: ZNet.RPC_PlayerList (ghost player injector — F2 menu + map pins)"); }

@@ -55,6 +55,9 @@ namespace BriraVio
             RenriVan.HarmonyUtil.PatchAllInNamespace(_harmony, "BriraVio");
             Log.LogInfo("Harmony patches applied");
 
+            // Register the vault key items
+            VaultKeySetup.Register();
+
             // Create the manager GameObject
             _managerObject = new GameObject("BriraVioManager");
             // The manager object is marked DontDestroyOnLoad so its components outlive scene

@@ -83,6 +83,7 @@ namespace RenriVan
                 ("SacrificialAltar", ctx => ctx.ManagerObject.AddComponent<AuroraSacrificialAltar.Plugin>().Boot(ctx)),
                 ("GhostPlayer",      ctx => ctx.ManagerObject.AddComponent<AuroraGhostPlayer.Plugin>().Boot(ctx)),
                 ("VikingMessages",   ctx => ctx.ManagerObject.AddComponent<VikingMessages.VikingMessagesPlugin>().Boot(ctx)),
+                ("EggHunt",          ctx => ctx.ManagerObject.AddComponent<DortaVia.Plugin>().Boot(ctx)),
                 ("EventManager",     ctx => ctx.ManagerObject.AddComponent<AuroraEventManager.AuroraEventManagerPlugin>().Boot(ctx)),
                 ("Landlord",         ctx => ctx.ManagerObject.AddComponent<BriraVio.Plugin>().Boot(ctx)),
                 // Episode III — later in the list so its deferred work lands after

@@ -22,7 +22,8 @@ namespace VikingMessages
         private static string _saveFilePath;
         private static string _leaderboardFilePath;
         private static string _currentWorldName;
-        private static bool _rpcsRegistered = false;
+        // The routed-RPC instance the handlers are registered on; a new one (a new session) gets them again.
+        private static ZRoutedRpc _rpcsRegisteredOn;
 
         public const string RPC_PlaceMessage = "VikingMessages_PlaceMessage";
         public const string RPC_VoteMessage = "VikingMessages_VoteMessage";
@@ -40,8 +41,7 @@ namespace VikingMessages
 
         public static void RegisterRPCs()
         {
-            if (_rpcsRegistered) return;
-            if (ZRoutedRpc.instance == null) return;
+            if (ZRoutedRpc.instance == null || _rpcsRegisteredOn == ZRoutedRpc.instance) return;
 
             try
             {
@@ -53,7 +53,7 @@ namespace VikingMessages
                 ZRoutedRpc.instance.Register<ZPackage>(RPC_SyncTemplates, RPC_OnSyncTemplates);
                 ZRoutedRpc.instance.Register<ZPackage>(RPC_SyncLeaderboard, RPC_OnSyncLeaderboard);
                 ZRoutedRpc.instance.Register<ZPackage>(RPC_NotifyAppraise, RPC_OnNotifyAppraise);
-                _rpcsRegistered = true;
+                _rpcsRegisteredOn = ZRoutedRpc.instance;
                 VikingMessagesPlugin.Log?.LogInfo("RPCs registered successfully");
             }
             catch (Exception ex)
@@ -198,7 +198,8 @@ namespace VikingMessages
 
         private static void RPC_OnSyncMessages(long sender, ZPackage pkg)
         {
-            if (ZNet.instance != null && ZNet.instance.IsServer()) return;  // Server doesn't need broadcast sync
+            // A dedicated server doesn't need broadcast sync; a listen host's own player needs the stones.
+            if (ZNet.instance != null && ZNet.instance.IsServer() && Player.m_localPlayer == null) return;
 
             try
             {
@@ -285,7 +286,8 @@ namespace VikingMessages
 
         private static void RPC_OnSyncLeaderboard(long sender, ZPackage pkg)
         {
-            if (ZNet.instance != null && ZNet.instance.IsServer()) return;  // Server doesn't need broadcast sync
+            // A dedicated server doesn't need broadcast sync; a listen host's own player gets the top-3 buff check.
+            if (ZNet.instance != null && ZNet.instance.IsServer() && Player.m_localPlayer == null) return;
             try
             {
                 int count = pkg.ReadInt();

@@ -136,6 +136,13 @@ namespace AuroraEventManager.Core
             RegisterEvent(new RejuvenationEvent());
             RegisterEvent(new DanceOfDrataniaEvent());
             RegisterEvent(new VibeWithDvergrEvent());
+            RegisterEvent(new TeleportHaldorEvent());
+            RegisterEvent(new TeleportHildirEvent());
+            RegisterEvent(new TeleportChokepointAEvent());
+            RegisterEvent(new TeleportChokepointBEvent());
+            RegisterEvent(new TeleportChokepointCEvent());
+            RegisterEvent(new FreeTeleportAcademyEvent());
+            RegisterEvent(new FreeTeleportColosseumEvent());
             
             // Schedule first event
             ScheduleNextEvent();
@@ -596,6 +603,18 @@ namespace AuroraEventManager.Core
         {
             Debug.Log($"[AuroraEventManager] Event ended: {evt.EventName}");
             _eventInProgress = false;
+        }
+        
+        public void OnPlayerCaughtFish(string playerName)
+        {
+            foreach (var evt in _registeredEvents)
+            {
+                if (evt.IsActive && evt is AuroraEventManager.Events.FishingTournamentEvent fishingEvent)
+                {
+                    fishingEvent.OnPlayerCaughtFish(playerName);
+                    break;
+                }
+            }
         }
         
         public void OnHaldorFound(string playerName)

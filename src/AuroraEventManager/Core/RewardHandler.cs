@@ -19,6 +19,7 @@ namespace AuroraEventManager.Core
         private const string RPC_HEAL_AND_REPAIR = "AEM_HealAndRepair";
         private const string RPC_APPLY_WEIGHT_BUFF = "AEM_ApplyWeightBuff";
         private const string RPC_CHAT_ANSWER = "AEM_ChatAnswer";
+        private const string RPC_FISH_CAUGHT = "AEM_FishCaught";
 
         private static bool _registered = false;
 
@@ -48,6 +49,7 @@ namespace AuroraEventManager.Core
             TryRegister(RPC_HEAL_AND_REPAIR, () => ZRoutedRpc.instance.Register(RPC_HEAL_AND_REPAIR, new Action<long>(RPC_HealAndRepairHandler)));
             TryRegister(RPC_APPLY_WEIGHT_BUFF, () => ZRoutedRpc.instance.Register<float, float>(RPC_APPLY_WEIGHT_BUFF, RPC_ApplyWeightBuffHandler));
             TryRegister(RPC_CHAT_ANSWER, () => ZRoutedRpc.instance.Register<string, string>(RPC_CHAT_ANSWER, RPC_OnChatAnswer));
+            TryRegister(RPC_FISH_CAUGHT, () => ZRoutedRpc.instance.Register<string>(RPC_FISH_CAUGHT, RPC_FishCaughtHandler));
 
             // Additional RPCs for trial events
             TryRegister("AEM_GiveItem", () => ZRoutedRpc.instance.Register<string, int>("AEM_GiveItem", RPC_GiveItem));
@@ -509,6 +511,23 @@ namespace AuroraEventManager.Core
             {
                 EventManagerCore.Instance.OnHaldorFound(playerName);
             }
+        }
+
+        /// <summary>
+        /// Sent by the catcher's client; the server scores the catch for the fishing tournament.
+        /// </summary>
+        public static void NotifyFishCaught(string playerName)
+        {
+            if (ZRoutedRpc.instance == null) return;
+            ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, RPC_FISH_CAUGHT, playerName);
+        }
+
+        private static void RPC_FishCaughtHandler(long sender, string playerName)
+        {
+            if (ZNet.instance == null || !ZNet.instance.IsServer()) return;
+
+            Debug.Log($"[AuroraEventManager] RPC_FishCaught received: {playerName}");
+            EventManagerCore.Instance?.OnPlayerCaughtFish(playerName);
         }
 
         private static void RPC_GiveItem(long sender, string prefabName, int amount)

@@ -88,6 +88,8 @@ namespace AuroraEventManager.Events
         private static void RPC_OnDuelRequest(long senderUID, string playerName)
         {
             if (_instance == null) return;
+            // SpecialEvents/EnablePvPDuel off: "pvp?" requests are ignored.
+            if (AuroraEventManagerPlugin.EnablePvPDuel != null && !AuroraEventManagerPlugin.EnablePvPDuel.Value) return;
 
             // If the sender's character cannot be found, position stays zero and that is where the
             // player returns after the duel.
@@ -351,7 +353,7 @@ namespace AuroraEventManager.Events
         private void TeleportPlayer(long uid, Vector3 position)
         {
             if (ZRoutedRpc.instance != null)
-                ZRoutedRpc.instance.InvokeRoutedRPC(uid, "AEM_DuelTeleportPos", position.x, position.y, position.z);
+                ZRoutedRpc.instance.InvokeRoutedRPC(uid, "AEM_DuelTeleportPos", position);
         }
 
         private void SetPlayerImmunity(long uid, bool enable)

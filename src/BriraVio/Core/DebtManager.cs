@@ -74,7 +74,7 @@ namespace BriraVio.Core
                         LandlordRPC.Instance?.SendNotification(peer.m_uid, message);
                     }
                     // Also notify debtor if online
-                    LandlordRPC.Instance?.SendNotification(debt.DebtorPlayerId, message);
+                    LandlordRPC.Instance?.SendNotificationToPlayer(debt.DebtorPlayerId, message);
 
                     Plugin.Log.LogInfo($"Vassalage escalated for {debt.DebtorName} - debt of {debt.Amount} coins unpaid for 7 days");
                 }

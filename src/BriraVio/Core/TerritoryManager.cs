@@ -866,13 +866,13 @@ namespace BriraVio.Core
 
             // Broadcast new max territories to player
             int newMax = Data.GetMaxTerritories(playerId);
-            LandlordRPC.Instance?.SendNotification(playerId,
+            LandlordRPC.Instance?.SendNotificationToPlayer(playerId,
                 $"<color=#00ff00>Boss defeated! You can now claim up to {newMax} territories!</color>");
 
             // If they just killed their 5th boss, notify about Emperor
             if (Data.HasKilledAllBosses(playerId))
             {
-                LandlordRPC.Instance?.SendNotification(playerId,
+                LandlordRPC.Instance?.SendNotificationToPlayer(playerId,
                     "<color=#ffd700>All bosses defeated! Claim 10 territories to become EMPEROR!</color>");
             }
         }
@@ -1037,7 +1037,7 @@ namespace BriraVio.Core
                             }
                             // Removed directly from the dictionary without an auction, so the cell
                             // can be claimed again at once.
-                            Data.Territories.Remove($"{seizedTerritory.GridPosition.x},{seizedTerritory.GridPosition.y}");
+                            Data.Territories.Remove($"{seizedTerritory.GridPosition.x}_{seizedTerritory.GridPosition.y}");
                             OnTerritoryAbandoned?.Invoke(seizedTerritory.GridPosition);
 
                             punishmentMsg = $"\n<color=#ff6600>Odin has reclaimed {ownerName}'s territory \"{displayName}\"!</color>";

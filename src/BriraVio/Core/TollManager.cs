@@ -111,6 +111,12 @@ namespace BriraVio.Core
                 // in enemy land with PvP enabled (and not exempt)
                 EnforcePvP(playerId, territory);
 
+                // Charge the toll of the cell just entered: to its owner, or to Odin if unclaimed
+                if (territory != null)
+                    ProcessTerritoryEntry(playerId, playerName, territory);
+                else
+                    ProcessUnclaimedTerritoryEntry(playerId, playerName, gridPos);
+
                 _playerCurrentTerritories[playerId] = gridPos;  // ALWAYS advance
             }
         }
@@ -619,7 +625,7 @@ namespace BriraVio.Core
                 ? $"<color=#ff6666>{amount} coins toll added to personal debt ({territory.OwnerName}'s land)</color>"
                 : $"<color=#ffcc66>{amount} coins toll deducted</color>";
 
-            LandlordRPC.Instance?.SendNotification(playerId, message);
+            LandlordRPC.Instance?.SendNotificationToPlayer(playerId, message);
         }
 
         /// <summary>
@@ -653,6 +659,29 @@ namespace BriraVio.Core
             }
 
             return false;
+        }
+
+        /// <summary>
+        /// Give a new player Trial Run protection: toll immunity for their first day
+        /// </summary>
+        public void ApplyTrialRunProtection(Player player)
+        {
+            if (player == null) return;
+
+            var seMan = player.GetSEMan();
+            if (seMan == null) return;
+
+            // The status effect's name is what HasTrialRunProtection looks for.
+            var trialRun = ScriptableObject.CreateInstance<SE_Stats>();
+            trialRun.name = TrialRunEffectName;
+            trialRun.m_name = "<color=#88ff88>Trial Run</color>";
+            trialRun.m_tooltip = "New traveler: no tolls are charged for your first day.";
+            trialRun.m_ttl = 86400f; // 24 hours
+            trialRun.m_icon = ObjectDB.instance?.GetStatusEffect("Rested".GetStableHashCode())?.m_icon;
+            seMan.AddStatusEffect(trialRun, true);
+
+            Plugin.Log.LogInfo($"Applied Trial Run protection to {player.GetPlayerName()}");
+            player.Message(MessageHud.MessageType.Center, "<color=#88ff88>Trial Run: no tolls for your first day</color>");
         }
 
         /// <summary>

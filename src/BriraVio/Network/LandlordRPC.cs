@@ -1779,7 +1779,7 @@ namespace BriraVio.Network
             TerritoryManager.Instance?.MarkDirty();
             SyncAllDataToClients();
 
-            string verb = tribute.Type == ObjectiveType.KillBoss ? "slew" : "offered";
+            string verb = tribute.Type == ObjectiveType.KillMonsters ? "slew" : "offered";
             string msg = $"<color=#ffd700>{contributorName} {verb} {actualContribution}x {tribute.TargetDisplayName} for the gods! ({tribute.CurrentAmount}/{tribute.GetAdjustedRequired(currentTerritories)})</color>";
             if (tribute.Type == ObjectiveType.GatherResources || isComplete)
                 BroadcastGlobalMessage(msg);
@@ -2170,6 +2170,22 @@ namespace BriraVio.Network
         public void SendNotification(long targetPlayerId, string message)
         {
             ZRoutedRpc.instance?.InvokeRoutedRPC(targetPlayerId, RPC_Notification, new object[] { message });
+        }
+
+        /// <summary>
+        /// Sends a notification to the player with this player id, through the peer that owns the
+        /// player's character (the local uid for the local player). Nothing is sent when the
+        /// player is not loaded.
+        /// </summary>
+        public void SendNotificationToPlayer(long playerId, string message)
+        {
+            foreach (var player in Player.GetAllPlayers())
+            {
+                if (player.GetPlayerID() != playerId) continue;
+                long peerId = player == Player.m_localPlayer ? ZNet.GetUID() : player.GetOwner();
+                SendNotification(peerId, message);
+                return;
+            }
         }
 
         public void BroadcastGlobalMessage(string message)

@@ -36,7 +36,7 @@ namespace BriraVio.Patches
                     Core.TerritoryManager.Instance?.SaveData();
 
                     // Show new tribute info
-                    string taskType = data.CurrentTribute.Type == Data.TaskType.Slay ? "Slay" : "Gather";
+                    string taskType = data.CurrentTribute.Type == ObjectiveType.KillMonsters ? "Slay" : "Gather";
 
                     args.Context.AddString($"Tribute rerolled: {taskType} {data.CurrentTribute.BaseRequiredAmount}x {data.CurrentTribute.TargetDisplayName}");
 

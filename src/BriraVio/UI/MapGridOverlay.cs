@@ -1703,7 +1703,7 @@ namespace BriraVio.UI
                 string uName  = def.Name;
 
                 string notice;
-                if (localUnit == RenriVan.Episode3.Unions.UnionType.Unaligned)
+                if (localUnit == RenriVan.Episode3.Unions.UnionType.None)
                     notice = "<color=#ff9966>Join a union to claim land.</color>";
                 else
                     notice = "<color=#ff9966>Only <color=" + def.ColorHex + ">" + uName

@@ -114,10 +114,27 @@ namespace RenriVan.Episode3
             {
                 if (args.Length < 2) { args.Context.AddString("Usage: /trade <player>"); return; }
                 if (Trade.TradeManager.Instance == null) { args.Context.AddString("Trade not ready."); return; }
+                if (string.Equals(args[1], "cancel", System.StringComparison.OrdinalIgnoreCase))
+                {
+                    if (Trade.TradeManager.Instance.Active == null) args.Context.AddString("No trade in progress.");
+                    else Trade.TradeManager.Instance.CancelLocal();
+                    return;
+                }
                 // Any failure is reported only through error; an empty error means the request was
                 // sent.
                 Trade.TradeManager.Instance.RequestTrade(args[1], out string error);
                 if (!string.IsNullOrEmpty(error)) args.Context.AddString(error);
+            });
+
+            new Terminal.ConsoleCommand("unionswitch", "Switch your Trade Union for a coin fee: /unionswitch <union>", (args) =>
+            {
+                var p = Player.m_localPlayer;
+                if (p == null) { args.Context.AddString("No player."); return; }
+                if (args.Length < 2) { args.Context.AddString($"Usage: /unionswitch <union>  (costs {UnionSwitch.Cost:N0} coins)"); return; }
+                var target = ResolveUnion(args[1]);
+                if (target == UnionType.None) { args.Context.AddString($"Unknown union '{args[1]}'."); return; }
+                UnionSwitch.TrySwitch(p, target, out string msg);
+                args.Context.AddString(msg);
             });
 
             new Terminal.ConsoleCommand("delve", "Join (or start forming) a Dungeon Delve co-op event", (args) =>

@@ -87,7 +87,7 @@ namespace RenriVan.Episode3
 			// All patches in the Episode3 namespace share this one Harmony id, and
 			// GuardInfinityHammer reuses the same instance.
 			_harmony = new Harmony("aurora.engine.episode3");
-			RenriVan.Episode3.HarmonyUtil.PatchAllInNamespace(_harmony, "RenriVan.Episode3");
+			RenriVan.HarmonyUtil.PatchAllInNamespace(_harmony, "RenriVan.Episode3");
 			// The hammer guard is retried from a coroutine rather than applied once here, since
 			// Apply can report false and is tried again.
 			if (!ctx.IsDedicatedServer)

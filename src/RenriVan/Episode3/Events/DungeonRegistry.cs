@@ -37,11 +37,13 @@ namespace RenriVan.Episode3.Events
             }
         }
         private static string _path;
+        private static bool _loaded;   // set once Load has run, so the first Add never overwrites the file unread
 
         public static int Count => _list.Count;
 
         public static void Load()
         {
+            _loaded = true;
             try
             {
                 if (!File.Exists(PathFile)) return;
@@ -61,6 +63,7 @@ namespace RenriVan.Episode3.Events
 
         public static void Add(Vector3 pos, string name)
         {
+            if (!_loaded) Load();
             // Dedupe: same ~25m resolution so revisiting a mine entrance doesn't spam the list.
             foreach (var d in _list)
                 if (Vector3.Distance(d.Pos, pos) < 25f) return;

@@ -117,6 +117,18 @@ namespace RenriVan.Episode3.Market
             catch (Exception e) { Episode3Core.Log?.LogError($"[Market] Player.OnSpawned hook failed: {e}"); }
         }
 
+        // Building the market is what lets this player open it with /market (PlayerRecord.MarketBuilt).
+        [HarmonyPatch(typeof(Player), "PlacePiece")]
+        [HarmonyPostfix]
+        public static void Player_PlacePiece(Player __instance, Piece piece, bool __result)
+        {
+            if (!__result || __instance != Player.m_localPlayer || piece == null || Utils.GetPrefabName(piece.gameObject) != PrefabName) return;
+            var rec = Episode3Manager.Instance?.GetOrCreateRecord(__instance.GetPlayerName());
+            if (rec == null || rec.MarketBuilt) return;
+            rec.MarketBuilt = true;
+            Episode3Manager.Instance.MarkDirty();
+        }
+
         // Build the prefab once the scene's prefab registry exists, then register it.
         [HarmonyPatch(typeof(ZNetScene), "Awake")]
         [HarmonyPostfix]

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using UnityEngine;
-using RenriVan.Episode3.Save;
 using RenriVan.Episode3.Capital;
 using RenriVan.Episode3.SkillTree;
 

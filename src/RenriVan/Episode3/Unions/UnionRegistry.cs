@@ -30,7 +30,7 @@ namespace RenriVan.Episode3.Unions
                 "Increased wood, resin and forest-resource yield within Lumber territory. Trees fell faster and give more.",
                 "Wood, resin, forest goods",
                 holdsTerritory: true,
-                color: "#3FA34D",
+                colorHex: "#3FA34D",
                 emblemItem: "AxeIron"));
 
             Add(new UnionDef(UnionType.Metal,
@@ -40,7 +40,7 @@ namespace RenriVan.Episode3.Unions
                 "Increased ore and metal yield within Metal territory. Mining and smelting favour the Metal Union.",
                 "Ore, ingots, metal",
                 holdsTerritory: true,
-                color: "#6E7F8D",
+                colorHex: "#6E7F8D",
                 emblemItem: "PickaxeIron"));
 
             Add(new UnionDef(UnionType.Marine,
@@ -50,7 +50,7 @@ namespace RenriVan.Episode3.Unions
                 "Bonus to all sea activity — fishing, seafood, chitin — and faster, sturdier ships.",
                 "Fish, seafood, chitin, ships",
                 holdsTerritory: true,
-                color: "#2E8BC0",
+                colorHex: "#2E8BC0",
                 emblemItem: "FishingRod"));
 
             Add(new UnionDef(UnionType.Fortress,
@@ -60,7 +60,7 @@ namespace RenriVan.Episode3.Unions
                 "Raise stone and grausten structures without a stonecutter, at reduced cost. Bonus stone yield within Fortified territory.",
                 "Stone, grausten",
                 holdsTerritory: true,
-                color: "#A8946B",
+                colorHex: "#A8946B",
                 emblemItem: "Hammer"));
 
             Add(new UnionDef(UnionType.Runner,
@@ -70,7 +70,7 @@ namespace RenriVan.Episode3.Unions
                 "Holds no territory. A Target Biome rotates every 24 hours — within it, bonus monster yield and rare treasure: coin caches and biome-grade gear.",
                 "Monster drops & treasure (rotating biome)",
                 holdsTerritory: false,
-                color: "#E08A2B",
+                colorHex: "#E08A2B",
                 emblemItem: "BowFineWood"));
 
             Add(new UnionDef(UnionType.Boss,
@@ -80,7 +80,7 @@ namespace RenriVan.Episode3.Unions
                 "Reduced boss-summoning costs, and richer boss drops and trophies within Hunter territory.",
                 "Trophies, boss drops, summon materials",
                 holdsTerritory: true,
-                color: "#B23A48",
+                colorHex: "#B23A48",
                 emblemItem: "TrophyTheElder"));
 
             Add(new UnionDef(UnionType.Thief,
@@ -90,7 +90,7 @@ namespace RenriVan.Episode3.Unions
                 "Holds no territory. A rare cut of everything you gather is siphoned from a rival union's vault. Enough thefts flip a territory to the Thief Union — but in your mark's land you are open to PvP.",
                 "Siphoned goods (all unions)",
                 holdsTerritory: false,
-                color: "#6B4E9A",
+                colorHex: "#6B4E9A",
                 emblemItem: "Coins"));
         }
 

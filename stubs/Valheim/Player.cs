@@ -1,0 +1,321 @@
+// Stand-in for the game (Valheim): a player — identity, custom data, known recipes and pieces, building, god mode, teleport, messages.
+using System;
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using UnityEngine;
+
+public class Player : Humanoid
+{
+    public enum RequirementMode { CanBuild }
+
+    public static Player m_localPlayer;
+    private static readonly List<Player> s_players = new List<Player>();
+
+    [System.NonSerialized] public Dictionary<string, string> m_customData = new Dictionary<string, string>();
+    public float m_autoPickupRange = 2f;
+    public PieceTable m_buildPieces;
+
+    private float m_maxCarryWeight = 300f;
+    private float m_maxStamina = 100f;
+    private long m_playerID;
+    private string m_playerName = "";
+    private readonly HashSet<string> m_knownRecipes = new HashSet<string>();
+    private readonly HashSet<string> m_knownPieces = new HashSet<string>();
+    private readonly HashSet<string> m_knownMaterial = new HashSet<string>();
+    private Vector2Int m_lastSelectedPiece;
+    private readonly Skills m_skills = new Skills();
+    private bool m_godMode;
+    private bool m_teleporting;
+    private float m_teleportEnd;
+    private bool m_sleeping;
+    private bool m_pvp;
+    private float m_stamina = -1f;
+    private float m_eitr;
+    private string m_emote = "";
+
+    public static List<Player> GetAllPlayers() => s_players;
+
+    protected override void Awake()
+    {
+        base.Awake();
+        m_faction = Faction.Players;
+        if (!s_players.Contains(this)) s_players.Add(this);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    protected override void Update()
+    {
+        base.Update();
+        if (m_teleporting && Time.time >= m_teleportEnd) m_teleporting = false;
+        var table = m_rightItem != null ? m_rightItem.m_shared.m_buildPieces : null;
+        if (table != m_buildPieces) SetPlaceMode(table);
+        if (this == m_localPlayer) { TakeInput(); AutoPickup(Time.deltaTime); }
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    protected override void OnDestroy()
+    {
+        s_players.Remove(this);
+        if (m_localPlayer == this) m_localPlayer = null;
+        base.OnDestroy();
+    }
+
+    public void SetLocalPlayer() { m_localPlayer = this; }
+    public void SetPlayerID(long playerID, string name) { m_playerID = playerID; m_playerName = name ?? ""; }
+    public long GetPlayerID() => m_playerID;
+    public string GetPlayerName() => m_playerName;
+    public override bool IsPlayer() => true;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void OnSpawned()
+    {
+        UpdateKnownRecipesList();
+    }
+
+    // What the local player reads: the centre or top-left message, through the message HUD when it exists.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public override void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
+    {
+        if (this != m_localPlayer || string.IsNullOrEmpty(msg)) return;
+        if (MessageHud.instance != null) MessageHud.instance.ShowMessage(type, msg, amount, icon);
+        else System.Console.WriteLine("[MessageHud:" + type + "] " + msg + (amount > 0 ? " x" + amount : ""));
+    }
+
+    // ---- status and stats ----
+    public bool InGodMode() => m_godMode;
+    public void SetGodMode(bool godMode) { m_godMode = godMode; }
+    public bool IsSleeping() => m_sleeping;
+    public void SetSleeping(bool sleep) { m_sleeping = sleep; }
+    public bool IsPVPEnabled() => m_pvp;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void SetPVP(bool enabled) { m_pvp = enabled; }
+
+    public float GetMaxStamina() => m_maxStamina;
+    public float GetStamina() { if (m_stamina < 0f) m_stamina = m_maxStamina; return m_stamina; }
+    public void UseStamina(float v) { if (!m_godMode) m_stamina = Mathf.Max(0f, GetStamina() - v); }
+    public void AddStamina(float v) { m_stamina = Mathf.Min(GetMaxStamina(), GetStamina() + v); }
+    public float GetEitr() => m_eitr;
+    public void UseEitr(float v) { if (!m_godMode) m_eitr = Mathf.Max(0f, m_eitr - v); }
+
+    public Skills GetSkills() => m_skills;
+    public float GetSkillFactor(Skills.SkillType skill) => m_skills.GetSkillFactor(skill);
+    public void RaiseSkill(Skills.SkillType skill, float value = 1f) => m_skills.RaiseSkill(skill, value);
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public float GetRunSpeedFactor()
+    {
+        float speed = 1f;
+        m_seman?.ModifySpeed(1f, ref speed);
+        return speed;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public float GetJogSpeedFactor() => GetRunSpeedFactor();
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public float GetMaxCarryWeight()
+    {
+        float limit = m_maxCarryWeight;
+        m_seman?.ModifyMaxCarryWeight(m_maxCarryWeight, ref limit);
+        return limit;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    protected override void OnDamaged(HitData hit) { }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    protected override void OnDeath()
+    {
+        base.OnDeath();
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool StartEmote(string emote, bool oneshot = true)
+    {
+        m_emote = emote ?? "";
+        return true;
+    }
+
+    // ---- teleport ----
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool TeleportTo(Vector3 pos, Quaternion rot, bool distantTeleport)
+    {
+        if (m_teleporting) return false;
+        m_teleporting = true;
+        m_teleportEnd = Time.time + (distantTeleport ? 2f : 0.5f);
+        transform.position = pos;
+        transform.rotation = rot;
+        return true;
+    }
+
+    public override bool IsTeleporting() => m_teleporting;
+
+    // ---- items ----
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void AutoPickup(float dt)
+    {
+        foreach (var drop in FindObjectsOfType<ItemDrop>())
+        {
+            if (drop == null) continue;
+            if (Vector3.Distance(drop.transform.position, transform.position) <= m_autoPickupRange) Pickup(drop.gameObject);
+        }
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public override bool Pickup(GameObject go, bool autoequip = true, bool autoPickupDelay = true)
+    {
+        var drop = go != null ? go.GetComponent<ItemDrop>() : null;
+        if (drop != null) m_knownMaterial.Add(drop.m_itemData.m_shared.m_name);
+        return base.Pickup(go, autoequip, autoPickupDelay);
+    }
+
+    public bool CanEat(ItemDrop.ItemData item, bool showMessages) => item != null && item.m_shared.m_food > 0f;
+
+    public bool EatFood(ItemDrop.ItemData item)
+    {
+        if (!CanEat(item, false)) return false;
+        Heal(item.m_shared.m_food);
+        AddStamina(item.m_shared.m_foodStamina);
+        m_eitr += item.m_shared.m_foodEitr;
+        return true;
+    }
+
+    // Eats food or takes a potion's status effect; one of the stack is used up.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool ConsumeItem(Inventory inventory, ItemDrop.ItemData item, bool checkWorldLevel = false)
+    {
+        if (item == null || inventory == null || !inventory.ContainsItem(item)) return false;
+        var se = item.m_shared.m_consumeStatusEffect;
+        bool food = item.m_shared.m_food > 0f;
+        if (se == null && !food) return false;
+        if (se != null) GetSEMan().AddStatusEffect(se, true);
+        if (food) EatFood(item);
+        inventory.RemoveItem(item, 1);
+        return true;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Save(ZPackage pkg)
+    {
+        pkg.Write(GetHealth());
+        pkg.Write(m_knownRecipes.Count);
+        foreach (var r in m_knownRecipes) pkg.Write(r);
+        pkg.Write(m_knownPieces.Count);
+        foreach (var r in m_knownPieces) pkg.Write(r);
+        pkg.Write(m_customData.Count);
+        foreach (var kv in m_customData) { pkg.Write(kv.Key); pkg.Write(kv.Value); }
+        m_inventory.Save(pkg);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Load(ZPackage pkg)
+    {
+        SetHealth(pkg.ReadSingle());
+        m_knownRecipes.Clear();
+        for (int n = pkg.ReadInt(); n > 0; n--) m_knownRecipes.Add(pkg.ReadString());
+        m_knownPieces.Clear();
+        for (int n = pkg.ReadInt(); n > 0; n--) m_knownPieces.Add(pkg.ReadString());
+        m_customData.Clear();
+        for (int n = pkg.ReadInt(); n > 0; n--) m_customData[pkg.ReadString()] = pkg.ReadString();
+        m_inventory.Load(pkg);
+    }
+
+    // ---- known recipes and pieces ----
+    private void AddKnownRecipe(Recipe recipe) { if (recipe != null && recipe.m_item != null) m_knownRecipes.Add(recipe.m_item.m_itemData.m_shared.m_name); }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void AddKnownPiece(Piece piece) { if (piece != null) m_knownPieces.Add(piece.m_name); }
+
+    // A recipe becomes known once every material it needs has been held.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void UpdateKnownRecipesList()
+    {
+        foreach (var it in m_inventory.GetAllItems()) m_knownMaterial.Add(it.m_shared.m_name);
+        if (ObjectDB.instance != null)
+            foreach (var recipe in ObjectDB.instance.m_recipes)
+            {
+                if (recipe == null || !recipe.m_enabled || recipe.m_item == null) continue;
+                bool known = true;
+                if (recipe.m_resources != null)
+                    foreach (var req in recipe.m_resources)
+                        if (req.m_resItem != null && !m_knownMaterial.Contains(req.m_resItem.m_itemData.m_shared.m_name)) known = false;
+                if (known) AddKnownRecipe(recipe);
+            }
+        if (m_buildPieces != null)
+            foreach (var go in m_buildPieces.m_pieces)
+            {
+                var piece = go != null ? go.GetComponent<Piece>() : null;
+                if (piece != null && !m_knownPieces.Contains(piece.m_name)) AddKnownPiece(piece);
+            }
+    }
+
+    // ---- building ----
+    public void SetSelectedPiece(Vector2Int p) { m_lastSelectedPiece = p; }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void SetPlaceMode(PieceTable buildPieces)
+    {
+        m_buildPieces = buildPieces;
+        if (buildPieces != null) UpdateKnownRecipesList();
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool HaveRequirements(Piece piece, RequirementMode mode)
+    {
+        if (piece == null) return false;
+        if (piece.m_resources == null) return true;
+        foreach (var req in piece.m_resources)
+            if (req.m_resItem != null && req.m_amount > 0 && m_inventory.CountItems(req.m_resItem.m_itemData.m_shared.m_name) < req.m_amount) return false;
+        return true;
+    }
+
+    // Places a copy of the piece prefab, paid from the inventory, owned by this player.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool PlacePiece(Piece piece, Vector3 pos, Quaternion rot, bool doAttack)
+    {
+        if (piece == null) return false;
+        if (!HaveRequirements(piece, RequirementMode.CanBuild)) { Message(MessageHud.MessageType.Center, "Missing requirements"); return false; }
+        if (piece.m_resources != null)
+            foreach (var req in piece.m_resources)
+                if (req.m_resItem != null && req.m_amount > 0) m_inventory.RemoveItem(req.m_resItem.m_itemData.m_shared.m_name, req.m_amount);
+        GameObject go = Instantiate(piece.gameObject, pos, rot);
+        go.GetComponent<Piece>()?.SetCreator(GetPlayerID());
+        return true;
+    }
+
+    // No ray hits anything in the stand-in, so the aimed piece is the nearest one within reach.
+    private bool PieceRayTest(out Vector3 point, out Vector3 normal, out Piece piece, out Heightmap heightmap, out Collider waterSurface, bool water)
+    {
+        point = normal = Vector3.zero; piece = null; heightmap = null; waterSurface = null;
+        float best = 8f;
+        foreach (var p in FindObjectsOfType<Piece>())
+        {
+            float d = Vector3.Distance(p.transform.position, transform.position);
+            if (d <= best) { best = d; piece = p; }
+        }
+        if (piece == null) return false;
+        point = piece.transform.position;
+        normal = Vector3.up;
+        return true;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private bool CheckCanRemovePiece(Piece piece) => piece != null;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private bool RemovePiece()
+    {
+        if (!PieceRayTest(out _, out _, out Piece piece, out _, out _, false) || !CheckCanRemovePiece(piece)) return false;
+        piece.DropResources();
+        var nview = piece.GetComponent<ZNetView>();
+        if (nview != null && nview.IsValid()) nview.Destroy(); else Destroy(piece.gameObject);
+        return true;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private bool TakeInput() => true;
+
+    // What the player looks at: the nearest piece within reach, as PieceRayTest finds it.
+    public GameObject GetHoverObject() => PieceRayTest(out _, out _, out Piece piece, out _, out _, false) ? piece.gameObject : null;
+}

@@ -1,0 +1,31 @@
+// Stand-in for the game (Valheim): StoreGui — the trader's store window; opening it prints the stock.
+using System.Runtime.CompilerServices;
+using UnityEngine;
+
+public class StoreGui : MonoBehaviour
+{
+    public static StoreGui instance;
+    public Trader m_trader;
+
+    private void Awake() { instance = this; }
+
+    private void OnDestroy() { if (instance == this) instance = null; }
+
+    public static bool IsVisible() => instance != null && instance.m_trader != null;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Show(Trader trader)
+    {
+        m_trader = trader;
+        System.Console.WriteLine("[Store] " + trader.m_name);
+        foreach (Trader.TradeItem item in trader.GetAvailableItems())
+        {
+            string name = item.m_prefab.m_itemData.m_shared.m_name;
+            if (Localization.instance != null) name = Localization.instance.Localize(name);
+            System.Console.WriteLine("[Store]   " + name + " x" + item.m_stack + " : " + item.m_price + " coins");
+        }
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Hide() { m_trader = null; }
+}

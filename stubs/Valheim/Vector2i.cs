@@ -1,0 +1,13 @@
+// Stand-in for the game (Valheim): integer 2D grid coordinate.
+public struct Vector2i : System.IEquatable<Vector2i>
+{
+    public int x;
+    public int y;
+    public Vector2i(int x, int y) { this.x = x; this.y = y; }
+    public bool Equals(Vector2i other) => x == other.x && y == other.y;
+    public override bool Equals(object obj) => obj is Vector2i o && Equals(o);
+    public override int GetHashCode() => x * 73856093 ^ y * 19349663;
+    public static bool operator ==(Vector2i a, Vector2i b) => a.Equals(b);
+    public static bool operator !=(Vector2i a, Vector2i b) => !a.Equals(b);
+    public override string ToString() => x + "," + y;
+}

@@ -1,0 +1,56 @@
+using System;
+using System.IO;
+using System.Text;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace RenriVan.Tests
+{
+    /// <summary>
+    /// Boots the plug-in once per test run the way the host does (stand-in world, BepInEx's
+    /// AddComponent, the game's start calls) and records everything printed.
+    /// </summary>
+    public static class World
+    {
+        private static readonly StringBuilder s_out = new StringBuilder();
+        private static bool s_booted;
+
+        public static string ConfigDir { get; private set; }
+
+        public static void Boot()
+        {
+            if (s_booted) return;
+            s_booted = true;
+            ConfigDir = Path.Combine(Path.GetTempPath(), "renrivan-tests-" + Guid.NewGuid().ToString("N"));
+            System.Console.SetOut(new Tee(System.Console.Out, s_out));
+            StandInWorld.Setup(ConfigDir, false);
+            new GameObject("BepInEx_Manager").AddComponent<RenriVanPlugin>();
+            StandInWorld.StartGame();
+            StandInLoop.Step();
+        }
+
+        /// <summary>Everything printed so far; pass Mark() to read only what came after it.</summary>
+        public static string Output(int from = 0)
+        {
+            lock (s_out) return s_out.ToString(from, s_out.Length - from);
+        }
+
+        public static int Mark()
+        {
+            lock (s_out) return s_out.Length;
+        }
+
+        private sealed class Tee : TextWriter
+        {
+            private readonly TextWriter _inner;
+            private readonly StringBuilder _copy;
+            public Tee(TextWriter inner, StringBuilder copy) { _inner = inner; _copy = copy; }
+            public override Encoding Encoding => _inner.Encoding;
+            public override void Write(char value) { lock (_copy) _copy.Append(value); _inner.Write(value); }
+            public override void Write(string value) { lock (_copy) _copy.Append(value); _inner.Write(value); }
+            public override void WriteLine(string value) { lock (_copy) _copy.Append(value).Append('\n'); _inner.WriteLine(value); }
+        }
+    }
+}
