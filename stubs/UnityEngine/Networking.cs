@@ -48,17 +48,16 @@ namespace UnityEngine.Networking
         {
             try
             {
-                var uri = new Uri(url);
-                if (uri.IsFile)
+                string path = FilePath(url);
+                if (path != null)
                 {
-                    string path = uri.LocalPath;
                     if (!File.Exists(path)) { Fail(Result.ConnectionError, "Cannot connect to destination host"); return; }
                     m_data = File.ReadAllBytes(path);
                     responseCode = 200;
                     result = Result.Success;
                     return;
                 }
-                var req = (HttpWebRequest)WebRequest.Create(uri);
+                var req = (HttpWebRequest)WebRequest.Create(url);
                 req.Method = method;
                 foreach (var h in m_headers)
                     if (string.Equals(h.Key, "Content-Type", StringComparison.OrdinalIgnoreCase)) req.ContentType = h.Value;
@@ -90,6 +89,14 @@ namespace UnityEngine.Networking
             }
         }
 
+        // file://, file:/// and file://// (a "/" joined to an absolute path) all name the same local file.
+        internal static string FilePath(string url)
+        {
+            if (!url.StartsWith("file:", StringComparison.OrdinalIgnoreCase)) return null;
+            string p = Uri.UnescapeDataString(url.Substring(5).TrimStart('/'));
+            return p.Length > 1 && p[1] == ':' ? p : "/" + p;
+        }
+
         private void Fail(Result r, string message) { error = message; result = r; }
 
         public void Dispose() { }
@@ -118,7 +125,7 @@ namespace UnityEngine.Networking
         public static AudioClip GetContent(UnityWebRequest www)
         {
             if (www == null || www.result != UnityWebRequest.Result.Success) return null;
-            return new AudioClip { name = Path.GetFileNameWithoutExtension(new Uri(www.url).LocalPath) };
+            return new AudioClip { name = Path.GetFileNameWithoutExtension(UnityWebRequest.FilePath(www.url) ?? www.url) };
         }
     }
 }

@@ -81,8 +81,9 @@ namespace UnityEngine
         public static void Destroy(Object obj, float t)
         {
             if (IsNull(obj)) return;
-            if (t > 0f) { StandInLoop.Schedule(Time.time + t, () => DestroyNow(obj)); return; }
-            DestroyNow(obj);
+            // As in Unity, the object goes after this frame's Updates, so code later in the same
+            // frame (a death postfix, say) still sees it.
+            StandInLoop.Schedule(Time.time + t, () => DestroyNow(obj));
         }
 
         public static void DestroyImmediate(Object obj) => DestroyNow(obj);

@@ -16,7 +16,7 @@ namespace UnityEngine
         internal static void Unregister(MonoBehaviour b) { lock (s_behaviours) s_behaviours.Remove(b); }
         internal static void Schedule(float due, Action a) => s_scheduled.Add(new KeyValuePair<float, Action>(due, a));
 
-        // One frame: Time advances, Start (once) then Update, delayed Destroy, coroutines, LateUpdate, OnGUI.
+        // One frame: Time advances, Start (once) then Update, delayed Destroy, coroutines, LateUpdate, OnGUI, delayed Destroy.
         public static void Step(float dt = 0.02f)
         {
             Time.Advance(dt);
@@ -32,12 +32,7 @@ namespace UnityEngine
             }
             foreach (var b in all) if (b.m_live && b.m_started) b.Call(b.m_life.Update);
 
-            foreach (var s in s_scheduled.Where(s => s.Key <= Time.time).ToArray())
-            {
-                s_scheduled.Remove(s);
-                s.Value();
-            }
-
+            RunScheduled();
             RunCoroutines(all);
             foreach (var b in all) if (b.m_live && b.m_started) b.Call(b.m_life.LateUpdate);
             foreach (var b in all)
@@ -45,6 +40,17 @@ namespace UnityEngine
                 if (!b.m_live || !b.m_started || b.m_life.OnGUI == null) continue;
                 Event.BeginGUI();
                 b.Call(b.m_life.OnGUI);
+            }
+            RunScheduled();
+        }
+
+        // Delayed Destroy calls that are due: after the Updates, and again at the end of the frame.
+        private static void RunScheduled()
+        {
+            foreach (var s in s_scheduled.Where(s => s.Key <= Time.time).ToArray())
+            {
+                s_scheduled.Remove(s);
+                s.Value();
             }
         }
 

@@ -15,8 +15,6 @@ namespace UnityEngine.Events
         private List<UnityAction> Listeners => _listeners ?? (_listeners = new List<UnityAction>());
 
         public void AddListener(UnityAction call) { if (call != null) Listeners.Add(call); }
-        public void RemoveListener(UnityAction call) { Listeners.Remove(call); }
-        public void RemoveAllListeners() { Listeners.Clear(); }
         public void Invoke() { foreach (var l in Listeners.ToArray()) l(); }
     }
 
@@ -27,8 +25,6 @@ namespace UnityEngine.Events
         private List<UnityAction<T0>> Listeners => _listeners ?? (_listeners = new List<UnityAction<T0>>());
 
         public void AddListener(UnityAction<T0> call) { if (call != null) Listeners.Add(call); }
-        public void RemoveListener(UnityAction<T0> call) { Listeners.Remove(call); }
-        public void RemoveAllListeners() { Listeners.Clear(); }
         public void Invoke(T0 arg0) { foreach (var l in Listeners.ToArray()) l(arg0); }
     }
 }
