@@ -85,11 +85,11 @@ namespace UnityEngine
         {
             if (m_destroyed) return;
             if (m_live) { m_live = false; OnBecameDead(true); }
-            OnDestroyed();
+            StandInOnDestroyed();
             base.DestroyComponent();
         }
 
-        internal virtual void OnDestroyed() { }
+        internal virtual void StandInOnDestroyed() { }
     }
 
     public class MonoBehaviour : Behaviour
@@ -120,7 +120,7 @@ namespace UnityEngine
             if (deactivated) StopAllCoroutines();
         }
 
-        internal override void OnDestroyed()
+        internal override void StandInOnDestroyed()
         {
             StopAllCoroutines();
             if (m_awoken) Call(m_life.OnDestroy);

@@ -308,6 +308,8 @@ public class Player : Humanoid
     {
         if (!PieceRayTest(out _, out _, out Piece piece, out _, out _, false) || !CheckCanRemovePiece(piece)) return false;
         piece.DropResources();
+        var wnt = piece.GetComponent<WearNTear>();
+        if (wnt != null) { wnt.Remove(); return true; }
         var nview = piece.GetComponent<ZNetView>();
         if (nview != null && nview.IsValid()) nview.Destroy(); else Destroy(piece.gameObject);
         return true;
