@@ -13,7 +13,7 @@ namespace RenriVan.Episode3.Events
         /// Position is stored as three floats because Vector3 does not serialize cleanly with
         /// Newtonsoft.Json.
         /// </summary>
-        public Vector3 Pos => new Vector3(X, Y, Z);
+        [JsonIgnore] public Vector3 Pos => new Vector3(X, Y, Z);
         public string Name = "Dungeon";
     }
 
