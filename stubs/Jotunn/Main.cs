@@ -14,12 +14,18 @@ namespace Jotunn
         // The last state GUIManager.BlockInput was given.
         public static bool InputBlocked { get; internal set; }
 
-        // Called by StandInWorld.StartGame once ObjectDB and ZNetScene have awoken: the "available" events fire
-        // (handlers clone vanilla prefabs and add items/creatures), then everything kept goes into the databases.
-        public static void WorldDatabasesReady()
+        // Called by StandInWorld.StartGame at the main menu, before the world's databases exist, as the
+        // game's start raises them: handlers clone vanilla prefabs and add items/creatures.
+        public static void VanillaPrefabsAvailable()
         {
             PrefabManager.RaiseVanillaPrefabsAvailable();
             CreatureManager.RaiseVanillaCreaturesAvailable();
+        }
+
+        // Called at the end of ObjectDB.Awake/CopyOtherDB and ZNetScene.Awake: what the managers keep goes
+        // into the databases before any patch on those methods runs.
+        public static void DatabaseAwake()
+        {
             ItemManager.Instance.RegisterAll();
             CreatureManager.Instance.RegisterAll();
         }

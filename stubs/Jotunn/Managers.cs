@@ -44,7 +44,8 @@ namespace Jotunn.Managers
             if (_prefabs.TryGetValue(name, out var own) && own != null) return own;
             var prefab = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(name) : null;
             if (prefab == null && ObjectDB.instance != null) prefab = ObjectDB.instance.GetItemPrefab(name);
-            return prefab;
+            // At the main menu the world's databases don't exist yet; the game's own prefabs do.
+            return prefab ?? (ZNetScene.instance == null ? Prefabs.Get(name) : null);
         }
 
         internal static void Raise(Action handlers, string name)

@@ -17,6 +17,7 @@ public class ObjectDB : MonoBehaviour
         m_items = new List<GameObject>(Prefabs.GetItems());
         m_StatusEffects = new List<StatusEffect>(Prefabs.GetStatusEffects());
         UpdateItemHashes();
+        Jotunn.StandInHooks.DatabaseAwake();
     }
 
     private void OnDestroy() { if (instance == this) instance = null; }
@@ -28,6 +29,7 @@ public class ObjectDB : MonoBehaviour
         m_recipes = new List<Recipe>(other.m_recipes);
         m_StatusEffects = new List<StatusEffect>(other.m_StatusEffects);
         UpdateItemHashes();
+        Jotunn.StandInHooks.DatabaseAwake();
     }
 
     internal void StandInAddItem(GameObject prefab)

@@ -36,14 +36,14 @@ public static class StandInWorld
 
         GameObject menu = new GameObject("FejdStartup");
         menu.AddComponent<FejdStartup>();
+        Jotunn.StandInHooks.VanillaPrefabsAvailable();
         StandInLoop.Run(1f);
-        UnityEngine.Object.Destroy(menu);
+        UnityEngine.Object.DestroyImmediate(menu);
 
         GameMain = new GameObject("_GameMain");
         GameMain.AddComponent<ZNet>();
         GameMain.AddComponent<ObjectDB>();
         GameMain.AddComponent<ZNetScene>();
-        Jotunn.StandInHooks.WorldDatabasesReady();
         GameMain.AddComponent<ZoneSystem>();
         GameMain.AddComponent<EnvMan>();
         GameMain.AddComponent<RandEventSystem>();
@@ -63,6 +63,7 @@ public static class StandInWorld
             gui.AddComponent<TextInput>();
             gui.AddComponent<Menu>();
             GameObject cam = new GameObject("GameCamera");
+            cam.tag = "MainCamera";
             cam.transform.SetParent(GameMain.transform, false);
             cam.AddComponent<Camera>();
             cam.AddComponent<GameCamera>();
@@ -173,7 +174,7 @@ public static class StandInWorld
     }
 
     private static Vector3 LocalPosition() => Player.m_localPlayer != null ? Player.m_localPlayer.transform.position : Vector3.zero;
-    private static Vector3 Beside() => LocalPosition() + new Vector3(2f, 0f, 0f);
+    private static Vector3 Beside() => LocalPosition() + new Vector3(3f, 0f, 0f);
 
     public static bool Kill(string prefab)
     {

@@ -16,6 +16,7 @@ public class ZNetScene : MonoBehaviour
         m_prefabs = new List<GameObject>(Prefabs.GetAll());
         foreach (GameObject prefab in m_prefabs)
             if (prefab != null) m_namedPrefabs[prefab.name.GetStableHashCode()] = prefab;
+        Jotunn.StandInHooks.DatabaseAwake();
     }
 
     private void OnDestroy() { if (instance == this) instance = null; }
