@@ -31,6 +31,7 @@ namespace RenriVan.Episode3.Sync
         private const string CodeChars = "ABCDEFGHJKLMNPQRSTUVWXYZ23456789";
 
         private bool _registered;
+        private bool _seasonChecked;
         private float _timer = Interval - 5f;
 
         private void Awake() => Instance = this;
@@ -47,6 +48,13 @@ namespace RenriVan.Episode3.Sync
                 ZRoutedRpc.instance.Register<string>(RPC_LinkCode, OnLinkCode);
             }
             if (!_registered) return;
+
+            // The server stamps the season start on the first boot of a new world (the Land Rush begins).
+            if (!_seasonChecked && IsServer && Episode3Manager.Instance != null)
+            {
+                _seasonChecked = true;
+                _ = Events.LandRush.StartUtc;
+            }
 
             _timer += Time.deltaTime;
             if (_timer < Interval) return;

@@ -57,8 +57,6 @@ namespace RenriVan.Episode3.Territory
                 {
                     _loaded = true;
                     UnionInfluence.Load();
-                    // No zone file or backup at all: the last resort re-derives zones from piece stamps.
-                    if (UnionInfluence.Zones.Count == 0) UnionInfluence.RebuildFromWorld();
                 }
                 // Changes are pushed at most once a second.
                 _sendTimer += Time.deltaTime;

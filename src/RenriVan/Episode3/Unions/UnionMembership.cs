@@ -17,7 +17,8 @@ namespace RenriVan.Episode3.Unions
 
         /// <summary>
         /// The character's union. Null-safe: a missing player is None. A character without a
-        /// stored union falls back to the union in its Episode3Manager record.
+        /// stored union (such as another player's character) falls back to the union in its
+        /// Episode3Manager record, then to the realm leaderboard.
         /// </summary>
         public static UnionType GetUnion(Player p)
         {
@@ -25,7 +26,11 @@ namespace RenriVan.Episode3.Unions
             if (p.m_customData != null && p.m_customData.TryGetValue(Key, out var s) &&
                 Enum.TryParse<UnionType>(s, out var u) && Enum.IsDefined(typeof(UnionType), u))
                 return u;
-            return Episode3Manager.Instance?.GetUnion(p.GetPlayerName()) ?? UnionType.None;
+            string name = p.GetPlayerName();
+            var rec = Episode3Manager.Instance?.GetUnion(name) ?? UnionType.None;
+            if (rec != UnionType.None) return rec;
+            var row = Sync.LeaderboardSync.Snapshot?.Find(e => e != null && string.Equals(e.Name, name, StringComparison.OrdinalIgnoreCase));
+            return row != null ? (UnionType)row.Union : UnionType.None;
         }
 
         /// <summary>Stores the union on the character. Callers mirror it into Episode3Manager.</summary>
