@@ -16,9 +16,11 @@ namespace UnityEngine
         internal static void Unregister(MonoBehaviour b) { lock (s_behaviours) s_behaviours.Remove(b); }
         internal static void Schedule(float due, Action a) => s_scheduled.Add(new KeyValuePair<float, Action>(due, a));
 
-        // One frame: Time advances, Start (once) then Update, delayed Destroy, coroutines, LateUpdate, OnGUI, delayed Destroy.
+        // One frame: destroys left from between frames, Time advances, Start (once) then Update, delayed Destroy, coroutines, LateUpdate, OnGUI, delayed Destroy.
         public static void Step(float dt = 0.02f)
         {
+            // What the host or a test destroyed between frames is gone before this frame's Updates.
+            RunScheduled();
             Time.Advance(dt);
             Input.BeginFrame();
             MonoBehaviour[] all;
