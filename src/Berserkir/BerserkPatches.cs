@@ -135,6 +135,7 @@ namespace Berserkir
                     {
                         BerserkHUD.Instance?.OnMonsterKilled(__instance);
                         RecentlyHitByLocal.Remove(__instance);
+                        LastAttacker.Remove(__instance.GetHashCode());
                     }
                 }
             }

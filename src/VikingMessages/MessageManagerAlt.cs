@@ -387,7 +387,8 @@ namespace VikingMessages
                 return false;
             }
 
-            long playerId = Player.m_localPlayer?.GetPlayerID() ?? 0;
+            // The server records authors and voters by the routed-RPC sender, this machine's session id.
+            long playerId = ZNet.GetUID();
             string localPlayerName = Player.m_localPlayer?.GetPlayerName() ?? "";
 
             // Проверка: свое сообщение (по AuthorId или по имени, если AuthorId == 0)

@@ -539,7 +539,7 @@ namespace WardInfusion
                 // Permitted user options
                 if (!isActive)
                 {
-                    bool isPermitted = wardedPiece.IsPermitted(playerID);
+                    bool isPermitted = wardedPiece.GetPermittedPlayers().Contains(playerID);
                     string uiText = $"Owner: {ownerName}\nStatus: {activeStatus}\n\n" +
                         $"[1] {(isPermitted ? "Remove Yourself" : "Add Yourself")}";
 
@@ -590,7 +590,7 @@ namespace WardInfusion
             }
             else if (!isActive && key == 1)
             {
-                bool isPermitted = s_currentWardedPiece.IsPermitted(playerID);
+                bool isPermitted = s_currentWardedPiece.GetPermittedPlayers().Contains(playerID);
                 if (isPermitted)
                 {
                     s_currentWardedPiece.RemovePermitted(playerID);

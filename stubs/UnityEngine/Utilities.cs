@@ -15,6 +15,9 @@ namespace UnityEngine
     {
         private static System.Random s_rng = new System.Random(0);
 
+        // Test hook named in the test brief: reseeds the generator so a roll repeats.
+        public static void InitState(int seed) { s_rng = new System.Random(seed); }
+
         public static float value => (float)s_rng.NextDouble();
         public static float Range(float minInclusive, float maxInclusive) => minInclusive + (float)s_rng.NextDouble() * (maxInclusive - minInclusive);
         public static int Range(int minInclusive, int maxExclusive) => maxExclusive <= minInclusive ? minInclusive : s_rng.Next(minInclusive, maxExclusive);

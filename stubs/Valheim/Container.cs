@@ -34,6 +34,7 @@ public class Container : MonoBehaviour, Hoverable, Interactable
 
     public Inventory GetInventory() => m_inventory;
 
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public bool Interact(Humanoid character, bool hold, bool alt)
     {
         if (hold) return false;

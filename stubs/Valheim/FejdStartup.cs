@@ -22,7 +22,21 @@ public class FejdStartup : MonoBehaviour
         m_characterSelectScreen = new GameObject("CharacterSelection");
         m_characterSelectScreen.transform.SetParent(guiRoot.transform, false);
         m_characterSelectScreen.SetActive(false);
+        AddButton(m_mainMenu, "StartGame", "Start Game", ShowCharacterSelection);
+        AddButton(m_characterSelectScreen, "Start", "Start", OnCharacterStart);
+        AddButton(m_characterSelectScreen, "Back", "Back", OnSelelectCharacterBack);
         SetupObjectDB();
+    }
+
+    // A menu button: a uGUI Button with a TextMeshPro label, its click calling the menu's handler.
+    private static void AddButton(GameObject parent, string name, string label, UnityEngine.Events.UnityAction onClick)
+    {
+        GameObject go = new GameObject(name, typeof(RectTransform));
+        go.transform.SetParent(parent.transform, false);
+        go.AddComponent<UnityEngine.UI.Button>().onClick.AddListener(onClick);
+        GameObject text = new GameObject("Text", typeof(RectTransform));
+        text.transform.SetParent(go.transform, false);
+        text.AddComponent<TMPro.TextMeshProUGUI>().text = label;
     }
 
     private void SetupObjectDB()

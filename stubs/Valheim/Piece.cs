@@ -28,6 +28,7 @@ public class Piece : MonoBehaviour
     public ZNetView m_nview;
     private long m_creator;
 
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void Awake() { m_nview = GetComponent<ZNetView>(); }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

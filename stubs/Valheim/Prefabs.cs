@@ -145,6 +145,8 @@ public static class Prefabs
             go.GetComponent<Piece>().m_category = Piece.PieceCategory.Crafting;
             go.AddComponent<CraftingStation>().m_name = go.GetComponent<Piece>().m_name;
         }
+        // The boats are ships: the fleet companion finds its ship by the Ship component.
+        foreach (string n in new[] { "Raft", "Karve", "VikingShip" }) s_byName[n].AddComponent<Ship>();
         foreach (string n in Chests) MakePiece(n).AddComponent<Container>();
         foreach (string n in Wards) MakePiece(n).AddComponent<PrivateArea>();
         foreach (string n in Effects) Make(n, false);
@@ -260,6 +262,7 @@ public static class Prefabs
         piece.m_name = "$" + (name.StartsWith("piece_", System.StringComparison.OrdinalIgnoreCase) ? "" : "piece_") + name.ToLowerInvariant();
         Localization.instance.StandInAddWord(piece.m_name.Substring(1), name);
         go.AddComponent<WearNTear>();
+        go.AddComponent<Collider>();
         return go;
     }
 }

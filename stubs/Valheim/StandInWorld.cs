@@ -120,6 +120,8 @@ public static class StandInWorld
         if (zdo != null) zdo.SetPosition(position);
         GameObject go = ZNetScene.instance.FindInstance(peer.m_characterID);
         if (go != null) go.transform.position = position;
+        // The server's player list carries positions, so it goes out again with the peer's new one.
+        ZNet.instance.StandInRefreshPlayerList();
     }
 
     public static void RpcFromPeer(string name, string method, params object[] args)

@@ -12,6 +12,7 @@ public class TeleportWorld : MonoBehaviour, Hoverable, Interactable
 
     private void OnDestroy() { s_portals.Remove(this); }
 
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public bool Interact(Humanoid human, bool hold, bool alt)
     {
         Player player = human as Player;

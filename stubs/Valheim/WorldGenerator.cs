@@ -1,4 +1,4 @@
-// Stand-in for the game (Valheim): world generation — biomes the host or a test set per area, Meadows elsewhere; flat height.
+// Stand-in for the game (Valheim): world generation — biomes the host or a test set per area, Meadows elsewhere.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -17,6 +17,4 @@ public class WorldGenerator
         }
         return Heightmap.Biome.Meadows;
     }
-
-    public float GetHeight(float wx, float wy) => 0f;
 }

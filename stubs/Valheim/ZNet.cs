@@ -39,11 +39,12 @@ public class ZNet : MonoBehaviour
     }
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-    private void Start() { SendPlayerList(); }
+    private void Start() { StandInRebuildPlayerList(); SendPlayerList(); }
 
     private void OnDestroy() { if (instance == this) instance = null; }
 
     public static long GetUID() => s_uid;
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public bool IsServer() => true;
     public string GetWorldName() => s_worldName;
     public long GetWorldUID() => s_worldUID;
@@ -69,12 +70,13 @@ public class ZNet : MonoBehaviour
         return false;
     }
 
-    internal void StandInRefreshPlayerList() => SendPlayerList();
+    internal void StandInRefreshPlayerList() { StandInRebuildPlayerList(); SendPlayerList(); }
 
     internal void StandInAddPeer(ZNetPeer peer)
     {
         m_peers.Add(peer);
         m_routedRpc.AddPeer(peer);
+        StandInRebuildPlayerList();
         SendPlayerList();
     }
 
@@ -85,18 +87,26 @@ public class ZNet : MonoBehaviour
         GameObject character = ZNetScene.instance != null ? ZNetScene.instance.FindInstance(peer.m_characterID) : null;
         if (character != null) ZNetScene.instance.Destroy(character);
         Debug.Log("Disconnected " + peer.m_playerName);
+        StandInRebuildPlayerList();
         SendPlayerList();
     }
 
+    // The server's list, rebuilt from the local player and the peers when someone joins or leaves.
+    private void StandInRebuildPlayerList()
+    {
+        m_players.Clear();
+        Player local = Player.m_localPlayer;
+        if (!s_dedicated && local != null)
+            m_players.Add(MakeInfo(local.GetPlayerName(), "local", s_uid, local.GetZDOID(), local.transform.position));
+        foreach (ZNetPeer peer in m_peers)
+            m_players.Add(MakeInfo(peer.m_playerName, peer.m_socket?.GetHostName() ?? "", peer.m_uid, peer.m_characterID, peer.m_refPos));
+    }
+
+    // Sends the server's list as it stands; the local client receives it through RPC_PlayerList.
     private void SendPlayerList()
     {
         ZPackage pkg = new ZPackage();
-        List<PlayerInfo> list = new List<PlayerInfo>();
-        Player local = Player.m_localPlayer;
-        if (!s_dedicated && local != null)
-            list.Add(MakeInfo(local.GetPlayerName(), "local", s_uid, local.GetZDOID(), local.transform.position));
-        foreach (ZNetPeer peer in m_peers)
-            list.Add(MakeInfo(peer.m_playerName, peer.m_socket?.GetHostName() ?? "", peer.m_uid, peer.m_characterID, peer.m_refPos));
+        List<PlayerInfo> list = new List<PlayerInfo>(m_players);
         pkg.Write(list.Count);
         foreach (PlayerInfo info in list)
         {
@@ -111,7 +121,7 @@ public class ZNet : MonoBehaviour
     private static PlayerInfo MakeInfo(string name, string host, long uid, ZDOID characterID, Vector3 pos) => new PlayerInfo
     {
         m_name = name, m_host = host, m_characterID = characterID,
-        m_userInfo = new PlayerUserInfo { m_id = new Splatform.PlatformUserID("Steam_" + (76561190000000000L + uid)), m_displayName = name },
+        m_userInfo = new PlayerUserInfo { m_id = new Splatform.PlatformUserID((76561190000000000L + uid).ToString()), m_displayName = name },
         m_position = pos
     };
 

@@ -3,7 +3,7 @@ using UnityEngine;
 
 public class ZSteamMatchmaking
 {
-    public static ZSteamMatchmaking instance;
+    public static ZSteamMatchmaking instance = new ZSteamMatchmaking();
     internal string m_queuedServer;
 
     public void QueueServerJoin(string addr)

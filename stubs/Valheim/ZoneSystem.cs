@@ -43,7 +43,7 @@ public class ZoneSystem : MonoBehaviour
 
     public bool GetGroundHeight(Vector3 p, out float height)
     {
-        height = WorldGenerator.instance != null ? WorldGenerator.instance.GetHeight(p.x, p.z) : 0f;
+        height = 0f;
         return true;
     }
 }

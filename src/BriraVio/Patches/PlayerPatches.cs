@@ -406,10 +406,12 @@ namespace BriraVio.Patches
 
                                 if (obj.TargetPrefab.Equals(prefabName, System.StringComparison.OrdinalIgnoreCase))
                                 {
-                                    LandlordRPC.Instance?.RequestObjectiveProgress(killerId, territory.GridPosition, prefabName, 1);
+                                    // Shown before the request: on a listen host the server adds the kill to this
+                                    // same objective at once.
                                     MessageHud.instance?.ShowMessage(
                                         MessageHud.MessageType.TopLeft,
                                         $"Kill progress: {obj.CurrentAmount + 1}/{obj.RequiredAmount} {obj.TargetDisplayName}");
+                                    LandlordRPC.Instance?.RequestObjectiveProgress(killerId, territory.GridPosition, prefabName, 1);
                                 }
                             }
                         }
@@ -676,7 +678,8 @@ namespace BriraVio.Patches
             new Terminal.ConsoleCommand("landlord", "Landlord system commands", delegate(Terminal.ConsoleEventArgs args)
             {
                 // The "/landlord" prefix rebuilds the chat form, so parts[1] is the subcommand.
-                ProcessLandlordCommand("/landlord " + string.Join(" ", args.Args));
+                // Args[0] is the command word itself, so only the words after it are appended.
+                ProcessLandlordCommand("/landlord " + string.Join(" ", args.Args, 1, args.Args.Length - 1));
             });
 
             new Terminal.ConsoleCommand("paydebt", "Pay off your debt", delegate(Terminal.ConsoleEventArgs args)

@@ -15,6 +15,7 @@ namespace WardInfusion.Patches
             int applied = 0;
             applied += Patch(harmony, typeof(ObjectDB), "Awake", postfix: nameof(ObjectDB_Postfix));
             applied += Patch(harmony, typeof(ObjectDB), "CopyOtherDB", postfix: nameof(ObjectDB_Postfix));
+            applied += Patch(harmony, typeof(ZNetScene), "Awake", postfix: nameof(ZNetScene_Awake_Postfix));
             applied += Patch(harmony, typeof(Piece), "Awake", postfix: nameof(Piece_Awake_Postfix));
             applied += Patch(harmony, typeof(Player), "Update", postfix: nameof(Player_Update_Postfix));
             // The pieces a ward can guard refuse their use to players the ward does not permit.
@@ -45,11 +46,20 @@ namespace WardInfusion.Patches
             }
         }
 
-        // The Ward Essence item and its recipe join the object database whenever it starts.
+        // The Ward Essence item and its recipe join the object database whenever it starts in a
+        // world: the item takes its icon and the recipe its workbench from the scene's prefabs, so
+        // the main menu's database (no ZNetScene yet) is left alone.
         private static void ObjectDB_Postfix(ObjectDB __instance)
         {
+            if (ZNetScene.instance == null) return;
             WardInfusionManager.RegisterWardEssenceItem(__instance);
             WardInfusionManager.RegisterWardEssenceRecipe(__instance);
+        }
+
+        // The scene's prefabs may start after the object database.
+        private static void ZNetScene_Awake_Postfix()
+        {
+            if (ObjectDB.instance != null) ObjectDB_Postfix(ObjectDB.instance);
         }
 
         // Wardable pieces get their hover; a piece whose ZDO names a ward owner is warded again

@@ -84,6 +84,9 @@ public class Episode3HUD : MonoBehaviour
         return true;
     }
 
+    // Reachable before the panel is first shown (the union picker drops a new member into the Septagon).
+    private void Awake() { Instance = this; }
+
     private void OnDestroy() { if (_root != null) Destroy(_root); }
 
     // ============================ OPEN / CLOSE ============================
