@@ -14,7 +14,9 @@ namespace GameHost
             string configDir = "run";
             foreach (string a in args) if (!a.StartsWith("--")) { configDir = a; break; }
 
-            StandInWorld.Setup(System.IO.Path.GetFullPath(configDir), dedicated);
+            configDir = System.IO.Path.GetFullPath(configDir);
+            LocalEndpoints.Write(configDir);
+            StandInWorld.Setup(configDir, dedicated);
             new GameObject("BepInEx_Manager").AddComponent<RenriVan.RenriVanPlugin>();
             StandInWorld.StartGame();
             StandInLoop.Step();

@@ -94,26 +94,17 @@ namespace RenriVan.Tests
                 Assert.Equal(before, inv.CountItems("$aurora_egg_0"));
             });
 
-            var kept = inv.GetAllItems().ToList();
             InBiome(new Vector3(46500f, 0f, 0f), Heightmap.Biome.Meadows, () =>
             {
-                try
-                {
-                    inv.RemoveAll();
-                    ItemDrop.ItemData stone = ObjectDB.instance.GetItemPrefab("Stone").GetComponent<ItemDrop>().m_itemData;
-                    for (int i = 0; i < 8 * 4; i++) inv.GetAllItems().Add(stone.Clone());
-                    int mark = World.Mark();
-                    StandInWorld.Kill("Boar");
-                    Assert.Equal(0, inv.CountItems("$aurora_egg_0"));
-                    Assert.Contains("An egg dropped on the ground! (inventory full)", World.Output(mark));
-                    Assert.Contains(UnityEngine.Object.FindObjectsOfType<ItemDrop>(), d =>
-                        d.name.StartsWith("aurora_egg_painted") && Vector3.Distance(d.transform.position, Player.m_localPlayer.transform.position) < 1f);
-                }
-                finally
-                {
-                    inv.RemoveAll();
-                    inv.GetAllItems().AddRange(kept);
-                }
+                inv.RemoveAll();
+                ItemDrop.ItemData stone = ObjectDB.instance.GetItemPrefab("Stone").GetComponent<ItemDrop>().m_itemData;
+                for (int i = 0; i < 8 * 4; i++) inv.GetAllItems().Add(stone.Clone());
+                int mark = World.Mark();
+                StandInWorld.Kill("Boar");
+                Assert.Equal(0, inv.CountItems("$aurora_egg_0"));
+                Assert.Contains("An egg dropped on the ground! (inventory full)", World.Output(mark));
+                Assert.Contains(UnityEngine.Object.FindObjectsOfType<ItemDrop>(), d =>
+                    d.name.StartsWith("aurora_egg_painted") && Vector3.Distance(d.transform.position, Player.m_localPlayer.transform.position) < 1f);
             });
         }
 
@@ -199,12 +190,14 @@ namespace RenriVan.Tests
 
         /// <summary>
         /// Runs the body with the player standing in a spot of the given biome, every tier's drop
-        /// rate at 100 %, and puts the player and the rates back afterwards.
+        /// rate at 100 %, and puts the player, the bag and the rates back afterwards.
         /// </summary>
         private static void InBiome(Vector3 spot, Heightmap.Biome biome, Action body, float paintedRate = 100f)
         {
             Transform player = Player.m_localPlayer.transform;
             Vector3 home = player.position;
+            Inventory inv = Player.m_localPlayer.GetInventory();
+            var kept = inv.GetAllItems().Select(i => Tuple.Create(i, i.m_stack)).ToList();
             float painted = EggConfig.PaintedEggDropRate.Value, silver = EggConfig.SilverEggDropRate.Value, golden = EggConfig.GoldenEggDropRate.Value;
             try
             {
@@ -217,6 +210,9 @@ namespace RenriVan.Tests
             }
             finally
             {
+                // The eggs found (and any loot) go again: the bag is as it was.
+                inv.RemoveAll();
+                foreach (var k in kept) { k.Item1.m_stack = k.Item2; inv.GetAllItems().Add(k.Item1); }
                 player.position = home;
                 EggConfig.PaintedEggDropRate.Value = painted;
                 EggConfig.SilverEggDropRate.Value = silver;

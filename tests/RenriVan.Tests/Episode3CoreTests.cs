@@ -17,10 +17,14 @@ namespace RenriVan.Tests
         private static Inventory Inv => Me.GetInventory();
         private static CapitalProfile Profile => CapitalApi.LocalProfile;
 
+        private static string SharedName(string prefab) =>
+            ObjectDB.instance.GetItemPrefab(prefab).GetComponent<ItemDrop>().m_itemData.m_shared.m_name;
+
         private static void Clear(string prefab)
         {
+            string name = SharedName(prefab);
             foreach (var it in Inv.GetAllItems().ToList())
-                if (it.m_dropPrefab != null && it.m_dropPrefab.name == prefab) Inv.RemoveItem(it);
+                if (it.m_shared.m_name == name) Inv.RemoveItem(it);
         }
 
         /// <summary>Runs a console line and returns what it printed.</summary>
@@ -213,6 +217,38 @@ namespace RenriVan.Tests
             }
         }
 
+        private static int Trophies() =>
+            UnityEngine.Object.FindObjectsOfType<ItemDrop>().Count(d => d.gameObject.activeInHierarchy && Utils.GetPrefabName(d.gameObject) == "TrophyBoar")
+            + Inv.CountItems(SharedName("TrophyBoar"));
+
+        [Fact]
+        public void RunnerKillsInTheHuntBiomeDropTheirLootAgain()
+        {
+            World.Boot();
+            Heightmap.Biome hunt = RotatingBiomeFocus.Current;
+            Heightmap.Biome other = hunt == Heightmap.Biome.Swamp ? Heightmap.Biome.Plains : Heightmap.Biome.Swamp;
+            try
+            {
+                SetUnion(UnionType.Runner);
+                StandInWorld.SetBiome(Me.transform.position, 50f, hunt);
+                int before = Trophies();
+                Assert.True(StandInWorld.Kill("Boar"));
+                Assert.Equal(before + 2, Trophies());
+
+                StandInWorld.SetBiome(Me.transform.position, 50f, other);
+                before = Trophies();
+                Assert.True(StandInWorld.Kill("Boar"));
+                Assert.Equal(before + 1, Trophies());
+            }
+            finally
+            {
+                StandInWorld.SetBiome(Me.transform.position, 50f, Heightmap.Biome.Meadows);
+                SetUnion(UnionType.None);
+                Clear("TrophyBoar");
+                DestroyNamed("TrophyBoar");
+            }
+        }
+
         [Fact]
         public void SleepingWithAnotherPlayerOnlineExtendsRested()
         {
@@ -342,8 +378,9 @@ namespace RenriVan.Tests
             ItemDrop.ItemData helmet = null;
             try
             {
+                var had = Inv.GetAllItems().ToList();
                 Assert.True(StandInWorld.Pickup("HelmetLeather", 1));
-                helmet = Inv.GetAllItems().Single(i => i.m_dropPrefab != null && i.m_dropPrefab.name == "HelmetLeather");
+                helmet = Inv.GetAllItems().Except(had).Single();
                 Assert.True(Me.EquipItem(helmet));
                 Assert.False(Inv.ContainsItem(helmet));
                 Assert.True(gear.ContainsItem(helmet));

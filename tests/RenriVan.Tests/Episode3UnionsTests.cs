@@ -319,7 +319,9 @@ namespace RenriVan.Tests
                 Join(UnionType.Metal);
                 Vector3 at = Far(1000f);
                 int mark = World.Mark();
-                With(at, () => { Give("Wood", 20); return StandInWorld.Build("piece_chest_wood"); });
+                // One piece per point now; a count left over from earlier building ends within six.
+                for (int i = 0; i < 6 && UnionInfluence.ZoneAt(at + new Vector3(3f, 0f, 0f)) == null; i++)
+                    With(at, () => { Give("Wood", 20); return StandInWorld.Build("piece_chest_wood"); });
                 StandInLoop.Run(1.1f);
                 string said = World.Output(mark);
 
@@ -523,10 +525,18 @@ namespace RenriVan.Tests
             int warsBefore = wars.Count;
             try
             {
-                // Two unions grow into each other: a clash starts and PvP is forced on.
-                Vector3 a = Far(8000f), b = Far(8000f) + new Vector3(UnionInfluence.CellSize * 3f, 0f, 0f);
+                // Metal founds right at the edge of a Lumber territory: a clash starts and PvP is forced on.
+                Vector3 a = Far(8000f);
                 InfluenceFromPeer(a, UnionType.Lumber, 60f, "E3bAxe");
-                InfluenceFromPeer(b, UnionType.Metal, 200f, "E3bPick");
+                var lumber = UnionInfluence.ZoneAt(a);
+                long edge = lumber.Cells.SelectMany(k => new[]
+                {
+                    UnionInfluence.Key(UnionInfluence.KeyX(k) + 1, UnionInfluence.KeyY(k)),
+                    UnionInfluence.Key(UnionInfluence.KeyX(k) - 1, UnionInfluence.KeyY(k)),
+                }).First(k => UnionInfluence.OwnerOfCell(k) == UnionType.None);
+                Vector3 b = UnionInfluence.CellCenter(UnionInfluence.KeyX(edge), UnionInfluence.KeyY(edge));
+                InfluenceFromPeer(b, UnionType.Metal, 60f, "E3bPick");
+                Assert.Equal(UnionType.Metal, UnionInfluence.OwnerAt(b));
                 var clash = wars.Skip(warsBefore).FirstOrDefault(w => w.IsClash && w.Involves(UnionType.Lumber, UnionType.Metal));
                 Assert.NotNull(clash);
 

@@ -291,7 +291,7 @@ namespace RenriVan.Tests
                 Func<string> offer = () =>
                 {
                     int mark = World.Mark();
-                    bowl.UseItem(Me, Inv.GetAllItems().First(i => i.m_dropPrefab.name == "TrophyDeer"));
+                    bowl.UseItem(Me, Inv.GetAllItems().First(i => i.m_shared.m_name == bowl.m_bossItem.m_itemData.m_shared.m_name));
                     return World.Output(mark);
                 };
 

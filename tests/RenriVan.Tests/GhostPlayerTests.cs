@@ -48,7 +48,7 @@ namespace RenriVan.Tests
         {
             World.Boot();
             NoRemotePlayers();
-            StandInLoop.Run(26f); // past any earlier reply's server-wide cooldown
+            StandInLoop.Run(91f); // past any earlier reply's cooldowns (25 s for all, 90 s per player)
             int mark = World.Mark();
             StandInWorld.Say("hey " + Plugin.PermanentName.Value);
             StandInLoop.Run(7f);

@@ -18,65 +18,71 @@ namespace RenriVan.Tests
         public void UsingAGlyphPlacesAMessageStoneThatTheServerSaves()
         {
             World.Boot();
-            Player player = Player.m_localPlayer;
-            Inventory inv = player.GetInventory();
-            inv.AddItem(ObjectDB.instance.GetItemPrefab(Glyph), 1);
-            int glyphs = Glyphs();
-            var known = new HashSet<string>(MessageManagerAlt.GetAllMessages().Select(m => m.Id));
-            int mark = World.Mark();
+            using (new KeptBag())
+            {
+                Player player = Player.m_localPlayer;
+                Inventory inv = player.GetInventory();
+                inv.AddItem(ObjectDB.instance.GetItemPrefab(Glyph), 1);
+                int glyphs = Glyphs();
+                var known = new HashSet<string>(MessageManagerAlt.GetAllMessages().Select(m => m.Id));
+                int mark = World.Mark();
 
-            UseGlyph();
-            Assert.Contains("Placing message...", World.Output(mark));
-            Assert.Equal(glyphs - 1, Glyphs());
-            StandInLoop.Run(2.1f);                     // kneeling, then the create panel opens
-            Assert.True(MessageUI.Instance.IsUIOpen);
+                UseGlyph();
+                Assert.Contains("Placing message...", World.Output(mark));
+                Assert.Equal(glyphs - 1, Glyphs());
+                StandInLoop.Run(2.1f);                     // kneeling, then the create panel opens
+                Assert.True(MessageUI.Instance.IsUIOpen);
 
-            Press(KeyCode.E);                           // confirm the first template and word
-            Assert.False(MessageUI.Instance.IsUIOpen);
+                Press(KeyCode.E);                           // confirm the first template and word
+                Assert.False(MessageUI.Instance.IsUIOpen);
 
-            VikingMessage msg = MessageManagerAlt.GetAllMessages().Single(m => !known.Contains(m.Id));
-            string category = MessageTemplates.Categories.Keys.First();
-            Assert.Equal(MessageTemplates.GetTemplatesByCategory(category)[0], msg.Template);
-            Assert.Equal(MessageTemplates.GetWordsByCategory(MessageTemplates.WordCategories.Keys.First())[0], msg.Words);
-            Assert.Equal(StandInWorld.PlayerName, msg.AuthorName);
+                VikingMessage msg = MessageManagerAlt.GetAllMessages().Single(m => !known.Contains(m.Id));
+                string category = MessageTemplates.Categories.Keys.First();
+                Assert.Equal(MessageTemplates.GetTemplatesByCategory(category)[0], msg.Template);
+                Assert.Equal(MessageTemplates.GetWordsByCategory(MessageTemplates.WordCategories.Keys.First())[0], msg.Words);
+                Assert.Equal(StandInWorld.PlayerName, msg.AuthorName);
 
-            MessageStone stone = StoneOf(msg.Id);
-            Assert.Equal(1.5f, Vector3.Distance(stone.transform.position, player.transform.position), 2);
-            Assert.Contains("Rate Message", stone.GetHoverText());
+                MessageStone stone = StoneOf(msg.Id);
+                Assert.Equal(1.5f, Vector3.Distance(stone.transform.position, player.transform.position), 2);
+                Assert.Contains("Rate Message", stone.GetHoverText());
 
-            string saved = File.ReadAllText(SaveFile("messages"));
-            Assert.Contains("\"Id\": \"" + msg.Id + "\"", saved);
-            Assert.Contains("\"AuthorName\": \"" + StandInWorld.PlayerName + "\"", saved);
-            Assert.Contains("\"PlayerName\": \"" + StandInWorld.PlayerName + "\"", File.ReadAllText(SaveFile("leaderboard")));
+                string saved = File.ReadAllText(SaveFile("messages"));
+                Assert.Contains("\"Id\": \"" + msg.Id + "\"", saved);
+                Assert.Contains("\"AuthorName\": \"" + StandInWorld.PlayerName + "\"", saved);
+                Assert.Contains("\"PlayerName\": \"" + StandInWorld.PlayerName + "\"", File.ReadAllText(SaveFile("leaderboard")));
+            }
         }
 
         [Fact]
         public void DamageCancelsThePlacementAndCancellingThePanelGivesTheGlyphBack()
         {
             World.Boot();
-            Player player = Player.m_localPlayer;
-            player.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(Glyph), 2);
-            int glyphs = Glyphs();
-            int count = MessageManagerAlt.GetMessageCount();
-            int mark = World.Mark();
+            using (new KeptBag())
+            {
+                Player player = Player.m_localPlayer;
+                player.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(Glyph), 2);
+                int glyphs = Glyphs();
+                int count = MessageManagerAlt.GetMessageCount();
+                int mark = World.Mark();
 
-            UseGlyph();
-            var hit = new HitData();
-            hit.m_damage.m_blunt = 1f;
-            player.Damage(hit);
-            StandInLoop.Run(2.5f);
-            Assert.Contains("Placement cancelled", World.Output(mark));
-            Assert.False(MessageUI.Instance.IsUIOpen);
-            Assert.Equal(glyphs - 1, Glyphs());         // the glyph of a cancelled kneel is spent
+                UseGlyph();
+                var hit = new HitData();
+                hit.m_damage.m_blunt = 1f;
+                player.Damage(hit);
+                StandInLoop.Run(2.5f);
+                Assert.Contains("Placement cancelled", World.Output(mark));
+                Assert.False(MessageUI.Instance.IsUIOpen);
+                Assert.Equal(glyphs - 1, Glyphs());         // the glyph of a cancelled kneel is spent
 
-            UseGlyph();
-            StandInLoop.Run(2.1f);
-            Assert.True(MessageUI.Instance.IsUIOpen);
-            Press(KeyCode.Escape);
-            Assert.False(MessageUI.Instance.IsUIOpen);
-            Assert.Contains("Message cancelled, glyph returned", World.Output(mark));
-            Assert.Equal(glyphs - 1, Glyphs());
-            Assert.Equal(count, MessageManagerAlt.GetMessageCount());
+                UseGlyph();
+                StandInLoop.Run(2.1f);
+                Assert.True(MessageUI.Instance.IsUIOpen);
+                Press(KeyCode.Escape);
+                Assert.False(MessageUI.Instance.IsUIOpen);
+                Assert.Contains("Message cancelled, glyph returned", World.Output(mark));
+                Assert.Equal(glyphs - 1, Glyphs());
+                Assert.Equal(count, MessageManagerAlt.GetMessageCount());
+            }
         }
 
         [Fact]
@@ -221,6 +227,20 @@ namespace RenriVan.Tests
         }
 
         // ── helpers ──
+
+        /// <summary>Puts the local player's bag back as it was (glyphs given and refunded go again).</summary>
+        private sealed class KeptBag : IDisposable
+        {
+            private readonly List<Tuple<ItemDrop.ItemData, int>> _kept =
+                Player.m_localPlayer.GetInventory().GetAllItems().Select(i => Tuple.Create(i, i.m_stack)).ToList();
+
+            public void Dispose()
+            {
+                Inventory inv = Player.m_localPlayer.GetInventory();
+                inv.RemoveAll();
+                foreach (var k in _kept) { k.Item1.m_stack = k.Item2; inv.GetAllItems().Add(k.Item1); }
+            }
+        }
 
         private static int Glyphs() => Player.m_localPlayer.GetInventory().GetAllItems()
             .Where(i => i.m_dropPrefab != null && i.m_dropPrefab.name == Glyph).Sum(i => i.m_stack);

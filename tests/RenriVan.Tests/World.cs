@@ -25,6 +25,7 @@ namespace RenriVan.Tests
             s_booted = true;
             ConfigDir = Path.Combine(Path.GetTempPath(), "renrivan-tests-" + Guid.NewGuid().ToString("N"));
             System.Console.SetOut(new Tee(System.Console.Out, s_out));
+            GameHost.LocalEndpoints.Write(ConfigDir);
             StandInWorld.Setup(ConfigDir, false);
             new GameObject("BepInEx_Manager").AddComponent<RenriVanPlugin>();
             StandInWorld.StartGame();
