@@ -2101,7 +2101,8 @@ namespace BriraVio.Network
                 pkg.Write(ward.WardName ?? "Ward");
             }
 
-            ZRoutedRpc.instance?.InvokeRoutedRPC(landlordId, RPC_DebtorWards, new object[] { pkg });
+            long peerId = PeerOfPlayer(landlordId);
+            if (peerId != 0L) ZRoutedRpc.instance?.InvokeRoutedRPC(peerId, RPC_DebtorWards, new object[] { pkg });
         }
 
         /// <summary>
@@ -2144,7 +2145,8 @@ namespace BriraVio.Network
             pkg.Write(position.Position.z);
             pkg.Write(position.LastUpdate.ToBinary());
 
-            ZRoutedRpc.instance?.InvokeRoutedRPC(landlordId, RPC_DebtorPosition, new object[] { pkg });
+            long peerId = PeerOfPlayer(landlordId);
+            if (peerId != 0L) ZRoutedRpc.instance?.InvokeRoutedRPC(peerId, RPC_DebtorPosition, new object[] { pkg });
         }
 
         /// <summary>
@@ -2179,13 +2181,20 @@ namespace BriraVio.Network
         /// </summary>
         public void SendNotificationToPlayer(long playerId, string message)
         {
+            long peerId = PeerOfPlayer(playerId);
+            if (peerId != 0L) SendNotification(peerId, message);
+        }
+
+        // Routed RPCs go to a peer uid; a player id is resolved to the peer whose player it is (0 when
+        // that player is not online).
+        private static long PeerOfPlayer(long playerId)
+        {
             foreach (var player in Player.GetAllPlayers())
             {
-                if (player.GetPlayerID() != playerId) continue;
-                long peerId = player == Player.m_localPlayer ? ZNet.GetUID() : player.GetOwner();
-                SendNotification(peerId, message);
-                return;
+                if (player.GetPlayerID() == playerId)
+                    return player == Player.m_localPlayer ? ZNet.GetUID() : player.GetOwner();
             }
+            return 0L;
         }
 
         public void BroadcastGlobalMessage(string message)
