@@ -9,6 +9,8 @@ using RenriVan.Episode3.Unions;
 using UnityEngine;
 using Xunit;
 
+using static RenriVan.Tests.World;
+
 namespace RenriVan.Tests
 {
     public class Episode3CoreTests
@@ -27,13 +29,6 @@ namespace RenriVan.Tests
                 if (it.m_shared.m_name == name) Inv.RemoveItem(it);
         }
 
-        /// <summary>Runs a console line and returns what it printed.</summary>
-        private static string Run(string line)
-        {
-            int mark = World.Mark();
-            StandInWorld.Command(line);
-            return World.Output(mark);
-        }
 
         /// <summary>Runs cheat command lines with devcommands on, then puts the switch back.</summary>
         private static string Cheat(params string[] lines)

@@ -12,6 +12,8 @@ using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
 
+using static RenriVan.Tests.World;
+
 namespace RenriVan.Tests
 {
     /// <summary>Episode III: the Aurora Market, Dratania's shop, player trade, the leaderboard and the Sunday payout.</summary>
@@ -32,12 +34,6 @@ namespace RenriVan.Tests
                 if (it.m_dropPrefab != null && prefabs.Contains(it.m_dropPrefab.name)) Inv.RemoveItem(it);
         }
 
-        private static string Run(string line)
-        {
-            int mark = World.Mark();
-            StandInWorld.Command(line);
-            return World.Output(mark);
-        }
 
         private static void Join(UnionType u)
         {

@@ -13,6 +13,8 @@ using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
 
+using static RenriVan.Tests.World;
+
 namespace RenriVan.Tests
 {
     /// <summary>Episode III: unions, territory, war and the union vault.</summary>
@@ -32,20 +34,7 @@ namespace RenriVan.Tests
                 if (it.m_dropPrefab != null && prefabs.Contains(it.m_dropPrefab.name)) Inv.RemoveItem(it);
         }
 
-        private static string Run(string line)
-        {
-            int mark = World.Mark();
-            StandInWorld.Command(line);
-            return World.Output(mark);
-        }
 
-        private static string Cheat(string line)
-        {
-            bool was = Terminal.m_cheat;
-            if (!was) StandInWorld.Command("devcommands");
-            try { return Run(line); }
-            finally { if (!was) StandInWorld.Command("devcommands"); }
-        }
 
         /// <summary>Joins the local player to a union both where the character and the manager keep it.</summary>
         private static void Join(UnionType u)

@@ -10,6 +10,8 @@ using RenriVan.Episode3.World;
 using UnityEngine;
 using Xunit;
 
+using static RenriVan.Tests.World;
+
 namespace RenriVan.Tests
 {
     /// <summary>Episode III world upkeep and events: janitors, admin build, build payment, surge, delve, mod guard.</summary>
@@ -19,20 +21,7 @@ namespace RenriVan.Tests
         private static Inventory Inv => Me.GetInventory();
         private static CapitalProfile Profile => CapitalApi.LocalProfile;
 
-        private static string Run(string line)
-        {
-            int mark = World.Mark();
-            StandInWorld.Command(line);
-            return World.Output(mark);
-        }
 
-        private static string Cheat(string line)
-        {
-            bool was = Terminal.m_cheat;
-            if (!was) StandInWorld.Command("devcommands");
-            try { return Run(line); }
-            finally { if (!was) StandInWorld.Command("devcommands"); }
-        }
 
         /// <summary>Joins (or leaves, with None) a union everywhere the game keeps it: the character, its record and the realm board.</summary>
         private static void SetUnion(UnionType u)

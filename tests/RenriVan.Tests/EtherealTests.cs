@@ -4,6 +4,8 @@ using Ethereal;
 using UnityEngine;
 using Xunit;
 
+using static RenriVan.Tests.World;
+
 namespace RenriVan.Tests
 {
     public class EtherealTests
@@ -155,11 +157,5 @@ namespace RenriVan.Tests
             }
         }
 
-        private static string Run(string command)
-        {
-            int mark = World.Mark();
-            StandInWorld.Command(command);
-            return World.Output(mark);
-        }
     }
 }

@@ -43,6 +43,23 @@ namespace RenriVan.Tests
             lock (s_out) return s_out.Length;
         }
 
+        /// <summary>Runs a console line as the host's `cmd` does and returns what it printed.</summary>
+        public static string Run(string line)
+        {
+            int mark = Mark();
+            StandInWorld.Command(line);
+            return Output(mark);
+        }
+
+        /// <summary>Runs a cheat command line with devcommands on, then puts the switch back.</summary>
+        public static string Cheat(string line)
+        {
+            bool was = Terminal.m_cheat;
+            if (!was) StandInWorld.Command("devcommands");
+            try { return Run(line); }
+            finally { if (!was) StandInWorld.Command("devcommands"); }
+        }
+
         private sealed class Tee : TextWriter
         {
             private readonly TextWriter _inner;
