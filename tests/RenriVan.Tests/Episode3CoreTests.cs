@@ -29,7 +29,6 @@ namespace RenriVan.Tests
                 if (it.m_shared.m_name == name) Inv.RemoveItem(it);
         }
 
-
         /// <summary>Runs cheat command lines with devcommands on, then puts the switch back.</summary>
         private static string Cheat(params string[] lines)
         {

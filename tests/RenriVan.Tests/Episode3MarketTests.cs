@@ -13,6 +13,7 @@ using UnityEngine.UI;
 using Xunit;
 
 using static RenriVan.Tests.World;
+using static RenriVan.Tests.Episode3UnionsTests;
 
 namespace RenriVan.Tests
 {
@@ -25,25 +26,6 @@ namespace RenriVan.Tests
         private static string Dir => Path.Combine(AuroraPaths.ConfigDir, "Episode3");
 
         private static int Count(string shared) => Inv.CountItems(shared);
-
-        private static void Give(string prefab, int n) => Inv.AddItem(ObjectDB.instance.GetItemPrefab(prefab), n);
-
-        private static void Clear(params string[] prefabs)
-        {
-            foreach (var it in Inv.GetAllItems().ToList())
-                if (it.m_dropPrefab != null && prefabs.Contains(it.m_dropPrefab.name)) Inv.RemoveItem(it);
-        }
-
-
-        private static void Join(UnionType u)
-        {
-            UnionMembership.SetUnion(Me, u);
-            Mgr.SetUnion(Me.GetPlayerName(), u);
-            var rec = Mgr.FindRecord(Me.GetPlayerName());
-            if (rec?.Public != null) rec.Public.Union = (int)u;
-            var row = LeaderboardSync.Snapshot?.Find(e => e.Name == Me.GetPlayerName());
-            if (row != null) row.Union = (int)u;
-        }
 
         private static Button[] Buttons(string text) =>
             UnityEngine.Object.FindObjectsOfType<Button>().Where(b =>

@@ -26,18 +26,16 @@ namespace RenriVan.Tests
 
         private static int Count(string shared) => Inv.CountItems(shared);
 
-        private static void Give(string prefab, int n) => Inv.AddItem(ObjectDB.instance.GetItemPrefab(prefab), n);
+        internal static void Give(string prefab, int n) => Inv.AddItem(ObjectDB.instance.GetItemPrefab(prefab), n);
 
-        private static void Clear(params string[] prefabs)
+        internal static void Clear(params string[] prefabs)
         {
             foreach (var it in Inv.GetAllItems().ToList())
                 if (it.m_dropPrefab != null && prefabs.Contains(it.m_dropPrefab.name)) Inv.RemoveItem(it);
         }
 
-
-
         /// <summary>Joins the local player to a union both where the character and the manager keep it.</summary>
-        private static void Join(UnionType u)
+        internal static void Join(UnionType u)
         {
             UnionMembership.SetUnion(Me, u);
             Mgr.SetUnion(Me.GetPlayerName(), u);

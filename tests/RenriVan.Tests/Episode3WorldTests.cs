@@ -22,7 +22,6 @@ namespace RenriVan.Tests
         private static CapitalProfile Profile => CapitalApi.LocalProfile;
 
 
-
         /// <summary>Joins (or leaves, with None) a union everywhere the game keeps it: the character, its record and the realm board.</summary>
         private static void SetUnion(UnionType u)
         {
