@@ -17,6 +17,7 @@ public class Character : MonoBehaviour
     public float m_health = 10f;
     public float m_speed = 2f;
     public float m_runSpeed = 4f;
+    public float m_swimSpeed = 2f;
 
     protected ZNetView m_nview;
     protected SEMan m_seman;
@@ -140,4 +141,13 @@ public class Character : MonoBehaviour
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public float GetNoiseRange() => 10f;
+
+    // In water the character moves at its swim speed times its status effects' speed factors.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public float GetSwimSpeed()
+    {
+        float speed = m_swimSpeed;
+        m_seman?.ModifySpeed(m_swimSpeed, ref speed);
+        return speed;
+    }
 }

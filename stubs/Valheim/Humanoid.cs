@@ -115,6 +115,7 @@ public class Humanoid : Character
         var attack = (secondaryAttack ? weapon.m_shared.m_secondaryAttack : weapon.m_shared.m_attack)?.Clone();
         if (attack == null || !attack.Start(this, weapon)) return false;
         m_currentAttack = attack;
+        DrainItemDurability(weapon, weapon.m_shared.m_useDurabilityDrain);
         if (target != null)
         {
             var hit = new HitData { m_damage = weapon.GetDamage(), m_point = target.GetCenterPoint(), m_dir = (target.transform.position - transform.position).normalized };
@@ -122,5 +123,12 @@ public class Humanoid : Character
             target.Damage(hit);
         }
         return true;
+    }
+
+    // Use wears an item: one with durability loses that amount.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void DrainItemDurability(ItemDrop.ItemData item, float amount)
+    {
+        if (item != null && item.m_shared.m_useDurability) item.m_durability = Mathf.Max(0f, item.m_durability - amount);
     }
 }

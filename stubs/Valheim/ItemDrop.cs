@@ -26,6 +26,8 @@ public class ItemDrop : MonoBehaviour
             public bool m_useDurability;
             public float m_maxDurability = 100f;
             public float m_durabilityPerLevel = 50f;
+            public float m_useDurabilityDrain = 1f;
+            public int m_value;
             public float m_food;
             public float m_foodStamina;
             public float m_foodEitr;

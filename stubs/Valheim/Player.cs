@@ -13,6 +13,8 @@ public class Player : Humanoid
 
     [System.NonSerialized] public Dictionary<string, string> m_customData = new Dictionary<string, string>();
     public float m_autoPickupRange = 2f;
+    public float m_runStaminaDrain = 10f;
+    public float m_staminaRegen = 5f;
     public PieceTable m_buildPieces;
 
     private float m_maxCarryWeight = 300f;
@@ -49,7 +51,7 @@ public class Player : Humanoid
         if (m_teleporting && Time.time >= m_teleportEnd) m_teleporting = false;
         var table = m_rightItem != null ? m_rightItem.m_shared.m_buildPieces : null;
         if (table != m_buildPieces) SetPlaceMode(table);
-        if (this == m_localPlayer) { TakeInput(); AutoPickup(Time.deltaTime); }
+        if (this == m_localPlayer) { TakeInput(); AutoPickup(Time.deltaTime); UpdateStamina(Time.deltaTime); }
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -96,6 +98,20 @@ public class Player : Humanoid
     public void UseStamina(float v) { if (!m_godMode) m_stamina = Mathf.Max(0f, GetStamina() - v); }
     public void AddStamina(float v) { m_stamina = Mathf.Min(GetMaxStamina(), GetStamina() + v); }
     public float GetEitr() => m_eitr;
+
+    // Running (the run key held) costs its drain in stamina each second; otherwise stamina regenerates.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void UpdateStamina(float dt)
+    {
+        if (Input.GetKey(KeyCode.LeftShift)) UseStamina(GetRunStaminaDrain() * dt);
+        else AddStamina(GetStaminaRegen() * dt);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public float GetRunStaminaDrain() => m_runStaminaDrain;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public float GetStaminaRegen() => m_staminaRegen;
     public void UseEitr(float v) { if (!m_godMode) m_eitr = Mathf.Max(0f, m_eitr - v); }
 
     public Skills GetSkills() => m_skills;
@@ -281,6 +297,7 @@ public class Player : Humanoid
                 if (req.m_resItem != null && req.m_amount > 0) m_inventory.RemoveItem(req.m_resItem.m_itemData.m_shared.m_name, req.m_amount);
         GameObject go = Instantiate(piece.gameObject, pos, rot);
         go.GetComponent<Piece>()?.SetCreator(GetPlayerID());
+        if (m_rightItem != null) DrainItemDurability(m_rightItem, m_rightItem.m_shared.m_useDurabilityDrain);
         return true;
     }
 

@@ -28,4 +28,22 @@ public class StoreGui : MonoBehaviour
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Hide() { m_trader = null; }
+
+    // What the trader pays for an item: its value times its stack.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public int GetSellPrice(ItemDrop.ItemData item) => item.m_shared.m_value * item.m_stack;
+
+    // Selling: the item leaves the player's inventory and its price is paid into it in coins.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool SellItem(ItemDrop.ItemData item)
+    {
+        Player player = Player.m_localPlayer;
+        if (m_trader == null || player == null || item == null || item.m_shared.m_value <= 0 || !player.GetInventory().ContainsItem(item)) return false;
+        int price = GetSellPrice(item);
+        player.GetInventory().RemoveItem(item);
+        player.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Coins"), price);
+        string name = Localization.instance != null ? Localization.instance.Localize(item.m_shared.m_name) : item.m_shared.m_name;
+        System.Console.WriteLine("[Store] Sold " + name + " x" + item.m_stack + " for " + price + " coins");
+        return true;
+    }
 }
