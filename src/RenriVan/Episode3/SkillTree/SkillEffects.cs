@@ -314,6 +314,82 @@ namespace RenriVan.Episode3.SkillTree
             }
         }
 
+        // ---- Swimming and stamina --------------------------------------------------------------
+
+        [HarmonyPatch(typeof(Character), "GetSwimSpeed")]
+        public static class Patch_Swim
+        {
+            private static void Postfix(Character __instance, ref float __result)
+            {
+                if (!IsLocal(__instance as Player)) return;
+                __result *= 1f + SkillEffects.Bonus(L(), SkillEffects.EffectKind.SwimSpeed);
+            }
+        }
+
+        [HarmonyPatch(typeof(Player), "GetRunStaminaDrain")]
+        public static class Patch_SprintCost
+        {
+            private static void Postfix(Player __instance, ref float __result)
+            {
+                if (!IsLocal(__instance)) return;
+                __result *= Mathf.Clamp01(1f - SkillEffects.Bonus(L(), SkillEffects.EffectKind.SprintCost));
+            }
+        }
+
+        [HarmonyPatch(typeof(Player), "GetStaminaRegen")]
+        public static class Patch_StaminaRegen
+        {
+            private static void Postfix(Player __instance, ref float __result)
+            {
+                if (!IsLocal(__instance)) return;
+                __result *= 1f + SkillEffects.Bonus(L(), SkillEffects.EffectKind.StaminaRegen);
+            }
+        }
+
+        // ---- Gear durability: the local player's items wear that much slower -------------------
+
+        [HarmonyPatch(typeof(Humanoid), "DrainItemDurability")]
+        public static class Patch_Durability
+        {
+            private static void Prefix(Humanoid __instance, ref float amount)
+            {
+                if (!IsLocal(__instance as Player)) return;
+                // Example: "loses durability 25% slower" gives 0.75 of the wear.
+                amount *= Mathf.Clamp01(1f - SkillEffects.Bonus(L(), SkillEffects.EffectKind.Durability));
+            }
+        }
+
+        // ---- Trader sell price: the store window is the local player's own ----------------------
+
+        [HarmonyPatch(typeof(StoreGui), "GetSellPrice")]
+        public static class Patch_Sell
+        {
+            private static void Postfix(ref int __result)
+            {
+                if (!IsLocal(Player.m_localPlayer)) return;
+                __result = Mathf.RoundToInt(__result * (1f + SkillEffects.Bonus(L(), SkillEffects.EffectKind.SellBonus)));
+            }
+        }
+
+        // ---- Boss summon cost: fewer offerings for the local player, put back after the use ----
+
+        [HarmonyPatch(typeof(OfferingBowl), nameof(OfferingBowl.UseItem))]
+        public static class Patch_SummonCost
+        {
+            private static void Prefix(OfferingBowl __instance, Humanoid user, out int __state)
+            {
+                __state = __instance.m_bossItems;
+                if (!IsLocal(user as Player)) return;
+                // Example: 10% off 10 offerings gives 9; the count is rounded to whole items.
+                __instance.m_bossItems = Mathf.RoundToInt(__state * Mathf.Clamp01(1f - SkillEffects.Bonus(L(), SkillEffects.EffectKind.BossSummonCost)));
+            }
+
+            private static void Postfix(OfferingBowl __instance, int __state)
+            {
+                __instance.m_bossItems = __state;
+            }
+        }
+
         // ---- Fall damage ----------------------------------------------------------------------
 
         [HarmonyPatch(typeof(Player), "OnDamaged")]
