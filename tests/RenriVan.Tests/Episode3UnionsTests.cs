@@ -662,6 +662,102 @@ namespace RenriVan.Tests
             }
         }
 
+        [Fact]
+        public void SeptagonSwimSprintStaminaGearSellAndSummonNodesChangeTheirValuesByTheirPercent()
+        {
+            World.Boot();
+            var prof = CapitalApi.LocalProfile;
+            long misc = prof.FromMisc;
+            int spent = prof.SpentSkillPoints;
+            var unlocked = prof.UnlockedSkills.ToList();
+            // One node of each kind, with its percent: swim, sprint cost, stamina regen, durability, sell, summon cost.
+            string[] names = { "Wader", "Pathfinder", "Endurance", "Tinkerer", "Haggler", "Pactseeker" };
+            var nodes = names.Select(n => SkillTreeRegistry.All.First(x => x.Name == n)).ToArray();
+            float[] pct = { 0.05f, 0.05f, 0.15f, 0.25f, 0.05f, 0.10f };
+            System.Collections.Generic.IEnumerable<string> PathTo(SkillNode n) =>
+                (n.Prereqs == null || n.Prereqs.Length == 0 ? Enumerable.Empty<string>() : PathTo(SkillTreeRegistry.Get(n.Prereqs[0]))).Concat(new[] { n.Id });
+            Button Node(string id) => UnityEngine.Object.FindObjectsOfType<SkillHoverWatcher>()
+                .Where(w => w.SkillId == id).Select(w => w.GetComponent<Button>()).LastOrDefault(b => b != null);
+            var amber = ObjectDB.instance.GetItemPrefab("Amber").GetComponent<ItemDrop>().m_itemData.m_shared;
+            var altar = new GameObject("sk_altar").AddComponent<OfferingBowl>();
+            altar.m_bossItem = ObjectDB.instance.GetItemPrefab("TrophyDeer").GetComponent<ItemDrop>();
+            altar.m_bossItems = 10;
+            float[] Measure()
+            {
+                Join(UnionType.Boss);   // no altar tribute and no union speed buff
+                StandInLoop.Run(3.1f);
+                var m = new float[6];
+                m[0] = Me.GetSwimSpeed();
+                Me.AddStamina(Me.GetMaxStamina());
+                Input.StandInHold(KeyCode.LeftShift, true);
+                StandInLoop.Run(1f);
+                Input.StandInHold(KeyCode.LeftShift, false);
+                m[1] = Me.GetMaxStamina() - Me.GetStamina();
+                Me.UseStamina(50f);
+                float low = Me.GetStamina();
+                StandInLoop.Run(1f);
+                m[2] = Me.GetStamina() - low;
+                Assert.True(StandInWorld.Build("piece_chair02"));
+                var tool = Me.GetCurrentWeapon();
+                float was = tool.m_durability;
+                Assert.True(StandInWorld.Build("piece_chair02"));
+                m[3] = was - tool.m_durability;
+                Give("Amber", 10);
+                int coins = Count("$item_coins");
+                Assert.True(StoreGui.instance.SellItem(Inv.GetAllItems().First(i => i.m_shared.m_name == "$item_amber")));
+                m[4] = Count("$item_coins") - coins;
+                Give("TrophyDeer", 10);
+                Assert.True(altar.UseItem(Me, Inv.GetAllItems().First(i => i.m_shared.m_name == "$item_trophydeer")));
+                m[5] = 10 - Count("$item_trophydeer");
+                return m;
+            }
+            try
+            {
+                Clear("Amber", "TrophyDeer", "Coins");
+                amber.m_value = 20;
+                Assert.True(StandInWorld.Use("Haldor"));
+                prof.UnlockedSkills.Clear();
+                prof.FromMisc += Math.Max(0, SkillTreeApi.CumulativeForTier(30) - prof.TotalCapital);
+                prof.Recalculate();
+                prof.SpentSkillPoints = 0;
+                float[] before = Measure();
+
+                foreach (var n in nodes)
+                {
+                    Join(n.Union);
+                    OpenHud("Septagon");
+                    foreach (string id in PathTo(n)) Click(Node(id));
+                    CloseAll();
+                    Assert.Contains(n.Id, prof.UnlockedSkills);
+                }
+                float[] after = Measure();
+
+                Assert.Equal(before[0] * (1f + pct[0]), after[0], 3);   // swim speed
+                Assert.Equal(before[1] * (1f - pct[1]), after[1], 3);   // stamina a second of running costs
+                Assert.Equal(before[2] * (1f + pct[2]), after[2], 3);   // stamina regenerated in a second
+                Assert.Equal(before[3] * (1f - pct[3]), after[3], 3);   // durability one build takes off the hammer
+                Assert.Equal(before[4] * (1f + pct[4]), after[4], 3);   // coins for ten Amber
+                Assert.Equal(before[5] * (1f - pct[5]), after[5], 3);   // trophies the altar takes
+            }
+            finally
+            {
+                CloseAll();
+                amber.m_value = 0;
+                Clear("Amber", "TrophyDeer", "Coins");
+                UnityEngine.Object.Destroy(altar.gameObject);
+                foreach (var p in UnityEngine.Object.FindObjectsOfType<Piece>().Where(p => Utils.GetPrefabName(p.gameObject) == "piece_chair02")) UnityEngine.Object.Destroy(p.gameObject);
+                foreach (var t in UnityEngine.Object.FindObjectsOfType<Trader>()) UnityEngine.Object.Destroy(t.gameObject);
+                StoreGui.instance.Hide();
+                prof.UnlockedSkills.Clear();
+                prof.UnlockedSkills.AddRange(unlocked);
+                prof.SpentSkillPoints = spent;
+                prof.FromMisc = misc;
+                prof.Recalculate();
+                Join(UnionType.None);
+                StandInLoop.Step();
+            }
+        }
+
         // ───────────────────────── Intro ─────────────────────────
 
         [Fact]
