@@ -98,6 +98,7 @@ public class Player : Humanoid
     public void UseStamina(float v) { if (!m_godMode) m_stamina = Mathf.Max(0f, GetStamina() - v); }
     public void AddStamina(float v) { m_stamina = Mathf.Min(GetMaxStamina(), GetStamina() + v); }
     public float GetEitr() => m_eitr;
+    public void UseEitr(float v) { if (!m_godMode) m_eitr = Mathf.Max(0f, m_eitr - v); }
 
     // Running (the run key held) costs its drain in stamina each second; otherwise stamina regenerates.
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -112,7 +113,6 @@ public class Player : Humanoid
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public float GetStaminaRegen() => m_staminaRegen;
-    public void UseEitr(float v) { if (!m_godMode) m_eitr = Mathf.Max(0f, m_eitr - v); }
 
     public Skills GetSkills() => m_skills;
     public float GetSkillFactor(Skills.SkillType skill) => m_skills.GetSkillFactor(skill);
