@@ -49,6 +49,26 @@ namespace GameHost
                         case "pickup": Report(StandInWorld.Pickup(parts[0], parts.Length > 1 ? int.Parse(parts[1]) : 1), line); break;
                         case "use": Report(StandInWorld.Use(rest), line); break;
                         case "build": Report(StandInWorld.Build(rest), line); break;
+                        case "interact": Report(StandInWorld.Interact(rest == "alt"), line); break;
+                        case "remove": Report(StandInWorld.Remove(), line); break;
+                        case "hover": if (rest.Length == 0) Report(StandInWorld.Hover(), line); break;
+                        case "useitem": Report(StandInWorld.UseItem(rest), line); break;
+                        case "goto": Report(StandInWorld.Goto(Seconds(parts[0]), Seconds(parts[1])), line); break;
+                        case "biome":
+                            StandInWorld.SetBiome(Player.m_localPlayer != null ? Player.m_localPlayer.transform.position : Vector3.zero, 100f,
+                                (Heightmap.Biome)Enum.Parse(typeof(Heightmap.Biome), rest, true));
+                            break;
+                        case "spawn": Report(StandInWorld.SpawnAt(parts[0], new Vector3(Seconds(parts[1]), Seconds(parts[2]), Seconds(parts[3]))), line); break;
+                        case "location":
+                            StandInWorld.AddLocation(parts[0], new Vector3(Seconds(parts[1]), StandInWorld.GroundHeight(Seconds(parts[1]), Seconds(parts[2])), Seconds(parts[2])));
+                            break;
+                        case "hurt": Report(StandInWorld.Hurt(Seconds(parts[0]), parts.Length > 1 ? parts[1] : "Boar"), line); break;
+                        case "fish": Report(StandInWorld.CatchFish(rest), line); break;
+                        case "sleep": Report(StandInWorld.Sleep(), line); break;
+                        case "wake": StandInWorld.Wake(); break;
+                        case "as": Report(StandInWorld.BecomePlayer(rest), line); break;
+                        case "stat": StandInWorld.Stat(); break;
+                        case "skip": StandInWorld.Skip(Seconds(rest)); break;
                         case "quit": StandInWorld.Quit(); return 0;
                         default: System.Console.WriteLine("unknown input: " + line); break;
                     }

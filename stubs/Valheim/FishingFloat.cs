@@ -4,7 +4,11 @@ using UnityEngine;
 
 public class FishingFloat : MonoBehaviour
 {
-    // Catching is not rebuilt (no line, no reeling): calling it is the catch, which patches observe.
+    // Catching is not rebuilt (no line, no reeling): calling it is the catch, which patches observe; a fish that
+    // is an item goes into the owner's inventory.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Catch(Fish fish, Character owner) { }
+    public void Catch(Fish fish, Character owner)
+    {
+        if (fish != null && owner is Humanoid catcher && fish.GetComponent<ItemDrop>() != null) catcher.Pickup(fish.gameObject);
+    }
 }

@@ -79,13 +79,17 @@ public class Humanoid : Character
         if (!onlyRightHand && m_leftItem != null) UnequipItem(m_leftItem);
     }
 
-    // Consumables are eaten (players), equipable items toggle in and out of their slot.
+    // From the hotbar, the item goes first to what the player looks at, if that takes it (an offering bowl);
+    // otherwise consumables are eaten (players), equipable items toggle in and out of their slot.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UseItem(Inventory inventory, ItemDrop.ItemData item, bool fromInventoryGui)
     {
         if (item == null) return;
         if (inventory == null) inventory = m_inventory;
         if (!inventory.ContainsItem(item)) return;
+        GameObject hover = !fromInventoryGui && this is Player player ? player.GetHoverObject() : null;
+        Interactable target = hover != null ? hover.GetComponentInParent<Interactable>() : null;
+        if (target != null && target.UseItem(this, item)) return;
         if (item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Consumable)
         {
             if (this is Player p) p.ConsumeItem(inventory, item);

@@ -284,16 +284,13 @@ public class Player : Humanoid
         return true;
     }
 
-    // No ray hits anything in the stand-in, so the aimed piece is the nearest one within reach.
+    // No ray hits anything in the stand-in, so the aimed piece is the nearest one within reach in front of the player.
     private bool PieceRayTest(out Vector3 point, out Vector3 normal, out Piece piece, out Heightmap heightmap, out Collider waterSurface, bool water)
     {
         point = normal = Vector3.zero; piece = null; heightmap = null; waterSurface = null;
         float best = 8f;
         foreach (var p in FindObjectsOfType<Piece>())
-        {
-            float d = Vector3.Distance(p.transform.position, transform.position);
-            if (d <= best) { best = d; piece = p; }
-        }
+            if (InReach(p.transform.position, ref best)) piece = p;
         if (piece == null) return false;
         point = piece.transform.position;
         normal = Vector3.up;
@@ -315,9 +312,27 @@ public class Player : Humanoid
         return true;
     }
 
+    internal bool StandInRemovePiece() => RemovePiece();
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     private bool TakeInput() => true;
 
-    // What the player looks at: the nearest piece within reach, as PieceRayTest finds it.
-    public GameObject GetHoverObject() => PieceRayTest(out _, out _, out Piece piece, out _, out _, false) ? piece.gameObject : null;
+    // What the player looks at: the nearest piece, or thing with a hover text or a use, within reach in front of the player.
+    public GameObject GetHoverObject()
+    {
+        GameObject hover = null;
+        float best = 8f;
+        foreach (var b in FindObjectsOfType<MonoBehaviour>())
+            if ((b is Piece || b is Hoverable || b is Interactable) && InReach(b.transform.position, ref best)) hover = b.gameObject;
+        return hover;
+    }
+
+    // In front of the player (or beside it) and no farther than the nearest found so far.
+    private bool InReach(Vector3 point, ref float best)
+    {
+        Vector3 to = point - transform.position;
+        if (to.magnitude > best || Vector3.Dot(transform.forward, to) < 0f) return false;
+        best = to.magnitude;
+        return true;
+    }
 }

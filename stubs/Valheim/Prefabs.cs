@@ -47,6 +47,9 @@ public static class Prefabs
         "TrophyTick", "TrophyUlv", "TrophyVolture", "TrophyWolf", "TrophyWraith", "TrophyYagluth"
     };
 
+    // The game's fish: items that are also the Fish a fishing float catches.
+    public static readonly string[] Fishes = { "Fish1", "Fish2", "Fish3", "Fish4", "Fish5", "Fish6", "Fish7", "Fish8", "Fish9", "Fish10", "Fish11", "Fish12" };
+
     public static readonly string[] Humanoids =
     {
         "Greydwarf", "Greydwarf_Elite", "Greydwarf_Shaman", "Skeleton", "Skeleton_Poison", "Draugr", "Draugr_Elite", "Draugr_Ranged",
@@ -135,6 +138,7 @@ public static class Prefabs
         s_root.SetActive(false);
         Object.DontDestroyOnLoad(s_root);
         foreach (string n in Items) s_items.Add(MakeItem(n));
+        foreach (string n in Fishes) { GameObject fish = MakeItem(n); fish.AddComponent<Fish>(); s_items.Add(fish); }
         foreach (string n in Humanoids) MakeCreature(n, true);
         foreach (string n in Creatures) MakeCreature(n, false);
         foreach (string n in Traders) { GameObject go = Make(n); go.AddComponent<Trader>(); }
@@ -147,11 +151,14 @@ public static class Prefabs
         }
         // The boats are ships: the fleet companion finds its ship by the Ship component.
         foreach (string n in new[] { "Raft", "Karve", "VikingShip" }) s_byName[n].AddComponent<Ship>();
+        s_byName["piece_bed02"].AddComponent<Bed>();
         foreach (string n in Chests) MakePiece(n).AddComponent<Container>();
         foreach (string n in Wards) MakePiece(n).AddComponent<PrivateArea>();
         foreach (string n in Effects) Make(n, false);
         GameObject player = Make("Player");
-        player.AddComponent<Player>().m_name = "Human";
+        Player human = player.AddComponent<Player>();
+        human.m_name = "Human";
+        human.m_health = 25f;
         player.AddComponent<PlayerController>();
         GameObject tableGo = Make("_HammerPieceTable", false);
         PieceTable table = tableGo.AddComponent<PieceTable>();

@@ -146,13 +146,68 @@ public static class StandInWorld
         if (t != null) t.TryRunCommand(line);
     }
 
-    public static void Sleep()
+    // The player lies down in the bed it looks at (a fresh one beside it when none) and sleep begins; Wake ends it.
+    public static bool Sleep()
     {
-        if (Game.instance == null) return;
+        Player player = Player.m_localPlayer;
+        if (Game.instance == null || player == null) return false;
+        GameObject hover = player.GetHoverObject();
+        Bed bed = hover != null ? hover.GetComponentInParent<Bed>() : null;
+        if (bed == null) bed = Spawn("piece_bed02", Beside())?.GetComponent<Bed>();
+        if (bed == null) return false;
         Game.instance.StandInSleep(true);
         StandInLoop.Step();
+        return true;
+    }
+
+    public static void Wake()
+    {
+        if (Game.instance == null) return;
         Game.instance.StandInSleep(false);
         StandInLoop.Step();
+    }
+
+    // The local player becomes another player: a character of that name spawns where the last one stood, with its own
+    // player id, and this process takes a session id (uid) of its own, keeping what it owned.
+    public static bool BecomePlayer(string name)
+    {
+        Player old = Player.m_localPlayer;
+        if (old == null || Game.instance == null || string.IsNullOrEmpty(name)) return false;
+        Vector3 position = old.transform.position;
+        ZNetScene.instance.Destroy(old.gameObject);
+        StandInLoop.Step();
+        long uid = s_nextPeerUid++;
+        ZNet.s_uid = uid;
+        ZDOMan.instance.StandInSetSessionID(uid);
+        ZRoutedRpc.instance.SetUID(uid);
+        PlayerName = name;
+        Player player = Game.instance.StandInSpawnPlayer();
+        player.transform.position = position;
+        player.SetPlayerID(name.GetStableHashCode() & 0x7fffffffL, name);
+        player.SetLocalPlayer();
+        player.OnSpawned();
+        ZNet.instance.StandInRefreshPlayerList();
+        StandInLoop.Step();
+        return true;
+    }
+
+    // Game time passes in one-second frames.
+    public static void Skip(float seconds)
+    {
+        for (int i = 0; i < Mathf.CeilToInt(seconds); i++) StandInLoop.Step(1f);
+    }
+
+    public static float GroundHeight(float x, float z) =>
+        ZoneSystem.instance != null && ZoneSystem.instance.GetGroundHeight(new Vector3(x, 0f, z), out float height) ? height : 0f;
+
+    public static bool Goto(float x, float z)
+    {
+        Player player = Player.m_localPlayer;
+        if (player == null) return false;
+        player.transform.position = new Vector3(x, GroundHeight(x, z), z);
+        ZNet.instance.StandInRefreshPlayerList();
+        StandInLoop.Step();
+        return true;
     }
 
     public static void SetBiome(Vector3 pos, float radius, Heightmap.Biome biome)
@@ -176,7 +231,121 @@ public static class StandInWorld
     }
 
     private static Vector3 LocalPosition() => Player.m_localPlayer != null ? Player.m_localPlayer.transform.position : Vector3.zero;
-    private static Vector3 Beside() => LocalPosition() + new Vector3(3f, 0f, 0f);
+    // Where the host places things: in front of the player, where it looks.
+    private static Vector3 Beside() => Player.m_localPlayer != null ? LocalPosition() + Player.m_localPlayer.transform.forward * 3f : new Vector3(3f, 0f, 0f);
+
+    // Spawns the prefab there; a creature prints its level once it has started.
+    public static bool SpawnAt(string prefab, Vector3 position)
+    {
+        GameObject go = Spawn(prefab, position);
+        if (go == null) return false;
+        StandInLoop.Step();
+        Character c = go != null ? go.GetComponent<Character>() : null;
+        if (c != null) System.Console.WriteLine(prefab + " level " + c.GetLevel());
+        return true;
+    }
+
+    // A creature (a Boar unless named) beside the player hits it; prints the damage taken after every modifier.
+    public static bool Hurt(float damage, string prefab)
+    {
+        Player player = Player.m_localPlayer;
+        GameObject go = player != null ? Spawn(prefab, Beside()) : null;
+        Character c = go != null ? go.GetComponent<Character>() : null;
+        if (c == null) { if (go != null) ZNetScene.instance.Destroy(go); return false; }
+        StandInLoop.Step();
+        float before = player.GetHealth();
+        HitData hit = new HitData();
+        hit.m_damage.m_blunt = damage;
+        hit.m_point = player.GetCenterPoint();
+        hit.m_dir = (player.transform.position - c.transform.position).normalized;
+        hit.SetAttacker(c);
+        player.Damage(hit);
+        StandInLoop.Step();
+        System.Console.WriteLine("took " + (before - player.GetHealth()).ToString("0.##", System.Globalization.CultureInfo.InvariantCulture) + " damage");
+        if (c != null) ZNetScene.instance.Destroy(c.gameObject);
+        StandInLoop.Step();
+        return true;
+    }
+
+    // The object the player looks at, or what it holds of type T.
+    private static T LookedAt<T>() where T : class
+    {
+        GameObject hover = Player.m_localPlayer != null ? Player.m_localPlayer.GetHoverObject() : null;
+        return hover != null ? hover.GetComponentInParent<T>() ?? hover.GetComponentInChildren<T>() : null;
+    }
+
+    // The use key on what the player looks at (alt: with Shift held).
+    public static bool Interact(bool alt)
+    {
+        Interactable target = LookedAt<Interactable>();
+        if (target == null) return false;
+        if (alt) { Input.StandInHold(KeyCode.LeftShift, true); StandInLoop.Step(); }
+        bool ok = target.Interact(Player.m_localPlayer, false, alt);
+        if (alt) Input.StandInHold(KeyCode.LeftShift, false);
+        StandInLoop.Step();
+        return ok;
+    }
+
+    public static bool Hover()
+    {
+        Hoverable target = LookedAt<Hoverable>();
+        if (target == null) return false;
+        System.Console.WriteLine(Localization.instance.Localize(target.GetHoverText()));
+        return true;
+    }
+
+    // The hammer's remove on the piece the player looks at.
+    public static bool Remove()
+    {
+        Player player = Player.m_localPlayer;
+        bool ok = player != null && player.StandInRemovePiece();
+        StandInLoop.Step();
+        return ok;
+    }
+
+    // The inventory item used as the hotbar does: on what the player looks at if that takes it, else on the player.
+    public static bool UseItem(string prefab)
+    {
+        Player player = Player.m_localPlayer;
+        ItemDrop.ItemData item = player?.GetInventory().GetAllItems().FirstOrDefault(i => (i.m_dropPrefab != null && i.m_dropPrefab.name == prefab) || i.m_shared.m_name == prefab);
+        if (item == null) return false;
+        player.UseItem(player.GetInventory(), item, false);
+        StandInLoop.Step();
+        return true;
+    }
+
+    // The player's fishing float catches a fish of that prefab.
+    public static bool CatchFish(string prefab)
+    {
+        Player player = Player.m_localPlayer;
+        GameObject go = player != null ? Spawn(prefab, Beside()) : null;
+        Fish fish = go != null ? go.GetComponent<Fish>() : null;
+        if (fish == null) { if (go != null) ZNetScene.instance.Destroy(go); return false; }
+        GameObject floatGo = new GameObject("FishingFloat");
+        floatGo.transform.position = go.transform.position;
+        floatGo.AddComponent<FishingFloat>().Catch(fish, player);
+        UnityEngine.Object.Destroy(floatGo);
+        StandInLoop.Step();
+        return true;
+    }
+
+    public static void Stat()
+    {
+        Player p = Player.m_localPlayer;
+        if (p == null) { System.Console.WriteLine("no local player"); return; }
+        System.Globalization.CultureInfo c = System.Globalization.CultureInfo.InvariantCulture;
+        Vector3 pos = p.transform.position;
+        Inventory inv = p.GetInventory();
+        float weight = inv.GetAllItems().Sum(i => i.m_shared.m_weight * i.m_stack);
+        System.Console.WriteLine(string.Format(c, "{0} at ({1:0.##}, {2:0.##}, {3:0.##}) in {4}", p.GetPlayerName(), pos.x, pos.y, pos.z, Heightmap.FindBiome(pos)));
+        System.Console.WriteLine(string.Format(c, "health {0:0.##}/{1:0.##}, stamina {2:0.##}/{3:0.##}, carry weight {4:0.##}/{5:0.##}, speed factor {6:0.##}",
+            p.GetHealth(), p.GetMaxHealth(), p.GetStamina(), p.GetMaxStamina(), weight, p.GetMaxCarryWeight(), p.GetRunSpeedFactor()));
+        foreach (StatusEffect se in p.GetSEMan().GetStatusEffects())
+            System.Console.WriteLine(string.Format(c, "effect {0}: {1}", se.name, se.m_ttl > 0f ? se.GetRemaningTime().ToString("0", c) + " s left" : "no time limit"));
+        foreach (ItemDrop.ItemData i in inv.GetAllItems().OrderBy(i => i.m_gridPos.y).ThenBy(i => i.m_gridPos.x))
+            System.Console.WriteLine(string.Format(c, "slot {0},{1}: {2} x{3}{4}", i.m_gridPos.x, i.m_gridPos.y,
+                i.m_dropPrefab != null ? i.m_dropPrefab.name : Localization.instance.Localize(i.m_shared.m_name), i.m_stack, i.m_equipped ? " (equipped)" : ""));
+    }
 
     public static bool Kill(string prefab)
     {
@@ -185,7 +354,8 @@ public static class StandInWorld
         Character c = go != null ? go.GetComponent<Character>() : null;
         if (c == null) { Debug.LogWarning(prefab + " is not a creature"); return false; }
         StandInLoop.Step();
-        for (int i = 0; i < 1000 && c != null && !c.IsDead(); i++)
+        int hits = 0;
+        for (; hits < 1000 && c != null && !c.IsDead(); hits++)
         {
             HitData hit = new HitData();
             hit.m_damage.m_slash = Mathf.Max(10f, c.GetMaxHealth() / 4f);
@@ -194,6 +364,7 @@ public static class StandInWorld
             hit.SetAttacker(player);
             c.Damage(hit);
         }
+        System.Console.WriteLine(prefab + " took " + hits + " hits");
         StandInLoop.Step();
         return c == null || c.IsDead();
     }

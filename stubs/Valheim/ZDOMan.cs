@@ -13,6 +13,13 @@ public class ZDOMan
 
     public static long GetSessionID() => s_sessionID;
 
+    // This process takes another session id and keeps owning what it owned.
+    internal void StandInSetSessionID(long sessionID)
+    {
+        foreach (ZDO zdo in m_objectsByID.Values) if (zdo.GetOwner() == s_sessionID) zdo.SetOwner(sessionID);
+        s_sessionID = sessionID;
+    }
+
     internal ZDO CreateNewZDO(Vector3 position, int prefabHash) => StandInCreate(position, prefabHash, s_sessionID);
 
     internal ZDO StandInCreate(Vector3 position, int prefabHash, long creator)

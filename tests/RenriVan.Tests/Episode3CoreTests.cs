@@ -254,13 +254,15 @@ namespace RenriVan.Tests
                 StandInWorld.AddPeer("E3aSleeper");
                 StandInLoop.Step();
                 int mark = World.Mark();
-                StandInWorld.Sleep();
+                Assert.True(StandInWorld.Sleep());
+                StandInWorld.Wake();
                 Assert.Contains("Co-Op Sleep bonus: +15min comfort buff", World.Output(mark));
                 Assert.True(Me.GetSEMan().GetStatusEffect(rested).m_ttl >= 900f);
             }
             finally
             {
                 StandInWorld.RemovePeer("E3aSleeper");
+                foreach (Bed bed in UnityEngine.Object.FindObjectsOfType<Bed>()) UnityEngine.Object.Destroy(bed.gameObject);
                 Me.GetSEMan().RemoveStatusEffect(rested, true);
                 StandInLoop.Step();
             }
