@@ -37,12 +37,19 @@ namespace GameHost
                     {
                         case "say": StandInWorld.Say(rest); break;
                         case "cmd": StandInWorld.Command(rest); break;
-                        case "key": Input.StandInPress(Key(rest)); break;
+                        case "key": foreach (var k in Keys(rest)) Input.StandInPress(k); break;
                         case "hold":
-                            Input.StandInHold(Key(parts[0]), true);
+                            foreach (var k in Keys(parts[0])) Input.StandInHold(k, true);
                             StandInLoop.Run(Seconds(parts[1]));
-                            Input.StandInHold(Key(parts[0]), false);
+                            foreach (var k in Keys(parts[0])) Input.StandInHold(k, false);
                             break;
+                        case "click": Report(StandInScreen.Click(Text(parts), Nth(parts)), line); break;
+                        case "show": foreach (var s in StandInScreen.Read()) System.Console.WriteLine(s); break;
+                        case "hover" when rest.Length > 0: Report(StandInScreen.Hover(Text(parts), Nth(parts)), line); break;
+                        case "hover": Report(false, line); break;
+                        case "type": Report(StandInScreen.Type(rest), line); break;
+                        case "mouse": StandInScreen.MoveMouse(new Vector2(float.Parse(parts[0], CultureInfo.InvariantCulture), float.Parse(parts[1], CultureInfo.InvariantCulture))); break;
+                        case "mouseclick": StandInScreen.MouseClick(int.Parse(rest)); break;
                         case "wait": StandInLoop.Run(Seconds(rest)); break;
                         case "peer": StandInWorld.AddPeer(rest); break;
                         case "kill": Report(StandInWorld.Kill(rest), line); break;
@@ -64,6 +71,14 @@ namespace GameHost
         }
 
         private static KeyCode Key(string name) => (KeyCode)Enum.Parse(typeof(KeyCode), name, true);
+
+        // "LeftAlt+E": the keys pressed or held together.
+        private static KeyCode[] Keys(string names) => Array.ConvertAll(names.Split('+'), Key);
+
+        // "<text> [n]": the text, and n when the last word is a number (1 if not).
+        private static string Text(string[] parts) => string.Join(" ", parts, 0, parts.Length - (Nth(parts, 0) > 0 ? 1 : 0));
+
+        private static int Nth(string[] parts, int none = 1) => parts.Length > 1 && int.TryParse(parts[parts.Length - 1], out int n) && n > 0 ? n : none;
 
         private static float Seconds(string s) => float.Parse(s, CultureInfo.InvariantCulture);
 

@@ -1,16 +1,17 @@
-// Stand-in for Unity: IMGUI (GUI, GUILayout, GUIStyle, GUIContent, GUISkin, Event, GUIUtility) drawing nothing.
+// Stand-in for Unity: IMGUI (GUI, GUILayout, GUIStyle, GUIContent, GUISkin, Event, GUIUtility) drawing nothing; what is drawn goes to the screen harness (StandInScreen).
 using System.Collections.Generic;
 
 namespace UnityEngine
 {
     public static class GUI
     {
-        private static readonly List<string> s_pressed = new List<string>();
+        internal static readonly List<string> s_pressed = new List<string>();
 
-        // The next GUI.Button / GUILayout.Button with this text returns true once.
+        // A GUI.Button / GUILayout.Button with this text returns true once in the next frame (then the press is dropped).
         public static void StandInPressButton(string text) { s_pressed.Add(text); }
 
-        internal static bool TakePress(string text) => text != null && s_pressed.Remove(text);
+        // Every button drawn goes through here: the screen harness reads it and may press it.
+        internal static bool TakePress(string text) => StandInScreen.Button(text) | (text != null && s_pressed.Remove(text));
 
         public delegate void WindowFunction(int id);
 
@@ -21,11 +22,11 @@ namespace UnityEngine
         public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
         public static GUISkin skin { get; set; } = new GUISkin();
 
-        public static void Label(Rect position, string text) { }
-        public static void Label(Rect position, string text, GUIStyle style) { }
-        public static void Label(Rect position, GUIContent content, GUIStyle style) { }
-        public static void Box(Rect position, string text) { }
-        public static void Box(Rect position, string text, GUIStyle style) { }
+        public static void Label(Rect position, string text) => StandInScreen.Drawn(text);
+        public static void Label(Rect position, string text, GUIStyle style) => StandInScreen.Drawn(text);
+        public static void Label(Rect position, GUIContent content, GUIStyle style) => StandInScreen.Drawn(content?.text);
+        public static void Box(Rect position, string text) => StandInScreen.Drawn(text);
+        public static void Box(Rect position, string text, GUIStyle style) => StandInScreen.Drawn(text);
         public static bool Button(Rect position, string text) => TakePress(text);
         public static bool Button(Rect position, string text, GUIStyle style) => TakePress(text);
         public static bool Button(Rect position, GUIContent content, GUIStyle style) => TakePress(content?.text);
@@ -34,8 +35,8 @@ namespace UnityEngine
         public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords) { }
         public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords, bool alphaBlend) { }
 
-        public static Rect Window(int id, Rect clientRect, WindowFunction func, string text) { func?.Invoke(id); return clientRect; }
-        public static Rect Window(int id, Rect clientRect, WindowFunction func, string text, GUIStyle style) { func?.Invoke(id); return clientRect; }
+        public static Rect Window(int id, Rect clientRect, WindowFunction func, string text) { StandInScreen.Drawn(text); func?.Invoke(id); return clientRect; }
+        public static Rect Window(int id, Rect clientRect, WindowFunction func, string text, GUIStyle style) { StandInScreen.Drawn(text); func?.Invoke(id); return clientRect; }
         public static void DragWindow() { }
         public static void DragWindow(Rect position) { }
         public static void FocusWindow(int windowID) { }
@@ -56,13 +57,17 @@ namespace UnityEngine
         public static GUILayoutOption ExpandWidth(bool expand) => s_option;
         public static GUILayoutOption ExpandHeight(bool expand) => s_option;
 
-        public static void Label(string text, params GUILayoutOption[] options) { }
-        public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) { }
+        public static void Label(string text, params GUILayoutOption[] options) => StandInScreen.Drawn(text);
+        public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) => StandInScreen.Drawn(text);
         public static bool Button(string text, params GUILayoutOption[] options) => GUI.TakePress(text);
         public static bool Button(string text, GUIStyle style, params GUILayoutOption[] options) => GUI.TakePress(text);
-        public static string TextField(string text, params GUILayoutOption[] options) => text;
-        public static string TextField(string text, int maxLength, params GUILayoutOption[] options) => text;
-        public static string TextField(string text, GUIStyle style, params GUILayoutOption[] options) => text;
+        public static string TextField(string text, params GUILayoutOption[] options) => StandInScreen.TextField(text);
+        public static string TextField(string text, int maxLength, params GUILayoutOption[] options)
+        {
+            string typed = StandInScreen.TextField(text);
+            return typed != null && typed.Length > maxLength ? typed.Substring(0, maxLength) : typed;
+        }
+        public static string TextField(string text, GUIStyle style, params GUILayoutOption[] options) => StandInScreen.TextField(text);
         public static void Space(float pixels) { }
         public static void FlexibleSpace() { }
         public static void BeginHorizontal(params GUILayoutOption[] options) { }
@@ -70,15 +75,15 @@ namespace UnityEngine
         public static void EndHorizontal() { }
         public static void BeginVertical(params GUILayoutOption[] options) { }
         public static void BeginVertical(GUIStyle style, params GUILayoutOption[] options) { }
-        public static void BeginVertical(string text, GUIStyle style, params GUILayoutOption[] options) { }
+        public static void BeginVertical(string text, GUIStyle style, params GUILayoutOption[] options) => StandInScreen.Drawn(text);
         public static void EndVertical() { }
         public static Vector2 BeginScrollView(Vector2 scrollPosition, params GUILayoutOption[] options) => scrollPosition;
         public static Vector2 BeginScrollView(Vector2 scrollPosition, GUIStyle style, params GUILayoutOption[] options) => scrollPosition;
         public static void EndScrollView() { }
         public static void BeginArea(Rect screenRect) { }
         public static void EndArea() { }
-        public static Rect Window(int id, Rect screenRect, GUI.WindowFunction func, string text, params GUILayoutOption[] options) { func?.Invoke(id); return screenRect; }
-        public static Rect Window(int id, Rect screenRect, GUI.WindowFunction func, string text, GUIStyle style, params GUILayoutOption[] options) { func?.Invoke(id); return screenRect; }
+        public static Rect Window(int id, Rect screenRect, GUI.WindowFunction func, string text, params GUILayoutOption[] options) { StandInScreen.Drawn(text); func?.Invoke(id); return screenRect; }
+        public static Rect Window(int id, Rect screenRect, GUI.WindowFunction func, string text, GUIStyle style, params GUILayoutOption[] options) { StandInScreen.Drawn(text); func?.Invoke(id); return screenRect; }
     }
 
     // Layout is not computed: rects come back at the requested size, at the origin.

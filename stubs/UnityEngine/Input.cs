@@ -16,14 +16,17 @@ namespace UnityEngine
         private static Vector3 s_mouse, s_pendingMouse, s_mouseDelta;
 
         // Down (and held) in the next frame, up in the frame after.
-        public static void StandInPress(KeyCode key) => Press((int)key);
+        public static void StandInPress(KeyCode key) => Press(Id(key));
         // Held from the next frame on until released (up in the frame after the release).
-        public static void StandInHold(KeyCode key, bool held) => Hold((int)key, held);
+        public static void StandInHold(KeyCode key, bool held) => Hold(Id(key), held);
         // Mouse buttons 0 (left), 1 (right), 2 (middle), the same way.
         public static void StandInMouseClick(int button) => Press(MouseBase + button);
         public static void StandInMouseHold(int button, bool held) => Hold(MouseBase + button, held);
         // Mouse position in screen pixels (origin bottom-left), from the next frame on.
         public static void StandInMouseMove(Vector2 position) { s_pendingMouse = position; }
+
+        // The mouse keys (Mouse0 …) are the mouse buttons.
+        private static int Id(KeyCode key) => key >= KeyCode.Mouse0 && key <= KeyCode.Mouse2 ? MouseBase + (key - KeyCode.Mouse0) : (int)key;
 
         private static void Press(int id) { s_pendingDown.Add(id); s_tap.Add(id); }
 
@@ -51,8 +54,8 @@ namespace UnityEngine
             s_mouse = s_pendingMouse;
         }
 
-        public static bool GetKey(KeyCode key) => s_held.Contains((int)key);
-        public static bool GetKeyDown(KeyCode key) => s_down.Contains((int)key);
+        public static bool GetKey(KeyCode key) => s_held.Contains(Id(key));
+        public static bool GetKeyDown(KeyCode key) => s_down.Contains(Id(key));
         public static bool GetMouseButton(int button) => s_held.Contains(MouseBase + button);
         public static bool GetMouseButtonDown(int button) => s_down.Contains(MouseBase + button);
         public static bool GetMouseButtonUp(int button) => s_up.Contains(MouseBase + button);
@@ -92,6 +95,7 @@ namespace UnityEngine
         D = 100,
         E = 101,
         G = 103,
+        M = 109,
         Q = 113,
         S = 115,
         W = 119,
@@ -100,6 +104,7 @@ namespace UnityEngine
         DownArrow = 274,
         RightArrow = 275,
         LeftArrow = 276,
+        F2 = 283,
         F4 = 285,
         F7 = 288,
         RightShift = 303,
@@ -108,6 +113,9 @@ namespace UnityEngine
         LeftControl = 306,
         RightAlt = 307,
         LeftAlt = 308,
+        Mouse0 = 323,
+        Mouse1 = 324,
+        Mouse2 = 325,
     }
 
     public static class RectTransformUtility

@@ -37,12 +37,14 @@ namespace UnityEngine
             RunScheduled();
             RunCoroutines(all);
             foreach (var b in all) if (b.m_live && b.m_started) b.Call(b.m_life.LateUpdate);
+            StandInScreen.BeginGUIFrame();
             foreach (var b in all)
             {
                 if (!b.m_live || !b.m_started || b.m_life.OnGUI == null) continue;
                 Event.BeginGUI();
                 b.Call(b.m_life.OnGUI);
             }
+            StandInScreen.EndGUIFrame();
             RunScheduled();
         }
 

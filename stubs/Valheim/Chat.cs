@@ -47,8 +47,8 @@ public class Chat : Terminal
         if (m_chatWindow != null) m_chatWindow.gameObject.SetActive(m_focus || m_hideTimer < m_hideDelay);
         if (Input.GetKeyDown(KeyCode.Return) || Input.GetKeyDown(KeyCode.KeypadEnter))
         {
-            if (m_focus) { m_focus = false; SendInput(); }
-            else { m_focus = true; m_hideTimer = 0f; }
+            if (m_focus) { m_focus = false; m_input?.DeactivateInputField(); SendInput(); }
+            else { m_focus = true; m_hideTimer = 0f; m_input?.ActivateInputField(); }
         }
         UpdateWorldTexts(Time.deltaTime);
     }

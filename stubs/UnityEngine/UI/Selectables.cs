@@ -72,6 +72,10 @@ namespace UnityEngine.UI
         [SerializeField] private string m_Text = "";
         public string text { get => m_Text; set => m_Text = value ?? ""; }
         public ContentType contentType;
+
+        // Keyboard focus: what is typed (the screen harness's typing) goes into the focused field.
+        public void ActivateInputField() => StandInScreen.Focus(this);
+        public void DeactivateInputField() { if (StandInScreen.IsFocused(this)) StandInScreen.Focus(null); }
     }
 
     public class ScrollRect : MonoBehaviour
