@@ -46,7 +46,6 @@ namespace GameHost
                         case "click": Report(StandInScreen.Click(Text(parts), Nth(parts)), line); break;
                         case "show": foreach (var s in StandInScreen.Read()) System.Console.WriteLine(s); break;
                         case "hover" when rest.Length > 0: Report(StandInScreen.Hover(Text(parts), Nth(parts)), line); break;
-                        case "hover": Report(false, line); break;
                         case "type": Report(StandInScreen.Type(rest), line); break;
                         case "mouse": StandInScreen.MoveMouse(new Vector2(float.Parse(parts[0], CultureInfo.InvariantCulture), float.Parse(parts[1], CultureInfo.InvariantCulture))); break;
                         case "mouseclick": StandInScreen.MouseClick(int.Parse(rest)); break;
@@ -58,7 +57,7 @@ namespace GameHost
                         case "build": Report(StandInWorld.Build(rest), line); break;
                         case "interact": Report(StandInWorld.Interact(rest == "alt"), line); break;
                         case "remove": Report(StandInWorld.Remove(), line); break;
-                        case "hover": if (rest.Length == 0) Report(StandInWorld.Hover(), line); break;
+                        case "hover": Report(StandInWorld.Hover(), line); break;
                         case "useitem": Report(StandInWorld.UseItem(rest), line); break;
                         case "goto": Report(StandInWorld.Goto(Seconds(parts[0]), Seconds(parts[1])), line); break;
                         case "biome":
