@@ -1,7 +1,11 @@
 // The host's part: starts the plug-in the way the game does (stand-in world, BepInEx's AddComponent,
 // the game's own start calls), then plays one input line at a time. See README.md.
 using System;
+using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
+using System.Reflection;
+using RenriVan.Episode3.Security;
 using UnityEngine;
 
 namespace GameHost
@@ -11,14 +15,17 @@ namespace GameHost
         public static int Main(string[] args)
         {
             bool dedicated = Array.IndexOf(args, "--server") >= 0;
+            bool client = Array.IndexOf(args, "--client") >= 0;
             string configDir = "run";
             foreach (string a in args) if (!a.StartsWith("--")) { configDir = a; break; }
 
             configDir = System.IO.Path.GetFullPath(configDir);
             LocalEndpoints.Write(configDir);
-            StandInWorld.Setup(configDir, dedicated);
+            StandInWorld.Setup(configDir, dedicated, client);
             new GameObject("BepInEx_Manager").AddComponent<RenriVan.RenriVanPlugin>();
-            StandInWorld.StartGame();
+            // --menu stays at the main menu until the line "start".
+            if (Array.IndexOf(args, "--menu") >= 0) StandInWorld.StartMenu();
+            else StandInWorld.StartGame();
             StandInLoop.Step();
 
             string line;
@@ -44,7 +51,13 @@ namespace GameHost
                             Input.StandInHold(Key(parts[0]), false);
                             break;
                         case "wait": StandInLoop.Run(Seconds(rest)); break;
-                        case "peer": StandInWorld.AddPeer(rest); break;
+                        case "start": StandInWorld.StartGame(); break;
+                        case "peer":
+                            StandInWorld.AddPeer(parts[0]);
+                            if (parts.Length < 2 || parts[1] != "bare") SendModReport(parts[0]);
+                            break;
+                        case "peersay": Report(StandInWorld.PeerSay(parts[0], rest.Substring(parts[0].Length).Trim()), line); break;
+                        case "peerrpc": Report(PeerRpc(parts), line); break;
                         case "kill": Report(StandInWorld.Kill(rest), line); break;
                         case "pickup": Report(StandInWorld.Pickup(parts[0], parts.Length > 1 ? int.Parse(parts[1]) : 1), line); break;
                         case "use": Report(StandInWorld.Use(rest), line); break;
@@ -66,6 +79,51 @@ namespace GameHost
         private static KeyCode Key(string name) => (KeyCode)Enum.Parse(typeof(KeyCode), name, true);
 
         private static float Seconds(string s) => float.Parse(s, CultureInfo.InvariantCulture);
+
+        // What this plug-in's client sends once its player is in the world: its mod guard's report of the loaded plug-ins.
+        private static void SendModReport(string peer)
+        {
+            string rpc = (string)typeof(ModGuard).GetField("RPC_Report", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            StandInWorld.RpcFromPeer(peer, rpc, string.Join(",", ModGuard.LoadedPluginGuids()));
+        }
+
+        // peerrpc <name> <method> [p] <type>:<value>… (types l i f s b); with p the values go, in order, into one ZPackage.
+        private static bool PeerRpc(string[] parts)
+        {
+            if (StandInWorld.FindPeer(parts[0]) == null) return false;
+            bool pack = parts.Length > 2 && parts[2] == "p";
+            List<object> values = parts.Skip(pack ? 3 : 2).Select(Value).ToList();
+            if (pack)
+            {
+                ZPackage pkg = new ZPackage();
+                foreach (object v in values)
+                    switch (v)
+                    {
+                        case long l: pkg.Write(l); break;
+                        case int i: pkg.Write(i); break;
+                        case float f: pkg.Write(f); break;
+                        case bool b: pkg.Write(b); break;
+                        default: pkg.Write((string)v); break;
+                    }
+                values = new List<object> { pkg };
+            }
+            StandInWorld.RpcFromPeer(parts[0], parts[1], values.ToArray());
+            return true;
+        }
+
+        private static object Value(string typed)
+        {
+            string v = typed.Substring(typed.IndexOf(':') + 1);
+            switch (typed[0])
+            {
+                case 'l': return long.Parse(v, CultureInfo.InvariantCulture);
+                case 'i': return int.Parse(v, CultureInfo.InvariantCulture);
+                case 'f': return float.Parse(v, CultureInfo.InvariantCulture);
+                case 'b': return bool.Parse(v);
+                case 's': return v;
+                default: throw new FormatException("not <l|i|f|s|b>:<value>: " + typed);
+            }
+        }
 
         private static void Report(bool done, string line)
         {

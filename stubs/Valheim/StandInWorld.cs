@@ -10,22 +10,22 @@ public static class StandInWorld
     public static GameObject GameMain { get; private set; }
     public static string PlayerName = "StandInViking";
     private static long s_nextPeerUid = 2000L;
+    private static GameObject s_menu;
 
-    public static void Setup(string configDir, bool dedicated)
+    // client: this process joins, not as an admin, a stand-in server that is the peer named "Server".
+    public static void Setup(string configDir, bool dedicated, bool client = false)
     {
         BepInEx.Paths.ConfigPath = configDir;
         UnityEngine.SystemInfo.graphicsDeviceType = dedicated ? UnityEngine.Rendering.GraphicsDeviceType.Null : UnityEngine.Rendering.GraphicsDeviceType.Direct3D11;
         ZNet.s_dedicated = dedicated;
+        ZNet.s_client = client;
         if (WorldGenerator.instance == null) WorldGenerator.instance = new WorldGenerator();
     }
 
-    public static void StartGame()
+    // The main menu: FejdStartup runs until StartGame.
+    public static void StartMenu()
     {
-        if (Started) return;
-        Started = true;
-        if (WorldGenerator.instance == null) WorldGenerator.instance = new WorldGenerator();
-        bool dedicated = ZNet.s_dedicated;
-
+        if (Started || s_menu != null) return;
         GameObject audio = new GameObject("_AudioMan");
         UnityEngine.Object.DontDestroyOnLoad(audio);
         audio.AddComponent<MusicMan>();
@@ -34,14 +34,24 @@ public static class StandInWorld
         UnityEngine.Object.DontDestroyOnLoad(console);
         console.AddComponent<Console>();
 
-        GameObject menu = new GameObject("FejdStartup");
-        menu.AddComponent<FejdStartup>();
+        s_menu = new GameObject("FejdStartup");
+        s_menu.AddComponent<FejdStartup>();
         Jotunn.StandInHooks.VanillaPrefabsAvailable();
         StandInLoop.Run(1f);
-        UnityEngine.Object.DestroyImmediate(menu);
+    }
+
+    public static void StartGame()
+    {
+        if (Started) return;
+        if (WorldGenerator.instance == null) WorldGenerator.instance = new WorldGenerator();
+        StartMenu();
+        Started = true;
+        bool dedicated = ZNet.s_dedicated;
+        UnityEngine.Object.DestroyImmediate(s_menu);
 
         GameMain = new GameObject("_GameMain");
         GameMain.AddComponent<ZNet>();
+        if (ZNet.s_client) ZNet.instance.StandInAddPeer(new ZNetPeer(new StandInSocket("127.0.0.1")) { m_uid = s_nextPeerUid++, m_playerName = "Server" });
         GameMain.AddComponent<ObjectDB>();
         GameMain.AddComponent<ZNetScene>();
         GameMain.AddComponent<ZoneSystem>();
@@ -68,6 +78,7 @@ public static class StandInWorld
             cam.AddComponent<Camera>();
             cam.AddComponent<GameCamera>();
         }
+        else GameMain.AddComponent<Chat>(); // a dedicated server takes chat too: the cores' server-side chat patches hear it there
         StandInLoop.Step();
 
         if (!dedicated)
@@ -101,8 +112,26 @@ public static class StandInWorld
         if (remote != null) remote.SetPlayerID(name.GetStableHashCode() & 0x7fffffffL, name);
         peer.m_characterID = zdo.m_uid;
         ZNet.instance.StandInAddPeer(peer);
-        Debug.Log("Player joined: " + name);
+        Debug.Log("Player joined: " + name + (remote != null ? " (player id " + remote.GetPlayerID() + ")" : ""));
         return peer;
+    }
+
+    public static ZNetPeer FindPeer(string name) => ZNet.instance != null ? ZNet.instance.GetPeers().FirstOrDefault(p => p.m_playerName == name) : null;
+
+    // A player's chat line as a client sends it (a "/s " text shouts): to everybody, from that peer, with its position and name.
+    // On a client it arrives through the server, from a player of that name whether or not that player joined as a peer.
+    public static bool PeerSay(string name, string text)
+    {
+        ZNetPeer peer = FindPeer(name);
+        if (peer == null && ZNet.instance.IsServer()) return false;
+        Talker.Type type = Talker.Type.Normal;
+        if (text.StartsWith("/s ")) { type = Talker.Type.Shout; text = text.Substring(3).Trim(); }
+        UserInfo user = new UserInfo { Name = name, UserId = new Splatform.PlatformUserID(name) };
+        foreach (ZNet.PlayerInfo info in ZNet.instance.GetPlayerList())
+            if (info.m_name == name) user.UserId = info.m_userInfo.m_id;
+        long uid = peer != null ? peer.m_uid : name.GetStableHashCode() & 0x7fffffffL;
+        ZRoutedRpc.instance.HandleFromPeer(uid, ZRoutedRpc.Everybody, "ChatMessage", new object[] { peer != null ? peer.m_refPos : Vector3.zero, (int)type, user, text });
+        return true;
     }
 
     public static void RemovePeer(string name)

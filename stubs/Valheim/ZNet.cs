@@ -21,6 +21,8 @@ public class ZNet : MonoBehaviour
 
     public static ZNet instance;
     internal static bool s_dedicated;
+    // A client of a stand-in server, which is the peer named "Server".
+    internal static bool s_client;
     internal static string s_worldName = "StandInWorld";
     internal static long s_worldUID = 1234567890L;
     internal static long s_uid = 1000L;
@@ -34,7 +36,7 @@ public class ZNet : MonoBehaviour
     {
         instance = this;
         m_zdoMan = new ZDOMan(s_uid);
-        m_routedRpc = new ZRoutedRpc(true);
+        m_routedRpc = new ZRoutedRpc(!s_client);
         m_routedRpc.SetUID(s_uid);
     }
 
@@ -45,12 +47,12 @@ public class ZNet : MonoBehaviour
 
     public static long GetUID() => s_uid;
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-    public bool IsServer() => true;
+    public bool IsServer() => !s_client;
     public string GetWorldName() => s_worldName;
     public long GetWorldUID() => s_worldUID;
     public List<ZNetPeer> GetPeers() => m_peers;
-    public ZNetPeer GetServerPeer() => null;
-    public bool LocalPlayerIsAdminOrHost() => true;
+    public ZNetPeer GetServerPeer() => s_client ? m_peers.Find(p => p.m_playerName == "Server") : null;
+    public bool LocalPlayerIsAdminOrHost() => !s_client;
 
     public Vector3 GetReferencePosition()
     {
@@ -99,7 +101,7 @@ public class ZNet : MonoBehaviour
         if (!s_dedicated && local != null)
             m_players.Add(MakeInfo(local.GetPlayerName(), "local", s_uid, local.GetZDOID(), local.transform.position));
         foreach (ZNetPeer peer in m_peers)
-            m_players.Add(MakeInfo(peer.m_playerName, peer.m_socket?.GetHostName() ?? "", peer.m_uid, peer.m_characterID, peer.m_refPos));
+            if (peer != GetServerPeer()) m_players.Add(MakeInfo(peer.m_playerName, peer.m_socket?.GetHostName() ?? "", peer.m_uid, peer.m_characterID, peer.m_refPos));
     }
 
     // Sends the server's list as it stands; the local client receives it through RPC_PlayerList.

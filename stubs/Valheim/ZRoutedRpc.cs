@@ -1,4 +1,4 @@
-// Stand-in for the game (Valheim): routed RPCs, dispatched in this process (Everybody, the local uid or the server); remote peers only recorded.
+// Stand-in for the game (Valheim): routed RPCs, dispatched in this process (Everybody, the local uid or the server); what goes to remote peers is recorded and printed. A client sends everything to its server peer.
 using System;
 using System.Collections.Generic;
 
@@ -40,9 +40,24 @@ public class ZRoutedRpc
     {
         if (targetPeerID == Everybody || targetPeerID != m_id)
             foreach (ZNetPeer peer in m_peers)
-                if (targetPeerID == Everybody || peer.m_uid == targetPeerID)
-                    m_sentToPeers.Add(new KeyValuePair<long, string>(peer.m_uid, methodName));
+                if (m_server ? targetPeerID == Everybody || peer.m_uid == targetPeerID : peer == ZNet.instance?.GetServerPeer())
+                    Sent(peer, methodName);
         if (targetPeerID == Everybody || targetPeerID == m_id) HandleLocal(m_id, methodName, parameters);
+    }
+
+    private void Sent(ZNetPeer peer, string methodName)
+    {
+        m_sentToPeers.Add(new KeyValuePair<long, string>(peer.m_uid, methodName));
+        System.Console.WriteLine("[to " + peer.m_playerName + "] " + methodName);
+    }
+
+    // An RPC a remote peer sent: the server hands one to Everybody on to the other peers, then it is handled here.
+    internal void HandleFromPeer(long sender, long targetPeerID, string methodName, object[] parameters)
+    {
+        if (m_server && targetPeerID == Everybody)
+            foreach (ZNetPeer peer in m_peers)
+                if (peer.m_uid != sender) Sent(peer, methodName);
+        HandleLocal(sender, methodName, parameters);
     }
 
     internal void HandleLocal(long sender, string methodName, object[] parameters)
