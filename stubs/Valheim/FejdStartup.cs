@@ -8,6 +8,7 @@ public class FejdStartup : MonoBehaviour
     private static string ServerPassword { get; set; } = "";
     public GameObject m_mainMenu;
     public GameObject m_characterSelectScreen;
+    private GameObject m_settingsWindow;
     private List<PlayerProfile> m_profiles = new List<PlayerProfile>();
     private int m_profileIndex;
     private FileHelpers.FileSource m_profileFileSource = FileHelpers.FileSource.Local;
@@ -23,6 +24,7 @@ public class FejdStartup : MonoBehaviour
         m_characterSelectScreen.transform.SetParent(guiRoot.transform, false);
         m_characterSelectScreen.SetActive(false);
         AddButton(m_mainMenu, "StartGame", "Start Game", ShowCharacterSelection);
+        AddButton(m_mainMenu, "Settings", "Settings", OnButtonSettings);
         AddButton(m_characterSelectScreen, "Start", "Start", OnCharacterStart);
         AddButton(m_characterSelectScreen, "Back", "Back", OnSelelectCharacterBack);
         SetupObjectDB();
@@ -55,6 +57,17 @@ public class FejdStartup : MonoBehaviour
     private void Update() { }
 
     private void OnDestroy() { if (instance == this) instance = null; }
+
+    // The settings window, its Audio tab being the game's AudioSettings.
+    private void OnButtonSettings()
+    {
+        if (m_settingsWindow != null) { m_settingsWindow.SetActive(true); return; }
+        m_settingsWindow = new GameObject("Settings", typeof(RectTransform));
+        m_settingsWindow.transform.SetParent(transform, false);
+        GameObject audio = new GameObject("Audio", typeof(RectTransform));
+        audio.transform.SetParent(m_settingsWindow.transform, false);
+        audio.AddComponent<Valheim.SettingsGui.AudioSettings>();
+    }
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void ShowCharacterSelection()

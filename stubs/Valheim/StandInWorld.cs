@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
+using UnityEngine.UI;
 
 public static class StandInWorld
 {
@@ -185,7 +186,16 @@ public static class StandInWorld
         Character c = go != null ? go.GetComponent<Character>() : null;
         if (c == null) { Debug.LogWarning(prefab + " is not a creature"); return false; }
         StandInLoop.Step();
-        for (int i = 0; i < 1000 && c != null && !c.IsDead(); i++)
+        HitUntilDead(player, c);
+        StandInLoop.Step();
+        return c == null || c.IsDead();
+    }
+
+    // The player hits the creature until it dies; returns the hits it took.
+    private static int HitUntilDead(Player player, Character c)
+    {
+        int hits = 0;
+        for (; hits < 1000 && c != null && !c.IsDead(); hits++)
         {
             HitData hit = new HitData();
             hit.m_damage.m_slash = Mathf.Max(10f, c.GetMaxHealth() / 4f);
@@ -194,8 +204,30 @@ public static class StandInWorld
             hit.SetAttacker(player);
             c.Damage(hit);
         }
+        return hits;
+    }
+
+    // The player kills every such creature already standing within 30 m; their drops fall where they die.
+    public static bool Slay(string prefab)
+    {
+        Player player = Player.m_localPlayer;
+        if (player == null) return false;
+        List<Character> targets = Character.GetAllCharacters().Where(c => c != null && !c.IsPlayer() && !c.IsDead()
+            && Utils.GetPrefabName(c.gameObject) == prefab && Vector3.Distance(c.transform.position, LocalPosition()) <= 30f).ToList();
+        foreach (Character c in targets) HitUntilDead(player, c);
         StandInLoop.Step();
-        return c == null || c.IsDead();
+        Debug.Log("Slew " + targets.Count + " " + prefab);
+        return targets.Count > 0;
+    }
+
+    // Sets the uGUI Slider or Toggle of that object name, which fires its change event.
+    public static bool Set(string name, string value)
+    {
+        Slider slider = UnityEngine.Object.FindObjectsOfType<Slider>().FirstOrDefault(s => s.name == name);
+        if (slider != null) { slider.value = float.Parse(value, System.Globalization.CultureInfo.InvariantCulture); return true; }
+        Toggle toggle = UnityEngine.Object.FindObjectsOfType<Toggle>().FirstOrDefault(t => t.name == name);
+        if (toggle != null) { toggle.isOn = value == "1" || value.Equals("true", StringComparison.OrdinalIgnoreCase) || value.Equals("on", StringComparison.OrdinalIgnoreCase); return true; }
+        return false;
     }
 
     public static bool Pickup(string prefab, int amount)
