@@ -92,6 +92,7 @@ namespace UnityEngine
         D = 100,
         E = 101,
         G = 103,
+        M = 109,
         Q = 113,
         S = 115,
         W = 119,

@@ -38,10 +38,16 @@ public class Minimap : MonoBehaviour
     private void Awake()
     {
         instance = this;
+        // The large map fills the screen: its panel sits at the screen's centre, the map image stretched over it.
         m_largeRoot = new GameObject("large", typeof(RectTransform));
         m_largeRoot.transform.SetParent(transform, false);
+        m_largeRoot.transform.position = new Vector3(Screen.width / 2f, Screen.height / 2f, 0f);
+        ((RectTransform)m_largeRoot.transform).sizeDelta = new Vector2(Screen.width, Screen.height);
         var img = new GameObject("map", typeof(RectTransform));
         img.transform.SetParent(m_largeRoot.transform, false);
+        ((RectTransform)img.transform).anchorMin = Vector2.zero;
+        ((RectTransform)img.transform).anchorMax = Vector2.one;
+        ((RectTransform)img.transform).sizeDelta = Vector2.zero;
         m_mapImageLarge = img.AddComponent<RawImage>();
         m_largeRoot.SetActive(false);
     }
@@ -50,6 +56,8 @@ public class Minimap : MonoBehaviour
 
     private void Update()
     {
+        // The map key opens the large map and closes it again.
+        if (Input.GetKeyDown(KeyCode.M)) SetMapMode(m_mode == MapMode.Large ? MapMode.Small : MapMode.Large);
         Player player = Player.m_localPlayer;
         if (player != null) UpdateExplore(Time.deltaTime, player);
     }
