@@ -39,6 +39,42 @@ public class ZDO
     public void Set(string name, bool value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, string value) => Set(name.GetStableHashCode(), value);
 
+    // The world file's record of this ZDO: id, prefab, position, rotation, then each value with its type.
+    internal void Save(ZPackage pkg)
+    {
+        pkg.Write(m_uid); pkg.Write(m_prefab); pkg.Write(m_position); pkg.Write(m_rotation);
+        pkg.Write(m_values.Count);
+        foreach (KeyValuePair<int, object> kv in m_values)
+        {
+            pkg.Write(kv.Key);
+            switch (kv.Value)
+            {
+                case int i: pkg.Write(0); pkg.Write(i); break;
+                case long l: pkg.Write(1); pkg.Write(l); break;
+                case float f: pkg.Write(2); pkg.Write(f); break;
+                case bool b: pkg.Write(3); pkg.Write(b); break;
+                default: pkg.Write(4); pkg.Write((string)kv.Value); break;
+            }
+        }
+    }
+
+    internal void Load(ZPackage pkg)
+    {
+        m_uid = pkg.ReadZDOID(); m_prefab = pkg.ReadInt(); m_position = pkg.ReadVector3(); m_rotation = pkg.ReadQuaternion();
+        for (int n = pkg.ReadInt(); n > 0; n--)
+        {
+            int key = pkg.ReadInt();
+            switch (pkg.ReadInt())
+            {
+                case 0: m_values[key] = pkg.ReadInt(); break;
+                case 1: m_values[key] = pkg.ReadLong(); break;
+                case 2: m_values[key] = pkg.ReadSingle(); break;
+                case 3: m_values[key] = pkg.ReadBool(); break;
+                default: m_values[key] = pkg.ReadString(); break;
+            }
+        }
+    }
+
     public int GetInt(int hash, int defaultValue = 0) => Get(hash, defaultValue);
     public long GetLong(int hash, long defaultValue = 0L) => Get(hash, defaultValue);
     public float GetFloat(int hash, float defaultValue = 0f) => Get(hash, defaultValue);

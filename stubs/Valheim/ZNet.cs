@@ -34,6 +34,7 @@ public class ZNet : MonoBehaviour
     {
         instance = this;
         m_zdoMan = new ZDOMan(s_uid);
+        if (System.IO.File.Exists(WorldFile())) m_zdoMan.Load(new ZPackage(System.IO.File.ReadAllBytes(WorldFile())));
         m_routedRpc = new ZRoutedRpc(true);
         m_routedRpc.SetUID(s_uid);
     }
@@ -141,7 +142,16 @@ public class ZNet : MonoBehaviour
     }
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-    public void SaveWorld(bool sync) { Debug.Log("World saved"); }
+    public void SaveWorld(bool sync)
+    {
+        ZPackage pkg = new ZPackage();
+        int n = m_zdoMan.Save(pkg);
+        System.IO.File.WriteAllBytes(WorldFile(), pkg.GetArray());
+        Debug.Log("World saved (" + n + " zdos)");
+    }
+
+    // The world file lives in the config folder.
+    private static string WorldFile() => System.IO.Path.Combine(BepInEx.Paths.ConfigPath, s_worldName + ".db");
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void Shutdown() { SaveWorld(true); }

@@ -19,6 +19,14 @@ public class ZNetScene : MonoBehaviour
         Jotunn.StandInHooks.DatabaseAwake();
     }
 
+    // The objects of the ZDOs loaded with the world are created once the scene has its prefabs.
+    private void Start()
+    {
+        if (ZDOMan.instance == null) return;
+        foreach (ZDO zdo in ZDOMan.instance.m_loaded) if (zdo.IsValid() && FindInstance(zdo) == null) CreateObject(zdo);
+        ZDOMan.instance.m_loaded.Clear();
+    }
+
     private void OnDestroy() { if (instance == this) instance = null; }
 
     internal void StandInAddPrefab(GameObject prefab)
