@@ -289,6 +289,30 @@ namespace RenriVan.Tests
         }
 
         [Fact]
+        public void TheMapKeyOpensTheLargeMapWhereARightClickOnTheSpawnZoneOpensItsClaimPanel()
+        {
+            World.Boot();
+            var overlay = HarmonyLib.Traverse.Create(UnityEngine.Object.FindObjectsOfType<BriraVio.UI.MapGridOverlay>().Single());
+            Vector2 spawn = VoronoiGrid.Instance.SpawnCenter;
+            float world = Minimap.instance.m_pixelSize * Minimap.instance.m_textureSize;
+            try
+            {
+                Input.StandInPress(KeyCode.M);
+                StandInLoop.Step();
+                Input.StandInMouseMove(new Vector2((spawn.x / world + 0.5f) * Screen.width, (spawn.y / world + 0.5f) * Screen.height));
+                Input.StandInMouseClick(1);
+                for (int i = 0; i < 3; i++) StandInLoop.Step();
+                Assert.True(overlay.Field("_showClaimPanel").GetValue<bool>());
+                Assert.Equal(VoronoiGrid.Instance.GetRegion(new Vector3(spawn.x, 0f, spawn.y)), overlay.Field("_selectedCell").GetValue<Vector2i?>());
+            }
+            finally
+            {
+                Input.StandInPress(KeyCode.M);
+                StandInLoop.Step();
+            }
+        }
+
+        [Fact]
         public void KillsAdvanceTheOwnersRentObjectiveUntilRentIsPaid()
         {
             World.Boot();
