@@ -88,6 +88,8 @@ namespace GameHost
                         case "as": Report(StandInWorld.BecomePlayer(rest), line); break;
                         case "stat": StandInWorld.Stat(); break;
                         case "skip": StandInWorld.Skip(Seconds(rest)); break;
+                        case "slay": Report(StandInWorld.Slay(rest), line); break;
+                        case "set": Report(parts.Length == 2 && StandInWorld.Set(parts[0], parts[1]), line); break;
                         case "quit": StandInWorld.Quit(); return 0;
                         default: System.Console.WriteLine("unknown input: " + line); break;
                     }
