@@ -113,6 +113,7 @@ namespace UnityEngine
                 if (o.m_destroyed || !type.IsInstanceOfType(o)) continue;
                 if (!includeInactive)
                 {
+                    if (((o is Component hc ? hc.gameObject.hideFlags | o.hideFlags : o.hideFlags) & HideFlags.DontSave) != 0) continue;
                     if (o is Component c && !c.gameObject.activeInHierarchy) continue;
                     if (o is GameObject g && !g.activeInHierarchy) continue;
                 }

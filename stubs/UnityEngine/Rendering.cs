@@ -284,7 +284,7 @@ namespace UnityEngine
 
     public enum PrimitiveType { Sphere, Capsule, Cylinder }
 
-    public enum HideFlags { HideAndDontSave = 61 }
+    [System.Flags] public enum HideFlags { DontSave = 52, HideAndDontSave = 61 }
 
     public static class RenderSettings
     {

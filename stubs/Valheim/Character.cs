@@ -61,7 +61,7 @@ public class Character : MonoBehaviour
     public bool IsBoss() => m_boss;
     public bool IsTamed() => m_tamed;
     public void SetTamed(bool tamed) { m_tamed = tamed; Zdo?.Set("tamed", tamed); }
-    public virtual bool InInterior() => false;
+    public virtual bool InInterior() => transform.position.y > 3000f;
     public bool IsSwimming() => false;
     public bool IsOnGround() => true;
     public virtual bool IsAttached() => false;

@@ -31,6 +31,7 @@ public class Game : MonoBehaviour
     {
         usedLogoutPoint = m_playerProfile.HaveLogoutPoint();
         point = usedLogoutPoint ? m_playerProfile.GetLogoutPoint() : Vector3.zero;
+        if (!usedLogoutPoint && ZoneSystem.instance != null) ZoneSystem.instance.GetGroundHeight(point, out point.y);
         return true;
     }
 

@@ -236,6 +236,7 @@ public static class Prefabs
     {
         GameObject go = Make(name);
         Character c = humanoid ? go.AddComponent<Humanoid>() : go.AddComponent<Character>();
+        go.AddComponent<SkinnedMeshRenderer>();
         c.m_name = "$enemy_" + name.ToLowerInvariant();
         Localization.instance.StandInAddWord(c.m_name.Substring(1), name);
         c.m_boss = System.Array.IndexOf(Bosses, name) >= 0;

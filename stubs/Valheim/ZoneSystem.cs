@@ -1,4 +1,4 @@
-// Stand-in for the game (Valheim): zones, locations and global keys of the stand-in world (flat ground at height 0).
+// Stand-in for the game (Valheim): zones, locations and global keys of the stand-in world (flat ground 10 above the water).
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -43,7 +43,7 @@ public class ZoneSystem : MonoBehaviour
 
     public bool GetGroundHeight(Vector3 p, out float height)
     {
-        height = 0f;
+        height = m_waterLevel + 10f;
         return true;
     }
 }
