@@ -15,7 +15,7 @@ public static class Prefabs
         "IronScrap", "JuteRed", "LeatherScraps", "LinenThread", "LoxPelt", "Mushroom", "OakSeeds", "Obsidian", "Onion", "Ooze",
         "QueenDrop", "Raspberry", "RawMeat", "Resin", "RoundLog", "RoyalJelly", "Ruby", "ScaleHide", "SerpentMeat", "SerpentScale",
         "Silver", "SilverNecklace", "SilverOre", "Stone", "SurtlingCore", "Tar", "Thunderstone", "Tin", "TinOre", "TrollHide",
-        "Turnip", "WitheredBone", "WolfPelt", "Wood", "YagluthDrop", "YggdrasilWood",
+        "Turnip", "Wishbone", "WitheredBone", "WolfPelt", "Wood", "YagluthDrop", "YggdrasilWood",
         "BlackSoup", "BloodPudding", "Bread", "CookedLoxMeat", "CookedMeat", "CookedWolfMeat", "FishAndBread", "FishWraps",
         "HoneyGlazedChicken", "LoxPie", "MagicallyStuffedShroom", "MashedMeat", "MeatPlatter", "MushroomOmelette", "OnionSoup",
         "Salad", "Sausages", "SeekerAspic", "SerpentMeatCooked", "SerpentStew", "TurnipStew", "YggdrasilPorridge",
@@ -58,7 +58,7 @@ public static class Prefabs
     {
         "Boar", "Neck", "Deer", "Greyling", "Hare", "Wolf", "Ulv", "Drake", "StoneGolem", "Ghost", "Wraith", "Blob", "BlobElite",
         "Leech", "Surtling", "Serpent", "BonemawSerpent", "Lox", "Deathsquito", "Seeker", "SeekerBrute", "Tick", "Hatchling", "Gjall",
-        "Morgen", "Asksvin", "Volture", "FallenValkyrie", "Abomination", "Eikthyr", "TheElder", "Bonemass", "Dragon", "GoblinKing",
+        "Morgen", "Asksvin", "Volture", "FallenValkyrie", "Abomination", "Eikthyr", "gd_king", "Bonemass", "Dragon", "GoblinKing",
         "SeekerQueen", "Fader"
     };
 
@@ -91,12 +91,13 @@ public static class Prefabs
         "Piece_grausten_pillarbase_tapered", "Piece_grausten_pillarbase_tapered_inverted", "Piece_grausten_pillarbeam_medium",
         "Piece_grausten_pillarbeam_small", "Piece_grausten_stone_ladder", "Piece_grausten_wall_1x2", "Piece_grausten_wall_2x2",
         "Piece_grausten_wall_4x2", "Piece_grausten_wall_arch", "Piece_grausten_wall_arch_inverted", "Piece_grausten_window_2x2",
-        "Piece_grausten_window_4x2", "ArmorStand", "Cart", "Raft", "Karve", "VikingShip"
+        "Piece_grausten_window_4x2", "ArmorStand", "Cart", "Raft", "Karve", "VikingShip", "portal_wood"
     };
 
     public static readonly string[] Stations = { "piece_workbench", "forge", "piece_stonecutter", "piece_artisanstation", "piece_magetable", "piece_cauldron" };
     public static readonly string[] Chests = { "piece_chest_wood", "piece_chest", "piece_chest_private", "piece_chest_blackmetal", "piece_chest_barrel", "piece_chest_treasure" };
     public static readonly string[] Wards = { "guard_stone" };
+    public const string ModdedPiece = "BuildCamp_stone_arch";
 
     public static readonly string[] Effects =
     {
@@ -114,10 +115,20 @@ public static class Prefabs
     public static readonly string[] StatusEffects =
     {
         "Rested", "Burning", "Poison", "Frost", "Wet", "Lightning", "GP_Eikthyr", "GP_TheElder", "GP_Bonemass", "GP_Moder",
-        "GP_Yagluth", "GP_Queen", "GP_Fader", "GP_Ashlands", "GP_DeepNorth"
+        "GP_Yagluth", "GP_Queen", "GP_Fader", "GP_Ashlands", "GP_DeepNorth", "CorpseRun"
+    };
+
+    // The game's locations, which the zone system places (they are not network prefabs): the start temple, dungeons
+    // (an entrance, the dungeon 5000 above it with its exit) and boss altars (offering, how many, the boss).
+    public static readonly string[] Dungeons = { "Crypt2", "SunkenCrypt4" };
+    private static readonly Dictionary<string, (string item, int count, string boss)> Altars = new Dictionary<string, (string, int, string)>
+    {
+        { "Eikthyrnir", ("TrophyDeer", 2, "Eikthyr") }, { "GDKing", ("AncientSeed", 3, "gd_king") },
+        { "Bonemass", ("WitheredBone", 10, "Bonemass") }, { "Dragonqueen", ("DragonEgg", 3, "Dragon") }
     };
 
     private static GameObject s_root;
+    private static readonly Dictionary<string, GameObject> s_locations = new Dictionary<string, GameObject>();
     private static readonly Dictionary<string, GameObject> s_byName = new Dictionary<string, GameObject>();
     private static readonly List<GameObject> s_items = new List<GameObject>();
     private static readonly List<StatusEffect> s_statusEffects = new List<StatusEffect>();
@@ -126,11 +137,13 @@ public static class Prefabs
     public static IEnumerable<GameObject> GetAll() { Build(); return s_byName.Values; }
     public static List<StatusEffect> GetStatusEffects() { Build(); return s_statusEffects; }
     public static GameObject Get(string name) { Build(); return s_byName.TryGetValue(name, out GameObject go) ? go : null; }
+    public static IEnumerable<string> LocationNames() { Build(); return s_locations.Keys; }
+    public static GameObject GetLocation(string name) { Build(); return s_locations.TryGetValue(name, out GameObject go) ? go : null; }
 
     private static void Build()
     {
         if (s_root != null) return;
-        s_byName.Clear(); s_items.Clear(); s_statusEffects.Clear();
+        s_byName.Clear(); s_items.Clear(); s_statusEffects.Clear(); s_locations.Clear();
         s_root = new GameObject("_StandInPrefabs");
         s_root.SetActive(false);
         Object.DontDestroyOnLoad(s_root);
@@ -149,6 +162,7 @@ public static class Prefabs
         foreach (string n in new[] { "Raft", "Karve", "VikingShip" }) s_byName[n].AddComponent<Ship>();
         foreach (string n in Chests) MakePiece(n).AddComponent<Container>();
         foreach (string n in Wards) MakePiece(n).AddComponent<PrivateArea>();
+        s_byName["portal_wood"].AddComponent<TeleportWorld>();
         foreach (string n in Effects) Make(n, false);
         GameObject player = Make("Player");
         player.AddComponent<Player>().m_name = "Human";
@@ -157,6 +171,10 @@ public static class Prefabs
         PieceTable table = tableGo.AddComponent<PieceTable>();
         foreach (string n in Pieces.Concat(Chests).Concat(Wards)) table.m_pieces.Add(s_byName[n]);
         s_byName["Hammer"].GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces = table;
+        // A piece that another plug-in adds to the Hammer: not a vanilla name, and it has a cost.
+        GameObject modded = MakePiece(ModdedPiece);
+        modded.GetComponent<Piece>().m_resources = new[] { new Piece.Requirement { m_resItem = s_byName["Stone"].GetComponent<ItemDrop>(), m_amount = 6 } };
+        table.m_pieces.Add(modded);
         foreach (string n in StatusEffects)
         {
             SE_Stats se = ScriptableObject.CreateInstance<SE_Stats>();
@@ -165,6 +183,37 @@ public static class Prefabs
             se.m_icon = MakeIcon(n);
             s_statusEffects.Add(se);
         }
+        Child(null, "StartTemple", Vector3.zero);
+        foreach (string n in Dungeons)
+        {
+            GameObject root = Child(null, n, Vector3.zero);
+            Teleport entrance = Child(root, "Entrance", Vector3.zero).AddComponent<Teleport>();
+            GameObject interior = Child(root, "Interior", new Vector3(0f, 5000f, 0f));
+            interior.AddComponent<DungeonGenerator>();
+            Teleport exit = Child(interior, "Exit", Vector3.zero).AddComponent<Teleport>();
+            entrance.m_targetPoint = exit;
+            exit.m_targetPoint = entrance;
+            exit.m_hoverText = "Exit";
+        }
+        foreach (var altar in Altars)
+        {
+            GameObject go = Child(Child(null, altar.Key, Vector3.zero), "offeraltar", Vector3.zero);
+            go.AddComponent<ZNetView>();
+            OfferingBowl bowl = go.AddComponent<OfferingBowl>();
+            bowl.m_bossItem = s_byName[altar.Value.item].GetComponent<ItemDrop>();
+            bowl.m_bossItems = altar.Value.count;
+            bowl.m_bossPrefab = s_byName[altar.Value.boss];
+        }
+    }
+
+    // A part of a location (under its root), or with no parent a location's root.
+    private static GameObject Child(GameObject parent, string name, Vector3 localPosition)
+    {
+        GameObject go = new GameObject(name);
+        go.transform.SetParent(parent != null ? parent.transform : s_root.transform, false);
+        go.transform.localPosition = localPosition;
+        if (parent == null) s_locations[name] = go;
+        return go;
     }
 
     private static GameObject Make(string name, bool netView = true)
@@ -197,10 +246,14 @@ public static class Prefabs
         {
             case ItemDrop.ItemData.ItemType.Material: shared.m_maxStackSize = name == "Coins" ? 999 : 50; shared.m_weight = name == "Coins" ? 0.1f : 1f; break;
             case ItemDrop.ItemData.ItemType.Consumable: shared.m_maxStackSize = 10; shared.m_weight = 0.5f; break;
+            case ItemDrop.ItemData.ItemType.Utility: shared.m_maxStackSize = 1; shared.m_weight = 1f; break;
             case ItemDrop.ItemData.ItemType.Ammo: shared.m_maxStackSize = 100; shared.m_weight = 0.1f; break;
             default: shared.m_maxStackSize = 1; shared.m_weight = 2f; shared.m_useDurability = true; break;
         }
         if (name.StartsWith("Trophy")) { shared.m_maxStackSize = 20; shared.m_weight = 2f; shared.m_useDurability = false; }
+        // Foods: cooked dishes fill more and burn longer than what is picked raw (the list's last seven).
+        int food = System.Array.IndexOf(Foods, name);
+        if (food >= 0) { bool raw = food >= Foods.Length - 7; shared.m_food = raw ? 10f : 40f; shared.m_foodStamina = raw ? 15f : 30f; shared.m_foodBurnTime = raw ? 900f : 1800f; }
         drop.m_itemData.m_dropPrefab = go;
         return go;
     }
@@ -221,6 +274,7 @@ public static class Prefabs
         if (n == "Hammer" || n == "MarketplaceHammer" || n == "Hoe" || n == "Cultivator" || n == "FishingRod" || n.StartsWith("Tankard"))
             return ItemDrop.ItemData.ItemType.OneHandedWeapon;
         if (n.StartsWith("Mead") || System.Array.IndexOf(Foods, n) >= 0) return ItemDrop.ItemData.ItemType.Consumable;
+        if (n == "Wishbone") return ItemDrop.ItemData.ItemType.Utility;
         return ItemDrop.ItemData.ItemType.Material;
     }
 
@@ -251,10 +305,10 @@ public static class Prefabs
     {
         { "Greydwarf_Elite", "TrophyGreydwarfBrute" }, { "Troll", "TrophyFrostTroll" }, { "StoneGolem", "TrophySGolem" },
         { "Dragon", "TrophyDragonQueen" }, { "Charred_Archer", "TrophyCharredArcher" }, { "Charred_Mage", "TrophyCharredMage" },
-        { "Charred_Melee", "TrophyCharredMelee" }, { "BlobElite", "TrophyBlob" }
+        { "Charred_Melee", "TrophyCharredMelee" }, { "BlobElite", "TrophyBlob" }, { "gd_king", "TrophyTheElder" }
     };
 
-    private static readonly string[] Bosses = { "Eikthyr", "TheElder", "Bonemass", "Dragon", "GoblinKing", "SeekerQueen", "Fader" };
+    private static readonly string[] Bosses = { "Eikthyr", "gd_king", "Bonemass", "Dragon", "GoblinKing", "SeekerQueen", "Fader" };
 
     private static GameObject MakePiece(string name)
     {

@@ -31,7 +31,10 @@ public class ZoneSystem : MonoBehaviour
     private void OnDestroy() { if (instance == this) instance = null; }
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-    private void SetupLocations() { }
+    private void SetupLocations()
+    {
+        foreach (string name in Prefabs.LocationNames()) m_locations.Add(new ZoneLocation { m_prefabName = name, m_quantity = 1 });
+    }
 
     internal void StandInAddLocation(string prefabName, Vector3 position)
     {
@@ -39,6 +42,8 @@ public class ZoneSystem : MonoBehaviour
         if (location == null) m_locations.Add(location = new ZoneLocation { m_prefabName = prefabName, m_quantity = 1 });
         Vector2i zone = new Vector2i(Mathf.FloorToInt((position.x + 32f) / 64f), Mathf.FloorToInt((position.z + 32f) / 64f));
         m_locationInstances[zone] = new LocationInstance { m_location = location, m_position = position };
+        GameObject prefab = Prefabs.GetLocation(prefabName);
+        if (prefab != null) Instantiate(prefab, position, Quaternion.identity);
     }
 
     public bool GetGroundHeight(Vector3 p, out float height)
