@@ -13,6 +13,7 @@ public class Game : MonoBehaviour
     {
         instance = this;
         m_playerProfile = new PlayerProfile(s_profileFilename);
+        m_playerProfile.Load();
     }
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -41,13 +42,18 @@ public class Game : MonoBehaviour
         GameObject prefab = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab("Player") : null;
         GameObject go = Object.Instantiate(prefab, point, Quaternion.identity);
         go.SetActive(true);
-        return go.GetComponent<Player>();
+        Player player = go.GetComponent<Player>();
+        // The saved character is loaded; a new one is greeted with the intro, as the game does.
+        if (!m_playerProfile.LoadPlayerData(player) && TextViewer.instance != null)
+            TextViewer.instance.ShowText(TextViewer.Style.Intro, "$intro_topic", "$intro_text", true);
+        return player;
     }
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void SavePlayerProfile(bool setLogoutPoint)
     {
         if (setLogoutPoint && Player.m_localPlayer != null) m_playerProfile.SetLogoutPoint(Player.m_localPlayer.transform.position);
+        if (Player.m_localPlayer != null) { m_playerProfile.SavePlayerData(Player.m_localPlayer); m_playerProfile.Save(); }
         Debug.Log("Player profile saved: " + m_playerProfile.GetFilename());
     }
 

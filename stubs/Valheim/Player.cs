@@ -32,6 +32,7 @@ public class Player : Humanoid
     private float m_stamina = -1f;
     private float m_eitr;
     private string m_emote = "";
+    private readonly Dictionary<string, float> m_foods = new Dictionary<string, float>();   // eaten food -> time left
 
     public static List<Player> GetAllPlayers() => s_players;
 
@@ -47,6 +48,7 @@ public class Player : Humanoid
     {
         base.Update();
         if (m_teleporting && Time.time >= m_teleportEnd) m_teleporting = false;
+        foreach (string food in new List<string>(m_foods.Keys)) if ((m_foods[food] -= Time.deltaTime) <= 0f) m_foods.Remove(food);
         var table = m_rightItem != null ? m_rightItem.m_shared.m_buildPieces : null;
         if (table != m_buildPieces) SetPlaceMode(table);
         if (this == m_localPlayer) { TakeInput(); AutoPickup(Time.deltaTime); }
@@ -170,11 +172,19 @@ public class Player : Humanoid
         return base.Pickup(go, autoequip, autoPickupDelay);
     }
 
-    public bool CanEat(ItemDrop.ItemData item, bool showMessages) => item != null && item.m_shared.m_food > 0f;
+    // The game's rule: not the same food twice, three foods at most.
+    public bool CanEat(ItemDrop.ItemData item, bool showMessages)
+    {
+        if (item == null || item.m_shared.m_food <= 0f) return false;
+        string why = m_foods.ContainsKey(item.m_shared.m_name) ? "You can't eat that right now" : m_foods.Count >= 3 ? "You are full" : null;
+        if (why != null && showMessages) Message(MessageHud.MessageType.Center, why);
+        return why == null;
+    }
 
     public bool EatFood(ItemDrop.ItemData item)
     {
         if (!CanEat(item, false)) return false;
+        m_foods[item.m_shared.m_name] = item.m_shared.m_foodBurnTime;
         Heal(item.m_shared.m_food);
         AddStamina(item.m_shared.m_foodStamina);
         m_eitr += item.m_shared.m_foodEitr;
@@ -188,7 +198,7 @@ public class Player : Humanoid
         if (item == null || inventory == null || !inventory.ContainsItem(item)) return false;
         var se = item.m_shared.m_consumeStatusEffect;
         bool food = item.m_shared.m_food > 0f;
-        if (se == null && !food) return false;
+        if ((se == null && !food) || (food && !CanEat(item, true))) return false;
         if (se != null) GetSEMan().AddStatusEffect(se, true);
         if (food) EatFood(item);
         inventory.RemoveItem(item, 1);
@@ -206,6 +216,9 @@ public class Player : Humanoid
         pkg.Write(m_customData.Count);
         foreach (var kv in m_customData) { pkg.Write(kv.Key); pkg.Write(kv.Value); }
         m_inventory.Save(pkg);
+        pkg.Write(m_foods.Count);
+        foreach (var kv in m_foods) { pkg.Write(kv.Key); pkg.Write(kv.Value); }
+        m_skills.Save(pkg);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -219,6 +232,9 @@ public class Player : Humanoid
         m_customData.Clear();
         for (int n = pkg.ReadInt(); n > 0; n--) m_customData[pkg.ReadString()] = pkg.ReadString();
         m_inventory.Load(pkg);
+        m_foods.Clear();
+        for (int n = pkg.ReadInt(); n > 0; n--) m_foods[pkg.ReadString()] = pkg.ReadSingle();
+        m_skills.Load(pkg);
     }
 
     // ---- known recipes and pieces ----
