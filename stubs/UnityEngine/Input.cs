@@ -100,6 +100,7 @@ namespace UnityEngine
         DownArrow = 274,
         RightArrow = 275,
         LeftArrow = 276,
+        F2 = 283,
         F4 = 285,
         F7 = 288,
         RightShift = 303,

@@ -342,7 +342,8 @@ namespace UnityEngine
     {
         private readonly System.Collections.Generic.Dictionary<string, Object> m_assets = new System.Collections.Generic.Dictionary<string, Object>();
 
-        // A missing file gives null; the stand-in reads no bundle format, so any file gives an empty bundle.
+        // A missing file gives null; the stand-in reads no bundle format, so a file that exists gives a bundle
+        // that hands out a blank placeholder for each asset asked by name (kept out of the scene's finds).
         public static AssetBundle LoadFromFile(string path)
         {
             if (string.IsNullOrEmpty(path) || !System.IO.File.Exists(path))
@@ -353,7 +354,16 @@ namespace UnityEngine
             return new AssetBundle { name = System.IO.Path.GetFileName(path) };
         }
 
-        public T LoadAsset<T>(string name) where T : Object => m_assets.TryGetValue(name, out var o) ? o as T : null;
+        public T LoadAsset<T>(string name) where T : Object
+        {
+            if (!m_assets.TryGetValue(name, out var o))
+            {
+                m_assets[name] = o = typeof(T) == typeof(GameObject) ? new GameObject(name) : (Object)System.Activator.CreateInstance(typeof(T), true);
+                o.name = name;
+                o.hideFlags = HideFlags.HideAndDontSave;
+            }
+            return o as T;
+        }
         public string[] GetAllAssetNames() => new System.Collections.Generic.List<string>(m_assets.Keys).ToArray();
     }
 }

@@ -78,11 +78,13 @@ namespace UnityEngine
             for (int i = 0; i < frames; i++) Step(0.02f);
         }
 
+        // On exit: OnApplicationQuit of every live behaviour, then every object goes (OnDestroy), as Unity does.
         public static void Quit()
         {
             MonoBehaviour[] all;
             lock (s_behaviours) all = s_behaviours.ToArray();
-            foreach (var b in all) if (!b.m_destroyed) b.Call(b.m_life.OnApplicationQuit);
+            foreach (var b in all) if (!b.m_destroyed && b.m_awoken) b.Call(b.m_life.OnApplicationQuit);
+            foreach (var go in Object.LiveOf(typeof(GameObject), true).Cast<GameObject>().Where(g => g.transform.parent == null).ToArray()) Object.DestroyImmediate(go);
         }
     }
 
