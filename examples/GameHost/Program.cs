@@ -49,6 +49,7 @@ namespace GameHost
                         case "pickup": Report(StandInWorld.Pickup(parts[0], parts.Length > 1 ? int.Parse(parts[1]) : 1), line); break;
                         case "use": Report(StandInWorld.Use(rest), line); break;
                         case "build": Report(StandInWorld.Build(rest), line); break;
+                        case "relog": Report(StandInWorld.Relog(), line); break;
                         case "quit": StandInWorld.Quit(); return 0;
                         default: System.Console.WriteLine("unknown input: " + line); break;
                     }

@@ -62,6 +62,7 @@ public static class StandInWorld
             gui.AddComponent<TextViewer>();
             gui.AddComponent<TextInput>();
             gui.AddComponent<Menu>();
+            gui.AddComponent<ConnectPanel>();
             GameObject cam = new GameObject("GameCamera");
             cam.tag = "MainCamera";
             cam.transform.SetParent(GameMain.transform, false);
@@ -70,21 +71,37 @@ public static class StandInWorld
         }
         StandInLoop.Step();
 
-        if (!dedicated)
-        {
-            Player player = Game.instance.StandInSpawnPlayer();
-            player.SetPlayerID(PlayerName.GetStableHashCode() & 0x7fffffffL, PlayerName);
-            player.SetLocalPlayer();
-            player.OnSpawned();
-            ZNet.instance.StandInRefreshPlayerList();
-        }
+        if (!dedicated) SpawnLocalPlayer();
         StandInLoop.Step();
+    }
+
+    private static void SpawnLocalPlayer()
+    {
+        Player player = Game.instance.StandInSpawnPlayer();
+        player.SetPlayerID(PlayerName.GetStableHashCode() & 0x7fffffffL, PlayerName);
+        player.SetLocalPlayer();
+        player.OnSpawned();
+        ZNet.instance.StandInRefreshPlayerList();
+    }
+
+    // The character is saved, logs out (its player object goes) and spawns again from what was saved.
+    public static bool Relog()
+    {
+        Player player = Player.m_localPlayer;
+        if (player == null || Game.instance == null) return false;
+        Game.instance.SavePlayerProfile(true);
+        ZNetScene.instance.Destroy(player.gameObject);
+        StandInLoop.Step();
+        SpawnLocalPlayer();
+        StandInLoop.Step();
+        return true;
     }
 
     public static void Quit()
     {
         if (Game.instance != null) Game.instance.Logout();
         else if (ZNet.instance != null) ZNet.instance.Shutdown();
+        StandInLoop.Quit();
     }
 
     public static ZNetPeer AddPeer(string name)
