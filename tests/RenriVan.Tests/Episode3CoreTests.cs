@@ -471,22 +471,16 @@ namespace RenriVan.Tests
         {
             World.Boot();
             Inventory row = AuroraEquipmentManager.Instance.Inv;
-            ItemDrop.ItemData.SharedData meat = null;
-            float food = 0f;
             try
             {
                 Assert.True(row.AddItem(ObjectDB.instance.GetItemPrefab("CookedMeat"), 3));
-                // The stand-in's foods are blank; this one is worth eating.
-                meat = row.GetAllItems().Single().m_shared;
-                food = meat.m_food;
-                meat.m_food = 30f;
                 Me.transform.position += new Vector3(1f, 0f, 0f);   // the player is active
-                StandInLoop.Run(1.05f);
-                Assert.InRange(row.CountItems("$item_cookedmeat"), 1, 2);
+                StandInLoop.Run(2.05f);
+                // One is eaten; the same food is not eaten again while it lasts.
+                Assert.Equal(2, row.CountItems("$item_cookedmeat"));
             }
             finally
             {
-                if (meat != null) meat.m_food = food;
                 foreach (var it in row.GetAllItems().ToList()) row.RemoveItem(it);
                 Me.transform.position -= new Vector3(1f, 0f, 0f);
             }

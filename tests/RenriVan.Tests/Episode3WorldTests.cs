@@ -216,6 +216,35 @@ namespace RenriVan.Tests
             }
         }
 
+        [Fact]
+        public void GoingDownIntoACryptReportsItAsADelveDungeon()
+        {
+            World.Boot();
+            Vector3 home = Me.transform.position;
+            Vector3 at = home + new Vector3(-300f, 0f, 300f);
+            StandInWorld.AddLocation("Crypt2", at);
+            Teleport door = UnityEngine.Object.FindObjectsOfType<Teleport>().Single(t => t.transform.position == at);
+            try
+            {
+                Me.transform.position = at + new Vector3(0f, 0f, -2f);
+                StandInLoop.Run(6f);   // past the spawn and teleport grace periods
+                door.Interact(Me, false, false);
+                StandInLoop.Run(3f);
+                Assert.True(Me.InInterior());
+                Assert.Contains("\"Name\": \"Crypt 2\"", File.ReadAllText(Path.Combine(BepInEx.Paths.ConfigPath, "Aurora", "Episode3", "dungeons.json")));
+            }
+            finally
+            {
+                Me.transform.position = home;
+                UnityEngine.Object.Destroy(door.transform.parent.gameObject);
+                var zone = ZoneSystem.instance.m_locationInstances.First(kv => kv.Value.m_position == at).Key;
+                ZoneSystem.instance.m_locationInstances.Remove(zone);
+                var found = (System.Collections.Generic.List<DiscoveredDungeon>)typeof(DungeonRegistry).GetField("_list", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+                found.RemoveAll(d => d.Name == "Crypt 2");
+                StandInLoop.Run(2.1f);
+            }
+        }
+
         private static int Coins() => Inv.CountItems("$item_coins");
 
         private static void ClearItems(string prefab)

@@ -648,6 +648,30 @@ namespace RenriVan.Tests
             }
         }
 
+        // ===== Boss drops =====
+
+        [Fact]
+        public void BossKillsDropTheirGuaranteedBundle()
+        {
+            World.Boot();
+            var before = new HashSet<ItemDrop>(UnityEngine.Object.FindObjectsOfType<ItemDrop>());
+            var dropped = new List<ItemDrop>();
+            try
+            {
+                Assert.True(StandInWorld.Kill("gd_king"));
+                Assert.True(StandInWorld.Kill("Bonemass"));
+                dropped.AddRange(UnityEngine.Object.FindObjectsOfType<ItemDrop>().Where(d => !before.Contains(d)));
+                var names = dropped.Select(d => Utils.GetPrefabName(d.gameObject)).ToList();
+                Assert.Contains("CryptKey", names);
+                Assert.Contains("Wishbone", names);
+            }
+            finally
+            {
+                foreach (var d in dropped) ZNetScene.instance.Destroy(d.gameObject);
+                StandInLoop.Step();
+            }
+        }
+
         // ===== Helpers =====
 
         /// <summary>What the player reads while an action runs.</summary>
