@@ -71,28 +71,32 @@ public static class StandInWorld
         }
         StandInLoop.Step();
 
-        if (!dedicated) SpawnLocalPlayer();
+        if (!dedicated)
+        {
+            Player player = Game.instance.StandInSpawnPlayer();
+            player.SetPlayerID(PlayerName.GetStableHashCode() & 0x7fffffffL, PlayerName);
+            player.SetLocalPlayer();
+            player.OnSpawned();
+            ZNet.instance.StandInRefreshPlayerList();
+        }
         StandInLoop.Step();
-    }
-
-    private static void SpawnLocalPlayer()
-    {
-        Player player = Game.instance.StandInSpawnPlayer();
-        player.SetPlayerID(PlayerName.GetStableHashCode() & 0x7fffffffL, PlayerName);
-        player.SetLocalPlayer();
-        player.OnSpawned();
-        ZNet.instance.StandInRefreshPlayerList();
     }
 
     // The character is saved, logs out (its player object goes) and spawns again from what was saved.
     public static bool Relog()
     {
-        Player player = Player.m_localPlayer;
-        if (player == null || Game.instance == null) return false;
+        Player old = Player.m_localPlayer;
+        if (old == null || Game.instance == null) return false;
+        long id = old.GetPlayerID();
+        string name = old.GetPlayerName();
         Game.instance.SavePlayerProfile(true);
-        ZNetScene.instance.Destroy(player.gameObject);
+        ZNetScene.instance.Destroy(old.gameObject);
         StandInLoop.Step();
-        SpawnLocalPlayer();
+        Player player = Game.instance.StandInSpawnPlayer();
+        player.SetPlayerID(id, name);
+        player.SetLocalPlayer();
+        player.OnSpawned();
+        ZNet.instance.StandInRefreshPlayerList();
         StandInLoop.Step();
         return true;
     }
