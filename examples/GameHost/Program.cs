@@ -90,6 +90,7 @@ namespace GameHost
                         case "skip": StandInWorld.Skip(Seconds(rest)); break;
                         case "slay": Report(StandInWorld.Slay(rest), line); break;
                         case "set": Report(parts.Length == 2 && StandInWorld.Set(parts[0], parts[1]), line); break;
+                        case "relog": Report(StandInWorld.Relog(), line); break;
                         case "quit": StandInWorld.Quit(); return 0;
                         default: System.Console.WriteLine("unknown input: " + line); break;
                     }

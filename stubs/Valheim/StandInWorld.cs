@@ -73,6 +73,7 @@ public static class StandInWorld
             gui.AddComponent<TextViewer>();
             gui.AddComponent<TextInput>();
             gui.AddComponent<Menu>();
+            gui.AddComponent<ConnectPanel>();
             GameObject cam = new GameObject("GameCamera");
             cam.tag = "MainCamera";
             cam.transform.SetParent(GameMain.transform, false);
@@ -93,10 +94,30 @@ public static class StandInWorld
         StandInLoop.Step();
     }
 
+    // The character is saved, logs out (its player object goes) and spawns again from what was saved.
+    public static bool Relog()
+    {
+        Player old = Player.m_localPlayer;
+        if (old == null || Game.instance == null) return false;
+        long id = old.GetPlayerID();
+        string name = old.GetPlayerName();
+        Game.instance.SavePlayerProfile(true);
+        ZNetScene.instance.Destroy(old.gameObject);
+        StandInLoop.Step();
+        Player player = Game.instance.StandInSpawnPlayer();
+        player.SetPlayerID(id, name);
+        player.SetLocalPlayer();
+        player.OnSpawned();
+        ZNet.instance.StandInRefreshPlayerList();
+        StandInLoop.Step();
+        return true;
+    }
+
     public static void Quit()
     {
         if (Game.instance != null) Game.instance.Logout();
         else if (ZNet.instance != null) ZNet.instance.Shutdown();
+        StandInLoop.Quit();
     }
 
     public static ZNetPeer AddPeer(string name)
