@@ -326,6 +326,7 @@ namespace RenriVan.Tests
                 {
                     new TerritoryObjective(ObjectiveType.KillMonsters, "Neck", "Necks", 2, false, Heightmap.Biome.Meadows)
                 };
+                t.CurrentObjective = null;
 
                 Assert.Contains("Kill progress: 1/2 Necks", Said(() => StandInWorld.Kill("Neck")));
                 Assert.Equal(1, t.Objectives[0].CurrentAmount);
