@@ -66,6 +66,7 @@ public static class Prefabs
     };
 
     public static readonly string[] Traders = { "Haldor" };
+    public static readonly Dictionary<string, int> Valuables = new Dictionary<string, int> { { "Amber", 10 }, { "AmberPearl", 20 }, { "Ruby", 30 }, { "SilverNecklace", 50 } };
 
     public static readonly string[] Pieces =
     {
@@ -261,6 +262,8 @@ public static class Prefabs
         // Foods: cooked dishes fill more and burn longer than what is picked raw (the list's last seven).
         int food = System.Array.IndexOf(Foods, name);
         if (food >= 0) { bool raw = food >= Foods.Length - 7; shared.m_food = raw ? 10f : 40f; shared.m_foodStamina = raw ? 15f : 30f; shared.m_foodBurnTime = raw ? 900f : 1800f; }
+        // Valuables: what a trader pays for one.
+        if (Valuables.TryGetValue(name, out int value)) shared.m_value = value;
         drop.m_itemData.m_dropPrefab = go;
         return go;
     }

@@ -6,8 +6,21 @@ public class StoreGui : MonoBehaviour
 {
     public static StoreGui instance;
     public Trader m_trader;
+    private GameObject m_sellButton;
 
-    private void Awake() { instance = this; }
+    // The window's Sell button sells the first item in the player's inventory that the trader pays for.
+    private void Awake()
+    {
+        instance = this;
+        m_sellButton = new GameObject("SellButton", typeof(RectTransform));
+        m_sellButton.transform.SetParent(transform, false);
+        m_sellButton.AddComponent<UnityEngine.UI.Button>().onClick.AddListener(() =>
+            SellItem(Player.m_localPlayer?.GetInventory().GetAllItems().Find(i => i.m_shared.m_value > 0)));
+        GameObject text = new GameObject("Text", typeof(RectTransform));
+        text.transform.SetParent(m_sellButton.transform, false);
+        text.AddComponent<UnityEngine.UI.Text>().text = "Sell";
+        m_sellButton.SetActive(false);
+    }
 
     private void OnDestroy() { if (instance == this) instance = null; }
 
@@ -17,6 +30,7 @@ public class StoreGui : MonoBehaviour
     public void Show(Trader trader)
     {
         m_trader = trader;
+        m_sellButton.SetActive(true);
         System.Console.WriteLine("[Store] " + trader.m_name);
         foreach (Trader.TradeItem item in trader.GetAvailableItems())
         {
@@ -27,7 +41,7 @@ public class StoreGui : MonoBehaviour
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Hide() { m_trader = null; }
+    public void Hide() { m_trader = null; m_sellButton.SetActive(false); }
 
     // What the trader pays for an item: its value times its stack.
     [MethodImpl(MethodImplOptions.NoInlining)]
