@@ -45,10 +45,10 @@ namespace UnityEngine
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask) => OverlapSphere(position, radius, layerMask, QueryTriggerInteraction.UseGlobal);
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask, QueryTriggerInteraction queryTriggerInteraction) => Within(position, radius, layerMask, queryTriggerInteraction).ToArray();
 
-        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results)
+        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask)
         {
             int n = 0;
-            foreach (var c in Within(position, radius, -1, QueryTriggerInteraction.UseGlobal))
+            foreach (var c in Within(position, radius, layerMask, QueryTriggerInteraction.UseGlobal))
             {
                 if (n >= results.Length) break;
                 results[n++] = c;

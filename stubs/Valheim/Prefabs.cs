@@ -63,6 +63,7 @@ public static class Prefabs
     };
 
     public static readonly string[] Traders = { "Haldor" };
+    public static readonly string[] Rocks = { "MineRock_Obsidian" };
 
     public static readonly string[] Pieces =
     {
@@ -138,6 +139,7 @@ public static class Prefabs
         foreach (string n in Humanoids) MakeCreature(n, true);
         foreach (string n in Creatures) MakeCreature(n, false);
         foreach (string n in Traders) { GameObject go = Make(n); go.AddComponent<Trader>(); }
+        foreach (string n in Rocks) Make(n).AddComponent<MeshRenderer>();
         foreach (string n in Pieces) MakePiece(n);
         foreach (string n in Stations)
         {
@@ -186,6 +188,8 @@ public static class Prefabs
     private static GameObject MakeItem(string name)
     {
         GameObject go = Make(name);
+        go.layer = LayerMask.NameToLayer("item");
+        go.AddComponent<Collider>();
         ItemDrop drop = go.AddComponent<ItemDrop>();
         ItemDrop.ItemData.SharedData shared = drop.m_itemData.m_shared;
         shared.m_name = "$item_" + name.ToLowerInvariant();
