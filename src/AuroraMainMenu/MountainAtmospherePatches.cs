@@ -161,7 +161,9 @@ namespace AuroraMainMenu
                 "stone_pile", "stonechest",
                 "RockFinger", "RockFingerBroken",
                 "Rock_3", "Rock_4", "rock_4", "rock4_forest",
-                "StoneTowerRuins03", "StoneTowerRuins07"
+                "StoneTowerRuins03", "StoneTowerRuins07",
+                // Stone Golem by the fire, or its obsidian rock fallback
+                "StoneGolem", "MineRock_Obsidian"
             };
             // A set gives constant-time name checks against every loaded object, which can number
             // in the thousands.
@@ -747,8 +749,7 @@ namespace AuroraMainMenu
             // Stone Golem (or an obsidian rock as fallback)
             GameObject golemPrefab = _prefabs.ContainsKey("StoneGolem") ? _prefabs["StoneGolem"] : null;
             GameObject mineRockFallback = _prefabs.ContainsKey("MineRock_Obsidian") ? _prefabs["MineRock_Obsidian"] : null;
-            // Falls back to the obsidian rock when no golem prefab exists; neither name is in the
-            // search list, so this spawns nothing unless another step adds them.
+            // Falls back to the obsidian rock when no golem prefab exists.
             GameObject golemToUse = golemPrefab ?? mineRockFallback;
             if (golemToUse != null)
             {

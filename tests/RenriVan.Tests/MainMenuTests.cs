@@ -50,6 +50,20 @@ namespace RenriVan.Tests
         }
 
         [Fact]
+        public void MenuSceneStandsTheStoneGolemOrItsObsidianRockByTheFire()
+        {
+            World.Boot();
+            int mark = World.Mark();
+            FejdStartup menu = OpenMenu();
+            try
+            {
+                StandInLoop.Run(0.5f);
+                Assert.Matches(@"\[AuroraMenu\] Placed (StoneGolem|MineRock_Obsidian) at", World.Output(mark));
+            }
+            finally { CloseMenu(menu); }
+        }
+
+        [Fact]
         public void PlayAuroraJoinsTheConfiguredServerWithTheChosenCharacter()
         {
             World.Boot();
