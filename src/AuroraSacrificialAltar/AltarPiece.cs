@@ -37,13 +37,13 @@ namespace AuroraSacrificialAltar
             {
                 GameObject template = zns.GetPrefab("piece_blackmarble_table") ?? zns.GetPrefab("piece_table");
                 if (template == null) { Plugin.Log.LogWarning("No base prefab for the altar piece."); return; }
-                bool wasActive = template.activeSelf;
-                // The clone starts inactive so none of its Awake methods run before it is an altar.
-                template.SetActive(false);
-                _prefab = Object.Instantiate(template);
-                template.SetActive(wasActive);
+                // The clone stays active under an inactive holder, so none of its Awake methods run
+                // before it is an altar, while the pieces placed from it start active.
+                var holder = new GameObject("AltarPrefabs");
+                holder.SetActive(false);
+                Object.DontDestroyOnLoad(holder);
+                _prefab = Object.Instantiate(template, holder.transform);
                 _prefab.name = PrefabName;
-                Object.DontDestroyOnLoad(_prefab);
                 var piece = _prefab.GetComponent<Piece>();
                 piece.m_name = "$" + PrefabName;
                 piece.m_description = "$" + PrefabName + "_desc";

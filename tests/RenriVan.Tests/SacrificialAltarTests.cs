@@ -93,6 +93,19 @@ namespace RenriVan.Tests
             finally { Cleanup(); }
         }
 
+        [Fact]
+        public void ABuiltAltarIsActiveWithItsNetworkObject()
+        {
+            World.Boot();
+            try
+            {
+                Assert.True(StandInWorld.Build(AltarPiece.PrefabName));
+                AltarPiece altar = Object.FindObjectsOfType<AltarPiece>().Single(a => a.gameObject.activeInHierarchy);
+                Assert.NotNull(altar.GetComponent<ZNetView>().GetZDO());
+            }
+            finally { Cleanup(); }
+        }
+
         [Theory]
         [InlineData("TrophyBoar", 4, "MediumLines")]
         [InlineData("TrophyBoar", 11, "LargeLines")]
