@@ -43,6 +43,30 @@ namespace RenriVan.Tests
         }
 
         [Fact]
+        public void BareLandlordCommandPrintsTheHelp()
+        {
+            World.Boot();
+            Assert.Contains("Landlord Commands:", Cmd("landlord"));
+        }
+
+        [Fact]
+        public void PayglobaldebtReducesTheGlobalDebt()
+        {
+            World.Boot();
+            int before = Data.GlobalDebt;
+            try
+            {
+                StandInWorld.Command("setdebt 1000");
+                Assert.Contains("Global debt reduced by 400: 1000 -> 600", Cmd("payglobaldebt 400"));
+                Assert.Equal(600, Data.GlobalDebt);
+            }
+            finally
+            {
+                StandInWorld.Command("setdebt " + before);
+            }
+        }
+
+        [Fact]
         public void SetdebtSavesTheGlobalDebtWhichRaisesNewCreaturesStarsUpToTheCap()
         {
             World.Boot();
@@ -86,6 +110,24 @@ namespace RenriVan.Tests
             {
                 SetCoins(coins);
                 while (VaultKeySetup.CountKeysInInventory(inv)[1] > keys[1] && VaultKeySetup.RemoveKeyFromInventory(inv, 1)) { }
+            }
+        }
+
+        [Fact]
+        public void ABossKillRaisesTheTerritoryLimitAndTellsThePlayer()
+        {
+            World.Boot();
+            long me = Me.GetPlayerID();
+            var kills = Data.PlayerBossKills.TryGetValue(me, out var k) ? new List<string>(k) : null;
+            try
+            {
+                Data.PlayerBossKills.Remove(me);
+                string said = Said(() => StandInWorld.Kill("Eikthyr"));
+                Assert.Contains($"You can now claim up to {LandlordConfig.MaxTerritoriesPerPlayer.Value + 1} territories!", said);
+            }
+            finally
+            {
+                if (kills != null) Data.PlayerBossKills[me] = kills; else Data.PlayerBossKills.Remove(me);
             }
         }
 

@@ -1708,8 +1708,7 @@ namespace BriraVio.Network
             if (data == null)
                 return;
 
-            data.RecordBossKill(killerId, bossPrefab);
-            TerritoryManager.Instance?.MarkDirty();
+            TerritoryManager.Instance.RecordBossKill(killerId, bossPrefab);
             SyncAllDataToClients();
 
             string msg = $"<color=#ffd700>{killerName} has defeated {bossPrefab}!</color>";

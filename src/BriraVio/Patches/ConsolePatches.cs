@@ -73,8 +73,8 @@ namespace BriraVio.Patches
 
             // Reduce global debt by an amount (simulates shrine offerings)
             new Terminal.ConsoleCommand(
-                "paydebt",
-                "Reduce global debt: paydebt <amount> or paydebt all (admin only)",
+                "payglobaldebt",
+                "Reduce global debt: payglobaldebt <amount> or payglobaldebt all (admin only)",
                 delegate (Terminal.ConsoleEventArgs args)
                 {
                     var data = Core.TerritoryManager.Instance?.Data;
@@ -85,7 +85,7 @@ namespace BriraVio.Patches
                     if (arg == "all") amount = data.GlobalDebt;
                     else if (!int.TryParse(arg, out amount) || amount <= 0)
                     {
-                        args.Context.AddString($"Usage: paydebt <amount> or paydebt all  (current global debt: {data.GlobalDebt})");
+                        args.Context.AddString($"Usage: payglobaldebt <amount> or payglobaldebt all  (current global debt: {data.GlobalDebt})");
                         return;
                     }
 

@@ -677,9 +677,9 @@ namespace BriraVio.Patches
         {
             new Terminal.ConsoleCommand("landlord", "Landlord system commands", delegate(Terminal.ConsoleEventArgs args)
             {
-                // The "/landlord" prefix rebuilds the chat form, so parts[1] is the subcommand.
-                // Args[0] is the command word itself, so only the words after it are appended.
-                ProcessLandlordCommand("/landlord " + string.Join(" ", args.Args, 1, args.Args.Length - 1));
+                // The "/" prefix rebuilds the chat form, so parts[1] is the subcommand.
+                // Args[0] is the command word itself, so a bare "landlord" gives one part and the help.
+                ProcessLandlordCommand("/" + string.Join(" ", args.Args));
             });
 
             new Terminal.ConsoleCommand("paydebt", "Pay off your debt", delegate(Terminal.ConsoleEventArgs args)
