@@ -184,8 +184,7 @@ public class GhostController : MonoBehaviour
         // Fires once, on the tick the server goes from occupied to empty.
         if (cur == 0 && _realPlayerCount > 0)
         {
-            // Changes only _currentName. The rotating presence is renamed with GetCurrentName on
-            // the next line.
+            // Changes only _currentName, which GetCurrentName then returns until the next slot.
             GhostNames.PickNewName();
             // Re-apply the rotating presence with its new name.
             if (RotatingPresence != null) RotatingPresence.Rename(GhostNames.GetCurrentName());

@@ -48,9 +48,11 @@ public static class GhostNames
     /// </summary>
     private static readonly System.Random _rng = new System.Random();
     /// <summary>
-    /// Holds the last name returned or picked. Both methods overwrite it.
+    /// Holds the last name returned or picked. PickNewName overwrites it; GetCurrentName only when
+    /// the slot changes.
     /// </summary>
     private static string _currentName = null;
+    private static long _slot = long.MinValue;
     /// <summary>
     /// Length of one rotation slot. The name changes at each 30-minute UTC boundary.
     /// </summary>
@@ -67,6 +69,9 @@ public static class GhostNames
         // Example: 90 minutes after the epoch gives slot 3, and index 3 % 48 = 3, which is
         // "Freya".
         long slot = (long)((DateTime.UtcNow - epoch).TotalMinutes / RotationMinutes);
+        // A picked name stays until the next slot.
+        if (slot == _slot) return _currentName;
+        _slot = slot;
         // Math.Abs keeps the index non-negative when the clock reads before the epoch.
         int index = (int)(Math.Abs(slot) % RotatingPool.Length);
         string name = RotatingPool[index];

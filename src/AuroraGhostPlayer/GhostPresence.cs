@@ -99,7 +99,7 @@ public class GhostPresence
         Position = real[index].m_position + _offset;
     }
 
-    private static bool IsGhostEntry(ZNet.PlayerInfo info)
+    public static bool IsGhostEntry(ZNet.PlayerInfo info)
     {
         string id = info.m_userInfo.m_id.m_userID;
         return id != null && id.StartsWith(UserIdPrefix, StringComparison.Ordinal);

@@ -44,6 +44,20 @@ namespace RenriVan.Tests
         }
 
         [Fact]
+        public void WhenTheServerEmptiesTheRotatingGhostTakesANewName()
+        {
+            World.Boot();
+            NoRemotePlayers();
+            StandInWorld.AddPeer("Hallbera");
+            StandInLoop.Step();
+            string before = GhostController.RotatingPresence.Name;
+            NoRemotePlayers();
+            StandInLoop.Step();
+            Assert.NotEqual(before, GhostController.RotatingPresence.Name);
+            Assert.Equal(GhostNames.GetCurrentName(), GhostController.RotatingPresence.Name);
+        }
+
+        [Fact]
         public void AGhostAnswersAPlayerWhoNamesIt()
         {
             World.Boot();
