@@ -498,6 +498,38 @@ namespace RenriVan.Tests
         }
 
         [Fact]
+        public void FishingTournamentSendsItsRegistrationCountdownOnce()
+        {
+            World.Boot();
+            StopActiveEvents();
+            var fishing = Event<FishingTournamentEvent>();
+            int mark = World.Mark();
+            try
+            {
+                fishing.Start();
+                StandInLoop.Run(61f);
+                string read = World.Output(mark);
+                Assert.Equal(Regex.Matches(read, "registration is now OPEN!").Count, Regex.Matches(read, "1 minute left to register!").Count);
+            }
+            finally { fishing.Stop(); }
+        }
+
+        [Fact]
+        public void SwiftHuntGivesEveryVikingTheSprintEffect()
+        {
+            World.Boot();
+            StopActiveEvents();
+            SEMan se = Player.m_localPlayer.GetSEMan();
+            int sprint = "AuroraSprint".GetStableHashCode();
+            try
+            {
+                Event<SwiftHuntEvent>().Start();
+                Assert.Equal(60f, se.GetStatusEffect(sprint)?.m_ttl);
+            }
+            finally { se.RemoveStatusEffect(sprint, true); }
+        }
+
+        [Fact]
         public void RewardToAFullInventoryIsDroppedAtThePlayersFeet()
         {
             World.Boot();

@@ -19,6 +19,7 @@ namespace AuroraEventManager.Events
         /// </summary>
         private TournamentPhase _phase = TournamentPhase.Ended;
         private float _phaseEndTime;
+        private float _lastTimeLeft;
         
         private Dictionary<string, int> _fishCaught = new Dictionary<string, int>();
         private Dictionary<string, Vector3> _originalPositions = new Dictionary<string, Vector3>();
@@ -54,13 +55,13 @@ namespace AuroraEventManager.Events
         {
             // Negative once the deadline has passed; the phase switch acts on timeLeft <= 0.
             float timeLeft = _phaseEndTime - Time.time;
+            // The last update's timeLeft: each mark fires on the one update that crosses it.
+            float before = _lastTimeLeft; _lastTimeLeft = timeLeft;
 
             switch (_phase)
             {
                 case TournamentPhase.Registration:
-                    // One-second windows like this fire on every update inside them, so the shout
-                    // may repeat many times per second.
-                    if (timeLeft <= 60f && timeLeft > 59f)
+                    if (timeLeft <= 60f && before > 60f)
                     {
                         SendEventShout("<color=#00BFFF>[FISHING]</color> 1 minute left to register! SHOUT 'GO' to join!");
                     }
@@ -79,13 +80,13 @@ namespace AuroraEventManager.Events
                     break;
 
                 case TournamentPhase.Preparation:
-                    if (timeLeft <= 10f && timeLeft > 9f)
+                    if (timeLeft <= 10f && before > 10f)
                     {
                         SendEventShout("<color=#00BFFF>[FISHING]</color> 10 seconds until tournament begins!");
                     }
-                    if (timeLeft <= 3f && timeLeft > 2f) SendEventShout("<color=#FFFF00>[FISHING]</color> 3...");
-                    if (timeLeft <= 2f && timeLeft > 1f) SendEventShout("<color=#FFFF00>[FISHING]</color> 2...");
-                    if (timeLeft <= 1f && timeLeft > 0f) SendEventShout("<color=#FFFF00>[FISHING]</color> 1...");
+                    if (timeLeft <= 3f && before > 3f) SendEventShout("<color=#FFFF00>[FISHING]</color> 3...");
+                    if (timeLeft <= 2f && before > 2f) SendEventShout("<color=#FFFF00>[FISHING]</color> 2...");
+                    if (timeLeft <= 1f && before > 1f) SendEventShout("<color=#FFFF00>[FISHING]</color> 1...");
                     if (timeLeft <= 0f)
                     {
                         StartFishing();
@@ -93,11 +94,11 @@ namespace AuroraEventManager.Events
                     break;
 
                 case TournamentPhase.Fishing:
-                    if (timeLeft <= 60f && timeLeft > 59f)
+                    if (timeLeft <= 60f && before > 60f)
                     {
                         SendEventShout("<color=#00BFFF>[FISHING]</color> 1 minute remaining!");
                     }
-                    if (timeLeft <= 30f && timeLeft > 29f)
+                    if (timeLeft <= 30f && before > 30f)
                     {
                         SendEventShout("<color=#00BFFF>[FISHING]</color> 30 seconds remaining!");
                     }

@@ -26,7 +26,7 @@ namespace AuroraEventManager.Events
         }
         
         /// <summary>
-        /// The speed comes from the "Sprint" effect for 60 s; the announced "+100%" depends on that
+        /// The speed comes from the "AuroraSprint" effect for 60 s; the announced "+100%" depends on that
         /// effect's own values.
         /// </summary>
         protected override void OnEventStart()
@@ -35,7 +35,7 @@ namespace AuroraEventManager.Events
             SendEventShout("[EVENT] Ullr blesses every viking with the swiftness of the hunt — +100% speed for 60 seconds!", "#7FE3FF");
             
             // Apply Sprint status effect to all players
-            RewardHandler.ApplyStatusEffectToAll("Sprint", 60f);
+            RewardHandler.ApplyStatusEffectToAll("AuroraSprint", 60f);
             
             // Event is instant - end immediately
             Stop();
