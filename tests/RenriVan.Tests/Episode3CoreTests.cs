@@ -266,6 +266,54 @@ namespace RenriVan.Tests
             }
         }
 
+        [Fact]
+        public void SleepingAloneBesideTheGhostsGivesNoBonus()
+        {
+            World.Boot();
+            int rested = "Rested".GetStableHashCode();
+            try
+            {
+                foreach (string name in ZNet.instance.GetPeers().Select(p => p.m_playerName).ToList()) StandInWorld.RemovePeer(name);
+                Me.GetSEMan().RemoveStatusEffect(rested, true);
+                StandInLoop.Run(6f);
+                Assert.Contains(ZNet.instance.GetPlayerList(), p => p.m_userInfo.m_id.m_userID.StartsWith(AuroraGhostPlayer.GhostPresence.UserIdPrefix));
+                int mark = World.Mark();
+                StandInWorld.Sleep();
+                Assert.DoesNotContain("Co-Op Sleep bonus", World.Output(mark));
+            }
+            finally
+            {
+                Me.GetSEMan().RemoveStatusEffect(rested, true);
+                StandInLoop.Step();
+            }
+        }
+
+        [Fact]
+        public void RunnersFortuneComesTwoMinutesAfterJoiningTheRunnerUnion()
+        {
+            World.Boot();
+            // A fresh power, as Episode3Core adds it at the start of a session.
+            var go = new GameObject("RunnerGuardianPower");
+            go.AddComponent<RunnerGuardianPower>();
+            try
+            {
+                SetUnion(UnionType.None);
+                StandInLoop.Step();
+                SetUnion(UnionType.Runner);
+                int mark = World.Mark();
+                StandInLoop.Run(121f);
+                Assert.Contains("Runner's Fortune", World.Output(mark));
+            }
+            finally
+            {
+                SetUnion(UnionType.None);
+                UnityEngine.Object.Destroy(go);
+                foreach (string gp in new[] { "GP_Eikthyr", "GP_TheElder", "GP_Bonemass", "GP_Moder", "GP_Yagluth", "GP_Queen", "GP_Ashlands", "GP_DeepNorth" })
+                    Me.GetSEMan().RemoveStatusEffect(gp.GetStableHashCode(), true);
+                StandInLoop.Step();
+            }
+        }
+
         private static void Unlock(UnionType union, bool on)
         {
             string id = RenriVan.Episode3.SkillTree.SkillTreeRegistry.Companion(union).Id;

@@ -119,6 +119,30 @@ namespace RenriVan.Tests
         }
 
         [Fact]
+        public void HoveringAUnionCardShowsItsTooltip()
+        {
+            World.Boot();
+            UnionType was = UnionMembership.LocalUnion;
+            try
+            {
+                Join(UnionType.Metal);
+                if (Episode3HUD.Instance?.IsOpen != true) { Input.StandInPress(Episode3Config.HudToggleKey.Value); StandInLoop.Step(); }
+                ButtonLabelled("Unions").onClick.Invoke();
+                // The EventSystem's pointer-enter on the first card.
+                UnityEngine.Object.FindObjectsOfType<UnionHoverDescription>().First().OnPointerEnter(null);
+                StandInLoop.Step();
+                SkillTooltip tip = UnityEngine.Object.FindObjectsOfType<SkillTooltip>().Single();
+                Assert.Contains(UnionRegistry.All.Select(d => d.Name), name => tip.NameText.text.Contains(name));
+            }
+            finally
+            {
+                Input.StandInPress(KeyCode.Escape);
+                StandInLoop.Step();
+                Join(was);
+            }
+        }
+
+        [Fact]
         public void UnionSwitchCostsCoinsResetsTheSkillTreeAndThenCoolsDown()
         {
             World.Boot();

@@ -333,6 +333,23 @@ namespace RenriVan.Tests
         }
 
         [Fact]
+        public void ABiomeLootDropBesideABaseGetsItsBeam()
+        {
+            World.Boot();
+            Vector3 at = Me.transform.position + new Vector3(3f, 0f, 0f);
+            var objects = Enumerable.Range(0, 130).Select(i => SpawnAt("piece_chest_wood", at)).ToList();
+            GameObject drop = SpawnAt("SwordIron", at);
+            objects.Add(drop);
+            try
+            {
+                drop.GetComponent<ZNetView>().GetZDO().Set("aurora_biomeloot", 1);
+                StandInLoop.Run(0.6f);
+                Assert.NotNull(drop.transform.Find("BiomeLootBeacon"));
+            }
+            finally { Gone(objects.ToArray()); }
+        }
+
+        [Fact]
         public void TheServerExportsTheRealmLeaderboardWithoutHiddenNames()
         {
             World.Boot();

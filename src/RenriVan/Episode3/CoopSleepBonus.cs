@@ -36,7 +36,8 @@ namespace RenriVan.Episode3
                 Player p = Player.m_localPlayer;
                 if (p == null) return;
 
-                int players = ZNet.instance?.GetPlayerList()?.Count ?? 0;
+                // The ghost players' entries in the list are not counted.
+                int players = ZNet.instance?.GetPlayerList()?.FindAll(i => !AuroraGhostPlayer.GhostPresence.IsGhostEntry(i)).Count ?? 0;
                 // The count includes the local player, so at least one other player must be
                 // online.
                 if (players < 2) return;

@@ -12,8 +12,8 @@ namespace RenriVan.Episode3.Loot
     public class BiomeLootBeacons : MonoBehaviour
     {
         /// <summary>
-        /// The shared buffer caps each scan at 128 colliders. Beyond that, OverlapSphereNonAlloc
-        /// drops extras silently and they are retried on a later scan.
+        /// The shared buffer caps each scan at 128 item-layer colliders. Beyond that,
+        /// OverlapSphereNonAlloc drops extras silently and they are retried on a later scan.
         /// </summary>
         private static readonly Collider[] _hits = new Collider[128];
         private readonly Dictionary<ItemDrop, GameObject> _beacons = new Dictionary<ItemDrop, GameObject>();
@@ -52,7 +52,8 @@ namespace RenriVan.Episode3.Loot
             int n = Physics.OverlapSphereNonAlloc(
                 localPlayer.transform.position,
                 60f,
-                _hits
+                _hits,
+                LayerMask.GetMask("item")
             );
             for (int i = 0; i < n; i++)
             {

@@ -955,6 +955,9 @@ public class Episode3HUD : MonoBehaviour
                 y -= 6; // extra gap below expanded member list before next union card
             }
         }
+
+        // union-card hover tooltip (the same shared popup as the skill nodes')
+        BuildTooltipPopup(bold, serif);
     }
 
     // Plain clickable hover area (no visual element) for rows.

@@ -11,6 +11,7 @@ namespace RenriVan.Episode3.Unions
     {
         private const float Interval = 15f * 60f;
         private float _timer = 2f * 60f;
+        private bool _wasRunner;
 
         private static readonly string[] Powers = new[]
         {
@@ -24,7 +25,8 @@ namespace RenriVan.Episode3.Unions
             if (lp == null) return;
             // Leaving the Runner union resets to the full interval, so rejoining waits fifteen
             // minutes rather than the opening two.
-            if (UnionMembership.GetUnion(lp) != UnionType.Runner) { _timer = Interval; return; }
+            if (UnionMembership.GetUnion(lp) != UnionType.Runner) { if (_wasRunner) _timer = Interval; _wasRunner = false; return; }
+            _wasRunner = true;
 
             _timer -= Time.deltaTime;
             if (_timer > 0f) return;
