@@ -107,8 +107,8 @@ public class GhostController : MonoBehaviour
             // The first idle chat comes QuietChatMinutes after startup, with no random part. The
             // default of 5 gives 300 seconds.
             _nextIdleChatTime = Time.realtimeSinceStartup + (Plugin.QuietChatMinutes?.Value ?? 5f) * 60f;
-            // Picks a random pool name. The presences below still take their names from
-            // GetCurrentName.
+            // Picks a random pool name. The presences below take their names from GetCurrentName,
+            // which keeps a picked name until the time slot changes.
             GhostNames.PickNewName();
             // The prompt is loaded before any chat can reach GeminiAPI.
             LoadSystemPrompt();

@@ -59,8 +59,8 @@ public static class GhostNames
     private const int RotationMinutes = 30;
 
     /// <summary>
-    /// Returns the current rotating ghost name based on UTC time.
-    /// Same for every player who comes online simultaneously — no network sync needed.
+    /// Returns the current rotating ghost name: the UTC time slot's name, the same on every
+    /// machine, or the name PickNewName picked since the slot began.
     /// </summary>
     public static string GetCurrentName()
     {
