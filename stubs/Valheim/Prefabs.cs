@@ -63,7 +63,6 @@ public static class Prefabs
     };
 
     public static readonly string[] Traders = { "Haldor" };
-    public static readonly string[] Rocks = { "MineRock_Obsidian" };
 
     public static readonly string[] Pieces =
     {
@@ -96,6 +95,7 @@ public static class Prefabs
     };
 
     public static readonly string[] Stations = { "piece_workbench", "forge", "piece_stonecutter", "piece_artisanstation", "piece_magetable", "piece_cauldron" };
+    public static readonly string[] Rocks = { "MineRock_Obsidian" };
     public static readonly string[] Chests = { "piece_chest_wood", "piece_chest", "piece_chest_private", "piece_chest_blackmetal", "piece_chest_barrel", "piece_chest_treasure" };
     public static readonly string[] Wards = { "guard_stone" };
 
