@@ -107,8 +107,8 @@ public class GhostController : MonoBehaviour
             // The first idle chat comes QuietChatMinutes after startup, with no random part. The
             // default of 5 gives 300 seconds.
             _nextIdleChatTime = Time.realtimeSinceStartup + (Plugin.QuietChatMinutes?.Value ?? 5f) * 60f;
-            // Picks a random pool name. The presences below still take their names from
-            // GetCurrentName.
+            // Picks a random pool name. The presences below take their names from GetCurrentName,
+            // which keeps a picked name until the time slot changes.
             GhostNames.PickNewName();
             // The prompt is loaded before any chat can reach GeminiAPI.
             LoadSystemPrompt();
@@ -184,8 +184,7 @@ public class GhostController : MonoBehaviour
         // Fires once, on the tick the server goes from occupied to empty.
         if (cur == 0 && _realPlayerCount > 0)
         {
-            // Changes only _currentName. The rotating presence is renamed with GetCurrentName on
-            // the next line.
+            // Changes only _currentName, which GetCurrentName then returns until the next slot.
             GhostNames.PickNewName();
             // Re-apply the rotating presence with its new name.
             if (RotatingPresence != null) RotatingPresence.Rename(GhostNames.GetCurrentName());

@@ -48,17 +48,19 @@ public static class GhostNames
     /// </summary>
     private static readonly System.Random _rng = new System.Random();
     /// <summary>
-    /// Holds the last name returned or picked. Both methods overwrite it.
+    /// Holds the last name returned or picked. PickNewName overwrites it; GetCurrentName only when
+    /// the slot changes.
     /// </summary>
     private static string _currentName = null;
+    private static long _slot = long.MinValue;
     /// <summary>
     /// Length of one rotation slot. The name changes at each 30-minute UTC boundary.
     /// </summary>
     private const int RotationMinutes = 30;
 
     /// <summary>
-    /// Returns the current rotating ghost name based on UTC time.
-    /// Same for every player who comes online simultaneously — no network sync needed.
+    /// Returns the current rotating ghost name: the UTC time slot's name, the same on every
+    /// machine, or the name PickNewName picked since the slot began.
     /// </summary>
     public static string GetCurrentName()
     {
@@ -67,6 +69,9 @@ public static class GhostNames
         // Example: 90 minutes after the epoch gives slot 3, and index 3 % 48 = 3, which is
         // "Freya".
         long slot = (long)((DateTime.UtcNow - epoch).TotalMinutes / RotationMinutes);
+        // A picked name stays until the next slot.
+        if (slot == _slot) return _currentName;
+        _slot = slot;
         // Math.Abs keeps the index non-negative when the clock reads before the epoch.
         int index = (int)(Math.Abs(slot) % RotatingPool.Length);
         string name = RotatingPool[index];

@@ -99,6 +99,7 @@ public static class Prefabs
     };
 
     public static readonly string[] Stations = { "piece_workbench", "forge", "piece_stonecutter", "piece_artisanstation", "piece_magetable", "piece_cauldron" };
+    public static readonly string[] Rocks = { "MineRock_Obsidian" };
     public static readonly string[] Chests = { "piece_chest_wood", "piece_chest", "piece_chest_private", "piece_chest_blackmetal", "piece_chest_barrel", "piece_chest_treasure" };
     public static readonly string[] Wards = { "guard_stone" };
     public const string ModdedPiece = "BuildCamp_stone_arch";
@@ -156,6 +157,7 @@ public static class Prefabs
         foreach (string n in Humanoids) MakeCreature(n, true);
         foreach (string n in Creatures) MakeCreature(n, false);
         foreach (string n in Traders) { GameObject go = Make(n); go.AddComponent<Trader>(); }
+        foreach (string n in Rocks) Make(n).AddComponent<MeshRenderer>();
         foreach (string n in Pieces) MakePiece(n);
         foreach (string n in Stations)
         {
@@ -243,6 +245,8 @@ public static class Prefabs
     private static GameObject MakeItem(string name)
     {
         GameObject go = Make(name);
+        go.layer = LayerMask.NameToLayer("item");
+        go.AddComponent<Collider>();
         ItemDrop drop = go.AddComponent<ItemDrop>();
         ItemDrop.ItemData.SharedData shared = drop.m_itemData.m_shared;
         shared.m_name = "$item_" + name.ToLowerInvariant();
