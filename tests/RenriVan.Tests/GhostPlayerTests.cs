@@ -32,7 +32,7 @@ namespace RenriVan.Tests
                 List<ZNet.PlayerInfo> list = ZNet.instance.GetPlayerList();
                 ZNet.PlayerInfo permanent = list.Single(p => p.m_name == Plugin.PermanentName.Value);
                 Assert.Equal("Ghost_" + Plugin.PermanentName.Value, permanent.m_userInfo.m_id.m_userID);
-                Assert.Contains(list, p => p.m_name == GhostNames.GetCurrentName() && p.m_userInfo.m_id.m_userID.StartsWith("Ghost_"));
+                Assert.Contains(list, p => p.m_name == GhostController.RotatingPresence.Name && p.m_userInfo.m_id.m_userID.StartsWith("Ghost_"));
 
                 var real = list.Where(p => !p.m_userInfo.m_id.m_userID.StartsWith("Ghost_")).ToList();
                 Assert.Contains(real, p => p.m_name == "Sigvald");
