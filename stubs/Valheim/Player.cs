@@ -103,11 +103,15 @@ public class Player : Humanoid
     public void UseEitr(float v) { if (!m_godMode) m_eitr = Mathf.Max(0f, m_eitr - v); }
 
     // Running (the run key held) costs its drain in stamina each second; otherwise stamina regenerates.
+    // Status effects change both.
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void UpdateStamina(float dt)
     {
-        if (Input.GetKey(KeyCode.LeftShift)) UseStamina(GetRunStaminaDrain() * dt);
-        else AddStamina(GetStaminaRegen() * dt);
+        float drain = GetRunStaminaDrain(), regen = GetStaminaRegen();
+        m_seman.ModifyRunStaminaDrain(drain, ref drain);
+        m_seman.ModifyStaminaRegen(ref regen);
+        if (Input.GetKey(KeyCode.LeftShift)) UseStamina(Mathf.Max(0f, drain) * dt);
+        else AddStamina(regen * dt);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

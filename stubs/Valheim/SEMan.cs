@@ -75,6 +75,16 @@ public class SEMan
         foreach (var se in m_statusEffects) se?.ModifySpeed(baseSpeed, ref speed, m_character, Vector3.zero);
     }
 
+    public void ModifyStaminaRegen(ref float regen)
+    {
+        foreach (var se in m_statusEffects) if (se is SE_Stats st) regen *= st.m_staminaRegenMultiplier;
+    }
+
+    public void ModifyRunStaminaDrain(float baseDrain, ref float drain)
+    {
+        foreach (var se in m_statusEffects) if (se is SE_Stats st) drain += baseDrain * st.m_runStaminaDrainModifier;
+    }
+
     public void ModifyMaxCarryWeight(float baseLimit, ref float limit)
     {
         foreach (var se in m_statusEffects) if (se is SE_Stats st) limit += st.m_addMaxCarryWeight;

@@ -389,13 +389,14 @@ public static class StandInWorld
         Inventory inv = p.GetInventory();
         float weight = inv.GetAllItems().Sum(i => i.m_shared.m_weight * i.m_stack);
         System.Console.WriteLine(string.Format(c, "{0} at ({1:0.##}, {2:0.##}, {3:0.##}) in {4}", p.GetPlayerName(), pos.x, pos.y, pos.z, Heightmap.FindBiome(pos)));
-        System.Console.WriteLine(string.Format(c, "health {0:0.##}/{1:0.##}, stamina {2:0.##}/{3:0.##}, carry weight {4:0.##}/{5:0.##}, speed factor {6:0.##}",
-            p.GetHealth(), p.GetMaxHealth(), p.GetStamina(), p.GetMaxStamina(), weight, p.GetMaxCarryWeight(), p.GetRunSpeedFactor()));
+        System.Console.WriteLine(string.Format(c, "health {0:0.##}/{1:0.##}, stamina {2:0.##}/{3:0.##}, carry weight {4:0.##}/{5:0.##}, speed factor {6:0.##}, swim speed {7:0.###}",
+            p.GetHealth(), p.GetMaxHealth(), p.GetStamina(), p.GetMaxStamina(), weight, p.GetMaxCarryWeight(), p.GetRunSpeedFactor(), p.GetSwimSpeed()));
         foreach (StatusEffect se in p.GetSEMan().GetStatusEffects())
             System.Console.WriteLine(string.Format(c, "effect {0}: {1}", se.name, se.m_ttl > 0f ? se.GetRemaningTime().ToString("0", c) + " s left" : "no time limit"));
         foreach (ItemDrop.ItemData i in inv.GetAllItems().OrderBy(i => i.m_gridPos.y).ThenBy(i => i.m_gridPos.x))
-            System.Console.WriteLine(string.Format(c, "slot {0},{1}: {2} x{3}{4}", i.m_gridPos.x, i.m_gridPos.y,
-                i.m_dropPrefab != null ? i.m_dropPrefab.name : Localization.instance.Localize(i.m_shared.m_name), i.m_stack, i.m_equipped ? " (equipped)" : ""));
+            System.Console.WriteLine(string.Format(c, "slot {0},{1}: {2} x{3}{4}{5}", i.m_gridPos.x, i.m_gridPos.y,
+                i.m_dropPrefab != null ? i.m_dropPrefab.name : Localization.instance.Localize(i.m_shared.m_name), i.m_stack, i.m_equipped ? " (equipped)" : "",
+                i.m_shared.m_useDurability ? string.Format(c, ", durability {0:0.##}", i.m_durability) : ""));
     }
 
     public static bool Kill(string prefab)

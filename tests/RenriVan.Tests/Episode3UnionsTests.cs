@@ -702,7 +702,6 @@ namespace RenriVan.Tests
                 (n.Prereqs == null || n.Prereqs.Length == 0 ? Enumerable.Empty<string>() : PathTo(SkillTreeRegistry.Get(n.Prereqs[0]))).Concat(new[] { n.Id });
             Button Node(string id) => UnityEngine.Object.FindObjectsOfType<SkillHoverWatcher>()
                 .Where(w => w.SkillId == id).Select(w => w.GetComponent<Button>()).LastOrDefault(b => b != null);
-            var amber = ObjectDB.instance.GetItemPrefab("Amber").GetComponent<ItemDrop>().m_itemData.m_shared;
             var altar = new GameObject("sk_altar").AddComponent<OfferingBowl>();
             altar.m_bossItem = ObjectDB.instance.GetItemPrefab("TrophyDeer").GetComponent<ItemDrop>();
             altar.m_bossItems = 10;
@@ -738,7 +737,6 @@ namespace RenriVan.Tests
             try
             {
                 Clear("Amber", "TrophyDeer", "Coins");
-                amber.m_value = 20;
                 Assert.True(StandInWorld.Use("Haldor"));
                 prof.UnlockedSkills.Clear();
                 prof.FromMisc += Math.Max(0, SkillTreeApi.CumulativeForTier(30) - prof.TotalCapital);
@@ -766,7 +764,6 @@ namespace RenriVan.Tests
             finally
             {
                 CloseAll();
-                amber.m_value = 0;
                 Clear("Amber", "TrophyDeer", "Coins");
                 UnityEngine.Object.Destroy(altar.gameObject);
                 foreach (var p in UnityEngine.Object.FindObjectsOfType<Piece>().Where(p => Utils.GetPrefabName(p.gameObject) == "piece_chair02")) UnityEngine.Object.Destroy(p.gameObject);
