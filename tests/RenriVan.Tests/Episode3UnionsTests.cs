@@ -635,6 +635,10 @@ namespace RenriVan.Tests
 
         // ───────────────────────── Septagon ─────────────────────────
 
+        // The Septagon tab's clickable button of that node, if it is shown.
+        private static Button Node(string id) => UnityEngine.Object.FindObjectsOfType<SkillHoverWatcher>()
+            .Where(w => w.SkillId == id).Select(w => w.GetComponent<Button>()).LastOrDefault(b => b != null);
+
         [Fact]
         public void SeptagonNodesOfTheOwnUnionUnlockWithCapitalPointsAndTakeEffect()
         {
@@ -645,8 +649,6 @@ namespace RenriVan.Tests
             var unlocked = prof.UnlockedSkills.ToList();
             var hauler = SkillTreeRegistry.ForUnion(UnionType.Fortress).First(n => n.Name == "Hauler");
             string root = hauler.Prereqs[0];
-            Button Node(string id) => UnityEngine.Object.FindObjectsOfType<SkillHoverWatcher>()
-                .Where(w => w.SkillId == id).Select(w => w.GetComponent<Button>()).LastOrDefault(b => b != null);
             try
             {
                 Join(UnionType.Fortress);
@@ -700,8 +702,6 @@ namespace RenriVan.Tests
             float[] pct = { 0.05f, 0.05f, 0.15f, 0.25f, 0.05f, 0.10f };
             System.Collections.Generic.IEnumerable<string> PathTo(SkillNode n) =>
                 (n.Prereqs == null || n.Prereqs.Length == 0 ? Enumerable.Empty<string>() : PathTo(SkillTreeRegistry.Get(n.Prereqs[0]))).Concat(new[] { n.Id });
-            Button Node(string id) => UnityEngine.Object.FindObjectsOfType<SkillHoverWatcher>()
-                .Where(w => w.SkillId == id).Select(w => w.GetComponent<Button>()).LastOrDefault(b => b != null);
             var altar = new GameObject("sk_altar").AddComponent<OfferingBowl>();
             altar.m_bossItem = ObjectDB.instance.GetItemPrefab("TrophyDeer").GetComponent<ItemDrop>();
             altar.m_bossItems = 10;
