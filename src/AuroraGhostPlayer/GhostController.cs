@@ -126,7 +126,8 @@ public class GhostController : MonoBehaviour
         // Tick both presences so they follow their respective players.
         PermanentPresence?.Tick();
         // Ticks before the queued actions and chat scheduling below, so positions are current for
-        // any chat bubble sent this frame.
+        // any chat bubble sent this frame. A new time slot's name is taken on first.
+        RotatingPresence?.Rename(GhostNames.GetCurrentName());
         RotatingPresence?.Tick();
 
         while (_pendingActions.Count > 0) _pendingActions.Dequeue()?.Invoke();

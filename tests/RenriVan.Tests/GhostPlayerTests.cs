@@ -58,6 +58,23 @@ namespace RenriVan.Tests
         }
 
         [Fact]
+        public void AtANewTimeSlotTheRotatingGhostTakesItsName()
+        {
+            World.Boot();
+            NoRemotePlayers();
+            StandInWorld.AddPeer("Hallbera");
+            StandInLoop.Step();
+            NoRemotePlayers();
+            StandInLoop.Step();   // the server empties: the ghost takes a picked name
+            // The next name asked for falls in another time slot, whose name replaces the picked one.
+            typeof(GhostNames).GetField("_slot", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, 0L);
+            StandInLoop.Run(6f);  // past a player-list broadcast
+            Assert.Equal(GhostNames.GetCurrentName(), GhostController.RotatingPresence.Name);
+            Assert.DoesNotContain(ZNet.instance.GetPlayerList(), p => p.m_userInfo.m_id.m_userID.StartsWith("Ghost_")
+                && p.m_name != Plugin.PermanentName.Value && p.m_name != GhostNames.GetCurrentName());
+        }
+
+        [Fact]
         public void AGhostAnswersAPlayerWhoNamesIt()
         {
             World.Boot();
