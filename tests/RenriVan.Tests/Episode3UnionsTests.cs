@@ -635,6 +635,22 @@ namespace RenriVan.Tests
 
         // ───────────────────────── Septagon ─────────────────────────
 
+        // Keeps the profile's unlocked nodes, spent points and capital; the action returned puts them back.
+        private static Action KeepSkills(CapitalProfile prof)
+        {
+            long misc = prof.FromMisc;
+            int spent = prof.SpentSkillPoints;
+            var unlocked = prof.UnlockedSkills.ToList();
+            return () =>
+            {
+                prof.UnlockedSkills.Clear();
+                prof.UnlockedSkills.AddRange(unlocked);
+                prof.SpentSkillPoints = spent;
+                prof.FromMisc = misc;
+                prof.Recalculate();
+            };
+        }
+
         // The Septagon tab's clickable button of that node, if it is shown.
         private static Button Node(string id) => UnityEngine.Object.FindObjectsOfType<SkillHoverWatcher>()
             .Where(w => w.SkillId == id).Select(w => w.GetComponent<Button>()).LastOrDefault(b => b != null);
@@ -644,9 +660,7 @@ namespace RenriVan.Tests
         {
             World.Boot();
             var prof = CapitalApi.LocalProfile;
-            long misc = prof.FromMisc;
-            int spent = prof.SpentSkillPoints;
-            var unlocked = prof.UnlockedSkills.ToList();
+            Action restore = KeepSkills(prof);
             var hauler = SkillTreeRegistry.ForUnion(UnionType.Fortress).First(n => n.Name == "Hauler");
             string root = hauler.Prereqs[0];
             try
@@ -679,11 +693,7 @@ namespace RenriVan.Tests
             finally
             {
                 CloseAll();
-                prof.UnlockedSkills.Clear();
-                prof.UnlockedSkills.AddRange(unlocked);
-                prof.SpentSkillPoints = spent;
-                prof.FromMisc = misc;
-                prof.Recalculate();
+                restore();
                 Join(UnionType.None);
             }
         }
@@ -693,9 +703,7 @@ namespace RenriVan.Tests
         {
             World.Boot();
             var prof = CapitalApi.LocalProfile;
-            long misc = prof.FromMisc;
-            int spent = prof.SpentSkillPoints;
-            var unlocked = prof.UnlockedSkills.ToList();
+            Action restore = KeepSkills(prof);
             // One node of each kind, with its percent: swim, sprint cost, stamina regen, durability, sell, summon cost.
             string[] names = { "Wader", "Pathfinder", "Endurance", "Tinkerer", "Haggler", "Pactseeker" };
             var nodes = names.Select(n => SkillTreeRegistry.All.First(x => x.Name == n)).ToArray();
@@ -769,11 +777,7 @@ namespace RenriVan.Tests
                 foreach (var p in UnityEngine.Object.FindObjectsOfType<Piece>().Where(p => Utils.GetPrefabName(p.gameObject) == "piece_chair02")) UnityEngine.Object.Destroy(p.gameObject);
                 foreach (var t in UnityEngine.Object.FindObjectsOfType<Trader>()) UnityEngine.Object.Destroy(t.gameObject);
                 StoreGui.instance.Hide();
-                prof.UnlockedSkills.Clear();
-                prof.UnlockedSkills.AddRange(unlocked);
-                prof.SpentSkillPoints = spent;
-                prof.FromMisc = misc;
-                prof.Recalculate();
+                restore();
                 Join(UnionType.None);
                 StandInLoop.Step();
             }
