@@ -553,5 +553,20 @@ namespace RenriVan.Tests
             }
             finally { DestroyNamed("Lox"); }
         }
+
+        private static int HammerTarget() => 1;
+        private static bool HammerPrefix() => true;
+
+        [Fact]
+        public void TheHammerGuardRemovesTheInfinityHammersPatches()
+        {
+            World.Boot();
+            var target = typeof(Episode3CoreTests).GetMethod(nameof(HammerTarget), System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic);
+            new HarmonyLib.Harmony("test.infinityhammer").Patch(target, new HarmonyLib.HarmonyMethod(typeof(Episode3CoreTests), nameof(HammerPrefix)));
+            // The core's own guard, as it runs after boot: it finds the patch at its first try and stops.
+            var guard = (System.Collections.IEnumerator)typeof(Episode3Core).GetMethod("GuardInfinityHammer", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(Episode3Core.Instance, null);
+            Assert.False(guard.MoveNext());
+            Assert.DoesNotContain(HarmonyLib.Harmony.GetPatchInfo(target).Prefixes, p => p.owner == "test.infinityhammer");
+        }
     }
 }
