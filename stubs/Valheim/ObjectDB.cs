@@ -16,6 +16,7 @@ public class ObjectDB : MonoBehaviour
         instance = this;
         m_items = new List<GameObject>(Prefabs.GetItems());
         m_StatusEffects = new List<StatusEffect>(Prefabs.GetStatusEffects());
+        m_recipes.AddRange(Prefabs.GetRecipes());
         UpdateItemHashes();
         Jotunn.StandInHooks.DatabaseAwake();
     }

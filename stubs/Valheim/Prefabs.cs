@@ -65,6 +65,9 @@ public static class Prefabs
         "SeekerQueen", "Fader"
     };
 
+    // Creatures that another plug-in adds: the dragons the dragon unions summon.
+    public static readonly string[] ModdedCreatures = { "Dragon_Horntail_Ygg3", "DModer_Ygg3", "dragon_ygg3_fire", "dragon_ygg3_blue" };
+
     public static readonly string[] Traders = { "Haldor" };
     public static readonly Dictionary<string, int> Valuables = new Dictionary<string, int> { { "Amber", 10 }, { "AmberPearl", 20 }, { "Ruby", 30 }, { "SilverNecklace", 50 } };
 
@@ -103,6 +106,8 @@ public static class Prefabs
     public static readonly string[] Chests = { "piece_chest_wood", "piece_chest", "piece_chest_private", "piece_chest_blackmetal", "piece_chest_barrel", "piece_chest_treasure" };
     public static readonly string[] Wards = { "guard_stone" };
     public const string ModdedPiece = "BuildCamp_stone_arch";
+    // Another plug-in's build tool: an item with its own piece table, and its recipe.
+    public const string ModdedBuildTool = "ModdedHammer";
 
     public static readonly string[] Effects =
     {
@@ -137,10 +142,12 @@ public static class Prefabs
     private static readonly Dictionary<string, GameObject> s_byName = new Dictionary<string, GameObject>();
     private static readonly List<GameObject> s_items = new List<GameObject>();
     private static readonly List<StatusEffect> s_statusEffects = new List<StatusEffect>();
+    private static readonly List<Recipe> s_recipes = new List<Recipe>();
 
     public static List<GameObject> GetItems() { Build(); return s_items; }
     public static IEnumerable<GameObject> GetAll() { Build(); return s_byName.Values; }
     public static List<StatusEffect> GetStatusEffects() { Build(); return s_statusEffects; }
+    public static List<Recipe> GetRecipes() { Build(); return s_recipes; }
     public static GameObject Get(string name) { Build(); return s_byName.TryGetValue(name, out GameObject go) ? go : null; }
     public static IEnumerable<string> LocationNames() { Build(); return s_locations.Keys; }
     public static GameObject GetLocation(string name) { Build(); return s_locations.TryGetValue(name, out GameObject go) ? go : null; }
@@ -148,7 +155,7 @@ public static class Prefabs
     private static void Build()
     {
         if (s_root != null) return;
-        s_byName.Clear(); s_items.Clear(); s_statusEffects.Clear(); s_locations.Clear();
+        s_byName.Clear(); s_items.Clear(); s_statusEffects.Clear(); s_locations.Clear(); s_recipes.Clear();
         s_root = new GameObject("_StandInPrefabs");
         s_root.SetActive(false);
         Object.DontDestroyOnLoad(s_root);
@@ -156,6 +163,7 @@ public static class Prefabs
         foreach (string n in Fishes) { GameObject fish = MakeItem(n); fish.AddComponent<Fish>(); s_items.Add(fish); }
         foreach (string n in Humanoids) MakeCreature(n, true);
         foreach (string n in Creatures) MakeCreature(n, false);
+        foreach (string n in ModdedCreatures) MakeCreature(n, false);
         foreach (string n in Traders) { GameObject go = Make(n); go.AddComponent<Trader>(); }
         foreach (string n in Rocks) Make(n).AddComponent<MeshRenderer>();
         foreach (string n in Pieces) MakePiece(n);
@@ -185,6 +193,13 @@ public static class Prefabs
         GameObject modded = MakePiece(ModdedPiece);
         modded.GetComponent<Piece>().m_resources = new[] { new Piece.Requirement { m_resItem = s_byName["Stone"].GetComponent<ItemDrop>(), m_amount = 6 } };
         table.m_pieces.Add(modded);
+        GameObject tool = MakeItem(ModdedBuildTool);
+        s_items.Add(tool);
+        tool.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces = Make("_" + ModdedBuildTool + "PieceTable", false).AddComponent<PieceTable>();
+        Recipe recipe = ScriptableObject.CreateInstance<Recipe>();
+        recipe.name = "Recipe_" + ModdedBuildTool;
+        recipe.m_item = tool.GetComponent<ItemDrop>();
+        s_recipes.Add(recipe);
         foreach (string n in StatusEffects)
         {
             SE_Stats se = ScriptableObject.CreateInstance<SE_Stats>();
@@ -285,7 +300,7 @@ public static class Prefabs
             return ItemDrop.ItemData.ItemType.TwoHandedWeapon;
         if (n.StartsWith("Axe") || n.StartsWith("Sword") || n.StartsWith("Mace") || n.StartsWith("Spear") || n.StartsWith("Knife") || n.StartsWith("Staff") || n.StartsWith("Fist") || n == "Club")
             return ItemDrop.ItemData.ItemType.OneHandedWeapon;
-        if (n == "Hammer" || n == "MarketplaceHammer" || n == "Hoe" || n == "Cultivator" || n == "FishingRod" || n.StartsWith("Tankard"))
+        if (n == "Hammer" || n == "MarketplaceHammer" || n == ModdedBuildTool || n == "Hoe" || n == "Cultivator" || n == "FishingRod" || n.StartsWith("Tankard"))
             return ItemDrop.ItemData.ItemType.OneHandedWeapon;
         if (n.StartsWith("Mead") || System.Array.IndexOf(Foods, n) >= 0) return ItemDrop.ItemData.ItemType.Consumable;
         if (n == "Wishbone") return ItemDrop.ItemData.ItemType.Utility;

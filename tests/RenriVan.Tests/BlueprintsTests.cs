@@ -318,10 +318,10 @@ namespace RenriVan.Tests
             Assert.Equal(2, recipe.m_minStationLevel);
             Assert.Contains(recipe.m_resources, r => r.m_resItem.name == "Thunderstone" && r.m_amount == 5);
 
-            // Another mod's hammer recipe is removed once the crafting list is shown; the vanilla one stays.
-            var improved = new GameObject("ImprovedHammer").AddComponent<ItemDrop>();
-            var rogue = ScriptableObject.CreateInstance<Recipe>();
-            rogue.m_item = improved;
+            // Another mod's hammer recipe is gone from the game's database, and is removed again once the
+            // crafting list is shown if it comes back late; the vanilla one stays.
+            var rogue = Prefabs.GetRecipes().Single(r => r.m_item.name == Prefabs.ModdedBuildTool);
+            Assert.DoesNotContain(rogue, ObjectDB.instance.m_recipes);
             ObjectDB.instance.m_recipes.Add(rogue);
             var vanilla = ScriptableObject.CreateInstance<Recipe>();
             vanilla.m_item = ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>();
@@ -338,7 +338,6 @@ namespace RenriVan.Tests
                 Tab();
                 ObjectDB.instance.m_recipes.Remove(rogue);
                 ObjectDB.instance.m_recipes.Remove(vanilla);
-                Object.Destroy(improved.gameObject);
             }
         }
 
@@ -346,33 +345,17 @@ namespace RenriVan.Tests
         public void LoadedInventoriesLoseIllicitBuildToolsButKeepTheHammer()
         {
             World.Boot();
-            var tool = new GameObject("BucketOfBuilding");
-            tool.SetActive(false);
-            var drop = tool.AddComponent<ItemDrop>();
-            drop.m_itemData.m_shared.m_name = "$item_bucket_of_building";
-            drop.m_itemData.m_shared.m_buildPieces = new GameObject("BucketTable").AddComponent<PieceTable>();
-            var byHash = (Dictionary<int, GameObject>)typeof(ObjectDB).GetField("m_itemByHash", Any).GetValue(ObjectDB.instance);
-            ObjectDB.instance.m_items.Add(tool);
-            byHash[tool.name.GetStableHashCode()] = tool;
-            try
-            {
-                var chest = new Inventory("chest", null, 4, 2);
-                chest.AddItem(ObjectDB.instance.GetItemPrefab("Hammer"), 1);
-                chest.AddItem(tool, 1);
-                chest.AddItem(ObjectDB.instance.GetItemPrefab("Wood"), 5);
-                var pkg = new ZPackage();
-                chest.Save(pkg);
+            var chest = new Inventory("chest", null, 4, 2);
+            chest.AddItem(ObjectDB.instance.GetItemPrefab("Hammer"), 1);
+            chest.AddItem(ObjectDB.instance.GetItemPrefab(Prefabs.ModdedBuildTool), 1);
+            chest.AddItem(ObjectDB.instance.GetItemPrefab("Wood"), 5);
+            var pkg = new ZPackage();
+            chest.Save(pkg);
 
-                var loaded = new Inventory("chest", null, 4, 2);
-                loaded.Load(new ZPackage(pkg.GetArray()));
-                var names = loaded.GetAllItems().Select(i => i.m_dropPrefab.name).ToList();
-                Assert.Equal(new[] { "Hammer", "Wood" }, names);
-            }
-            finally
-            {
-                ObjectDB.instance.m_items.Remove(tool);
-                byHash.Remove(tool.name.GetStableHashCode());
-            }
+            var loaded = new Inventory("chest", null, 4, 2);
+            loaded.Load(new ZPackage(pkg.GetArray()));
+            var names = loaded.GetAllItems().Select(i => i.m_dropPrefab.name).ToList();
+            Assert.Equal(new[] { "Hammer", "Wood" }, names);
         }
 
         [Fact]

@@ -361,7 +361,8 @@ namespace RenriVan.Tests
 
                 SetUnion(UnionType.Lumber);
                 Unlock(UnionType.Lumber, true);
-                Assert.Contains("Dragon 'Dragon_Horntail_Ygg3' isn't available in this world", CtrlS());
+                Assert.Contains("Your dragon answers the call.", CtrlS());
+                Assert.Contains("Dragon dismissed. 10-min cooldown.", CtrlS());
 
                 // Leaving the union takes the charter back.
                 SetUnion(UnionType.None);
@@ -374,6 +375,7 @@ namespace RenriVan.Tests
                 Unlock(UnionType.Fortress, false);
                 Unlock(UnionType.Lumber, false);
                 Me.m_customData.Remove("aurora_lox_cd");
+                Me.m_customData.Remove("aurora_dragon_cd");
                 foreach (var it in Inv.GetAllItems().Where(RenriVan.Episode3.Companions.FleetCharter.IsCharter).ToList()) Inv.RemoveItem(it);
                 DestroyNamed("Lox");
             }
@@ -547,11 +549,11 @@ namespace RenriVan.Tests
                 var lox = UnityEngine.Object.FindObjectsOfType<Character>().Single(c => Utils.GetPrefabName(c.gameObject) == "Lox");
                 Assert.True(lox.IsTamed());
                 Assert.Contains("Runner companion (offline NPC) — coming soon.", said);
-                Assert.Contains("Prefab 'Dragon_Horntail_Ygg3' not found (mod not loaded?).", said);
+                Assert.Contains("Spawned Dragon_Horntail_Ygg3 (tamed).", said);
                 Assert.Contains("Unknown union 'kraken'.", said);
                 Assert.Contains("Usage: /companion", said);
             }
-            finally { DestroyNamed("Lox"); }
+            finally { DestroyNamed("Lox"); DestroyNamed("Dragon_Horntail_Ygg3"); }
         }
 
         private static int HammerTarget() => 1;
