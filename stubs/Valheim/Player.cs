@@ -354,14 +354,16 @@ public class Player : Humanoid
     [MethodImpl(MethodImplOptions.NoInlining)]
     private bool TakeInput() => true;
 
-    // What the player looks at: the nearest piece, or thing with a hover text or a use, within reach in front of the player.
+    // What the player looks at: the nearest piece, or thing with a hover text or a use, within reach in front of the player;
+    // the look ray hits a collider, so when that thing has one (a piece's sits on a child object) it is the collider's object.
     public GameObject GetHoverObject()
     {
         GameObject hover = null;
         float best = 8f;
         foreach (var b in FindObjectsOfType<MonoBehaviour>())
             if ((b is Piece || b is Hoverable || b is Interactable) && InReach(b.transform.position, ref best)) hover = b.gameObject;
-        return hover;
+        Collider hit = hover != null ? Array.Find(hover.GetComponentsInChildren<Collider>(), c => c.enabled) : null;
+        return hit != null ? hit.gameObject : hover;
     }
 
     // In front of the player (or beside it) and no farther than the nearest found so far.

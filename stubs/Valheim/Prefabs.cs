@@ -331,7 +331,8 @@ public static class Prefabs
         piece.m_name = "$" + (name.StartsWith("piece_", System.StringComparison.OrdinalIgnoreCase) ? "" : "piece_") + name.ToLowerInvariant();
         Localization.instance.StandInAddWord(piece.m_name.Substring(1), name);
         go.AddComponent<WearNTear>();
-        go.AddComponent<Collider>();
+        // The game's pieces hold their colliders on child objects.
+        Child(go, "collider", Vector3.zero).AddComponent<Collider>();
         return go;
     }
 }
