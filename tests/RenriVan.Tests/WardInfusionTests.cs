@@ -35,7 +35,7 @@ namespace RenriVan.Tests
             try
             {
                 StandInWorld.Pickup("WardEssence", 1);
-                Assert.Contains("Infuse Ward", chest.GetComponent<WardHoverable>().GetHoverText());
+                Assert.Contains("Infuse Ward", HoverText());
 
                 int mark = World.Mark();
                 AltE();
@@ -43,7 +43,7 @@ namespace RenriVan.Tests
                 Assert.Equal(0, EssenceCount());
                 ZDO zdo = chest.GetComponent<ZNetView>().GetZDO();
                 Assert.Equal(Me.GetPlayerID(), zdo.GetLong(WardInfusionPlugin.WardOwnerHash));
-                string hover = chest.GetComponent<WardHoverable>().GetHoverText();
+                string hover = HoverText();
                 Assert.Contains("[Warded]", hover);
                 Assert.Contains("Owner: " + Me.GetPlayerName(), hover);
 
@@ -110,7 +110,7 @@ namespace RenriVan.Tests
             {
                 StandInLoop.Step();
                 Assert.NotNull(chest.GetComponent<WardedPiece>());
-                Assert.Contains("No Access", chest.GetComponent<WardHoverable>().GetHoverText());
+                Assert.Contains("No Access", HoverText());
 
                 int mark = World.Mark();
                 Assert.False(chest.GetComponent<Container>().Interact(Me, false, false));
@@ -175,6 +175,9 @@ namespace RenriVan.Tests
             StandInLoop.Step();
             StandInLoop.Step();
         }
+
+        // The hover text of what the player looks at, found as the game does: up from the hover object.
+        private static string HoverText() => Me.GetHoverObject().GetComponentInParent<Hoverable>().GetHoverText();
 
         private static int EssenceCount() =>
             Me.GetInventory().GetAllItems().Where(i => i.m_shared.m_name == "Ward Essence").Sum(i => i.m_stack);
