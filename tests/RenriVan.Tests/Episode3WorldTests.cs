@@ -195,7 +195,8 @@ namespace RenriVan.Tests
 
                 StandInLoop.Run(61f);
                 Assert.True((bool)DelveActive.GetValue(null));
-                Assert.Contains("The delve begins: Crypt 4.", World.Output(mark));
+                // The dungeon is picked at random among all discovered (other tests discover more).
+                Assert.Contains("The delve begins: ", World.Output(mark));
                 Assert.Contains("already on a delve", Run("delve"));
 
                 // Death is denied while the delve runs.
