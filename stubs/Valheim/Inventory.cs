@@ -15,6 +15,7 @@ public class Inventory
     public Inventory(string name, Sprite bkg, int w, int h) { m_name = name; m_width = w; m_height = h; }
 
     public string GetName() => m_name;
+    public int GetWidth() => m_width;
     public int GetHeight() => m_height;
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
     private int GetEmptySlots() => m_width * m_height - m_inventory.Count;
@@ -22,7 +23,7 @@ public class Inventory
 
     public void Changed() => m_onChanged?.Invoke();
 
-    private ItemDrop.ItemData GetItemAt(int x, int y) => m_inventory.Find(i => i.m_gridPos.x == x && i.m_gridPos.y == y);
+    public ItemDrop.ItemData GetItemAt(int x, int y) => m_inventory.Find(i => i.m_gridPos.x == x && i.m_gridPos.y == y);
 
     private Vector2i FindEmptySlot()
     {

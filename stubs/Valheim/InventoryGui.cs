@@ -97,10 +97,10 @@ public class InventoryGui : MonoBehaviour
         m_dragAmount = amount;
     }
 
-    // A click picks the item up, or puts the held one down in that inventory.
+    // A click picks the item up, or puts the held one down in the inventory of that grid.
     private void OnSelectedItem(InventoryGrid grid, ItemDrop.ItemData item, Vector2i pos)
     {
-        Inventory target = grid == m_containerGrid && m_currentContainer != null ? m_currentContainer.GetInventory() : Player.m_localPlayer?.GetInventory();
+        Inventory target = grid.GetInventory();
         if (m_dragItem == null) { if (item != null && target != null) SetupDragItem(item, target, item.m_stack); return; }
         if (target != null && target != m_dragInventory && m_dragInventory != null && m_dragInventory.RemoveItem(m_dragItem)) target.AddItem(m_dragItem);
         SetupDragItem(null, null, 0);
