@@ -523,7 +523,13 @@ namespace RenriVan.Tests
             Inventory row = AuroraEquipmentManager.Instance.Inv;
             try
             {
-                Assert.True(row.AddItem(ObjectDB.instance.GetItemPrefab("CookedMeat"), 3));
+                Clear("CookedMeat");
+                Assert.True(Inv.AddItem(ObjectDB.instance.GetItemPrefab("CookedMeat"), 3));
+                InventoryGui.instance.Show(null);
+                StandInLoop.Step();
+                // The meat is clicked in the backpack, then on the food row's first slot.
+                Assert.True(StandInScreen.Click("CookedMeat") && StandInScreen.Click("FoodGrid 0,0"));
+                Assert.Equal(0, Inv.CountItems("$item_cookedmeat"));
                 Me.transform.position += new Vector3(1f, 0f, 0f);   // the player is active
                 StandInLoop.Run(2.05f);
                 // One is eaten; the same food is not eaten again while it lasts.
@@ -531,6 +537,7 @@ namespace RenriVan.Tests
             }
             finally
             {
+                InventoryGui.instance.Hide();
                 foreach (var it in row.GetAllItems().ToList()) row.RemoveItem(it);
                 Me.transform.position -= new Vector3(1f, 0f, 0f);
             }
