@@ -42,7 +42,7 @@ public class InventoryGrid : MonoBehaviour
         foreach (Slot slot in m_slots)
         {
             ItemDrop.ItemData item = inventory.GetItemAt(slot.m_pos.x, slot.m_pos.y);
-            slot.GetComponent<Text>().text = item == null ? "" : (Localization.instance != null ? Localization.instance.Localize(item.m_shared.m_name) : item.m_shared.m_name) + " x" + item.m_stack;
+            slot.GetComponent<Text>().text = item == null ? "" : Localization.instance.Localize(item.m_shared.m_name) + " x" + item.m_stack;
         }
     }
 

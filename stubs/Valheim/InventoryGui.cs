@@ -59,9 +59,9 @@ public class InventoryGui : MonoBehaviour
         m_container.gameObject.SetActive(container != null);
         if (container == null) return;
         Localization loc = Localization.instance;
-        System.Console.WriteLine("[Inventory] " + (loc != null ? loc.Localize(container.m_name) : container.m_name) + ":");
+        System.Console.WriteLine("[Inventory] " + loc.Localize(container.m_name) + ":");
         foreach (ItemDrop.ItemData item in container.GetInventory().GetAllItems())
-            System.Console.WriteLine("[Inventory]   " + (loc != null ? loc.Localize(item.m_shared.m_name) : item.m_shared.m_name) + " x" + item.m_stack);
+            System.Console.WriteLine("[Inventory]   " + loc.Localize(item.m_shared.m_name) + " x" + item.m_stack);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -21,7 +21,7 @@ public class MessageHud : MonoBehaviour
     public void ShowMessage(MessageType type, string text, int amount = 0, Sprite icon = null, bool showIcon = false)
     {
         if (string.IsNullOrEmpty(text)) return;
-        string line = Terminal.Plain(Localization.instance != null ? Localization.instance.Localize(text) : text);
+        string line = Terminal.Plain(Localization.instance.Localize(text));
         if (amount > 0) line += " x" + amount;
         if (type == MessageType.Center) { m_centerText = line; m_msgTimer = 0f; }
         System.Console.WriteLine("[MessageHud:" + type + "] " + line);

@@ -34,8 +34,7 @@ public class StoreGui : MonoBehaviour
         System.Console.WriteLine("[Store] " + trader.m_name);
         foreach (Trader.TradeItem item in trader.GetAvailableItems())
         {
-            string name = item.m_prefab.m_itemData.m_shared.m_name;
-            if (Localization.instance != null) name = Localization.instance.Localize(name);
+            string name = Localization.instance.Localize(item.m_prefab.m_itemData.m_shared.m_name);
             System.Console.WriteLine("[Store]   " + name + " x" + item.m_stack + " : " + item.m_price + " coins");
         }
     }
@@ -56,7 +55,7 @@ public class StoreGui : MonoBehaviour
         int price = GetSellPrice(item);
         player.GetInventory().RemoveItem(item);
         player.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Coins"), price);
-        string name = Localization.instance != null ? Localization.instance.Localize(item.m_shared.m_name) : item.m_shared.m_name;
+        string name = Localization.instance.Localize(item.m_shared.m_name);
         System.Console.WriteLine("[Store] Sold " + name + " x" + item.m_stack + " for " + price + " coins");
         return true;
     }

@@ -22,7 +22,7 @@ public class TextViewer : MonoBehaviour
     {
         m_introRoot.SetActive(style == Style.Intro);
         Localization loc = Localization.instance;
-        System.Console.WriteLine("[Text] " + Terminal.Plain(loc != null ? loc.Localize(topic) : topic));
-        System.Console.WriteLine("[Text] " + Terminal.Plain(loc != null ? loc.Localize(textId) : textId));
+        System.Console.WriteLine("[Text] " + Terminal.Plain(loc.Localize(topic)));
+        System.Console.WriteLine("[Text] " + Terminal.Plain(loc.Localize(textId)));
     }
 }
