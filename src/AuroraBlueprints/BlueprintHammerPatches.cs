@@ -49,12 +49,17 @@ namespace AuroraBlueprints
         /// </summary>
         private static readonly Dictionary<int, Piece.Requirement[]> _pendingRestore = new Dictionary<int, Piece.Requirement[]>();
 
+        // Blueprint to hand back once the normal removal reports success.
+        private static BlueprintInfo _pendingSpawnInfo;
+        private static Vector3 _pendingSpawnPos;
+
         [HarmonyPatch(typeof(Player), "RemovePiece")]
         [HarmonyPrefix]
         public static bool RemovePiece_Prefix(Player __instance, ref bool __result)
         {
             // Only the local player holding the blueprint hammer is intercepted; everyone else
             // gets the normal removal.
+            _pendingSpawnInfo = null;
             if (__instance != Player.m_localPlayer) return true;
             if (!BlueprintHammerItem.IsLocalWielding()) return true;
 
@@ -98,11 +103,8 @@ namespace AuroraBlueprints
             BlueprintInfo info = BlueprintManager.Blueprints[bpName];
             Vector3 spawnPos = aimedPiece.transform.position + Vector3.up * 0.75f;
 
-            try { SpawnSpecificBlueprint(info, spawnPos); }
-            catch (System.Exception ex)
-            {
-                Plugin.Log.LogWarning("BlueprintHammer: spawn blueprint failed: " + ex.Message);
-            }
+            _pendingSpawnInfo = info;
+            _pendingSpawnPos = spawnPos;
 
             // Clear Requirements so the vanilla RemovePiece flow doesn't drop resources
             Piece bpPiece = aimedPiece;
@@ -126,6 +128,21 @@ namespace AuroraBlueprints
             // Nothing shown reads or removes entries, so the map is emptied once it holds more
             // than 16.
             if (_pendingRestore.Count > 16) _pendingRestore.Clear();
+        }
+
+        [HarmonyPatch(typeof(Player), "RemovePiece")]
+        [HarmonyPostfix]
+        private static void RemovePiece_SpawnPostfix(bool __result)
+        {
+            BlueprintInfo info = _pendingSpawnInfo;
+            _pendingSpawnInfo = null;
+            if (info == null || !__result) return;
+
+            try { SpawnSpecificBlueprint(info, _pendingSpawnPos); }
+            catch (System.Exception ex)
+            {
+                Plugin.Log.LogWarning("BlueprintHammer: spawn blueprint failed: " + ex.Message);
+            }
         }
 
         public static void SpawnSpecificBlueprint(BlueprintInfo info, Vector3 pos)
