@@ -16,6 +16,7 @@ namespace AuroraBlueprints
     {
         private const string RPC_BlueprintAnnounce = "AuroraBlueprints_Announce";
         private static bool _rpcRegistered = false;
+        private static ZRoutedRpc _rpcInstance;
 
         // =================================================================
         // RPC ANNOUNCEMENT TO ALL PLAYERS
@@ -25,9 +26,10 @@ namespace AuroraBlueprints
         {
             // The flag is set only once an instance exists, so calls made before networking starts
             // can retry later through the SetUID postfix.
-            if (_rpcRegistered) return;
+            if (_rpcRegistered && _rpcInstance == ZRoutedRpc.instance) return;
             if (ZRoutedRpc.instance == null) return;
             _rpcRegistered = true;
+            _rpcInstance = ZRoutedRpc.instance;
             // The handler has to be registered on every client that should show the message, not
             // only on the sender.
             ZRoutedRpc.instance.Register<string>(RPC_BlueprintAnnounce, OnBlueprintAnnounce);
@@ -128,7 +130,7 @@ namespace AuroraBlueprints
             string key = keys[UnityEngine.Random.Range(0, keys.Count)];
             BlueprintInfo info = BlueprintManager.Blueprints[key];
 
-            // The item is spawned from a clone of the vanilla Hammer, and its identity comes from
+            // The item is spawned from the blueprint prefab, and its identity comes from
             // the blueprint's ItemDrop data.
             if (info?.BlueprintPrefab == null) return;
 
@@ -136,13 +138,13 @@ namespace AuroraBlueprints
 
             try
             {
-                // ── Create a Hammer as spawn carrier, then swap in the blueprint prefab ──
+                // ── Spawn the blueprint prefab so the network object carries its identity ──
                 GameObject hammerPrefab = ObjectDB.instance?.GetItemPrefab("Hammer");
                 // With no Hammer prefab nothing is spawned or announced, and no warning is logged.
                 if (hammerPrefab == null) return;
 
                 GameObject droppedItem = UnityEngine.Object.Instantiate(
-                    hammerPrefab, dropPos, Quaternion.Euler(0, UnityEngine.Random.Range(0f, 360f), 0));
+                    info.BlueprintPrefab, dropPos, Quaternion.Euler(0, UnityEngine.Random.Range(0f, 360f), 0));
 
                 // Rename to blueprint prefab name
                 droppedItem.name = info.BlueprintPrefab.name;
@@ -152,7 +154,7 @@ namespace AuroraBlueprints
                 if (itemDrop != null)
                 {
                     ItemDrop bpDrop = info.BlueprintPrefab.GetComponent<ItemDrop>();
-                    // Only the item data is swapped: the spawned object keeps the Hammer's meshes,
+                    // Only the item data is swapped: the spawned object keeps the prefab's meshes,
                     // and the blueprint's shared data and drop prefab decide what it becomes once
                     // picked up.
                     if (bpDrop?.m_itemData?.m_shared != null)
@@ -557,6 +559,11 @@ namespace AuroraBlueprints
             UpdateHash(objectDB);
 
             // Recipe
+            if (_addedRecipe != null && objectDB.m_recipes != null && !objectDB.m_recipes.Contains(_addedRecipe))
+            {
+                _addedRecipe = null;
+                _recipeAdded = false;
+            }
             if (!_recipeAdded)
                 AddRecipe(objectDB);
 
