@@ -127,7 +127,7 @@ namespace AuroraEventManager
             float lastHit = zdo.GetFloat("AEM_LastHitTime", 0f);
             // Hits closer than 0.5 s apart drop nothing. Example: hits at 10.0 s and 10.3 s give
             // one drop. The stamp uses the owner's Time.time, which is a per-process clock.
-            if (Time.time - lastHit < 0.5f) 
+            if (Time.time >= lastHit && Time.time - lastHit < 0.5f) 
             {
                 Debug.Log($"[AuroraEventManager] Cooldown active for {monsterName}");
                 return;
