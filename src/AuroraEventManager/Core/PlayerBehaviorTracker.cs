@@ -207,12 +207,18 @@ namespace AuroraEventManager.Core
         {
             if (ZoneSystem.instance == null) return false;
 
+            // Dungeon interiors are placed far above the terrain.
+            if (position.y > 3000f)
+            {
+                return true;
+            }
+
             float groundHeight;
             if (ZoneSystem.instance.GetGroundHeight(position, out groundHeight))
             {
-                // Only positions more than 10 units below the terrain count. For example, with
-                // ground at 40, y 29 is underground and y 31 is not. If the ground height is
-                // unknown, the result is false.
+                // Below the terrain, only positions more than 10 units under it count. For example,
+                // with ground at 40, y 29 is underground and y 31 is not. If the ground height is
+                // unknown, only the interior height check above applies.
                 if (position.y < (groundHeight - 10f))
                 {
                     return true;
