@@ -213,12 +213,14 @@ namespace AuroraEventManager.Events
 
                 // Find player position
                 Vector3 playerPos = GetPlayerPosition(playerName);
-                // Vector3.zero means the player was not found, for example because they went
-                // offline. Their count is not reduced, so their wave is retried next interval and
-                // spawning waits for them.
+                // Vector3.zero means the player was not found. One who is still connected keeps
+                // their count, so their wave is retried next interval; one who went offline has it
+                // cleared so spawning does not wait for them.
                 if (playerPos == Vector3.zero)
                 {
                     Debug.LogWarning($"[AuroraEventManager] Ambush: cannot find position for {playerName}, skipping wave");
+                    if (ZNet.instance?.GetPeers()?.Exists(p => p != null && p.m_playerName == playerName) != true)
+                        _participantRemaining[playerName] = 0;
                     continue;
                 }
 
