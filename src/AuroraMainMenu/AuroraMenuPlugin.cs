@@ -116,8 +116,8 @@ namespace AuroraMainMenu
             try
             {
                 // Set before the join so the ShowCharacterSelection and OnCharacterStart patches
-                // defer to vanilla during the connect. It is cleared only when an exception is
-                // thrown here.
+                // defer to vanilla during the connect. It is cleared here only when an exception is
+                // thrown or nothing can be queued.
                 IsConnecting = true;
                 // Auto-supply the server password — normally typed in the Keypad screen.
                 try
@@ -129,9 +129,15 @@ namespace AuroraMainMenu
                 }
                 catch (Exception pwEx) { Logger.LogWarning("auto-password: " + pwEx.Message); }
 
-                // Nothing is queued when the matchmaking instance is null, and IsConnecting then
-                // stays true.
-                ZSteamMatchmaking.instance?.QueueServerJoin($"{ServerAddress}:{ServerPort}");
+                // Nothing is queued when the matchmaking instance is null, so IsConnecting is
+                // cleared again.
+                if (ZSteamMatchmaking.instance == null)
+                {
+                    IsConnecting = false;
+                    Logger.LogError("Connection failed: matchmaking instance is not available.");
+                    return;
+                }
+                ZSteamMatchmaking.instance.QueueServerJoin($"{ServerAddress}:{ServerPort}");
             }
             catch (Exception ex)
             {
