@@ -1016,7 +1016,7 @@ namespace AuroraMainMenu
                 DisableGameplayComponents(obj);
                 obj.transform.position = position;
                 obj.transform.localScale = scale;
-                // Activated only after scripts are disabled, colliders off and rigidbodies
+                // Activated only after scripts are removed, colliders off and rigidbodies
                 // kinematic, so the copy wakes up inert.
                 obj.SetActive(true);
                 return obj;
@@ -1034,8 +1034,8 @@ namespace AuroraMainMenu
             "StaticPhysics", "Heightmap", "TerrainModifier", "TerrainComp"
         };
 
-        // Destroy terrain/physics scripts and disable all other scripts, colliders
-        // and physics on a spawned decoration so it stays inert in the main menu
+        // Destroy all scripts and disable colliders and physics on a spawned
+        // decoration so it stays inert in the main menu
         private static void DisableGameplayComponents(GameObject obj)
         {
             try
@@ -1052,12 +1052,16 @@ namespace AuroraMainMenu
                         // Disabling can throw on some behaviours; each one is isolated so one
                         // failure does not stop the rest from being disabled.
                         try { mb.enabled = false; } catch {}
+                        // Awake still runs on disabled behaviours when the object activates, so
+                        // these are removed as well.
+                        toDestroy.Add(mb);
                     }
                 }
                 // Destruction is deferred to a second pass so the component list being iterated is
                 // not changed under the loop.
-                foreach (var mb in toDestroy)
-                    if (mb != null) UnityEngine.Object.DestroyImmediate(mb);
+                // Reverse order removes dependent behaviours before the ones they require.
+                for (int i = toDestroy.Count - 1; i >= 0; i--)
+                    if (toDestroy[i] != null) UnityEngine.Object.DestroyImmediate(toDestroy[i]);
                 // Colliders are disabled rather than destroyed, and rigidbodies made kinematic, so
                 // spawned props neither block raycasts from GroundYAt nor fall or get pushed.
                 foreach (var c in obj.GetComponentsInChildren<Collider>(true)) if (c != null) c.enabled = false;
@@ -1378,9 +1382,9 @@ namespace AuroraMainMenu
             moon.transform.localScale = Vector3.one * 36f;
             // No collider needed for a purely decorative sky body.
             var col = moon.GetComponent<Collider>();
-            // Destroy is deferred to the end of the frame; the sphere has no other reason to keep
-            // a collider, and it would otherwise catch ground raycasts.
-            if (col != null) UnityEngine.Object.Destroy(col);
+            // Removed at once; the sphere has no other reason to keep a collider, and it would
+            // otherwise catch ground raycasts made later in this frame.
+            if (col != null) UnityEngine.Object.DestroyImmediate(col);
 
             var mr = moon.GetComponent<MeshRenderer>();
             if (mr != null)
