@@ -629,7 +629,8 @@ namespace Berserkir
                 {
                     // A state that is already playing is not crossfaded again, so calling this
                     // every frame does not restart the clip.
-                    if (!_demonAnimator.GetCurrentAnimatorStateInfo(0).IsName(name))
+                    if (!_demonAnimator.GetCurrentAnimatorStateInfo(0).IsName(name) &&
+                        !_demonAnimator.GetNextAnimatorStateInfo(0).IsName(name))
                     {
                         _demonAnimator.CrossFade(name, 0.1f);
                     }

@@ -66,6 +66,8 @@ namespace UnityEngine
 
         public bool HasState(int layerIndex, int stateID) => m_states.ContainsKey(layerIndex) && m_states[layerIndex].m_hash == stateID;
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) => m_states.TryGetValue(layerIndex, out var s) ? s : default;
+        // A crossfade ends at once here, so no state is ever next.
+        public AnimatorStateInfo GetNextAnimatorStateInfo(int layerIndex) => default;
 
         public void Play(string stateName, int layer, float normalizedTime) => Play(StringToHash(stateName), layer, normalizedTime);
         public void Play(int stateNameHash, int layer, float normalizedTime) => m_states[layer < 0 ? 0 : layer] = new AnimatorStateInfo { m_hash = stateNameHash, normalizedTime = normalizedTime };
