@@ -21,9 +21,9 @@ namespace Berserkir
         private void Update()
         {
             transform.position += _direction * _speed * Time.deltaTime;
-            // Deceleration is per frame, not per second, so the slowdown depends on frame rate: at
-            // 60 fps speed falls to about 0.75^60 of its start within one second.
-            _speed *= _deceleration;
+            // Deceleration is per 1/60 s step, scaled by frame time, so the slowdown does not depend
+            // on frame rate: speed falls to about 0.75^60 of its start within one second.
+            _speed *= Mathf.Pow(_deceleration, Time.deltaTime * 60f);
 
             // Shrink as it decelerates
             float scale = Mathf.Max(0.1f, _speed / 25f);
