@@ -74,7 +74,8 @@ namespace Berserkir
             SpawnParticleScatter(character);
 
             // Fire nova when each circle fades
-            BerserkHUD.OnCircleFaded += OnCircleFaded;
+            if (character == Player.m_localPlayer)
+                BerserkHUD.OnCircleFaded += OnCircleFaded;
 
             // The predator view and the broadcast run only for the local player, so remote copies
             // of the effect do not repeat them.
@@ -541,8 +542,9 @@ namespace Berserkir
 
         public override void Stop()
         {
-            // Fire nova on timeout if circles weren't all consumed
-            if (_lastCircleCount > 0 && m_character != null)
+            // Fire nova on timeout if circles weren't all consumed; only the local player's
+            // effect has HUD circles, so remote copies release none
+            if (_lastCircleCount > 0 && m_character != null && m_character == Player.m_localPlayer)
             {
                 // The nova is released before unsubscribing and cleanup, so it still uses the
                 // character's current position.
