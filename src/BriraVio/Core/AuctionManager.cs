@@ -90,12 +90,12 @@ namespace BriraVio.Core
                 RefundBidder(currentLeader.PlayerId, currentLeader.Amount);
             }
             
-            // Also refund if this player had a previous bid in this auction
+            // Also refund if this player is raising their own leading bid in this auction
             foreach (var prevBid in auction.Bids)
             {
-                if (prevBid.PlayerId == playerId)
+                if (prevBid.PlayerId == playerId && currentLeader != null && currentLeader.PlayerId == playerId)
                 {
-                    RefundBidder(playerId, prevBid.Amount);
+                    RefundBidder(playerId, currentLeader.Amount);
                     break;
                 }
             }
