@@ -24,8 +24,13 @@ namespace BriraVio.Core
         private bool _isServer = false;
         /// <summary>
         /// Stays false until ZNet.instance exists, so server detection keeps retrying from Update.
+        /// A failed load sets it false again once per save interval, so the load is retried.
         /// </summary>
         private bool _serverChecked = false;
+        /// <summary>
+        /// Set while the last load attempt failed, so the file on disk is not overwritten.
+        /// </summary>
+        private bool _loadFailed = false;
         /// <summary>
         /// Guards against loading twice if server initialisation runs again.
         /// </summary>
@@ -99,8 +104,8 @@ namespace BriraVio.Core
         }
 
         /// <summary>
-        /// Runs at most once after ZNet is up. Until then, each Update frame calls it again and
-        /// does nothing else.
+        /// Runs once after ZNet is up, and again after a failed load. Until then, each Update frame
+        /// calls it again and does nothing else.
         /// </summary>
         private void TryInitializeServer()
         {
@@ -116,8 +121,17 @@ namespace BriraVio.Core
             // Server: load data immediately
             if (_isServer && !_dataLoaded)
             {
-                LoadData();
-                _dataLoaded = true;
+                try
+                {
+                    LoadData();
+                    _dataLoaded = true;
+                    _loadFailed = false;
+                }
+                catch (Exception ex)
+                {
+                    Plugin.Log.LogError($"Failed to load landlord data: {ex.Message}");
+                    _loadFailed = true;
+                }
             }
         }
 
@@ -136,6 +150,18 @@ namespace BriraVio.Core
 
             // Only process on server
             if (!_isServer) return;
+
+            // A failed load is retried once per save interval; nothing else runs until it loads.
+            if (_loadFailed)
+            {
+                _saveTimer += Time.deltaTime;
+                if (_saveTimer >= SaveInterval)
+                {
+                    _saveTimer = 0f;
+                    _serverChecked = false;
+                }
+                return;
+            }
 
             // Save timer
             if (_dataDirty)
@@ -179,7 +205,7 @@ namespace BriraVio.Core
 
         /// <summary>
         /// Only the server reads the file. When the file is missing or empty, Data stays the empty
-        /// instance from Awake.
+        /// instance from Awake; when it cannot be read, this throws and Data is left as it is.
         /// </summary>
         public void LoadData()
         {
@@ -195,7 +221,10 @@ namespace BriraVio.Core
             {
                 // Replaces the whole Data object, so references to the old instance no longer see
                 // updates.
-                Data = LandlordData.Deserialize(data);
+                LandlordData loaded = LandlordData.Deserialize(data);
+                if (loaded.ReadFailed)
+                    throw new InvalidDataException("Landlord data file could not be read");
+                Data = loaded;
                 Plugin.Log.LogInfo($"Loaded landlord data: {Data.Territories.Count} territories, {Data.Debts.Count} debts");
             }
             else
@@ -235,6 +264,8 @@ namespace BriraVio.Core
                     return;
                 }
             }
+
+            if (_loadFailed) return;
 
             // Writes the full data set each time, not just the changes, and clears the dirty flag
             // only after the write returns.
@@ -911,7 +942,7 @@ namespace BriraVio.Core
                         if (daysSinceUpkeep >= 14)
                         {
                             // New 7-day cycle, generate new objectives
-                            territory.LastUpkeepTime = territory.LastUpkeepTime.AddDays(7);
+                            territory.LastUpkeepTime = territory.LastUpkeepTime.AddDays(7 * Math.Floor((daysSinceUpkeep - 7) / 7));
                             territory.RentPaidForCycle = false;
                             territory.Objectives = GenerateObjectivesForTerritory(territory, forUnlock: false);
                             territory.CurrentObjective = territory.Objectives.Count > 0 ? territory.Objectives[0] : null;
@@ -1177,6 +1208,7 @@ namespace BriraVio.Core
                 territory.IsUnlocked = true; // Auction purchases are unlocked
                 // The new owner's rent cycle starts at the moment of transfer.
                 territory.LastUpkeepTime = DateTime.UtcNow;
+                territory.LastPassiveIncomeTime = DateTime.UtcNow;
 
                 // Generate new 3 objectives for the new owner (their chance to prove priority status)
                 territory.Objectives = GenerateObjectivesForTerritory(territory, forUnlock: false);

@@ -21,6 +21,10 @@ namespace BriraVio.Data
         public const int DataVersion = 15;
 
         public int Version { get; set; } = DataVersion;
+        /// <summary>
+        /// Set only on the empty data Deserialize returns when its input could not be read.
+        /// </summary>
+        public bool ReadFailed { get; private set; }
         public Dictionary<string, Territory> Territories { get; set; } = new Dictionary<string, Territory>();
         public Dictionary<long, Debt> Debts { get; set; } = new Dictionary<long, Debt>();
         public Dictionary<string, Auction> Auctions { get; set; } = new Dictionary<string, Auction>();
@@ -930,9 +934,9 @@ namespace BriraVio.Data
             catch (Exception ex)
             {
                 Debug.LogError($"[BriraVio] Failed to deserialize data: {ex.Message}\n{ex.StackTrace}");
-                // Any read failure discards everything read so far and returns empty default data.
-                // Only the message and stack trace are logged.
-                return new LandlordData();
+                // Any read failure discards everything read so far and returns empty default data,
+                // marked ReadFailed. Only the message and stack trace are logged.
+                return new LandlordData { ReadFailed = true };
             }
         }
 
