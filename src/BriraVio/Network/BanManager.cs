@@ -18,6 +18,8 @@ namespace BriraVio.Network
 
         // Track bans managed by this landlord
         private Dictionary<long, BanRecord> _managedBans = new Dictionary<long, BanRecord>();
+        // Ban list IDs written for managed bans, so they can be removed when the ban ends
+        private Dictionary<long, string> _banListIds = new Dictionary<long, string>();
         private string _banListPath;
 
         private void Awake()
@@ -74,6 +76,7 @@ namespace BriraVio.Network
                 if (!string.IsNullOrEmpty(platformId))
                 {
                     AddToBanList(platformId, playerName, record.Reason);
+                    _banListIds[playerId] = platformId;
                 }
             }
 
@@ -97,7 +100,12 @@ namespace BriraVio.Network
             {
                 _managedBans.Remove(playerId);
                 
-                // Note: We don't remove from bannedlist.txt because user might have manual bans
+                // Remove the ban list entry written for this managed ban, if any
+                if (_banListIds.TryGetValue(playerId, out var platformId))
+                {
+                    _banListIds.Remove(playerId);
+                    RemoveFromBanList(platformId);
+                }
                 
                 Plugin.Log.LogInfo($"Unbanned player {playerName} (ID: {playerId}) - bankruptcy ban expired");
             }
@@ -174,9 +182,9 @@ namespace BriraVio.Network
                 if (!File.Exists(_banListPath)) return;
 
                 var lines = new List<string>(File.ReadAllLines(_banListPath));
-                // Every line that starts with the given ID is dropped, whoever wrote it, and so is
-                // any line whose ID merely begins with the same characters.
-                lines.RemoveAll(l => l.StartsWith(platformId));
+                // Only the lines AddToBanList wrote for this ID are dropped, so an admin's own ban
+                // of the same player stays.
+                lines.RemoveAll(l => l.StartsWith(platformId + " // ") && l.EndsWith("(BriraVio bankruptcy ban)"));
                 File.WriteAllLines(_banListPath, lines);
             }
             catch (Exception ex)
