@@ -65,7 +65,12 @@ public class Player : Humanoid
     }
 
     public void SetLocalPlayer() { m_localPlayer = this; }
-    public void SetPlayerID(long playerID, string name) { m_playerID = playerID; m_playerName = name ?? ""; }
+    public void SetPlayerID(long playerID, string name)
+    {
+        m_playerID = playerID;
+        m_playerName = name ?? "";
+        if (m_nview != null && m_nview.GetZDO() != null) m_nview.GetZDO().Set(ZDOVars.s_playerID, playerID);
+    }
     public long GetPlayerID() => m_playerID;
     public string GetPlayerName() => m_playerName;
     public override bool IsPlayer() => true;

@@ -52,6 +52,7 @@ public class ZNet : MonoBehaviour
     public string GetWorldName() => s_worldName;
     public long GetWorldUID() => s_worldUID;
     public List<ZNetPeer> GetPeers() => m_peers;
+    public ZNetPeer GetPeer(long uid) => m_peers.Find(p => p.m_uid == uid);
     public ZNetPeer GetServerPeer() => s_client ? m_peers.Find(p => p.m_playerName == "Server") : null;
     public bool LocalPlayerIsAdminOrHost() => !s_client;
 

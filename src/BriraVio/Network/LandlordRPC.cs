@@ -94,6 +94,22 @@ namespace BriraVio.Network
             return peer?.m_uid ?? 0;
         }
 
+        /// <summary>
+        /// Gets the player ID of the character controlled by the sending peer.
+        /// </summary>
+        private static long GetSenderPlayerId(long sender)
+        {
+            if (ZNet.instance == null)
+                return 0;
+            if (sender == ZNet.GetUID())
+                return Player.m_localPlayer?.GetPlayerID() ?? 0L;
+            var peer = ZNet.instance.GetPeer(sender);
+            if (peer == null)
+                return 0;
+            var zdo = ZDOMan.instance?.GetZDO(peer.m_characterID);
+            return zdo?.GetLong(ZDOVars.s_playerID) ?? 0L;
+        }
+
         #region Registration
 
         private void RegisterRPCs()
@@ -674,6 +690,9 @@ namespace BriraVio.Network
             int gridX = pkg.ReadInt();
             int gridY = pkg.ReadInt();
 
+            if (playerId != GetSenderPlayerId(sender))
+                return;
+
             Plugin.Log.LogInfo($"Claim request: {playerName} ({playerId}) cell ({gridX},{gridY})");
 
             bool success;
@@ -764,6 +783,9 @@ namespace BriraVio.Network
             int gridX = pkg.ReadInt();
             int gridY = pkg.ReadInt();
 
+            if (playerId != GetSenderPlayerId(sender))
+                return;
+
             bool success = TerritoryManager.Instance?.AbandonTerritory(playerId, new Vector2i(gridX, gridY)) ?? false;
 
             if (success)
@@ -835,6 +857,9 @@ namespace BriraVio.Network
             int gridX = pkg.ReadInt();
             int gridY = pkg.ReadInt();
             int amount = pkg.ReadInt();
+
+            if (playerId != GetSenderPlayerId(sender))
+                return;
 
             var result = AuctionManager.Instance?.PlaceBid(playerId, playerName, new Vector2i(gridX, gridY), amount);
 
@@ -967,6 +992,9 @@ namespace BriraVio.Network
             long playerId = pkg.ReadLong();
             int payAmount = pkg.ReadInt();
 
+            if (playerId != GetSenderPlayerId(sender) || payAmount <= 0)
+                return;
+
             ApplyDebtPayment(playerId, payAmount);
         }
 
@@ -1047,6 +1075,9 @@ namespace BriraVio.Network
             long playerId = pkg.ReadLong();
             int amount = pkg.ReadInt();
 
+            if (playerId != GetSenderPlayerId(sender) || amount <= 0)
+                return;
+
             var data = TerritoryManager.Instance?.Data;
             if (data != null)
             {
@@ -1098,6 +1129,9 @@ namespace BriraVio.Network
             long playerId = pkg.ReadLong();
             long debtorId = pkg.ReadLong();
 
+            if (playerId != GetSenderPlayerId(sender))
+                return;
+
             bool success = TollManager.Instance?.ForgiveDeb(playerId, debtorId) ?? false;
 
             if (success)
@@ -1132,6 +1166,9 @@ namespace BriraVio.Network
 
             long playerId = pkg.ReadLong();
             long debtorId = pkg.ReadLong();
+
+            if (playerId != GetSenderPlayerId(sender))
+                return;
 
             bool success = TollManager.Instance?.CollectDebt(playerId, debtorId) ?? false;
             SendNotification(sender, success ? "<color=green>Debt collected</color>" : "<color=red>Failed to collect debt</color>");
@@ -1221,6 +1258,9 @@ namespace BriraVio.Network
 
             long playerId = pkg.ReadLong();
             bool all = pkg.ReadBool();
+
+            if (playerId != GetSenderPlayerId(sender))
+                return;
 
             int amount;
             if (all)
@@ -1416,6 +1456,7 @@ namespace BriraVio.Network
             if (!ZNet.instance.IsServer()) return;
 
             long playerId = pkg.ReadLong();
+            if (playerId != GetSenderPlayerId(sender)) return;
             var data = TerritoryManager.Instance?.Data;
             if (data == null) return;
 
@@ -1515,6 +1556,9 @@ namespace BriraVio.Network
             long guardianId = pkg.ReadLong();
             string guardianName = pkg.ReadString();
 
+            if (playerId != GetSenderPlayerId(sender))
+                return;
+
             bool success = TerritoryManager.Instance?.AddGuardian(playerId, new Vector2i(gridX, gridY), guardianId, guardianName) ?? false;
 
             SendNotification(sender, success ? $"<color=green>{guardianName} added as guardian</color>" : "<color=red>Failed to add guardian</color>");
@@ -1550,6 +1594,9 @@ namespace BriraVio.Network
             int gridX = pkg.ReadInt();
             int gridY = pkg.ReadInt();
             long guardianId = pkg.ReadLong();
+
+            if (playerId != GetSenderPlayerId(sender))
+                return;
 
             bool success = TerritoryManager.Instance?.RemoveGuardian(playerId, new Vector2i(gridX, gridY), guardianId) ?? false;
 
@@ -1597,12 +1644,14 @@ namespace BriraVio.Network
                 return;
 
             var territory = data.GetTerritory(new Vector2i(gridX, gridY));
-            if (territory == null || territory.OwnerPlayerId != playerId)
+            if (territory == null || territory.OwnerPlayerId != playerId || playerId != GetSenderPlayerId(sender))
                 return;
 
             switch (settingType)
             {
                 case 0: // Loot Tax
+                    if (intValue < 0 || intValue > 100)
+                        return;
                     territory.LootTaxPercent = intValue;
                     territory.LastLootTaxChangeTime = DateTime.UtcNow;
                     break;
@@ -1612,6 +1661,8 @@ namespace BriraVio.Network
                         territory.LastPvPToggleTime = DateTime.UtcNow;
                     break;
                 case 2: // Rename
+                    if (stringValue.Length > 32)
+                        return;
                     territory.CustomName = stringValue;
                     territory.LastRenameTime = DateTime.UtcNow;
                     break;
@@ -1747,6 +1798,9 @@ namespace BriraVio.Network
             long contributorId = pkg.ReadLong();
             string contributorName = pkg.ReadString();
             int amount = pkg.ReadInt();
+
+            if (contributorId != GetSenderPlayerId(sender) || amount <= 0)
+                return;
 
             var data = TerritoryManager.Instance?.Data;
             if (data?.CurrentTribute == null)
@@ -2241,7 +2295,7 @@ namespace BriraVio.Network
             var territory = data?.GetTerritory(new Vector2i(gridX, gridY));
             if (territory == null) return;
 
-            if (territory.OwnerPlayerId != callerId)
+            if (territory.OwnerPlayerId != callerId || callerId != GetSenderPlayerId(sender))
             {
                 Plugin.Log.LogWarning($"RenameTerritory: caller {callerId} does not own territory at {gridX},{gridY} (owner {territory.OwnerPlayerId})");
                 return;
