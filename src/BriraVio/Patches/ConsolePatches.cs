@@ -21,6 +21,7 @@ namespace BriraVio.Patches
                 "Reroll the Tribute to the Gods (admin only)",
                 delegate (Terminal.ConsoleEventArgs args)
                 {
+                    if (!IsAdmin(args)) return;
                     var data = Core.TerritoryManager.Instance?.Data;
                     if (data == null)
                     {
@@ -52,6 +53,7 @@ namespace BriraVio.Patches
                 "Give 10000 coins to your inventory (admin only)",
                 delegate (Terminal.ConsoleEventArgs args)
                 {
+                    if (!IsAdmin(args)) return;
                     Player player = Player.m_localPlayer;
                     if (player == null)
                     {
@@ -77,6 +79,7 @@ namespace BriraVio.Patches
                 "Reduce global debt: payglobaldebt <amount> or payglobaldebt all (admin only)",
                 delegate (Terminal.ConsoleEventArgs args)
                 {
+                    if (!IsAdmin(args)) return;
                     var data = Core.TerritoryManager.Instance?.Data;
                     if (data == null) { args.Context.AddString("No landlord data available."); return; }
 
@@ -109,6 +112,7 @@ namespace BriraVio.Patches
                 "Set global debt to exact value: setdebt <amount> (admin only)",
                 delegate (Terminal.ConsoleEventArgs args)
                 {
+                    if (!IsAdmin(args)) return;
                     var data = Core.TerritoryManager.Instance?.Data;
                     if (data == null) { args.Context.AddString("No landlord data available."); return; }
 
@@ -164,6 +168,16 @@ namespace BriraVio.Patches
                     args.Context.AddString($"Added {amount}x {Core.VaultKeySetup.DisplayNames[tier]} to inventory.");
                 }
             );
+        }
+
+        /// <summary>
+        /// The host or a server admin may run the admin commands; anyone else is told so.
+        /// </summary>
+        private static bool IsAdmin(Terminal.ConsoleEventArgs args)
+        {
+            if (ZNet.instance == null || ZNet.instance.LocalPlayerIsAdminOrHost()) return true;
+            args.Context.AddString("You must be an admin to use this command.");
+            return false;
         }
     }
 }
