@@ -182,6 +182,9 @@ namespace BriraVio.Patches
                 float due = stackSize * (taxPercent / 100f) + carried;
                 // Clamped so a large carry can never take more items than the stack holds.
                 int taxAmount = Mathf.Clamp(Mathf.FloorToInt(due), 0, stackSize);
+                // No room for what is left after tax: vanilla refuses the pickup, so nothing is
+                // taxed and the carry stays as it was.
+                if (taxAmount < stackSize && !player.GetInventory().CanAddItem(itemData, stackSize - taxAmount)) return true;
                 // The remainder stays per player and prefab for the whole session. It is never
                 // cleared on spawn or shutdown.
                 carry[prefabName] = due - taxAmount; // keep remainder < 1
@@ -816,8 +819,8 @@ namespace BriraVio.Patches
         }
     }
 
-    // Monster star level scaling based on live Global Debt, applied when a
-    // creature starts (server only, capped by config).
+    // Monster star level scaling based on live Global Debt, added to a creature
+    // once when it starts (server only, capped by config).
     [HarmonyPatch]
     public static class CreatureStarPatches
     {
@@ -835,6 +838,9 @@ namespace BriraVio.Patches
                 int bonus = TerritoryManager.Instance?.Data?.GetStarLevelBonus() ?? 0;
                 if (bonus <= 0) return;
 
+                ZDO zdo = __instance.GetComponent<ZNetView>()?.GetZDO();
+                if (zdo != null && zdo.GetBool("BriraVio_DebtStarsApplied")) return;
+
                 int currentLevel = __instance.GetLevel();
                 int cap = LandlordConfig.MaxDebtStarBonus?.Value ?? 10;
                 // Capped at config, defaulting to 10. A creature already above the cap is never
@@ -843,6 +849,7 @@ namespace BriraVio.Patches
                 if (newLevel > currentLevel)
                 {
                     __instance.SetLevel(newLevel);
+                    zdo?.Set("BriraVio_DebtStarsApplied", true);
                 }
             }
             catch
