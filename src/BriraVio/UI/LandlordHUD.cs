@@ -1778,13 +1778,15 @@ namespace BriraVio.UI {
                 for (int i = 0; i < stacksToTake && vault.Count > 0; i++) {
                     int idx = UnityEngine.Random.Range(0, vault.Count);
                     VaultItem item = vault[idx];
-                    _raidResults.Add(new VaultItem(item.PrefabName, item.DisplayName, item.Amount));
+                    bool added = false;
                     if (inventory != null) {
                         try {
                             GameObject? prefab = ObjectDB.instance?.GetItemPrefab(item.PrefabName);
-                            if (prefab != null) inventory.AddItem(prefab, item.Amount);
+                            if (prefab != null) added = inventory.AddItem(prefab, item.Amount);
                         } catch { }
                     }
+                    if (!added) continue;
+                    _raidResults.Add(new VaultItem(item.PrefabName, item.DisplayName, item.Amount));
                     vault.RemoveAt(idx);
                 }
                 TerritoryManager.Instance?.MarkDirty();
