@@ -895,16 +895,15 @@ namespace BriraVio.UI
                 catch { }
             }
 
-            // 2. The exploration tracker: mark each region's center tile explored.
+            // 2. The exploration tracker: mark each region explored.
             var tracker = ExplorationTracker.Instance;
             if (tracker != null && _allRegions != null)
             {
                 for (int i = 0; i < _allRegions.Count; i++)
                 {
-                    Vector3 c = VoronoiGrid.Instance.GetRegionCenter(_allRegions[i]);
-                    // Regions are marked by the visual-grid tile under their centre, the same tile
-                    // IsRegionExplored checks.
-                    tracker.MarkTileExplored(GridUtils.WorldToVisualGrid(c));
+                    // Regions are marked by their id, the tile the tracker records for a player
+                    // anywhere in the region and the one IsRegionExplored checks.
+                    tracker.MarkTileExplored(_allRegions[i]);
                 }
             }
 
@@ -988,13 +987,12 @@ namespace BriraVio.UI
             return points;
         }
 
-        /// <summary>True if this region's center tile has been explored.</summary>
+        /// <summary>True if this region has been explored (the tracker's tiles are region ids).</summary>
         private bool IsRegionExplored(Vector2i id)
         {
             var tracker = ExplorationTracker.Instance;
             if (tracker == null) return false;
-            Vector3 center = VoronoiGrid.Instance.GetRegionCenter(id);
-            return tracker.IsTileExplored(GridUtils.WorldToVisualGrid(center));
+            return tracker.IsTileExplored(id);
         }
 
         // Border-line colour for a region: white for the spawn zone, gold for
@@ -1512,7 +1510,7 @@ namespace BriraVio.UI
         private bool IsCellExplored(Vector2i cell)
         {
             if (ExplorationTracker.Instance != null)
-                return ExplorationTracker.Instance.IsTileExplored(cell);
+                return IsRegionExplored(cell);
 
             if (Player.m_localPlayer != null)
             {
@@ -1715,12 +1713,12 @@ namespace BriraVio.UI
             bool isInside = false;
             if (Player.m_localPlayer != null)
             {
-                Vector2i pcCell = GridUtils.WorldToVisualGrid(Player.m_localPlayer.transform.position);
+                Vector2i pcCell = WorldToGridCell(Player.m_localPlayer.transform.position);
                 isInside = (pcCell.x == cell.x && pcCell.y == cell.y);
             }
 
             GUILayout.Space(20);
-            // Standing inside is checked by the visual-grid tile under the player, the same test
+            // Standing inside is checked by the Voronoi region under the player, the same test
             // TryClaimTerritory repeats.
             if (!isInside)
             {
@@ -1773,7 +1771,7 @@ namespace BriraVio.UI
             if (Player.m_localPlayer == null) return;
 
             Vector3 playerPos = Player.m_localPlayer.transform.position;
-            Vector2i playerCell = GridUtils.WorldToVisualGrid(playerPos);
+            Vector2i playerCell = WorldToGridCell(playerPos);
 
             // All gates are re-run on click, because the player may have moved or spent coins
             // since the panel was drawn.
