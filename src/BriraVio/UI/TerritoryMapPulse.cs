@@ -321,6 +321,16 @@ namespace BriraVio.UI
                     float x = (float)args[1];
                     float y = (float)args[2];
 
+                    // Remap from texture space to the visible (zoomed/panned) region of the large map image
+                    var imgField = typeof(Minimap).GetField("m_mapImageLarge",
+                        BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
+                    if (imgField?.GetValue(mm) is RawImage img && img.uvRect.width != 0f && img.uvRect.height != 0f)
+                    {
+                        var uv = img.uvRect;
+                        x = (x - uv.xMin) / uv.width;
+                        y = (y - uv.yMin) / uv.height;
+                    }
+
                     // Map point is 0..1 space, scale to map container rect size
                     var container = FindLargeMapContainer(mm);
                     if (container != null)
