@@ -427,7 +427,7 @@ namespace BriraVio.Utils
             noise += (Mathf.PerlinNoise((x + offsetX) * 0.030f, (z + offsetZ) * 0.030f) - 0.5f) * 0.5f;
             noise += (Mathf.PerlinNoise((x + offsetX) * 0.060f, (z + offsetZ) * 0.060f) - 0.5f) * 0.25f;
 
-            float perturbed = rawDist + (noise * 80f);
+            float perturbed = Mathf.Max(0f, rawDist + (noise * 80f));
             return perturbed * perturbed;
         }
         
