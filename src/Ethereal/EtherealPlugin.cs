@@ -461,6 +461,18 @@ namespace Ethereal
         {
             Log.LogInfo($"RPC_SyncColor received: {playerName} -> '{colorName}' from sender {sender}");
 
+            if (ZNet.instance != null && ZNet.instance.IsServer())
+            {
+                ZNetPeer peer = ZNet.instance.GetPeer(sender);
+                if (peer != null && !ZNet.instance.IsAdmin(peer.m_socket.GetHostName()) &&
+                    (!string.Equals(playerName, peer.m_playerName, StringComparison.OrdinalIgnoreCase) ||
+                     !IsEthereal(playerName) || string.IsNullOrEmpty(colorName) || !AuraColors.ContainsKey(colorName)))
+                {
+                    Log.LogWarning($"RPC_SyncColor rejected from sender {sender} for {playerName}");
+                    return;
+                }
+            }
+
             if (string.IsNullOrEmpty(colorName))
             {
                 string matchedKey = null;

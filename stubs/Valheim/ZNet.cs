@@ -53,6 +53,9 @@ public class ZNet : MonoBehaviour
     public long GetWorldUID() => s_worldUID;
     public List<ZNetPeer> GetPeers() => m_peers;
     public ZNetPeer GetPeer(long uid) => m_peers.Find(p => p.m_uid == uid);
+    // Host names on the server's admin list; the stand-in world starts with none.
+    internal readonly HashSet<string> m_adminList = new HashSet<string>();
+    public bool IsAdmin(string hostName) => m_adminList.Contains(hostName);
     public ZNetPeer GetServerPeer() => s_client ? m_peers.Find(p => p.m_playerName == "Server") : null;
     public bool LocalPlayerIsAdminOrHost() => !s_client;
 
