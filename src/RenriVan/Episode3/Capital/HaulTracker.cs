@@ -13,8 +13,9 @@ namespace RenriVan.Episode3.Capital
     //
     //   1. Player.Pickup          — credited in the postfix; the item is then
     //                                stamped so #2 doesn't re-credit it.
-    //   2. ItemDrop.Pickup        — credits items that carry no stamp yet, at
-    //                                most once per frame for the same item name.
+    //   2. ItemDrop.Pickup        — credits items that carry no stamp yet and
+    //                                reached the pack, at most once per frame for
+    //                                the same item name.
     //
     // Items spawned while BuildRecover.Active is set (piece refunds, dismantles,
     // player drops, smelter output, container spills) are stamped on spawn and
@@ -91,9 +92,9 @@ namespace RenriVan.Episode3.Capital
             _pendingData = data;
         }
 
-        private static void Postfix()
+        private static void Postfix(bool __result)
         {
-            if (!string.IsNullOrEmpty(_pendingName))
+            if (__result && !string.IsNullOrEmpty(_pendingName))
             {
                 CreditHaul(Player.m_localPlayer, _pendingName, _pendingPrefab, _pendingStack);
                 // The stamp stays on the item data, so any later pickup of the same item is
@@ -242,7 +243,14 @@ namespace RenriVan.Episode3.Capital
             _lastCreditName = sharedName;
         }
 
-        private static void Postfix(ItemDrop __instance, Humanoid character)
+        // The pack's count of the item before the pickup; the postfix credits only when it rose.
+        private static void Prefix(ItemDrop __instance, Humanoid character, out int __state)
+        {
+            string name = __instance?.m_itemData?.m_shared?.m_name;
+            __state = name != null && character?.GetInventory() != null ? character.GetInventory().CountItems(name) : int.MaxValue;
+        }
+
+        private static void Postfix(ItemDrop __instance, Humanoid character, int __state)
         {
             if (__instance?.m_itemData?.m_shared == null) return;
             Player player = character as Player;
@@ -250,6 +258,8 @@ namespace RenriVan.Episode3.Capital
 
             ItemDrop.ItemData data = __instance.m_itemData;
             if (Player_Pickup_HaulPatch.IsAlreadyCredited(data)) return;
+            // A pickup that failed (a full pack) leaves the count as it was and credits nothing.
+            if (player.GetInventory().CountItems(data.m_shared.m_name) <= __state) return;
 
             string name = data.m_shared.m_name;
             int stack = Mathf.Max(1, data.m_stack);
