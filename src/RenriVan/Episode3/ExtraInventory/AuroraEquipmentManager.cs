@@ -226,7 +226,7 @@ namespace RenriVan.Episode3.ExtraInventory
             foreach (var it in new List<ItemDrop.ItemData>(main.GetAllItems()))
             {
                 if (it == null || !it.m_equipped || !IsRelocatable(it)) continue;
-                try { p.UnequipItem(it, true); } catch { }
+                try { RelocateToGear(p, it); if (main.ContainsItem(it)) p.UnequipItem(it, true); } catch { }
             }
         }
 
