@@ -3,8 +3,8 @@ using UnityEngine;
 
 namespace RenriVan.Episode3.HelsSpell
 {
-    // One Prefix on the damage RPC: it scales anything the local player deals, and anything dealt
-    // to the local player, by the live pact stack before the hit applies.
+    // A Prefix on the damage RPC: it scales what the local player deals to a target this machine
+    // owns, and anything dealt to the local player, by the live pact stack before the hit applies.
     [HarmonyPatch(typeof(Character), "RPC_Damage")]
     public static class HelsSpell_Damage
     {
@@ -32,6 +32,30 @@ namespace RenriVan.Episode3.HelsSpell
                     float outMul = HelsSpellManager.DamageDealtMult();
                     if (!Mathf.Approximately(outMul, 1f)) hit.m_damage.Modify(outMul);
                 }
+            }
+            catch { }
+        }
+    }
+
+    // Hits the local player sends to a character owned by another machine never reach the local
+    // RPC_Damage, so the dealt-damage multiplier is applied here before the hit is sent.
+    [HarmonyPatch(typeof(Character), "Damage")]
+    public static class HelsSpell_DamageSent
+    {
+        static void Prefix(Character __instance, HitData hit)
+        {
+            try
+            {
+                if (Episode3Config.HelsSpellEnabled != null && !Episode3Config.HelsSpellEnabled.Value) return;
+                if (hit == null || __instance == null) return;
+                Player local = Player.m_localPlayer;
+                if (local == null || HelsSpellManager.Taken.Count == 0) return;
+                if (ReferenceEquals(__instance, local) || !ReferenceEquals(hit.GetAttacker(), local)) return;
+                // A locally owned target runs RPC_Damage here, which already applies the multiplier.
+                ZNetView nview = __instance.GetComponent<ZNetView>();
+                if (nview == null || nview.IsOwner()) return;
+                float outMul = HelsSpellManager.DamageDealtMult();
+                if (!Mathf.Approximately(outMul, 1f)) hit.m_damage.Modify(outMul);
             }
             catch { }
         }
