@@ -144,17 +144,21 @@ namespace RenriVan.Episode3.Items
     [HarmonyPatch(typeof(TeleportWorld), "Teleport")]
     public static class PortalScroll_TeleportGate
     {
+        // Set when the gate let a scroll holder through; the scroll is taken only if the teleport starts.
+        private static bool _pending;
+
         private static bool Prefix(Player __0)
         {
             try
             {
+                _pending = false;
                 var player = __0;
                 // Only the local player is gated, because each client checks its own inventory.
                 if (player == null || player != Player.m_localPlayer) return true;
                 if (Episode3Config.PortalScrollRequired == null || !Episode3Config.PortalScrollRequired.Value) return true;
                 // Non-teleportable players pass through without using a scroll; the game's own
                 // check handles them.
-                if (!player.IsTeleportable()) return true;
+                if (!player.IsTeleportable() || player.IsTeleporting()) return true;
 
                 // If the scroll item never registered, portals stay usable instead of blocking
                 // every trip.
@@ -167,10 +171,8 @@ namespace RenriVan.Episode3.Items
                     return false;
                 }
 
-                // One scroll is consumed per Teleport call on the local client.
-                PortalScroll.Consume(player);
-                MessageHud.instance?.ShowMessage(MessageHud.MessageType.TopLeft,
-                    $"<color=#FFD86A>Portal Scroll consumed</color> · {PortalScroll.Count(player)} left", 0, null, false);
+                // One scroll is consumed per teleport that actually starts on the local client.
+                _pending = true;
                 return true;
             }
             catch (Exception e)
@@ -179,6 +181,24 @@ namespace RenriVan.Episode3.Items
                 // Any error allows the teleport, so an exception never locks a player out of
                 // portals.
                 return true;
+            }
+        }
+
+        private static void Postfix(Player __0)
+        {
+            try
+            {
+                if (!_pending) return;
+                _pending = false;
+                var player = __0;
+                if (player == null || !player.IsTeleporting()) return;
+                PortalScroll.Consume(player);
+                MessageHud.instance?.ShowMessage(MessageHud.MessageType.TopLeft,
+                    $"<color=#FFD86A>Portal Scroll consumed</color> · {PortalScroll.Count(player)} left", 0, null, false);
+            }
+            catch (Exception e)
+            {
+                Episode3Core.Log?.LogWarning("[PortalScroll] gate error: " + e.Message);
             }
         }
     }
