@@ -790,6 +790,7 @@ namespace RenriVan.Episode3.Market
             }
             var pf = ObjectDB.instance?.GetItemPrefab(item);
             if (pf == null) { Msg("Unknown item."); return; }
+            if (!inv.CanAddItem(pf, 1)) { Msg("Your pack is full."); return; }
             // Exactly one unit is bought per click. MarkDirty follows the crystal change.
             prof.UnionCrystals -= price;
             inv.AddItem(pf, 1);
@@ -846,8 +847,8 @@ namespace RenriVan.Episode3.Market
             int have = CountByShared(shared);
             int take = Mathf.Min(batch, have);
             if (take <= 0) { Msg("You have no " + Localize(item) + " to sell."); return; }
-            // Each sell converts its portion of the live Dratania price into coins.
-            int perUnitCoins = DrataniaIndex.Price(item);
+            // Each sell pays the same unit price that Buy charges for this item.
+            int perUnitCoins = UltimateDiscount.Apply(DrataniaIndex.Price(item));
             inv.RemoveItem(shared, take);
             GiveCoins(take * perUnitCoins);
             Episode3Manager.Instance?.DepositToVault(p.GetPlayerName(), item, take);
@@ -881,6 +882,8 @@ namespace RenriVan.Episode3.Market
             take = Mathf.Min(take, (int)src.GetQuantity(item));
             var pf = ObjectDB.instance?.GetItemPrefab(item);
             if (pf == null) { Msg("Unknown item."); return; }
+            while (take > 0 && !inv.CanAddItem(pf, take)) take--;
+            if (take <= 0) { Msg("Your pack is full."); return; }
             // The vault is withdrawn from before coins are taken. If the withdrawal fails, nothing
             // is charged.
             if (!src.Withdraw(item, take)) { Msg("Trade failed."); return; }
