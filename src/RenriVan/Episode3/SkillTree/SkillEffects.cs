@@ -418,9 +418,9 @@ namespace RenriVan.Episode3.SkillTree
                 {
                     if (__instance?.m_shared == null) return;
                     if (__instance.m_shared.m_skillType != Skills.SkillType.Bows) return;
+                    if (Player.m_localPlayer?.GetInventory()?.GetAllItems()?.Contains(__instance) != true) return;
                     float p = SkillEffects.Bonus(L(), SkillEffects.EffectKind.BowDmg);
-                    // Applies to any weapon using the bow skill, regardless of wielder, since
-                    // there is no local player check here.
+                    // Applies only to bow-skill weapons in the local player's inventory.
                     if (p > 0f) __result.Modify(1f + p);
                 }
                 catch { }
