@@ -58,7 +58,7 @@ namespace RenriVan.Episode3.SkillTree
             {
                 if (c == null) continue;
                 Transform t = c.transform;
-                while (t.parent != null && t.parent.GetComponent<ZNetView>() == null) t = t.parent;
+                while (t.GetComponent<ZNetView>() == null && t.parent != null) t = t.parent;
                 int key = t.GetInstanceID();
                 // Several colliders usually share that root; the instance-ID set drops repeats
                 // within this scan only.
