@@ -193,7 +193,16 @@ namespace RenriVan.Episode3.Trade
 
             var slot = Active.Mine[slotIdx];
             if (slot != null && slot.Item == prefab) slot.Qty += qty;
-            else Active.Mine[slotIdx] = new Slot { Item = prefab, Qty = qty };
+            else
+            {
+                if (slot != null && !string.IsNullOrEmpty(slot.Item) && slot.Qty > 0)
+                {
+                    var oldPrefab = ObjectDB.instance?.GetItemPrefab(slot.Item);
+                    if (oldPrefab != null)
+                        p.GetInventory().AddItem(oldPrefab, slot.Qty);
+                }
+                Active.Mine[slotIdx] = new Slot { Item = prefab, Qty = qty };
+            }
 
             Active.MyReady = Active.TheirReady = false;
             SendSlots();
@@ -300,6 +309,14 @@ namespace RenriVan.Episode3.Trade
         void OnComplete(long sender, string fromName)
         {
             if (Active == null || sender != Active.OtherUid) return;
+            var inv = Player.m_localPlayer?.GetInventory();
+            foreach (var s in Active.Theirs)
+            {
+                if (s == null || string.IsNullOrEmpty(s.Item) || s.Qty <= 0) continue;
+                var prefab = ObjectDB.instance?.GetItemPrefab(s.Item);
+                if (prefab != null)
+                    inv?.AddItem(prefab, s.Qty);
+            }
             Active = null;
             CloseUi();
             MessageHud.instance?.ShowMessage(MessageHud.MessageType.Center,
