@@ -231,9 +231,9 @@ namespace VikingMessages
             float yPos = -175;
             int rank = 1;
             
-            // At most 12 rows are shown. The last row lands at -175 - 11*32 = -527, just inside
-            // the 550-tall panel.
-            foreach (var player in leaderboard.Take(12))
+            // At most 9 rows are shown. The last row lands at -175 - 8*32 = -431, clear of the
+            // top-three notice and the close button near the panel bottom.
+            foreach (var player in leaderboard.Take(9))
             {
                 bool isTopThree = rank <= 3;
                 Color rankColor = isTopThree ? GetRankColor(rank) : new Color(0.9f, 0.85f, 0.7f);
@@ -477,8 +477,9 @@ namespace VikingMessages
         }
         
         /// <summary>
-        /// Applies or removes the buff only on a change in top-three status, so repeated calls do
-        /// not re-add the effect or repeat the message.
+        /// Applies or removes the buff only on a change in top-three status, or when the effect is
+        /// missing from the current player, so repeated calls do not re-add the effect or repeat
+        /// the message.
         /// </summary>
         public static void CheckAndApplyBuffs()
         {
@@ -489,7 +490,7 @@ namespace VikingMessages
             
             VikingMessagesPlugin.Log?.LogInfo($"CheckAndApplyBuffs: localId={localId}, shouldHave={shouldHave}, hasCarry={_hasCarryBuff}");
             
-            if (shouldHave && !_hasCarryBuff)
+            if (shouldHave && (!_hasCarryBuff || Player.m_localPlayer.GetSEMan()?.GetStatusEffect(BUFF_NAME.GetStableHashCode()) == null))
             {
                 ApplyBuffs();
             }
