@@ -106,9 +106,9 @@ namespace VikingMessages
                 {
                     SaveMessages();
                     SaveLeaderboard();
+                    BroadcastMessageSync();
+                    BroadcastLeaderboard();
                 }
-                BroadcastMessageSync();
-                BroadcastLeaderboard();
             }
             catch (Exception ex)
             {
@@ -147,9 +147,9 @@ namespace VikingMessages
                 {
                     SaveMessages();
                     SaveLeaderboard();
+                    BroadcastMessageSync();
+                    BroadcastLeaderboard();
                 }
-                BroadcastMessageSync();
-                BroadcastLeaderboard();
             }
             catch (Exception ex)
             {
@@ -793,7 +793,7 @@ namespace VikingMessages
                     m.Template = ExtractString(json, "Template", idx);
                     m.Words = ExtractString(json, "Words", idx);
                     m.EmoteIndex = (int)ExtractFloat(json, "EmoteIndex", idx);
-                    m.AuthorId = (long)ExtractFloat(json, "AuthorId", idx);
+                    m.AuthorId = ExtractLong(json, "AuthorId", idx);
                     m.AuthorName = ExtractString(json, "AuthorName", idx);
                     m.Reputation = (int)ExtractFloat(json, "Reputation", idx);
                     m.LookDirection = new Vector3(ExtractFloat(json, "LookDirX", idx), ExtractFloat(json, "LookDirY", idx), ExtractFloat(json, "LookDirZ", idx));
@@ -817,7 +817,7 @@ namespace VikingMessages
                 try
                 {
                     PlayerReputation r = new PlayerReputation();
-                    r.PlayerId = (long)ExtractFloat(json, "PlayerId", idx);
+                    r.PlayerId = ExtractLong(json, "PlayerId", idx);
                     r.PlayerName = ExtractString(json, "PlayerName", idx);
                     r.TotalReputation = (int)ExtractFloat(json, "TotalReputation", idx);
                     r.MessageCount = (int)ExtractFloat(json, "MessageCount", idx);
@@ -851,6 +851,18 @@ namespace VikingMessages
             int end = start;
             while (end < json.Length && (char.IsDigit(json[end]) || json[end] == '.' || json[end] == '-' || json[end] == 'E' || json[end] == 'e' || json[end] == '+')) end++;
             float.TryParse(json.Substring(start, end - start), NumberStyles.Float, CultureInfo.InvariantCulture, out float result);
+            return result;
+        }
+
+        private static long ExtractLong(string json, string field, int startIdx)
+        {
+            string pattern = $"\"{field}\": ";
+            int start = json.IndexOf(pattern, startIdx);
+            if (start < 0 || start > startIdx + 2000) return 0;
+            start += pattern.Length;
+            int end = start;
+            while (end < json.Length && (char.IsDigit(json[end]) || json[end] == '-')) end++;
+            long.TryParse(json.Substring(start, end - start), NumberStyles.Integer, CultureInfo.InvariantCulture, out long result);
             return result;
         }
 
