@@ -169,8 +169,8 @@ namespace VikingMessages
 
             if (inputDetected)
             {
-                // This clears the axes after a handled key so that movement and other game input
-                // never react to the same press that drove the panel.
+                // This clears the axes after a handled key; game input itself stays blocked while
+                // the panel is open, so a held key does not move the character.
                 Input.ResetInputAxes();
             }
         }
@@ -1087,7 +1087,8 @@ namespace VikingMessages
             _createPanel?.SetActive(true);
             _isCreatingMessage = true;
 
-            // Unlock cursor
+            // Block game input and unlock cursor
+            GUIManager.BlockInput(true);
             Cursor.lockState = CursorLockMode.None;
             Cursor.visible = true;
 
@@ -1114,8 +1115,7 @@ namespace VikingMessages
             // is about 18 frames of ignored input.
             _inputDelayTimer = INPUT_DELAY;
 
-            // Game input is blocked only for reading. The create panel relies on
-            // Input.ResetInputAxes after each key instead.
+            // Game input is blocked while reading, in the same way as for the create panel.
             GUIManager.BlockInput(true);
             Cursor.lockState = CursorLockMode.None;
             Cursor.visible = true;
