@@ -13,6 +13,8 @@ namespace WardInfusion
     {
         private static bool s_itemRegistered = false;
         private static bool s_recipeRegistered = false;
+        private static ObjectDB s_itemObjectDB;
+        private static ObjectDB s_recipeObjectDB;
         private static WardedPiece s_currentWardedPiece;
         public static readonly HashSet<string> WardablePieces = new HashSet<string>
         {
@@ -108,7 +110,7 @@ namespace WardInfusion
         {
             // The item-loaded check below returns without setting s_itemRegistered, so a later
             // call after ObjectDB fills in can still register the item.
-            if (s_itemRegistered || objectDB == null) return;
+            if ((s_itemRegistered && s_itemObjectDB == objectDB) || objectDB == null) return;
 
             // Check if ObjectDB is actually loaded/initialized
             if (objectDB.m_items == null || objectDB.m_items.Count == 0)
@@ -127,6 +129,7 @@ namespace WardInfusion
                 {
                     WardInfusionPlugin.WardEssencePrefab = existingItem;
                     s_itemRegistered = true;
+                    s_itemObjectDB = objectDB;
                     WardInfusionPlugin.Instance.Logger.LogInfo("Ward Essence already registered");
                     return;
                 }
@@ -264,6 +267,7 @@ namespace WardInfusion
                 // false so registration can be retried.
                 WardInfusionPlugin.WardEssencePrefab = wardEssence;
                 s_itemRegistered = true;
+                s_itemObjectDB = objectDB;
 
                 WardInfusionPlugin.Instance.Logger.LogInfo("Ward Essence item registered successfully!");
             }
@@ -278,7 +282,7 @@ namespace WardInfusion
         /// </summary>
         public static void RegisterWardEssenceRecipe(ObjectDB objectDB)
         {
-            if (s_recipeRegistered)
+            if (s_recipeRegistered && s_recipeObjectDB == objectDB)
             {
                 return;
             }
@@ -316,6 +320,7 @@ namespace WardInfusion
                 if (existingRecipe != null)
                 {
                     s_recipeRegistered = true;
+                    s_recipeObjectDB = objectDB;
                     WardInfusionPlugin.Instance.Logger.LogInfo("Ward Essence recipe already exists");
                     return;
                 }
@@ -394,6 +399,7 @@ namespace WardInfusion
                 // Add to ObjectDB
                 objectDB.m_recipes.Add(recipe);
                 s_recipeRegistered = true;
+                s_recipeObjectDB = objectDB;
                 WardInfusionPlugin.Instance.Logger.LogInfo($"Ward Essence recipe registered successfully! Total recipes: {objectDB.m_recipes.Count}");
             }
             catch (Exception ex)
