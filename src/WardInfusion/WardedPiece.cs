@@ -273,6 +273,9 @@ namespace WardInfusion
             ZDO zdo = m_nview.GetZDO();
             if (zdo == null)
                 return;
+
+            if (!IsSenderWardOwner(zdo, sender))
+                return;
                 
             zdo.Set(WardInfusionPlugin.WardOwnerHash, ownerID);
             m_cachedOwner = ownerID;
@@ -287,6 +290,9 @@ namespace WardInfusion
             ZDO zdo = m_nview.GetZDO();
             if (zdo == null)
                 return;
+
+            if (!IsSenderWardOwner(zdo, sender))
+                return;
                 
             zdo.Set(WardInfusionPlugin.WardActiveHash, active);
             m_cachedActive = active;
@@ -300,6 +306,9 @@ namespace WardInfusion
 
             ZDO zdo = m_nview.GetZDO();
             if (zdo == null)
+                return;
+
+            if (!IsSenderWardOwner(zdo, sender))
                 return;
                 
             zdo.Set(WardInfusionPlugin.WardPermittedHash, permittedStr);
@@ -322,6 +331,13 @@ namespace WardInfusion
             if (m_nview == null || !m_nview.IsOwner())
                 return;
 
+            // The owner adds anyone; others add only themselves, while the ward is off.
+            ZDO zdo = m_nview.GetZDO();
+            if (zdo == null)
+                return;
+            if (!IsSenderWardOwner(zdo, sender) && (zdo.GetBool(WardInfusionPlugin.WardActiveHash, true) || GetSenderPlayerID(sender) != playerID))
+                return;
+
             if (!m_cachedPermitted.Contains(playerID))
             {
                 m_cachedPermitted.Add(playerID);
@@ -334,10 +350,36 @@ namespace WardInfusion
             if (m_nview == null || !m_nview.IsOwner())
                 return;
 
+            // The owner removes anyone; others remove only themselves.
+            ZDO zdo = m_nview.GetZDO();
+            if (zdo == null || (!IsSenderWardOwner(zdo, sender) && GetSenderPlayerID(sender) != playerID))
+                return;
+
             if (m_cachedPermitted.Remove(playerID))
             {
                 SavePermitted();
             }
+        }
+
+        private bool IsSenderWardOwner(ZDO zdo, long sender)
+        {
+            long wardOwner = zdo.GetLong(WardInfusionPlugin.WardOwnerHash, 0);
+            if (wardOwner == 0)
+                return true;
+
+            return GetSenderPlayerID(sender) == wardOwner;
+        }
+
+        // The player id of the character the sending peer owns, 0 if none is loaded here.
+        private static long GetSenderPlayerID(long sender)
+        {
+            foreach (Player player in Player.GetAllPlayers())
+            {
+                ZNetView nview = player.GetComponent<ZNetView>();
+                if (nview != null && nview.IsValid() && nview.GetZDO().GetOwner() == sender)
+                    return player.GetPlayerID();
+            }
+            return 0;
         }
 
         private void SavePermitted()
