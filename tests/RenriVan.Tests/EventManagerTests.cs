@@ -303,6 +303,30 @@ namespace RenriVan.Tests
             finally { StandInWorld.RemovePeer("Traveller"); }
         }
 
+        [Fact]
+        public void AmbushGoesOnToCombatWhenASignedUpVikingHasLeft()
+        {
+            World.Boot();
+            StopActiveEvents();
+            StandInWorld.AddPeer("Deserter");
+            int mark = World.Mark();
+            try
+            {
+                Event<AmbushEvent>().Start();
+                PeerSays("Deserter", "I AM READY");
+                Assert.Contains("Deserter</color> answers Tyr's call!", World.Output(mark));
+                StandInWorld.RemovePeer("Deserter");
+
+                Wait(71f);
+                Assert.Contains("All attackers have been unleashed!", World.Output(mark));
+            }
+            finally
+            {
+                StandInWorld.RemovePeer("Deserter");
+                StopActiveEvents();
+            }
+        }
+
         // ---------------------------------------------------------------- rules
 
         [Fact]
