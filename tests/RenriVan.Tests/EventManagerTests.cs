@@ -48,6 +48,29 @@ namespace RenriVan.Tests
         }
 
         [Fact]
+        public void MonsterEventsPassOverAVikingInsideADungeon()
+        {
+            World.Boot();
+            StandInWorld.AddPeer("Delver");
+            StandInWorld.AddPeer("Walker");
+            try
+            {
+                float ground = StandInWorld.GroundHeight(300f, 300f);
+                StandInWorld.MovePeer("Delver", new Vector3(300f, ground + 5000f, 300f));
+                StandInWorld.MovePeer("Walker", new Vector3(310f, ground, 300f));
+
+                var names = PlayerBehaviorTracker.Instance.GetEligiblePlayers().Select(p => p.Name).ToList();
+                Assert.Contains("Walker", names);
+                Assert.DoesNotContain("Delver", names);
+            }
+            finally
+            {
+                StandInWorld.RemovePeer("Delver");
+                StandInWorld.RemovePeer("Walker");
+            }
+        }
+
+        [Fact]
         public void TriviaIsWonByTheFirstCorrectChatAnswer()
         {
             World.Boot();
