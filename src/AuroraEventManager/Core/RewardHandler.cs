@@ -22,6 +22,7 @@ namespace AuroraEventManager.Core
         private const string RPC_FISH_CAUGHT = "AEM_FishCaught";
 
         private static bool _registered = false;
+        private static ZRoutedRpc _registeredOn;
 
         private static readonly Dictionary<string, string> OreToIngot = new Dictionary<string, string>
         {
@@ -36,7 +37,7 @@ namespace AuroraEventManager.Core
 
         public static void RegisterRPCs()
         {
-            if (_registered || ZRoutedRpc.instance == null) return;
+            if ((_registered && _registeredOn == ZRoutedRpc.instance) || ZRoutedRpc.instance == null) return;
             
             TryRegister(RPC_GIVE_REWARD, () => ZRoutedRpc.instance.Register<string, int>(RPC_GIVE_REWARD, RPC_GiveReward));
             TryRegister(RPC_SHOW_MESSAGE, () => ZRoutedRpc.instance.Register<string>(RPC_SHOW_MESSAGE, RPC_ShowMessage));
@@ -60,6 +61,7 @@ namespace AuroraEventManager.Core
             TryRegister("AEM_DrataniaKill", () => ZRoutedRpc.instance.Register<Vector3, float>("AEM_DrataniaKill", RPC_DrataniaKill));
             
             _registered = true;
+            _registeredOn = ZRoutedRpc.instance;
             Debug.Log("[AuroraEventManager] RPC handlers registered");
         }
 
