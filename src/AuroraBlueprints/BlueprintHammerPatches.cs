@@ -151,9 +151,9 @@ namespace AuroraBlueprints
             GameObject hammerPrefab = ObjectDB.instance?.GetItemPrefab("Hammer");
             if (hammerPrefab == null) return;
 
-            // The stock Hammer is cloned as a carrier, then given the blueprint's shared data and
-            // drop prefab.
-            GameObject spawned = Object.Instantiate(hammerPrefab, pos,
+            // The blueprint prefab is spawned, so the network object carries its identity, then
+            // given the blueprint's shared data and drop prefab.
+            GameObject spawned = Object.Instantiate(info.BlueprintPrefab, pos,
                 Quaternion.Euler(0f, Random.Range(0f, 360f), 0f));
             spawned.name = info.BlueprintPrefab.name;
 
