@@ -277,6 +277,33 @@ namespace RenriVan.Tests
         }
 
         [Fact]
+        public void ABlueprintDroppedByAMonsterIsNetworkedAsThatBlueprint()
+        {
+            EnsureModdedPieces();
+            ClearBlueprintsAndTools();
+            float mob = Plugin.MobDropChance.Value;
+            try
+            {
+                Plugin.MobDropChance.Value = 100f;
+                StandInWorld.Kill("Boar");
+
+                // Another client, or the world loaded again, makes the drop from the prefab its network object names.
+                var dropped = Object.FindObjectsOfType<ItemDrop>().Where(d => d.name.StartsWith("ABP_")).ToList();
+                Assert.NotEmpty(dropped);
+                foreach (var d in dropped)
+                {
+                    GameObject prefab = ZNetScene.instance.GetPrefab(d.GetComponent<ZNetView>().GetZDO().GetPrefab());
+                    Assert.Equal(d.m_itemData.m_shared.m_name, prefab.GetComponent<ItemDrop>().m_itemData.m_shared.m_name);
+                }
+            }
+            finally
+            {
+                Plugin.MobDropChance.Value = mob;
+                ClearBlueprintsAndTools();
+            }
+        }
+
+        [Fact]
         public void ModdedCategoryPiecesAreNeverLearnedAndLeaveTheHammerMenu()
         {
             EnsureModdedPieces();
