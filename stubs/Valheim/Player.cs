@@ -346,6 +346,7 @@ public class Player : Humanoid
     private bool RemovePiece()
     {
         if (!PieceRayTest(out _, out _, out Piece piece, out _, out _, false) || !CheckCanRemovePiece(piece)) return false;
+        if (!PrivateArea.CheckAccess(piece.transform.position)) return false;
         piece.DropResources();
         var wnt = piece.GetComponent<WearNTear>();
         if (wnt != null) { wnt.Remove(); return true; }

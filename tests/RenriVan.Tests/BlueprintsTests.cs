@@ -420,5 +420,36 @@ namespace RenriVan.Tests
                 StandInLoop.Step();
             }
         }
+
+        [Fact]
+        public void BlueprintHammerGivesNoBlueprintWhereTheRemovalIsRefused()
+        {
+            EnsureModdedPieces();
+            ClearBlueprintsAndTools();
+            var removePiece = typeof(Player).GetMethod("RemovePiece", Any);
+            GameObject built = null, ward = null;
+            try
+            {
+                Inv.AddItem(ObjectDB.instance.GetItemPrefab(BlueprintHammerItem.PrefabName), 1);
+                Assert.True(Me.EquipItem(Item(BlueprintHammerItem.PrefabName)));
+
+                // Another viking's ward stands behind the player, out of the hammer's aim; the build is in its area.
+                ward = StandInWorld.Spawn("guard_stone", Me.transform.position - Me.transform.forward * 10f);
+                ward.GetComponent<Piece>().SetCreator(12345L);
+                built = StandInWorld.Spawn("bpt_roof", Me.transform.position);
+                Assert.False((bool)removePiece.Invoke(Me, null));
+                StandInLoop.Step();
+                Assert.True(built != null);
+                Assert.Equal(0, BlueprintsHeld());
+                Assert.DoesNotContain(Object.FindObjectsOfType<ItemDrop>(), d => d.m_itemData.m_shared.m_name == "$ABP_bpt_roof");
+            }
+            finally
+            {
+                if (ward != null) Object.Destroy(ward);
+                if (built != null) Object.Destroy(built);
+                ClearBlueprintsAndTools();
+                StandInLoop.Step();
+            }
+        }
     }
 }
