@@ -194,6 +194,9 @@ namespace AuroraMainMenu
                 // Returning false stops vanilla from starting a local world after the connect
                 // request.
                 plugin.ConnectToServer();
+                // A join that could not even be queued clears the flag; the character screen is
+                // shown again so the player can retry or go back.
+                if (!plugin.IsConnecting) __instance.m_characterSelectScreen.SetActive(true);
                 return false; 
             }
             catch (Exception ex)
@@ -212,9 +215,10 @@ namespace AuroraMainMenu
             var plugin = AuroraMenuPlugin.Instance;
             if (plugin == null) return true;
             // Both flags are reset here, so the next Play Aurora click shows the custom screen
-            // again and leaves debug mode.
+            // again and leaves debug mode; going back also cancels a join under way.
             _pendingCharSelect = false;
             _debugBypass       = false;
+            plugin.IsConnecting = false;
 
             __instance.m_characterSelectScreen.SetActive(false);
             __instance.m_mainMenu.SetActive(true);
