@@ -91,6 +91,32 @@ namespace RenriVan.Tests
         }
 
         [Fact]
+        public void WithNoMatchmakingTheCharacterScreenComesBackAndPlayAuroraStillLeadsTheJoin()
+        {
+            World.Boot();
+            ZSteamMatchmaking matchmaking = ZSteamMatchmaking.instance;
+            ZSteamMatchmaking.instance = null;
+            FejdStartup menu = OpenMenu();
+            try
+            {
+                int mark = World.Mark();
+                Click(menu.m_mainMenu, "StartGame");
+                Click(menu.m_characterSelectScreen, "Start");
+                Assert.True(menu.m_characterSelectScreen.activeSelf);
+
+                Click(menu.m_characterSelectScreen, "Back");
+                Click(menu.m_mainMenu, "StartGame");
+                Assert.Equal(2, System.Text.RegularExpressions.Regex.Matches(World.Output(mark), "Play Aurora clicked").Count);
+            }
+            finally
+            {
+                ZSteamMatchmaking.instance = matchmaking;
+                Click(menu.m_characterSelectScreen, "Back");
+                CloseMenu(menu);
+            }
+        }
+
+        [Fact]
         public void ASecondPlayAuroraClickLeavesTheSelectionToTheGame()
         {
             World.Boot();
