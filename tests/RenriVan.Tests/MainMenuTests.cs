@@ -64,6 +64,20 @@ namespace RenriVan.Tests
         }
 
         [Fact]
+        public void MenuSceneCharactersStayInertProps()
+        {
+            World.Boot();
+            FejdStartup menu = OpenMenu();
+            try
+            {
+                StandInLoop.Run(0.5f);
+                Assert.Contains(Object.FindObjectsOfType<Transform>(), t => t.name == "GoblinBrute(Clone)");
+                Assert.DoesNotContain(Character.GetAllCharacters(), c => c.name.StartsWith("Goblin"));
+            }
+            finally { CloseMenu(menu); }
+        }
+
+        [Fact]
         public void PlayAuroraJoinsTheConfiguredServerWithTheChosenCharacter()
         {
             World.Boot();
