@@ -29,7 +29,8 @@ namespace Ethereal
 
             try
             {
-                // All admin checks run on the calling machine only, through IsAdmin.
+                // Admin checks run on the calling machine through IsAdmin; the server checks the
+                // sender's admin rights again when the sync RPC arrives.
                 new Terminal.ConsoleCommand("addethereal", "[name] - Add a player to Ethereal list",
                     (Terminal.ConsoleEventArgs args) =>
                     {
