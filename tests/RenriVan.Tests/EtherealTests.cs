@@ -12,6 +12,8 @@ namespace RenriVan.Tests
     {
         private static string SavedList => File.ReadAllText(Path.Combine(BepInEx.Paths.ConfigPath, "Ethereal_Players.txt"));
         private static Player Me => Player.m_localPlayer;
+        private static System.Collections.Generic.HashSet<string> AdminList =>
+            (System.Collections.Generic.HashSet<string>)typeof(ZNet).GetField("m_adminList", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(ZNet.instance);
 
         [Fact]
         public void AddListAndRemoveKeepTheSavedEtherealList()
@@ -114,6 +116,8 @@ namespace RenriVan.Tests
         {
             World.Boot();
             ZNetPeer peer = StandInWorld.AddPeer("Wisp");
+            // Wisp is on the server's admin list, as a client whose admin commands sync other players.
+            AdminList.Add(peer.m_socket.GetHostName());
             try
             {
                 StandInWorld.RpcFromPeer("Wisp", "Ethereal_SyncColor", "Wisp", "Azure");
@@ -132,6 +136,7 @@ namespace RenriVan.Tests
             finally
             {
                 if (EtherealPlugin.IsEthereal("Wisp")) Run("removeethereal Wisp");
+                AdminList.Remove(peer.m_socket.GetHostName());
                 StandInWorld.RemovePeer("Wisp");
             }
         }
