@@ -145,6 +145,31 @@ namespace RenriVan.Tests
         }
 
         [Fact]
+        public void AnotherPlayersBerserkirReleasesNoNovaWhenTheLocalCirclesFade()
+        {
+            World.Boot();
+            Reset();
+            StandInWorld.AddPeer("Skald");
+            Player skald = Player.GetAllPlayers().First(p => p.GetPlayerName() == "Skald");
+            Character boar = StandInWorld.Spawn("Boar", skald.transform.position + new Vector3(0f, 0f, 2f)).GetComponent<Character>();
+            try
+            {
+                skald.GetSEMan().AddStatusEffect(SE_Berserk.EffectHash);
+                SetRage(100f, 5, true, 5);
+                HoldQE(1.1f);
+                StandInLoop.Run(12f);
+                Assert.Equal(boar.GetMaxHealth(), boar.GetHealth());
+            }
+            finally
+            {
+                skald.GetSEMan().RemoveStatusEffect(SE_Berserk.EffectHash, true);
+                Object.Destroy(boar.gameObject);
+                StandInWorld.RemovePeer("Skald");
+                Reset();
+            }
+        }
+
+        [Fact]
         public void KillsBuildRageToCheckpointsAndUnlockAtHundred()
         {
             World.Boot();
