@@ -637,6 +637,37 @@ namespace RenriVan.Tests
             }
         }
 
+        [Fact]
+        public void AnOutbidBidderWhoBidsAgainIsNotRefundedTwice()
+        {
+            World.Boot();
+            ZNetPeer bob = AddPeer("Bob"), carol = AddPeer("Carol");
+            long bobId = PlayerOf(bob).GetPlayerID(), carolId = PlayerOf(carol).GetPlayerID();
+            Vector2i x = FreeCell();
+            try
+            {
+                Claim(bob, x);
+                Rpc(bob, "BriraVio_AbandonTerritory", p => { p.Write(bobId); p.Write(x.x); p.Write(x.y); });
+                Auction auction = Data.GetAuction(x);
+                int min = auction.MinimumBid;
+                Bid(carol, x, min);
+                Bid(bob, x, min + 50);
+
+                // Carol had her first bid back when Bob outbid her; now only Bob is refunded.
+                int sent = StandInWorld.SentToPeers.Count;
+                Bid(carol, x, min + 100);
+                Assert.Equal(carolId, auction.CurrentLeader.PlayerId);
+                var refunded = StandInWorld.SentToPeers.Skip(sent).Where(s => s.Value == "BriraVio_GiveCoins").Select(s => s.Key);
+                Assert.Equal(new[] { bob.m_uid }, refunded);
+            }
+            finally
+            {
+                Release(x);
+                RemovePeer(bob);
+                RemovePeer(carol);
+            }
+        }
+
         // ===== Tribute =====
 
         [Fact]
