@@ -384,6 +384,32 @@ namespace RenriVan.Tests
             }
         }
 
+        [Fact]
+        public void PaidRentKeepsTheTerritoryAfterTheServerWasOffForThreeWeeks()
+        {
+            World.Boot();
+            ZNetPeer bob = AddPeer("Bob");
+            Vector2i x = FreeCell();
+            try
+            {
+                Claim(bob, x);
+                Territory t = Data.GetTerritory(x);
+                // Rent was paid for the cycle that began 22 days ago; the server has been off since.
+                t.RentPaidForCycle = true;
+                t.LastUpkeepTime = DateTime.UtcNow.AddDays(-22);
+
+                StandInLoop.Run(125f);
+                Assert.False(t.IsAbandoned);
+                Assert.False(t.RentPaidForCycle);
+                Assert.InRange((DateTime.UtcNow - t.LastUpkeepTime).TotalDays, 7, 14);
+            }
+            finally
+            {
+                Release(x);
+                RemovePeer(bob);
+            }
+        }
+
         // ===== Debts and income =====
 
         [Fact]
@@ -659,6 +685,36 @@ namespace RenriVan.Tests
                 Assert.Equal(carolId, auction.CurrentLeader.PlayerId);
                 var refunded = StandInWorld.SentToPeers.Skip(sent).Where(s => s.Value == "BriraVio_GiveCoins").Select(s => s.Key);
                 Assert.Equal(new[] { bob.m_uid }, refunded);
+            }
+            finally
+            {
+                Release(x);
+                RemovePeer(bob);
+                RemovePeer(carol);
+            }
+        }
+
+        [Fact]
+        public void AnAuctionWinnerEarnsNoTollForTheDaysTheAuctionRan()
+        {
+            World.Boot();
+            ZNetPeer bob = AddPeer("Bob"), carol = AddPeer("Carol");
+            long bobId = PlayerOf(bob).GetPlayerID(), carolId = PlayerOf(carol).GetPlayerID();
+            Vector2i x = FreeCell();
+            try
+            {
+                Claim(bob, x);
+                Rpc(bob, "BriraVio_AbandonTerritory", p => { p.Write(bobId); p.Write(x.x); p.Write(x.y); });
+                Auction auction = Data.GetAuction(x);
+                Bid(carol, x, auction.MinimumBid);
+
+                // The auction ran for three days, and ends now.
+                Territory t = Data.GetTerritory(x);
+                t.LastPassiveIncomeTime = DateTime.UtcNow.AddDays(-3);
+                auction.EndTime = DateTime.UtcNow.AddSeconds(-1);
+                StandInLoop.Run(95f);
+                Assert.Equal(carolId, t.OwnerPlayerId);
+                Assert.Equal(0, t.AccumulatedIncome);
             }
             finally
             {
