@@ -90,6 +90,38 @@ namespace RenriVan.Tests
         }
 
         [Fact]
+        public void ACreatureKeepsItsDebtStarsWhenItsAreaLoadsAgain()
+        {
+            World.Boot();
+            int before = Data.GlobalDebt;
+            GameObject go = null;
+            try
+            {
+                Data.GlobalDebt = 5000;
+                go = StandInWorld.Spawn("Boar", Me.transform.position + new Vector3(5f, 0f, 0f));
+                StandInLoop.Step();
+                ZDO zdo = go.GetComponent<ZNetView>().GetZDO();
+                Assert.Equal(2, go.GetComponent<Character>().GetLevel());
+
+                // The area unloads (the object goes, its ZDO stays) and loads twice more.
+                for (int i = 0; i < 2; i++)
+                {
+                    UnityEngine.Object.Destroy(go);
+                    StandInLoop.Step();
+                    go = HarmonyLib.Traverse.Create(ZNetScene.instance).Method("CreateObject", zdo).GetValue<GameObject>();
+                    StandInLoop.Step();
+                }
+                Assert.Equal(2, go.GetComponent<Character>().GetLevel());
+            }
+            finally
+            {
+                if (go != null) ZNetScene.instance.Destroy(go);
+                StandInLoop.Step();
+                Data.GlobalDebt = before;
+            }
+        }
+
+        [Fact]
         public void GivecoinsAndGivekeyFillTheInventory()
         {
             World.Boot();
@@ -554,6 +586,49 @@ namespace RenriVan.Tests
                 if (extra > 0) Me.GetInventory().RemoveItem("$item_wood", extra);
                 Data.PlayerVaults.Remove(bobId);
                 Data.PlayerLastVaultWithdraw.Remove(bobId);
+                Release(x);
+                RemovePeer(bob);
+            }
+        }
+
+        [Fact]
+        public void AFullInventoryRefusesATaxedPickupWithoutTaxingIt()
+        {
+            World.Boot();
+            Vector3 home = Settle();
+            ZNetPeer bob = AddPeer("Bob");
+            long bobId = PlayerOf(bob).GetPlayerID();
+            Vector2i x = FreeCell();
+            Inventory inv = Me.GetInventory();
+            int wood = inv.CountItems("$item_wood"), stone = inv.CountItems("$item_stone");
+            var before = new HashSet<ItemDrop>(UnityEngine.Object.FindObjectsOfType<ItemDrop>());
+            try
+            {
+                Claim(bob, x);
+                Rpc(bob, "BriraVio_UpdateTerrSetting", p => { p.Write(bobId); p.Write(x.x); p.Write(x.y); p.Write(0); p.Write(50); p.Write(""); });
+                Enter(x);
+                GameObject stonePrefab = ObjectDB.instance.GetItemPrefab("Stone"), woodPrefab = ObjectDB.instance.GetItemPrefab("Wood");
+                while (inv.CanAddItem(stonePrefab, 1)) inv.AddItem(stonePrefab, 1);
+                while (inv.CanAddItem(woodPrefab, 1)) inv.AddItem(woodPrefab, 1);
+
+                for (int i = 0; i < 2; i++)
+                {
+                    string said = Said(() => Assert.False(StandInWorld.Pickup("Wood", 10)));
+                    Assert.DoesNotContain("Loot taxed", said);
+                }
+                Assert.Empty(Data.GetPlayerVault(bobId));
+                // Both stacks still lie on the ground whole.
+                var left = UnityEngine.Object.FindObjectsOfType<ItemDrop>().Where(d => !before.Contains(d)).ToList();
+                Assert.Equal(2, left.Count);
+                Assert.All(left, d => Assert.Equal(10, d.m_itemData.m_stack));
+            }
+            finally
+            {
+                foreach (var d in UnityEngine.Object.FindObjectsOfType<ItemDrop>().Where(d => !before.Contains(d))) ZNetScene.instance.Destroy(d.gameObject);
+                MoveTo(home);
+                inv.RemoveItem("$item_stone", inv.CountItems("$item_stone") - stone);
+                inv.RemoveItem("$item_wood", inv.CountItems("$item_wood") - wood);
+                Data.PlayerVaults.Remove(bobId);
                 Release(x);
                 RemovePeer(bob);
             }
