@@ -662,6 +662,47 @@ namespace RenriVan.Tests
         }
 
         [Fact]
+        public void ARaidThatCannotFitAStackLeavesItInTheVault()
+        {
+            World.Boot();
+            Vector3 home = Settle();
+            ZNetPeer bob = AddPeer("Bob");
+            long bobId = PlayerOf(bob).GetPlayerID();
+            Vector2i x = FreeCell();
+            Inventory inv = Me.GetInventory();
+            int wood = inv.CountItems("$item_wood"), stone = inv.CountItems("$item_stone");
+            int gold = VaultKeySetup.CountKeysInInventory(inv)[2];
+            var hud = HarmonyLib.Traverse.Create(UnityEngine.Object.FindObjectsOfType<BriraVio.UI.LandlordHUD>().Single());
+            try
+            {
+                Claim(bob, x);
+                Data.PlayerVaults[bobId] = new List<VaultItem> { new VaultItem("Wood", "Wood", 120) };
+                Enter(x);
+                Assert.True(VaultKeySetup.AddKeyToInventory(inv, 2));
+                GameObject stonePrefab = ObjectDB.instance.GetItemPrefab("Stone");
+                while (inv.CanAddItem(stonePrefab, 1)) inv.AddItem(stonePrefab, 1);
+
+                // A gold key; the roll succeeds, but the 120 Wood need three slots and the key frees one.
+                hud.Method("StartRaid", Data.GetTerritory(x), Data, Me.GetPlayerID(), 2).GetValue();
+                UnityEngine.Random.InitState(0);
+                string said = Said(() => hud.Method("ProcessRaidResult").GetValue());
+                Assert.Contains("Vault raided!", said);
+                Assert.Equal(120, Data.GetPlayerVault(bobId).Single(v => v.PrefabName == "Wood").Amount);
+                Assert.Equal(wood, inv.CountItems("$item_wood"));
+            }
+            finally
+            {
+                MoveTo(home);
+                inv.RemoveItem("$item_stone", inv.CountItems("$item_stone") - stone);
+                while (VaultKeySetup.CountKeysInInventory(inv)[2] > gold && VaultKeySetup.RemoveKeyFromInventory(inv, 2)) { }
+                Data.PlayerVaults.Remove(bobId);
+                Data.RaidLog.RemoveAll(e => e.RaiderName == Me.GetPlayerName());
+                Release(x);
+                RemovePeer(bob);
+            }
+        }
+
+        [Fact]
         public void HaulsReportedForACellAreAddedUpSavedAndSentBackOnRequest()
         {
             World.Boot();
