@@ -436,8 +436,8 @@ namespace RenriVan.Episode3.SkillTree
             {
                 try
                 {
-                    // Runs on every client handling the RPC, but only hits whose attacker is the
-                    // local player are scaled.
+                    // Runs on the boss's owner, and only hits whose attacker is the local player
+                    // are scaled; Patch_BossDmgSent scales hits on a boss owned elsewhere.
                     if (hit == null || __instance == null || !__instance.IsBoss()) return;
                     var attacker = hit.GetAttacker() as Player;
                     if (!IsLocal(attacker)) return;
@@ -532,6 +532,28 @@ namespace RenriVan.Episode3.SkillTree
                     // Multiplies the stagger separately from the boss damage bonus on the same
                     // hook, so the two stack independently.
                     if (p > 0f) hit.m_staggerMultiplier *= 1f + p;
+                }
+                catch { }
+            }
+        }
+
+        // A hit on a boss another machine owns runs RPC_Damage there, where the attacker is not
+        // local, so both boss bonuses are applied here before the hit is sent.
+        [HarmonyPatch(typeof(Character), "Damage")]
+        public static class Patch_BossDmgSent
+        {
+            private static void Prefix(Character __instance, HitData hit)
+            {
+                try
+                {
+                    if (hit == null || __instance == null || !__instance.IsBoss()) return;
+                    if (!IsLocal(hit.GetAttacker() as Player)) return;
+                    ZNetView nview = __instance.GetComponent<ZNetView>();
+                    if (nview == null || nview.IsOwner()) return;
+                    float p = SkillEffects.Bonus(L(), SkillEffects.EffectKind.BossDmg);
+                    if (p > 0f) hit.m_damage.Modify(1f + p);
+                    float s = SkillEffects.Bonus(L(), SkillEffects.EffectKind.BossStagger);
+                    if (s > 0f) hit.m_staggerMultiplier *= 1f + s;
                 }
                 catch { }
             }
