@@ -125,6 +125,44 @@ namespace RenriVan.Tests
         }
 
         [Fact]
+        public void APickupRefusedByAFullPackScoresNothingUntilItSucceeds()
+        {
+            World.Boot();
+            GameObject stone = ObjectDB.instance.GetItemPrefab("Stone");
+            GameObject lying = null;
+            try
+            {
+                Clear("Wood");
+                Clear("Stone");
+                // The pack is filled with stone to its last free unit.
+                int room = 0;
+                while (Inv.CanAddItem(stone, room + 1)) room++;
+                Inv.AddItem(stone, room);
+                lying = StandInWorld.Spawn("Wood", Me.transform.position + Me.transform.forward * 3f);
+                lying.GetComponent<ItemDrop>().m_itemData.m_stack = 10;
+                long misc = Profile.FromMisc;
+                long haul = Profile.GetHaul("$item_wood");
+
+                Assert.False(Me.Pickup(lying));
+                Assert.Equal(misc, Profile.FromMisc);
+                Assert.Equal(haul, Profile.GetHaul("$item_wood"));
+
+                // With room again, the same wood is picked up and scores then.
+                Clear("Stone");
+                Assert.True(Me.Pickup(lying));
+                Assert.Equal(misc + CapitalApi.Boost(10), Profile.FromMisc);
+                Assert.Equal(haul + 10, Profile.GetHaul("$item_wood"));
+            }
+            finally
+            {
+                if (lying != null) UnityEngine.Object.Destroy(lying);
+                StandInLoop.Step();
+                Clear("Wood");
+                Clear("Stone");
+            }
+        }
+
+        [Fact]
         public void DirtyDataIsAutosavedOnItsInterval()
         {
             World.Boot();
