@@ -293,6 +293,31 @@ namespace RenriVan.Tests
         }
 
         [Fact]
+        public void APortalWithNoPartnerKeepsThePortalScroll()
+        {
+            World.Boot();
+            Vector3 home = Me.transform.position;
+            var lone = new GameObject("portal_e3a_lone").AddComponent<TeleportWorld>();
+            lone.m_tag = "e3a_lone";
+            try
+            {
+                ClearItems("AuroraPortalScroll");
+                Inv.AddItem(ObjectDB.instance.GetItemPrefab("AuroraPortalScroll"), 1);
+                int mark = World.Mark();
+                lone.Interact(Me, false, false);
+                Assert.Contains("No connected portal", World.Output(mark));
+                Assert.DoesNotContain("Portal Scroll consumed", World.Output(mark));
+                Assert.Equal(home, Me.transform.position);
+                Assert.Equal(1, Inv.CountItems("Portal Scroll"));
+            }
+            finally
+            {
+                ClearItems("AuroraPortalScroll");
+                Gone(lone.gameObject);
+            }
+        }
+
+        [Fact]
         public void BossOfferingsCostARisingCoinTributeExceptForTheBossUnion()
         {
             World.Boot();
