@@ -147,6 +147,80 @@ namespace RenriVan.Tests
         }
 
         [Fact]
+        public void ABatchBuyIntoANearlyFullPackTakesOnlyWhatFits()
+        {
+            World.Boot();
+            var vault = Mgr.GetVault(UnionType.Lumber);
+            long before = vault.GetQuantity("Wood");
+            GameObject stone = ObjectDB.instance.GetItemPrefab("Stone");
+            try
+            {
+                Join(UnionType.Lumber);
+                Clear("Wood", "Coins", "Stone");
+                vault.Deposit("Wood", 100);
+                Give("Coins", 500);
+                // A wood stack with room for three more, and every other slot full of stone.
+                Give("Wood", 47);
+                int room = 0;
+                while (Inv.CanAddItem(stone, room + 1)) room++;
+                Give("Stone", room);
+                MarketUI.Instance.Open();
+                Click(SideTabs()[0]);
+                Button[] Row() => UnityEngine.Object.FindObjectsOfType<Button>().Where(b => b.transform.parent.name == "MktContent").Take(6).ToArray();
+
+                int unit = UltimateDiscount.Apply(DrataniaIndex.Price("Wood"));
+                Assert.Contains($"Bought 3 Wood for {3 * unit} coins.", Click(Row()[4]));
+                Assert.Equal(50, Count("$item_wood"));
+                Assert.Equal(500 - 3 * unit, Count("$item_coins"));
+                Assert.Equal(before + 97, vault.GetQuantity("Wood"));
+            }
+            finally
+            {
+                CloseWindows();
+                vault.Items.RemoveAll(e => e.Item == "Wood");
+                if (before > 0) vault.Deposit("Wood", before);
+                Clear("Wood", "Coins", "Stone");
+                Join(UnionType.None);
+            }
+        }
+
+        [Fact]
+        public void WithTheCentreNodeABatchSellsBackForWhatItCost()
+        {
+            World.Boot();
+            var vault = Mgr.GetVault(UnionType.Lumber);
+            long before = vault.GetQuantity("SurtlingCore");
+            var prof = CapitalApi.LocalProfile;
+            try
+            {
+                Join(UnionType.Lumber);
+                Clear("SurtlingCore", "Coins");
+                // Stock well past twice the reference keeps the index at half the base price.
+                vault.Deposit("SurtlingCore", 1000);
+                prof.UnlockedSkills.Add(UltimateDiscount.SkillId);
+                MarketUI.Instance.Open();
+                Click(SideTabs()[6]);               // "Special": Surtling cores only
+                Button[] Row() => UnityEngine.Object.FindObjectsOfType<Button>().Where(b => b.transform.parent.name == "MktContent").Take(6).ToArray();
+
+                int unit = UltimateDiscount.Apply(DrataniaIndex.Price("SurtlingCore"));
+                Give("Coins", 10 * unit);
+                Assert.Contains($"Bought 10 SurtlingCore for {10 * unit} coins.", Click(Row()[4]));
+                Assert.Equal(0, Count("$item_coins"));
+                Assert.Contains($"Sold 10 SurtlingCore for {10 * unit} coins.", Click(Row()[1]));
+                Assert.Equal(10 * unit, Count("$item_coins"));
+            }
+            finally
+            {
+                CloseWindows();
+                prof.UnlockedSkills.Remove(UltimateDiscount.SkillId);
+                vault.Items.RemoveAll(e => e.Item == "SurtlingCore");
+                if (before > 0) vault.Deposit("SurtlingCore", before);
+                Clear("SurtlingCore", "Coins");
+                Join(UnionType.None);
+            }
+        }
+
+        [Fact]
         public void TheIndexTracksVaultSupplyAndTheCentreNodeHalvesPrices()
         {
             World.Boot();
