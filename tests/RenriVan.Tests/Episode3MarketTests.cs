@@ -421,6 +421,38 @@ namespace RenriVan.Tests
         }
 
         [Fact]
+        public void APartnersCompletionThatCrossedOurSlotUpdateStillHandsOverTheirItems()
+        {
+            World.Boot();
+            var peer = StandInWorld.AddPeer("E3bHasty");
+            var tm = TradeManager.Instance;
+            try
+            {
+                Clear("Wood", "Stone");
+                Give("Wood", 12);
+                StandInWorld.RpcFromPeer("E3bHasty", "Aurora_Trade_Accept", "E3bHasty");
+                Click(PackButton("Wood", "+10"));
+                StandInWorld.RpcFromPeer("E3bHasty", "Aurora_Trade_Slots", Slots("Stone", 7));
+                Click(Buttons("Ready").Last());
+                // One more wood is staged while the partner, who saw our Ready, completes.
+                Click(PackButton("Wood", "+1"));
+                Assert.False(tm.Active.MyReady);
+                StandInWorld.RpcFromPeer("E3bHasty", "Aurora_Trade_Ready", true);
+                int mark = World.Mark();
+                StandInWorld.RpcFromPeer("E3bHasty", "Aurora_Trade_Complete", "E3bHasty");
+                Assert.Contains("Trade complete with E3bHasty", World.Output(mark));
+                Assert.Null(tm.Active);
+                Assert.Equal(7, Count("$item_stone"));
+            }
+            finally
+            {
+                tm.CancelLocal();
+                Clear("Wood", "Stone");
+                StandInWorld.RemovePeer("E3bHasty");
+            }
+        }
+
+        [Fact]
         public void ACancelledOrAbandonedTradeGivesTheStagedItemsBack()
         {
             World.Boot();
