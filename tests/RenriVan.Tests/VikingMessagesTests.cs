@@ -54,6 +54,47 @@ namespace RenriVan.Tests
         }
 
         [Fact]
+        public void LargePlayerIdsInTheSavedFilesAreKeptWhenTheServerLoadsThem()
+        {
+            World.Boot();
+            ZNetPeer ragna = StandInWorld.AddPeer("Ragna");
+            ZNetPeer sveinn = StandInWorld.AddPeer("Sveinn");
+            string messages = SaveFile("messages"), leaderboard = SaveFile("leaderboard");
+            string keptMessages = null, keptLeaderboard = null;
+            try
+            {
+                string id = PeerPlaces("Ragna");
+                PeerPlaces("Sveinn");
+                PeerVotes("Sveinn", id, true);
+                keptMessages = File.ReadAllText(messages);
+                keptLeaderboard = File.ReadAllText(leaderboard);
+
+                // The same files with the large session ids the game hands out; these two differ
+                // only past a float's precision.
+                const long ragnaId = 7654321098765432101L, sveinnId = 7654321098765432202L;
+                File.WriteAllText(messages, keptMessages
+                    .Replace("\"AuthorId\": " + ragna.m_uid + ",", "\"AuthorId\": " + ragnaId + ",")
+                    .Replace("\"AuthorId\": " + sveinn.m_uid + ",", "\"AuthorId\": " + sveinnId + ","));
+                File.WriteAllText(leaderboard, keptLeaderboard
+                    .Replace("\"PlayerId\": " + ragna.m_uid + ",", "\"PlayerId\": " + ragnaId + ",")
+                    .Replace("\"PlayerId\": " + sveinn.m_uid + ",", "\"PlayerId\": " + sveinnId + ","));
+
+                MessageManagerAlt.LoadMessages();
+                Assert.Equal(ragnaId, MessageManagerAlt.GetMessage(id).AuthorId);
+                Assert.Equal(1, Reputation("Ragna"));
+                Assert.Contains(MessageManagerAlt.GetLeaderboard(), p => p.PlayerName == "Sveinn");
+            }
+            finally
+            {
+                if (keptMessages != null) File.WriteAllText(messages, keptMessages);
+                if (keptLeaderboard != null) File.WriteAllText(leaderboard, keptLeaderboard);
+                MessageManagerAlt.LoadMessages();
+                StandInWorld.RemovePeer("Ragna");
+                StandInWorld.RemovePeer("Sveinn");
+            }
+        }
+
+        [Fact]
         public void DamageCancelsThePlacementAndCancellingThePanelGivesTheGlyphBack()
         {
             World.Boot();
