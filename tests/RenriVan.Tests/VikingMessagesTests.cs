@@ -252,6 +252,29 @@ namespace RenriVan.Tests
         }
 
         [Fact]
+        public void ATopThreeAuthorWhoLogsBackInHasTheReputationBuffAgain()
+        {
+            World.Boot();
+            var peers = new[] { "Oddny", "Runolf", "Steinvor", "Thorgils" };
+            foreach (string p in peers) StandInWorld.AddPeer(p);
+            try
+            {
+                string mine = PlaceOwn();
+                foreach (string p in peers) PeerVotes(p, mine, true);
+                Assert.NotNull(Buff());
+
+                StandInWorld.Relog();
+                StandInLoop.Run(4f);                    // the new character asks the server for the leaderboard
+                Assert.NotNull(Buff());
+
+                // Their votes are taken back on a second message, so the standings are as before.
+                string second = PlaceOwn();
+                foreach (string p in peers) PeerVotes(p, second, false);
+            }
+            finally { foreach (string p in peers) StandInWorld.RemovePeer(p); }
+        }
+
+        [Fact]
         public void AClientThatAsksGetsTheMessagesTemplatesAndLeaderboard()
         {
             World.Boot();
