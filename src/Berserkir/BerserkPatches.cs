@@ -74,7 +74,7 @@ namespace Berserkir
             return true;
         }
 
-        // ---------- 2A: Attack speed ----------
+        // ---------- Attack speed ----------
         [HarmonyPatch(typeof(Attack), "Start")]
         [HarmonyPostfix]
         public static void Attack_Start_Postfix(Attack __instance, Humanoid character)
@@ -95,7 +95,7 @@ namespace Berserkir
             }
         }
 
-        // ---------- 2H: Disable weapon attacks during Berserkir ----------
+        // ---------- Disable weapon attacks during Berserkir ----------
         [HarmonyPatch(typeof(Humanoid), "StartAttack")]
         [HarmonyPrefix]
         public static bool Humanoid_StartAttack_BlockInDemonMode(Humanoid __instance)
@@ -111,7 +111,7 @@ namespace Berserkir
             return false;
         }
 
-        // ---------- 2D: Damage boost, multi-phase ignition burst, AoE ----------
+        // ---------- Damage boost, multi-phase ignition burst, AoE ----------
         [HarmonyPatch(typeof(Character), "Damage")]
         [HarmonyPrefix]
         public static void Character_Damage_Prefix(Character __instance, HitData hit)
@@ -209,7 +209,7 @@ namespace Berserkir
         private static readonly HashSet<Character> RecentlyHitByLocal = new HashSet<Character>();
         private static int _m1Combo = 0;
 
-        /// <summary>Застосовує перевірку стану берсерка (2D-2: null/IsUnlocked/IsBerserking/LocalPlayer).</summary>
+        /// <summary>Застосовує перевірку стану берсерка (null/IsUnlocked/IsBerserking/LocalPlayer).</summary>
         private static bool IsBerserking()
         {
             return BerserkHUD.Instance != null
@@ -259,7 +259,7 @@ namespace Berserkir
 
             BerserkParticle.SpawnHitSplash(hitPoint, hit.m_dir);
 
-            // 2E: Реферю урон кожного влучання Berserk-у для відновлення
+            // Реферю урон кожного влучання Berserk-у для відновлення
             float dmgTotal = hit.GetTotalDamage();
             // The splash hits also carry the local player as attacker, so they too pass their
             // damage to OnDealtDamage.
@@ -359,7 +359,7 @@ namespace Berserkir
             hit.m_damage.m_pickaxe *= 2f;
         }
 
-        // ---------- 2H: Kill counter ----------
+        // ---------- Kill counter ----------
         [HarmonyPatch(typeof(Character), "OnDeath")]
         [HarmonyPrefix]
         public static void Character_OnDeath_Prefix(Character __instance)
@@ -472,7 +472,7 @@ namespace Berserkir
             return false;
         }
 
-        // ---------- 2F: Camera shake ----------
+        // ---------- Camera shake ----------
         [HarmonyPatch(typeof(GameCamera), "LateUpdate")]
         [HarmonyPostfix]
         public static void GameCamera_LateUpdate(GameCamera __instance)
@@ -486,7 +486,7 @@ namespace Berserkir
             __instance.transform.position += new Vector3(r.x, r.y, 0f) * mag * 0.75f;
         }
 
-        // ---------- 7E: Console command to fill rage (dev / admin) ----------
+        // ---------- Console command to fill rage (dev / admin) ----------
         [HarmonyPatch(typeof(Terminal), "InitTerminal")]
         [HarmonyPostfix]
         public static void Terminal_InitTerminal()
@@ -504,7 +504,7 @@ namespace Berserkir
                 isCheat: true);
         }
 
-        // 2D-1: використовуємо Hud.Awake замість брожування по CanvasScaler
+        // Використовуємо Hud.Awake замість брожування по CanvasScaler
         [HarmonyPatch(typeof(Hud), "Awake")]
         [HarmonyPostfix]
         public static void Hud_Awake(Hud __instance)
