@@ -13,9 +13,9 @@ namespace RenriVan.Episode3.Altar
         public const string PrefabName = "Favor";
         private static bool _registered;
 
-        public static void Register() => PrefabManager.OnVanillaPrefabsAvailable += Do;
+        public static void Register() => PrefabManager.OnVanillaPrefabsAvailable += RegisterItem;
 
-        private static void Do()
+        private static void RegisterItem()
         {
             // This guards against running twice if the event fires again before the handler is
             // removed.
@@ -36,7 +36,7 @@ namespace RenriVan.Episode3.Altar
                 Episode3Core.Log?.LogInfo("[Favor] item registered (prefab 'Favor').");
             }
             catch (Exception e) { Episode3Core.Log?.LogError($"[Favor] register failed: {e}"); }
-            finally { PrefabManager.OnVanillaPrefabsAvailable -= Do; }
+            finally { PrefabManager.OnVanillaPrefabsAvailable -= RegisterItem; }
         }
     }
 }

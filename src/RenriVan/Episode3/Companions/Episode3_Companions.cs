@@ -25,9 +25,9 @@ namespace RenriVan.Episode3.Companions
         private static string _shared;
         private static bool _registered;
 
-        public static void Register() => PrefabManager.OnVanillaPrefabsAvailable += Do;
+        public static void Register() => PrefabManager.OnVanillaPrefabsAvailable += RegisterItem;
 
-        private static void Do()
+        private static void RegisterItem()
         {
             // Guards against a second registration if the event fires again before the handler is
             // removed.
@@ -67,7 +67,7 @@ namespace RenriVan.Episode3.Companions
             {
                 Episode3Core.Log?.LogError($"[FleetCharter] register failed: {e}");
             }
-            finally { PrefabManager.OnVanillaPrefabsAvailable -= Do; }
+            finally { PrefabManager.OnVanillaPrefabsAvailable -= RegisterItem; }
         }
 
         internal static string SharedName()
