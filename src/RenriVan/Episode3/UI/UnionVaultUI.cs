@@ -158,16 +158,16 @@ namespace RenriVan.Episode3.UI
         private void DrawSlot(float cx, float topY, float size)
         {
             // drop shadow
-            Rect2(cx + 1f, topY - 1f, size, size,
+            FillRect(cx + 1f, topY - 1f, size, size,
                 new Color(0f, 0f, 0f, 0.55f));
             // dark-gold border
-            Rect2(cx, topY, size, size,
+            FillRect(cx, topY, size, size,
                 new Color(0.4f, 0.28f, 0.1f, 0.95f));
             // dark inner panel (4px smaller so border shows)
-            Rect2(cx, topY - 2f, size - 4f, size - 4f,
+            FillRect(cx, topY - 2f, size - 4f, size - 4f,
                 new Color(0.06f, 0.05f, 0.04f, 0.96f));
             // amber interior line
-            Rect2(cx, topY - 3f, size - 6f, 1f,
+            FillRect(cx, topY - 3f, size - 6f, 1f,
                 new Color(0.85f, 0.62f, 0.2f, 0.35f));
         }
 
@@ -280,7 +280,7 @@ namespace RenriVan.Episode3.UI
             _objs.Add(go);
         }
 
-        private void Rect2(float cx, float topY, float w, float h, Color col)
+        private void FillRect(float cx, float topY, float w, float h, Color col)
         {
             var go = new GameObject("R");
             go.transform.SetParent(_root.transform, false);
