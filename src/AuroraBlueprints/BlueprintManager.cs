@@ -1094,8 +1094,8 @@ namespace AuroraBlueprints
             GameObject hammerPrefab = ObjectDB.instance?.GetItemPrefab("Hammer");
             if (hammerPrefab == null)
                 return false;
-            ItemDrop hammerDrop2 = hammerPrefab.GetComponent<ItemDrop>();
-            PieceTable pieceTable = hammerDrop2?.m_itemData?.m_shared?.m_buildPieces;
+            ItemDrop hammerDrop = hammerPrefab.GetComponent<ItemDrop>();
+            PieceTable pieceTable = hammerDrop?.m_itemData?.m_shared?.m_buildPieces;
             if (pieceTable == null)
                 return false;
 
@@ -1259,11 +1259,11 @@ namespace AuroraBlueprints
             try
             {
                 RemoveBlueprintedPiecesFromHammer();
-                var availField2 = typeof(Player).GetField("m_lastSelectedPiece",
+                var lastSelectedField = typeof(Player).GetField("m_lastSelectedPiece",
                     BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance);
                 // (-1,-1) is never a valid selection, so the next hammer use doesn't preselect a
                 // piece.
-                availField2?.SetValue(player, new Vector2Int(-1, -1));
+                lastSelectedField?.SetValue(player, new Vector2Int(-1, -1));
                 var setPlaceModeM = typeof(Player).GetMethod("SetPlaceMode",
                     BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance);
                 setPlaceModeM?.Invoke(player, new object[] { null });
