@@ -359,11 +359,11 @@ namespace AuroraBlueprints
                 // Mid-placement: only allow if the blueprint item is still owned (not being consumed again)
                 if (BlueprintManager.HasActiveBlueprint)
                 {
-                    var inv2 = __instance.GetInventory();
+                    var inv = __instance.GetInventory();
                     var it = BlueprintManager.ActiveBlueprintItem;
                     // Ownership is rechecked at placement time because the item may have been
                     // dropped or moved since placement began.
-                    bool owned = it != null && inv2 != null && inv2.ContainsItem(it);
+                    bool owned = it != null && inv != null && inv.ContainsItem(it);
                     if (!owned)
                     {
                         Plugin.Log.LogWarning("[BP] PlacePiece blocked: blueprint item left the inventory mid-placement.");
