@@ -187,15 +187,15 @@ namespace RenriVan.Episode3.UI
             }
             var vault = Episode3Manager.Instance?.FindVault(union);
             if (vault == null) return;
-            long qty2 = System.Math.Min(qty, vault.GetQuantity(item));
-            if (qty2 <= 0) return;
+            long amount = System.Math.Min(qty, vault.GetQuantity(item));
+            if (amount <= 0) return;
 
             // Prevent inventory overflow: if player can't fit, skip & notify
             var prefab = ObjectDB.instance?.GetItemPrefab(item);
             if (prefab != null)
             {
                 var inv = player.GetInventory();
-                if (inv != null && !inv.CanAddItem(prefab, (int)qty2))
+                if (inv != null && !inv.CanAddItem(prefab, (int)amount))
                 {
                     MessageHud.instance?.ShowMessage(
                         MessageHud.MessageType.Center,
@@ -205,7 +205,7 @@ namespace RenriVan.Episode3.UI
                 }
             }
 
-            UnionVaultRPC.Instance?.RequestWithdraw(union, item, (int)qty2);
+            UnionVaultRPC.Instance?.RequestWithdraw(union, item, (int)amount);
         }
 
         // Called once the server has granted a withdraw.
