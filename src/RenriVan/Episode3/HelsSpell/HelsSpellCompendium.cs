@@ -71,13 +71,13 @@ namespace RenriVan.Episode3.HelsSpell
             }
 
             // Net effect of the stack in player terms, so the page also reads as ongoing status.
-            float net_ms = 0f, net_carry = 0f, reg = 0f, sta = 0f, eit = 0f, arm = 0f, noise = 0f, stealth = 0f, run = 0f, skill = 0f, fall = 0f, dmg = 0f, taken2 = 0f;
+            float net_ms = 0f, net_carry = 0f, reg = 0f, sta = 0f, eit = 0f, arm = 0f, noise = 0f, stealth = 0f, run = 0f, skill = 0f, fall = 0f, dmg = 0f, dmgTaken = 0f;
             foreach (var s in taken)
             {
                 if (s == null) continue;
                 net_ms += s.Speed; net_carry += s.CarryWeight; reg += s.HpRegen; sta += s.StamRegen; eit += s.EitrRegen; arm += s.Armor;
                 noise += s.Noise; stealth += s.Stealth; run += s.RunStamDrain; skill += s.RaiseSkill; fall += s.FallDamage;
-                dmg += s.DamageDealt; taken2 += s.DamageTaken;
+                dmg += s.DamageDealt; dmgTaken += s.DamageTaken;
             }
             sb.AppendLine("<color=#FFD86A><b>Net effect of the stack</b></color>");
             AppendPct(sb, "Movement speed", net_ms);
@@ -87,7 +87,7 @@ namespace RenriVan.Episode3.HelsSpell
             AppendPct(sb, "Eitr regen", eit);
             AppendFlat(sb, "Armour", arm);
             AppendPct(sb, "Damage dealt", dmg);
-            AppendPct(sb, "Damage taken", taken2, badWhenPositive: true);
+            AppendPct(sb, "Damage taken", dmgTaken, badWhenPositive: true);
             AppendPct(sb, "Noise", noise, badWhenPositive: true);
             AppendPct(sb, "Stealth", stealth);
             AppendPct(sb, "Run stamina cost", run, badWhenPositive: true);
