@@ -44,8 +44,8 @@ namespace RenriVan.Episode3.Unions
                 var list = new System.Collections.Generic.List<StatusEffect>();
                 foreach (var id in Powers)
                 {
-                    var se2 = db.GetStatusEffect(id.GetStableHashCode());
-                    if (se2 != null) list.Add(se2);
+                    var effect = db.GetStatusEffect(id.GetStableHashCode());
+                    if (effect != null) list.Add(effect);
                 }
                 // Powers not present in this ObjectDB are skipped; with none found nothing is
                 // applied and the timer still re-arms.
