@@ -128,10 +128,10 @@ namespace RenriVan.Episode3.ExtraInventory
             // The panel is parented beside the backpack rather than under it, so the backpack's
             // own layout does not stretch or clip it.
             Transform parent = gui.m_player.parent; // parent the whole panel in the inventory root (same as orb dock)
-            var gui2 = GUIManager.Instance;
+            var guiManager = GUIManager.Instance;
             // Jotunn's wood panel is preferred. A plain dark Image is used as a fallback when
             // GUIManager is missing or the call returns null.
-            if (gui2 != null) _root = gui2.CreateWoodpanel(parent, new Vector2(0.5f, 0.5f), new Vector2(0.5f, 0.5f), Vector2.zero, PanelW, PanelH, false);
+            if (guiManager != null) _root = guiManager.CreateWoodpanel(parent, new Vector2(0.5f, 0.5f), new Vector2(0.5f, 0.5f), Vector2.zero, PanelW, PanelH, false);
             if (_root == null)
             {
                 _root = new GameObject("AuroraEquipPanel", typeof(RectTransform), typeof(Image));
@@ -149,7 +149,7 @@ namespace RenriVan.Episode3.ExtraInventory
             // refresh.
             _cg = _root.GetComponent<CanvasGroup>() ?? _root.AddComponent<CanvasGroup>();
 
-            Font bold = gui2?.AveriaSerifBold, serif = gui2?.AveriaSerif;
+            Font bold = guiManager?.AveriaSerifBold, serif = guiManager?.AveriaSerif;
             Color gold = new Color(1.0f, 0.84f, 0.42f), dim = new Color(0.78f, 0.73f, 0.58f);
             AddText(_root.transform, "EQUIPMENT", new Vector2(0, 294), 24, gold, bold, PanelW - 16);
             AddText(_root.transform, "Right-click to unequip", new Vector2(0, 268), 14, dim, serif, PanelW - 16);
