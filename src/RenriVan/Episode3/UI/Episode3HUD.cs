@@ -1447,9 +1447,9 @@ public class Episode3HUD : MonoBehaviour
             // selection view: every non-center node carries its union's TINT so the petals read as
             // the unions you can join
             var ud = UnionRegistry.Get(skill.Union);
-            var t1 = ud != null ? ud.Color : UnityEngine.Color.gray;
-            borderCol = t1;
-            fillCol   = new UnityEngine.Color(t1.r * 0.18f, t1.g * 0.18f, t1.b * 0.18f, 0.95f);
+            var unionColor = ud != null ? ud.Color : UnityEngine.Color.gray;
+            borderCol = unionColor;
+            fillCol   = new UnityEngine.Color(unionColor.r * 0.18f, unionColor.g * 0.18f, unionColor.b * 0.18f, 0.95f);
         }
         else if (center)
         {
