@@ -415,11 +415,11 @@ namespace RenriVan.Episode3.SkillTree
                 }
                 else
                 {
-                    int size; int fillIdx2; int asked; size = ringSize.TryGetValue(s.Ring, out asked) ? asked : 1; fillIdx2 = laneIdx.TryGetValue(s.Ring, out fillIdx2) ? fillIdx2 : 0; laneIdx[s.Ring] = fillIdx2 + 1;
+                    int size; int laneIndex; int asked; size = ringSize.TryGetValue(s.Ring, out asked) ? asked : 1; laneIndex = laneIdx.TryGetValue(s.Ring, out laneIndex) ? laneIndex : 0; laneIdx[s.Ring] = laneIndex + 1;
                     // Chained nodes spread evenly over the lanes -0.72 to +0.72. Six nodes give
                     // -0.72, -0.432, -0.144, 0.144, 0.432 and 0.72. A ring with a single node sits
                     // at 0. The size >= 2 check keeps the division away from zero.
-                    lane = size <= 1 ? 0f : (-1f + 2f * fillIdx2 / (size - 1)) * 0.72f;
+                    lane = size <= 1 ? 0f : (-1f + 2f * laneIndex / (size - 1)) * 0.72f;
                 }
                 string id = $"{prefix}_{s.Ring}_{idx}";
                 // The fourth argument is the ring plus one. Prerequisites start as null and are
