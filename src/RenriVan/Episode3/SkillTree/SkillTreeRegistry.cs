@@ -415,7 +415,7 @@ namespace RenriVan.Episode3.SkillTree
                 }
                 else
                 {
-                    int size; int laneIndex; int asked; size = ringSize.TryGetValue(s.Ring, out asked) ? asked : 1; laneIndex = laneIdx.TryGetValue(s.Ring, out laneIndex) ? laneIndex : 0; laneIdx[s.Ring] = laneIndex + 1;
+                    int size; int laneIndex; size = ringSize.TryGetValue(s.Ring, out size) ? size : 1; laneIndex = laneIdx.TryGetValue(s.Ring, out laneIndex) ? laneIndex : 0; laneIdx[s.Ring] = laneIndex + 1;
                     // Chained nodes spread evenly over the lanes -0.72 to +0.72. Six nodes give
                     // -0.72, -0.432, -0.144, 0.144, 0.432 and 0.72. A ring with a single node sits
                     // at 0. The size >= 2 check keeps the division away from zero.
