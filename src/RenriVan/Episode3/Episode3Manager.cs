@@ -262,15 +262,15 @@ namespace RenriVan.Episode3
 				{
 					return;
 				}
-				for (int num = 8; num > 1; num--)
+				for (int i = 8; i > 1; i--)
 				{
-					if (File.Exists(BackupPath(num)))
+					if (File.Exists(BackupPath(i)))
 					{
-						File.Delete(BackupPath(num));
+						File.Delete(BackupPath(i));
 					}
-					if (File.Exists(BackupPath(num - 1)))
+					if (File.Exists(BackupPath(i - 1)))
 					{
-						File.Move(BackupPath(num - 1), BackupPath(num));
+						File.Move(BackupPath(i - 1), BackupPath(i));
 					}
 				}
 				File.Copy(_savePath, BackupPath(1), overwrite: true);
@@ -289,23 +289,23 @@ namespace RenriVan.Episode3
 		{
 			try
 			{
-				Episode3Data episode3Data = TryRead(_savePath);
-				if (RecordCount(episode3Data) == 0)
+				Episode3Data loaded = TryRead(_savePath);
+				if (RecordCount(loaded) == 0)
 				{
 					for (int i = 1; i <= 8; i++)
 					{
-						Episode3Data episode3Data2 = TryRead(BackupPath(i));
-						if (RecordCount(episode3Data2) > 0)
+						Episode3Data backup = TryRead(BackupPath(i));
+						if (RecordCount(backup) > 0)
 						{
-							episode3Data = episode3Data2;
-							Episode3Core.Log?.LogWarning((object)string.Format("[Episode3] Main save unusable — RESTORED from {0} ({1} records).", Path.GetFileName(BackupPath(i)), RecordCount(episode3Data2)));
+							loaded = backup;
+							Episode3Core.Log?.LogWarning((object)string.Format("[Episode3] Main save unusable — RESTORED from {0} ({1} records).", Path.GetFileName(BackupPath(i)), RecordCount(backup)));
 							break;
 						}
 					}
 				}
-				if (episode3Data != null)
+				if (loaded != null)
 				{
-					Data = episode3Data;
+					Data = loaded;
 				}
 				else
 				{
@@ -317,15 +317,15 @@ namespace RenriVan.Episode3
 				_loaded = true;
 				// Runs after loading, so the backup taken at startup is the file that just loaded.
 				RotateBackups();
-				long num = 0L;
+				long totalCapital = 0L;
 				foreach (PlayerRecord player in Data.Players)
 				{
 					if (player?.Capital != null)
 					{
-						num += player.Capital.TotalCapital;
+						totalCapital += player.Capital.TotalCapital;
 					}
 				}
-				Episode3Core.Log?.LogInfo((object)string.Format("[Episode3] Loaded {0} record(s), total capital across all: {1:N0}.", Data.Players.Count, num));
+				Episode3Core.Log?.LogInfo((object)string.Format("[Episode3] Loaded {0} record(s), total capital across all: {1:N0}.", Data.Players.Count, totalCapital));
 			}
 			catch (Exception ex)
 			{
@@ -346,7 +346,7 @@ namespace RenriVan.Episode3
 			{
 				return;
 			}
-			int num = 0;
+			int remapped = 0;
 			foreach (PlayerRecord player in Data.Players)
 			{
 				List<string> list = player?.Capital?.UnlockedSkills;
@@ -355,26 +355,26 @@ namespace RenriVan.Episode3
 					continue;
 				}
 				string[] array = SkillIdUnionPrefixes;
-				foreach (string text in array)
+				foreach (string prefix in array)
 				{
 					(string, string)[] array2 = SkillIdRemap;
 					for (int i = 0; i < array2.Length; i++)
 					{
 						(string From, string To) tuple = array2[i];
-						string item = tuple.From;
-						string item2 = tuple.To;
-						int num2 = list.IndexOf(text + item);
-						if (num2 >= 0)
+						string from = tuple.From;
+						string to = tuple.To;
+						int index = list.IndexOf(prefix + from);
+						if (index >= 0)
 						{
-							if (list.Contains(text + item2))
+							if (list.Contains(prefix + to))
 							{
-								list.RemoveAt(num2);
+								list.RemoveAt(index);
 							}
 							else
 							{
-								list[num2] = text + item2;
+								list[index] = prefix + to;
 							}
-							num++;
+							remapped++;
 						}
 					}
 				}
@@ -383,9 +383,9 @@ namespace RenriVan.Episode3
 			// once per save.
 			Data.Version = 2;
 			_dirty = true;
-			if (num > 0)
+			if (remapped > 0)
 			{
-				Episode3Core.Log?.LogInfo((object)$"[Episode3] Skill ID migration: remapped {num} legacy unlock(s).");
+				Episode3Core.Log?.LogInfo((object)$"[Episode3] Skill ID migration: remapped {remapped} legacy unlock(s).");
 			}
 		}
 
@@ -415,23 +415,23 @@ namespace RenriVan.Episode3
 				}
 				// The file is written to .tmp and then moved over the main file. A crash mid-write
 				// leaves the last good file or its backups, never a half-written main file.
-				string fileName = _savePath + ".tmp";
-				File.WriteAllText(fileName, text);
+				string tempPath = _savePath + ".tmp";
+				File.WriteAllText(tempPath, text);
 				if (File.Exists(_savePath))
 				{
 					File.Delete(_savePath);
 				}
-				File.Move(fileName, _savePath);
+				File.Move(tempPath, _savePath);
 				_dirty = false;
-				long num = 0L;
+				long totalCapital = 0L;
 				foreach (PlayerRecord player in Data.Players)
 				{
 					if (player?.Capital != null)
 					{
-						num += player.Capital.TotalCapital;
+						totalCapital += player.Capital.TotalCapital;
 					}
 				}
-				Episode3Core.Log?.LogInfo((object)$"[Episode3] Saved {Data.Players.Count} record(s), total capital: {num:N0} ({text.Length} bytes).");
+				Episode3Core.Log?.LogInfo((object)$"[Episode3] Saved {Data.Players.Count} record(s), total capital: {totalCapital:N0} ({text.Length} bytes).");
 			}
 			catch (Exception ex)
 			{
@@ -491,12 +491,12 @@ namespace RenriVan.Episode3
 
 		private void PurgeTestCharacters()
 		{
-			int num = Data.Players.RemoveAll((PlayerRecord r) => r != null && !string.IsNullOrEmpty(r.PlayerName) && PurgeNames.Contains(r.PlayerName));
-			if (num > 0)
+			int purged = Data.Players.RemoveAll((PlayerRecord r) => r != null && !string.IsNullOrEmpty(r.PlayerName) && PurgeNames.Contains(r.PlayerName));
+			if (purged > 0)
 			{
 				RebuildIndex();
 				_dirty = true;
-				Episode3Core.Log?.LogInfo((object)$"[Episode3] Purged {num} pre-season test character record(s).");
+				Episode3Core.Log?.LogInfo((object)$"[Episode3] Purged {purged} pre-season test character record(s).");
 			}
 		}
 
@@ -507,8 +507,8 @@ namespace RenriVan.Episode3
 				_autosaveTimer += Time.deltaTime;
 				// The interval has a floor of 15 s; if the config entry is missing, it defaults to
 				// 30 s.
-				float num = ((Episode3Config.AutosaveIntervalSeconds != null) ? Mathf.Max(15f, Episode3Config.AutosaveIntervalSeconds.Value) : 30f);
-				if (_autosaveTimer >= num)
+				float interval = ((Episode3Config.AutosaveIntervalSeconds != null) ? Mathf.Max(15f, Episode3Config.AutosaveIntervalSeconds.Value) : 30f);
+				if (_autosaveTimer >= interval)
 				{
 					_autosaveTimer = 0f;
 					if (_dirty)
@@ -569,13 +569,13 @@ namespace RenriVan.Episode3
 
 		public void SetUnion(string playerName, UnionType union)
 		{
-			PlayerRecord orCreateRecord = GetOrCreateRecord(playerName);
-			if (orCreateRecord != null)
+			PlayerRecord record = GetOrCreateRecord(playerName);
+			if (record != null)
 			{
-				orCreateRecord.Union = union;
+				record.Union = union;
 				_dirty = true;
-				string arg = UnionRegistry.Get(union)?.Name ?? union.ToString();
-				Episode3Core.Log?.LogInfo((object)("[Episode3] " + playerName + " joined the " + arg + "."));
+				string unionName = UnionRegistry.Get(union)?.Name ?? union.ToString();
+				Episode3Core.Log?.LogInfo((object)("[Episode3] " + playerName + " joined the " + unionName + "."));
 			}
 		}
 
@@ -625,21 +625,21 @@ namespace RenriVan.Episode3
 		{
 			if (!string.IsNullOrEmpty(playerName) && !string.IsNullOrEmpty(item) && qty > 0)
 			{
-				PlayerRecord orCreateRecord = GetOrCreateRecord(playerName);
-				if (orCreateRecord == null || orCreateRecord.Union == UnionType.None)
+				PlayerRecord record = GetOrCreateRecord(playerName);
+				if (record == null || record.Union == UnionType.None)
 				{
 					return 0L;
 				}
-				UnionVault vault = GetVault(orCreateRecord.Union);
+				UnionVault vault = GetVault(record.Union);
 				if (vault == null)
 				{
 					return 0L;
 				}
 				vault.Deposit(item, qty);
-				float num = ((Episode3Config.CapitalPerUnionResource != null) ? Episode3Config.CapitalPerUnionResource.Value : 2f);
-				CapitalProfile capital = orCreateRecord.Capital;
-				capital.FromResources += CapitalApi.Boost((long)((float)qty * num));
-				orCreateRecord.Capital.Recalculate();
+				float rate = ((Episode3Config.CapitalPerUnionResource != null) ? Episode3Config.CapitalPerUnionResource.Value : 2f);
+				CapitalProfile capital = record.Capital;
+				capital.FromResources += CapitalApi.Boost((long)((float)qty * rate));
+				record.Capital.Recalculate();
 				_dirty = true;
 				return qty;
 			}
