@@ -68,15 +68,15 @@ namespace RenriVan.Episode3
 				Reset();
 				return;
 			}
-			bool flag = false;
+			bool sessionLive = false;
 			try
 			{
-				flag = (Object)ZNet.instance != (Object)null && (ZNet.instance.IsServer() || ZNet.instance.GetServerPeer() != null);
+				sessionLive = (Object)ZNet.instance != (Object)null && (ZNet.instance.IsServer() || ZNet.instance.GetServerPeer() != null);
 			}
 			catch
 			{
 			}
-			if (!flag)
+			if (!sessionLive)
 			{
 				Reset();
 				return;
