@@ -47,7 +47,7 @@ namespace RenriVan.Episode3
 			// lasted more than 12 s.
 			if (!(Time.realtimeSinceStartup - _failingSince <= StuckThreshold))
 			{
-				Vector3 val = (((UnityEngine.Object)ZNet.instance != (UnityEngine.Object)null) ? ZNet.instance.GetReferencePosition() : point);
+				Vector3 spawnPoint = (((UnityEngine.Object)ZNet.instance != (UnityEngine.Object)null) ? ZNet.instance.GetReferencePosition() : point);
 				try
 				{
 					FieldInfo field = typeof(Game).GetField("m_playerProfile", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
@@ -55,17 +55,17 @@ namespace RenriVan.Episode3
 					{
 						// The position used is the logout point first, then a custom spawn, then
 						// the reference position, then the original point.
-						val = ((!playerProfile.HaveLogoutPoint()) ? (playerProfile.HaveCustomSpawnPoint() ? playerProfile.GetCustomSpawnPoint() : val) : playerProfile.GetLogoutPoint());
+						spawnPoint = ((!playerProfile.HaveLogoutPoint()) ? (playerProfile.HaveCustomSpawnPoint() ? playerProfile.GetCustomSpawnPoint() : spawnPoint) : playerProfile.GetLogoutPoint());
 					}
 				}
 				catch
 				{
 				}
-				point = val;
+				point = spawnPoint;
 				// Marks the spawn as a logout point so the forced position is used as given.
 				usedLogoutPoint = true;
 				__result = true;
-				Episode3Core.Log?.LogWarning((object)$"[SPAWNFIX] Forced FindSpawnPoint=true at ({val.x:F0},{val.y:F0},{val.z:F0}) after {StuckThreshold}s of failures.");
+				Episode3Core.Log?.LogWarning((object)$"[SPAWNFIX] Forced FindSpawnPoint=true at ({spawnPoint.x:F0},{spawnPoint.y:F0},{spawnPoint.z:F0}) after {StuckThreshold}s of failures.");
 			}
 		}
 	}
