@@ -30,8 +30,8 @@ namespace RenriVan.Episode3
 			{
 				// Mid-season starts MidSeasonDays after the start, 30 by default. Before the start
 				// date DaysElapsed is negative, so this is false.
-				int num = ((Episode3Config.MidSeasonDays != null) ? Episode3Config.MidSeasonDays.Value : 30);
-				return DaysElapsed >= (double)num;
+				int midSeasonDays = ((Episode3Config.MidSeasonDays != null) ? Episode3Config.MidSeasonDays.Value : 30);
+				return DaysElapsed >= (double)midSeasonDays;
 			}
 		}
 
@@ -41,26 +41,26 @@ namespace RenriVan.Episode3
 		/// </summary>
 		public static UnionType LeadingUnion()
 		{
-			Episode3Manager instance = Episode3Manager.Instance;
-			if ((UnityEngine.Object)instance == (UnityEngine.Object)null)
+			Episode3Manager manager = Episode3Manager.Instance;
+			if ((UnityEngine.Object)manager == (UnityEngine.Object)null)
 			{
 				return UnionType.None;
 			}
-			Dictionary<UnionType, long> dictionary = new Dictionary<UnionType, long>();
-			foreach (PlayerRecord player in instance.Data.Players)
+			Dictionary<UnionType, long> capitalByUnion = new Dictionary<UnionType, long>();
+			foreach (PlayerRecord player in manager.Data.Players)
 			{
 				if (player != null && player.Union != UnionType.None && player.Capital != null)
 				{
-					dictionary[player.Union] = ((!dictionary.TryGetValue(player.Union, out var value)) ? player.Capital.TotalCapital : (value + player.Capital.TotalCapital));
+					capitalByUnion[player.Union] = ((!capitalByUnion.TryGetValue(player.Union, out var value)) ? player.Capital.TotalCapital : (value + player.Capital.TotalCapital));
 				}
 			}
 			UnionType result = UnionType.None;
-			long num = -1L;
-			foreach (KeyValuePair<UnionType, long> item in dictionary)
+			long bestCapital = -1L;
+			foreach (KeyValuePair<UnionType, long> item in capitalByUnion)
 			{
-				if (item.Value > num)
+				if (item.Value > bestCapital)
 				{
-					num = item.Value;
+					bestCapital = item.Value;
 					result = item.Key;
 				}
 			}
