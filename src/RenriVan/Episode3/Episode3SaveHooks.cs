@@ -61,11 +61,11 @@ namespace RenriVan.Episode3
 			System.Collections.Generic.List<GameObject> list = (((object)__instance != null) ? __instance.m_pieces : null);
 			if (list != null)
 			{
-				for (int num = list.Count - 1; num >= 0; num--)
+				for (int i = list.Count - 1; i >= 0; i--)
 				{
-					if ((Object)list[num] == (Object)null)
+					if ((Object)list[i] == (Object)null)
 					{
-						list.RemoveAt(num);
+						list.RemoveAt(i);
 					}
 				}
 			}
