@@ -126,13 +126,13 @@ namespace RenriVan.Episode3
 				try
 				{
 					global::BriraVio.UI.LandlordHUD[] array = UnityEngine.Object.FindObjectsOfType<global::BriraVio.UI.LandlordHUD>();
-					foreach (global::BriraVio.UI.LandlordHUD val in array)
+					foreach (global::BriraVio.UI.LandlordHUD hud in array)
 					{
 						// Unity's overloaded null check also catches components that have been
 						// destroyed but are still referenced.
-						if ((UnityEngine.Object)val != (UnityEngine.Object)null)
+						if ((UnityEngine.Object)hud != (UnityEngine.Object)null)
 						{
-							((Behaviour)val).enabled = false;
+							((Behaviour)hud).enabled = false;
 						}
 					}
 					Log.LogInfo((object)"Legacy Landlord HUD disabled — Episode III HUD owns F4.");
