@@ -125,8 +125,7 @@ namespace RenriVan.Episode3
 				// in the scene is switched off.
 				try
 				{
-					global::BriraVio.UI.LandlordHUD[] array = UnityEngine.Object.FindObjectsOfType<global::BriraVio.UI.LandlordHUD>();
-					foreach (global::BriraVio.UI.LandlordHUD hud in array)
+					foreach (global::BriraVio.UI.LandlordHUD hud in UnityEngine.Object.FindObjectsOfType<global::BriraVio.UI.LandlordHUD>())
 					{
 						// Unity's overloaded null check also catches components that have been
 						// destroyed but are still referenced.
