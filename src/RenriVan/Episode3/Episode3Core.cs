@@ -46,44 +46,44 @@ namespace RenriVan.Episode3
 			// no item or command registration.
 			if (!Episode3Config.Enabled.Value)
 			{
-				Log.LogWarning((object)"Episode III systems are disabled in config — skipping.");
+				Log.LogWarning("Episode III systems are disabled in config — skipping.");
 				return;
 			}
-			((Component)this).gameObject.AddComponent<Episode3Manager>();
-			((Component)this).gameObject.AddComponent<CapitalManager>();
-			((Component)this).gameObject.AddComponent<DynamicCostManager>();
-			((Component)this).gameObject.AddComponent<SundayPayoutManager>();
-			((Component)this).gameObject.AddComponent<TradeManager>();
-			((Component)this).gameObject.AddComponent<RenriVan.Episode3.Debugging.ItemDumpLogger>();
-			((Component)this).gameObject.AddComponent<RenriVan.Episode3.Debugging.InstanceProbe>();
+			gameObject.AddComponent<Episode3Manager>();
+			gameObject.AddComponent<CapitalManager>();
+			gameObject.AddComponent<DynamicCostManager>();
+			gameObject.AddComponent<SundayPayoutManager>();
+			gameObject.AddComponent<TradeManager>();
+			gameObject.AddComponent<RenriVan.Episode3.Debugging.ItemDumpLogger>();
+			gameObject.AddComponent<RenriVan.Episode3.Debugging.InstanceProbe>();
 			// The War manager is kept in a local only so its HUD flag can be set; a dedicated
 			// server has no screen to draw on.
-			WarManager warManager = ((Component)this).gameObject.AddComponent<WarManager>();
+			WarManager warManager = gameObject.AddComponent<WarManager>();
 			warManager.ShowHud = !ctx.IsDedicatedServer;
-			((Component)this).gameObject.AddComponent<RenriVan.Episode3.War.WarRPC>();
-			((Component)this).gameObject.AddComponent<RenriVan.Episode3.Territory.UnionInfluenceRPC>();
-			((Component)this).gameObject.AddComponent<ClashManager>();
-			((Component)this).gameObject.AddComponent<RenriVan.Episode3.Unions.UnionVaultRPC>();
-			((Component)this).gameObject.AddComponent<RenriVan.Episode3.Sync.LeaderboardSync>();
-			((Component)this).gameObject.AddComponent<RenriVan.Episode3.Echoes.EchoSystem>();
-			((Component)this).gameObject.AddComponent<RenriVan.Episode3.Web.LeaderboardExporter>();
-			((Component)this).gameObject.AddComponent<RenriVan.Episode3.Web.BoatLinkGrant>();
-			((Component)this).gameObject.AddComponent<global::AuroraBlueprints.ServerBlueprintRescan>();
-			((Component)this).gameObject.AddComponent<RenriVan.Episode3.Events.DungeonDelveManager>();
-			((Component)this).gameObject.AddComponent<RenriVan.Episode3.Events.CapitalSurgeManager>();
-			((Component)this).gameObject.AddComponent<RenriVan.Episode3.Events.DungeonRegenManager>();
-			((Component)this).gameObject.AddComponent<RenriVan.Episode3.Events.RunOnceCommand>();
-			((Component)this).gameObject.AddComponent<RotatingBiomeManager>();
-			((Component)this).gameObject.AddComponent<RenriVan.Episode3.World.LootJanitor>();
-			((Component)this).gameObject.AddComponent<RenriVan.Episode3.World.SpawnJanitor>();
-			((Component)this).gameObject.AddComponent<RenriVan.Episode3.World.WorldSaveGuard>();
-			((Component)this).gameObject.AddComponent<RenriVan.Episode3.World.RailPurge>();
-			((Component)this).gameObject.AddComponent<RenriVan.Episode3.Integrations.DiscordFeedManager>();
-			((Component)this).gameObject.AddComponent<RenriVan.Episode3.Shop.DrataniaShop>();
-			((Component)this).gameObject.AddComponent<RenriVan.Episode3.Market.MarketIndexExporter>();
-			((Component)this).gameObject.AddComponent<RenriVan.Episode3.Market.PlayerMarketManager>();
-			((Component)this).gameObject.AddComponent<RenriVan.Episode3.Market.MarketPhantomCleanup>();
-			((Component)this).gameObject.AddComponent<RenriVan.Episode3.Security.ModGuard>();
+			gameObject.AddComponent<RenriVan.Episode3.War.WarRPC>();
+			gameObject.AddComponent<RenriVan.Episode3.Territory.UnionInfluenceRPC>();
+			gameObject.AddComponent<ClashManager>();
+			gameObject.AddComponent<RenriVan.Episode3.Unions.UnionVaultRPC>();
+			gameObject.AddComponent<RenriVan.Episode3.Sync.LeaderboardSync>();
+			gameObject.AddComponent<RenriVan.Episode3.Echoes.EchoSystem>();
+			gameObject.AddComponent<RenriVan.Episode3.Web.LeaderboardExporter>();
+			gameObject.AddComponent<RenriVan.Episode3.Web.BoatLinkGrant>();
+			gameObject.AddComponent<global::AuroraBlueprints.ServerBlueprintRescan>();
+			gameObject.AddComponent<RenriVan.Episode3.Events.DungeonDelveManager>();
+			gameObject.AddComponent<RenriVan.Episode3.Events.CapitalSurgeManager>();
+			gameObject.AddComponent<RenriVan.Episode3.Events.DungeonRegenManager>();
+			gameObject.AddComponent<RenriVan.Episode3.Events.RunOnceCommand>();
+			gameObject.AddComponent<RotatingBiomeManager>();
+			gameObject.AddComponent<RenriVan.Episode3.World.LootJanitor>();
+			gameObject.AddComponent<RenriVan.Episode3.World.SpawnJanitor>();
+			gameObject.AddComponent<RenriVan.Episode3.World.WorldSaveGuard>();
+			gameObject.AddComponent<RenriVan.Episode3.World.RailPurge>();
+			gameObject.AddComponent<RenriVan.Episode3.Integrations.DiscordFeedManager>();
+			gameObject.AddComponent<RenriVan.Episode3.Shop.DrataniaShop>();
+			gameObject.AddComponent<RenriVan.Episode3.Market.MarketIndexExporter>();
+			gameObject.AddComponent<RenriVan.Episode3.Market.PlayerMarketManager>();
+			gameObject.AddComponent<RenriVan.Episode3.Market.MarketPhantomCleanup>();
+			gameObject.AddComponent<RenriVan.Episode3.Security.ModGuard>();
 			// All patches in the Episode3 namespace share this one Harmony id, and
 			// GuardInfinityHammer reuses the same instance.
 			_harmony = new Harmony("aurora.engine.episode3");
@@ -92,7 +92,7 @@ namespace RenriVan.Episode3
 			// Apply can report false and is tried again.
 			if (!ctx.IsDedicatedServer)
 			{
-				((MonoBehaviour)this).StartCoroutine(GuardInfinityHammer());
+				StartCoroutine(GuardInfinityHammer());
 			}
 			// These registrations run on both server and client, after the patches are in place.
 			PortalScroll.Register();
@@ -104,23 +104,23 @@ namespace RenriVan.Episode3
 			// skips it.
 			if (!ctx.IsDedicatedServer)
 			{
-				((Component)this).gameObject.AddComponent<RenriVan.Episode3.Unions.UnionGate>();
-				((Component)this).gameObject.AddComponent<RenriVan.Episode3.Unions.UnionBuffManager>();
-				((Component)this).gameObject.AddComponent<RenriVan.Episode3.Unions.RunnerGuardianPower>();
-				((Component)this).gameObject.AddComponent<Episode3HUD>();
-				((Component)this).gameObject.AddComponent<RenriVan.Episode3.Market.MarketUI>();
-				((Component)this).gameObject.AddComponent<RenriVan.Episode3.SkillTree.SpecialSkillRunner>();
-				((Component)this).gameObject.AddComponent<AuroraEquipmentManager>();
-				((Component)this).gameObject.AddComponent<RenriVan.Episode3.ExtraInventory.ContainerPanelDrag>();
-				((Component)this).gameObject.AddComponent<RenriVan.Episode3.Loot.BiomeLootClient>();
-				((Component)this).gameObject.AddComponent<RenriVan.Episode3.Loot.BiomeLootBeacons>();
-				((Component)this).gameObject.AddComponent<FleetPickerUI>();
-				((Component)this).gameObject.AddComponent<RenriVan.Episode3.Unions.GrandModifierUI>();
-				((Component)this).gameObject.AddComponent<RenriVan.Episode3.HelsSpell.HelsSpellManager>();
-				((Component)this).gameObject.AddComponent<RenriVan.Episode3.HelsSpell.HelsSpellUI>();
-				((Component)this).gameObject.AddComponent<RenriVan.Episode3.World.MidgardMusic>();
+				gameObject.AddComponent<RenriVan.Episode3.Unions.UnionGate>();
+				gameObject.AddComponent<RenriVan.Episode3.Unions.UnionBuffManager>();
+				gameObject.AddComponent<RenriVan.Episode3.Unions.RunnerGuardianPower>();
+				gameObject.AddComponent<Episode3HUD>();
+				gameObject.AddComponent<RenriVan.Episode3.Market.MarketUI>();
+				gameObject.AddComponent<RenriVan.Episode3.SkillTree.SpecialSkillRunner>();
+				gameObject.AddComponent<AuroraEquipmentManager>();
+				gameObject.AddComponent<RenriVan.Episode3.ExtraInventory.ContainerPanelDrag>();
+				gameObject.AddComponent<RenriVan.Episode3.Loot.BiomeLootClient>();
+				gameObject.AddComponent<RenriVan.Episode3.Loot.BiomeLootBeacons>();
+				gameObject.AddComponent<FleetPickerUI>();
+				gameObject.AddComponent<RenriVan.Episode3.Unions.GrandModifierUI>();
+				gameObject.AddComponent<RenriVan.Episode3.HelsSpell.HelsSpellManager>();
+				gameObject.AddComponent<RenriVan.Episode3.HelsSpell.HelsSpellUI>();
+				gameObject.AddComponent<RenriVan.Episode3.World.MidgardMusic>();
 				RenriVan.Episode3.World.AdminBuild.RegisterCommand();
-				((Component)this).gameObject.AddComponent<RenriVan.Episode3.Unions.UnionChat>();
+				gameObject.AddComponent<RenriVan.Episode3.Unions.UnionChat>();
 				// The Landlord HUD and the Episode III HUD share F4, so any Landlord HUD already
 				// in the scene is switched off.
 				try
@@ -129,19 +129,19 @@ namespace RenriVan.Episode3
 					{
 						// Unity's overloaded null check also catches components that have been
 						// destroyed but are still referenced.
-						if ((UnityEngine.Object)hud != (UnityEngine.Object)null)
+						if (hud != null)
 						{
-							((Behaviour)hud).enabled = false;
+							hud.enabled = false;
 						}
 					}
-					Log.LogInfo((object)"Legacy Landlord HUD disabled — Episode III HUD owns F4.");
+					Log.LogInfo("Legacy Landlord HUD disabled — Episode III HUD owns F4.");
 				}
 				catch (Exception ex)
 				{
-					Log.LogWarning((object)("Could not disable Landlord HUD: " + ex.Message));
+					Log.LogWarning("Could not disable Landlord HUD: " + ex.Message);
 				}
 			}
-			Log.LogInfo((object)("Episode III: Hel's Ledger — content layer online. " + $"{UnionRegistry.Count} Trade Unions registered."));
+			Log.LogInfo("Episode III: Hel's Ledger — content layer online. " + $"{UnionRegistry.Count} Trade Unions registered.");
 		}
 
 		/// <summary>
