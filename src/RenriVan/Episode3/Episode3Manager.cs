@@ -354,13 +354,11 @@ namespace RenriVan.Episode3
 				{
 					continue;
 				}
-				string[] array = SkillIdUnionPrefixes;
-				foreach (string prefix in array)
+				foreach (string prefix in SkillIdUnionPrefixes)
 				{
-					(string, string)[] array2 = SkillIdRemap;
-					for (int i = 0; i < array2.Length; i++)
+					for (int i = 0; i < SkillIdRemap.Length; i++)
 					{
-						(string From, string To) tuple = array2[i];
+						(string From, string To) tuple = SkillIdRemap[i];
 						string from = tuple.From;
 						string to = tuple.To;
 						int index = list.IndexOf(prefix + from);
@@ -405,8 +403,7 @@ namespace RenriVan.Episode3
 			try
 			{
 				string text = JsonConvert.SerializeObject((object)Data, Formatting.Indented);
-				int saveCount = _saveCount;
-				_saveCount = saveCount + 1;
+				_saveCount++;
 				// Backups rotate only every 20th save, so .bak1..8 span a longer stretch than
 				// eight autosaves.
 				if (_saveCount % 20 == 0)
@@ -540,11 +537,10 @@ namespace RenriVan.Episode3
 			}
 			playerRecord = new PlayerRecord();
 			playerRecord.PlayerName = playerName;
-			PlayerRecord playerRecord2 = playerRecord;
-			Data.Players.Add(playerRecord2);
-			_byName[playerName] = playerRecord2;
+			Data.Players.Add(playerRecord);
+			_byName[playerName] = playerRecord;
 			_dirty = true;
-			return playerRecord2;
+			return playerRecord;
 		}
 
 		public PlayerRecord FindRecord(string playerName)
@@ -598,10 +594,9 @@ namespace RenriVan.Episode3
 			}
 			UnionVault unionVault = new UnionVault();
 			unionVault.Union = union;
-			UnionVault unionVault2 = unionVault;
-			Data.Vaults.Add(unionVault2);
+			Data.Vaults.Add(unionVault);
 			_dirty = true;
-			return unionVault2;
+			return unionVault;
 		}
 
 		public UnionVault FindVault(UnionType union)
@@ -637,8 +632,7 @@ namespace RenriVan.Episode3
 				}
 				vault.Deposit(item, qty);
 				float rate = ((Episode3Config.CapitalPerUnionResource != null) ? Episode3Config.CapitalPerUnionResource.Value : 2f);
-				CapitalProfile capital = record.Capital;
-				capital.FromResources += CapitalApi.Boost((long)((float)qty * rate));
+				record.Capital.FromResources += CapitalApi.Boost((long)((float)qty * rate));
 				record.Capital.Recalculate();
 				_dirty = true;
 				return qty;
