@@ -219,7 +219,7 @@ namespace RenriVan.Episode3
 			}
 			catch (Exception ex)
 			{
-				Episode3Core.Log?.LogWarning((object)("[Episode3] could not read " + Path.GetFileName(path) + ": " + ex.Message));
+				Episode3Core.Log?.LogWarning("[Episode3] could not read " + Path.GetFileName(path) + ": " + ex.Message);
 				return null;
 			}
 		}
@@ -277,7 +277,7 @@ namespace RenriVan.Episode3
 			}
 			catch (Exception ex)
 			{
-				Episode3Core.Log?.LogWarning((object)("[Episode3] backup rotate failed: " + ex.Message));
+				Episode3Core.Log?.LogWarning("[Episode3] backup rotate failed: " + ex.Message);
 			}
 		}
 
@@ -298,7 +298,7 @@ namespace RenriVan.Episode3
 						if (RecordCount(backup) > 0)
 						{
 							loaded = backup;
-							Episode3Core.Log?.LogWarning((object)string.Format("[Episode3] Main save unusable — RESTORED from {0} ({1} records).", Path.GetFileName(BackupPath(i)), RecordCount(backup)));
+							Episode3Core.Log?.LogWarning(string.Format("[Episode3] Main save unusable — RESTORED from {0} ({1} records).", Path.GetFileName(BackupPath(i)), RecordCount(backup)));
 							break;
 						}
 					}
@@ -309,7 +309,7 @@ namespace RenriVan.Episode3
 				}
 				else
 				{
-					Episode3Core.Log?.LogInfo((object)("[Episode3] No usable save or backup at " + _savePath + " — starting fresh."));
+					Episode3Core.Log?.LogInfo("[Episode3] No usable save or backup at " + _savePath + " — starting fresh.");
 				}
 				RebuildIndex();
 				PurgeTestCharacters();
@@ -325,11 +325,11 @@ namespace RenriVan.Episode3
 						totalCapital += player.Capital.TotalCapital;
 					}
 				}
-				Episode3Core.Log?.LogInfo((object)string.Format("[Episode3] Loaded {0} record(s), total capital across all: {1:N0}.", Data.Players.Count, totalCapital));
+				Episode3Core.Log?.LogInfo(string.Format("[Episode3] Loaded {0} record(s), total capital across all: {1:N0}.", Data.Players.Count, totalCapital));
 			}
 			catch (Exception ex)
 			{
-				Episode3Core.Log?.LogError((object)string.Format("[Episode3] Load failed: {0}", ex));
+				Episode3Core.Log?.LogError(string.Format("[Episode3] Load failed: {0}", ex));
 				Data = new Episode3Data();
 				RebuildIndex();
 				_loaded = true;
@@ -383,7 +383,7 @@ namespace RenriVan.Episode3
 			_dirty = true;
 			if (remapped > 0)
 			{
-				Episode3Core.Log?.LogInfo((object)$"[Episode3] Skill ID migration: remapped {remapped} legacy unlock(s).");
+				Episode3Core.Log?.LogInfo($"[Episode3] Skill ID migration: remapped {remapped} legacy unlock(s).");
 			}
 		}
 
@@ -391,18 +391,18 @@ namespace RenriVan.Episode3
 		{
 			if (!_loaded)
 			{
-				Episode3Core.Log?.LogWarning((object)"[Episode3] Save skipped: data not loaded yet.");
+				Episode3Core.Log?.LogWarning("[Episode3] Save skipped: data not loaded yet.");
 				return;
 			}
 			// Refuses to write an empty record set over a disk that still has players.
 			if (RecordCount(Data) == 0 && DiskHasData())
 			{
-				Episode3Core.Log?.LogError((object)"[Episode3] Save ABORTED: in-memory data is empty but disk has records — refusing to clobber. Backups are intact; restart to recover.");
+				Episode3Core.Log?.LogError("[Episode3] Save ABORTED: in-memory data is empty but disk has records — refusing to clobber. Backups are intact; restart to recover.");
 				return;
 			}
 			try
 			{
-				string text = JsonConvert.SerializeObject((object)Data, Formatting.Indented);
+				string text = JsonConvert.SerializeObject(Data, Formatting.Indented);
 				_saveCount++;
 				// Backups rotate only every 20th save, so .bak1..8 span a longer stretch than
 				// eight autosaves.
@@ -428,11 +428,11 @@ namespace RenriVan.Episode3
 						totalCapital += player.Capital.TotalCapital;
 					}
 				}
-				Episode3Core.Log?.LogInfo((object)$"[Episode3] Saved {Data.Players.Count} record(s), total capital: {totalCapital:N0} ({text.Length} bytes).");
+				Episode3Core.Log?.LogInfo($"[Episode3] Saved {Data.Players.Count} record(s), total capital: {totalCapital:N0} ({text.Length} bytes).");
 			}
 			catch (Exception ex)
 			{
-				Episode3Core.Log?.LogError((object)string.Format("[Episode3] Save failed: {0}", ex));
+				Episode3Core.Log?.LogError(string.Format("[Episode3] Save failed: {0}", ex));
 			}
 		}
 
@@ -493,7 +493,7 @@ namespace RenriVan.Episode3
 			{
 				RebuildIndex();
 				_dirty = true;
-				Episode3Core.Log?.LogInfo((object)$"[Episode3] Purged {purged} pre-season test character record(s).");
+				Episode3Core.Log?.LogInfo($"[Episode3] Purged {purged} pre-season test character record(s).");
 			}
 		}
 
@@ -571,7 +571,7 @@ namespace RenriVan.Episode3
 				record.Union = union;
 				_dirty = true;
 				string unionName = UnionRegistry.Get(union)?.Name ?? union.ToString();
-				Episode3Core.Log?.LogInfo((object)("[Episode3] " + playerName + " joined the " + unionName + "."));
+				Episode3Core.Log?.LogInfo("[Episode3] " + playerName + " joined the " + unionName + ".");
 			}
 		}
 
@@ -632,7 +632,7 @@ namespace RenriVan.Episode3
 				}
 				vault.Deposit(item, qty);
 				float rate = ((Episode3Config.CapitalPerUnionResource != null) ? Episode3Config.CapitalPerUnionResource.Value : 2f);
-				record.Capital.FromResources += CapitalApi.Boost((long)((float)qty * rate));
+				record.Capital.FromResources += CapitalApi.Boost((long)(qty * rate));
 				record.Capital.Recalculate();
 				_dirty = true;
 				return qty;
