@@ -157,8 +157,7 @@ namespace RenriVan.Episode3
 		private float _autosaveTimer;
 
 		/// <summary>
-		/// The loops below hard-code 8 instead of reading this constant, so a change here must be
-		/// made there as well.
+		/// How many .bakN files are kept, .bak1 the newest.
 		/// </summary>
 		private const int BackupCount = 8;
 
@@ -239,7 +238,7 @@ namespace RenriVan.Episode3
 			{
 				return true;
 			}
-			for (int i = 1; i <= 8; i++)
+			for (int i = 1; i <= BackupCount; i++)
 			{
 				if (RecordCount(TryRead(BackupPath(i))) > 0)
 				{
@@ -262,7 +261,7 @@ namespace RenriVan.Episode3
 				{
 					return;
 				}
-				for (int i = 8; i > 1; i--)
+				for (int i = BackupCount; i > 1; i--)
 				{
 					if (File.Exists(BackupPath(i)))
 					{
@@ -292,7 +291,7 @@ namespace RenriVan.Episode3
 				Episode3Data loaded = TryRead(_savePath);
 				if (RecordCount(loaded) == 0)
 				{
-					for (int i = 1; i <= 8; i++)
+					for (int i = 1; i <= BackupCount; i++)
 					{
 						Episode3Data backup = TryRead(BackupPath(i));
 						if (RecordCount(backup) > 0)
