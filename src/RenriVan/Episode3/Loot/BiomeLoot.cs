@@ -96,10 +96,9 @@ namespace RenriVan.Episode3.Loot
             if (profile == null) return;
             var cap = SkillTreeApi.Level(profile);
             var nowUnlocked = BiomeLoot.UnlockedCount(cap);
-            // The profile stores the unlock tier, not the count, so dividing by 5 recovers the
-            // number of biomes already announced. It uses a literal 5, so it must stay equal to
-            // BiomeLoot.TierStep.
-            var prev = Mathf.Clamp(profile.LootUnlockTier / 5, 0, BiomeLoot.Biomes.Length);
+            // The profile stores the unlock tier, not the count, so dividing by TierStep recovers
+            // the number of biomes already announced.
+            var prev = Mathf.Clamp(profile.LootUnlockTier / BiomeLoot.TierStep, 0, BiomeLoot.Biomes.Length);
             // No banner appears if the level dropped or didn't change. The stored tier is never
             // lowered here.
             if (nowUnlocked <= prev) return;
@@ -110,9 +109,9 @@ namespace RenriVan.Episode3.Loot
                 var b = BiomeLoot.Biomes[i];
                 BiomeUnlockBanner.Show(b.Name + " LOOT UNLOCKED", b.Glow);
             }
-            // This is stored as a tier (count × 5) to match how it is read back above. For
+            // This is stored as a tier (count × TierStep) to match how it is read back above. For
             // example, 3 unlocked biomes are saved as 15.
-            profile.LootUnlockTier = nowUnlocked * 5;
+            profile.LootUnlockTier = nowUnlocked * BiomeLoot.TierStep;
             Episode3Manager.Instance?.MarkDirty();
         }
     }
