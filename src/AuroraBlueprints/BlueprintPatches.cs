@@ -96,7 +96,7 @@ namespace AuroraBlueprints
 
             // Example: a blueprint used at Time.time 100.0 blocks hammer equips until 101.5.
             float elapsed = Time.time - BlueprintManager.LastBlueprintUseTime;
-            if (elapsed < 1.5f)
+            if (elapsed < BlueprintManager.PostBlueprintHammerLockSeconds)
             {
                 MessageHud.instance?.ShowMessage(MessageHud.MessageType.Center,
                     "<color=#b5651d>Hammer cooling down after blueprint use...</color>", 0, null);
