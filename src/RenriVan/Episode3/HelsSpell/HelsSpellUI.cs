@@ -120,8 +120,7 @@ namespace RenriVan.Episode3.HelsSpell
             float y = 100f;
             foreach (HelsSpellCards.Spell spell in offer)
             {
-                HelsSpellCards.Spell s = spell;
-                AddCard(gui, s, y);
+                AddCard(gui, spell, y);
                 y += 164f;
             }
             AddOptOut(gui, y + 4f);
@@ -152,12 +151,11 @@ namespace RenriVan.Episode3.HelsSpell
             btn.targetGraphic = img;
             // With no colour-tint transition, the hover scale is the only feedback.
             btn.transition = Selectable.Transition.None;  // HoverScaler supplies the feel
-            HelsSpellCards.Spell chosen = spell;
             btn.onClick.AddListener(() =>
             {
                 // Record the choice before closing, and refresh the HUD last so it reads the
                 // updated state.
-                HelsSpellManager.Instance?.Choose(chosen);
+                HelsSpellManager.Instance?.Choose(spell);
                 Close();
                 Episode3HUD.Instance?.RefreshIfOpen();
             });
