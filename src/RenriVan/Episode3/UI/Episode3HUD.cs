@@ -925,8 +925,7 @@ public class Episode3HUD : MonoBehaviour
                 CLabel($"<color=#FFD86A>Grand Modifiers:</color> {GrandModifiers.Summary(def.Type)}", new UnityEngine.Vector2(0, y - 13), 12, faint, serif, TextAnchor.MiddleCenter, 1020);
                 y -= 32;
 
-                var memberList = roster;
-                if (memberList.Count == 0)
+                if (roster.Count == 0)
                 {
                     CRect(0, y, 1060, 30, new Color(0.03f, 0.03f, 0.03f, 0.4f));
                     CLabel("No members yet.", new UnityEngine.Vector2(0, y - 15), 12, faint, serif, TextAnchor.MiddleCenter, 1020);
@@ -934,7 +933,7 @@ public class Episode3HUD : MonoBehaviour
                 }
                 else
                 {
-                    foreach (var e in memberList)
+                    foreach (var e in roster)
                     {
                         // stripe
                         CRect(0, y, 1060, 30, new Color(0.03f, 0.03f, 0.03f, 0.45f));
