@@ -58,7 +58,7 @@ namespace RenriVan.Episode3
 		[HarmonyPrefix]
 		public static void Prefix(PieceTable __instance)
 		{
-			System.Collections.Generic.List<GameObject> list = (((object)__instance != null) ? __instance.m_pieces : null);
+			System.Collections.Generic.List<GameObject> list = __instance?.m_pieces;
 			if (list != null)
 			{
 				for (int i = list.Count - 1; i >= 0; i--)
