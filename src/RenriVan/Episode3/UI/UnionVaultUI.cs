@@ -212,7 +212,7 @@ namespace RenriVan.Episode3.UI
         public static void OnWithdrawGranted(string prefab, int qty)
         {
             MessageHud.instance?.ShowMessage(MessageHud.MessageType.TopLeft,
-                $"Withdrew <color=#FFD86A>{qty}</color> {Localize(prefab)} from the union vault.".ToString(),
+                $"Withdrew <color=#FFD86A>{qty}</color> {Localize(prefab)} from the union vault.",
                 0, null, false);
             RefreshIfOpen();
         }
