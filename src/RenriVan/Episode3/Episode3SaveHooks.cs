@@ -37,7 +37,7 @@ namespace RenriVan.Episode3
 			Episode3Manager.Instance?.Save();
 			try
 			{
-				if ((Object)ZNet.instance != (Object)null && ZNet.instance.IsServer())
+				if (ZNet.instance != null && ZNet.instance.IsServer())
 				{
 					UnionInfluence.Save();
 				}
@@ -63,7 +63,7 @@ namespace RenriVan.Episode3
 			{
 				for (int i = list.Count - 1; i >= 0; i--)
 				{
-					if ((Object)list[i] == (Object)null)
+					if (list[i] == null)
 					{
 						list.RemoveAt(i);
 					}

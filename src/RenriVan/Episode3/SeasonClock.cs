@@ -31,7 +31,7 @@ namespace RenriVan.Episode3
 				// Mid-season starts MidSeasonDays after the start, 30 by default. Before the start
 				// date DaysElapsed is negative, so this is false.
 				int midSeasonDays = ((Episode3Config.MidSeasonDays != null) ? Episode3Config.MidSeasonDays.Value : 30);
-				return DaysElapsed >= (double)midSeasonDays;
+				return DaysElapsed >= midSeasonDays;
 			}
 		}
 
@@ -42,7 +42,7 @@ namespace RenriVan.Episode3
 		public static UnionType LeadingUnion()
 		{
 			Episode3Manager manager = Episode3Manager.Instance;
-			if ((UnityEngine.Object)manager == (UnityEngine.Object)null)
+			if (manager == null)
 			{
 				return UnionType.None;
 			}

@@ -21,7 +21,7 @@ namespace RenriVan.Episode3
 		[HarmonyPostfix]
 		public static void Postfix(Game __instance, ref bool __result, ref Vector3 point, ref bool usedLogoutPoint)
 		{
-			if ((UnityEngine.Object)Player.m_localPlayer != (UnityEngine.Object)null)
+			if (Player.m_localPlayer != null)
 			{
 				_failingSince = -1f;
 				_logged = false;
@@ -32,7 +32,7 @@ namespace RenriVan.Episode3
 				if (!_logged)
 				{
 					_logged = true;
-					Episode3Core.Log?.LogWarning((object)$"[SPAWNFIX] FindSpawnPoint OK point=({point.x:F0},{point.y:F0},{point.z:F0}) usedLogout={usedLogoutPoint}");
+					Episode3Core.Log?.LogWarning($"[SPAWNFIX] FindSpawnPoint OK point=({point.x:F0},{point.y:F0},{point.z:F0}) usedLogout={usedLogoutPoint}");
 				}
 				_failingSince = -1f;
 				return;
@@ -40,14 +40,14 @@ namespace RenriVan.Episode3
 			if (_failingSince < 0f)
 			{
 				_failingSince = Time.realtimeSinceStartup;
-				Episode3Core.Log?.LogWarning((object)"[SPAWNFIX] FindSpawnPoint returned FALSE — starting rescue timer.");
+				Episode3Core.Log?.LogWarning("[SPAWNFIX] FindSpawnPoint returned FALSE — starting rescue timer.");
 				return;
 			}
 			// The first failure only starts the timer; the spawn is forced once failures have
 			// lasted more than 12 s.
 			if (!(Time.realtimeSinceStartup - _failingSince <= StuckThreshold))
 			{
-				Vector3 spawnPoint = (((UnityEngine.Object)ZNet.instance != (UnityEngine.Object)null) ? ZNet.instance.GetReferencePosition() : point);
+				Vector3 spawnPoint = ((ZNet.instance != null) ? ZNet.instance.GetReferencePosition() : point);
 				try
 				{
 					FieldInfo field = typeof(Game).GetField("m_playerProfile", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
@@ -65,7 +65,7 @@ namespace RenriVan.Episode3
 				// Marks the spawn as a logout point so the forced position is used as given.
 				usedLogoutPoint = true;
 				__result = true;
-				Episode3Core.Log?.LogWarning((object)$"[SPAWNFIX] Forced FindSpawnPoint=true at ({spawnPoint.x:F0},{spawnPoint.y:F0},{spawnPoint.z:F0}) after {StuckThreshold}s of failures.");
+				Episode3Core.Log?.LogWarning($"[SPAWNFIX] Forced FindSpawnPoint=true at ({spawnPoint.x:F0},{spawnPoint.y:F0},{spawnPoint.z:F0}) after {StuckThreshold}s of failures.");
 			}
 		}
 	}

@@ -23,7 +23,7 @@ namespace RenriVan.Episode3
 				return;
 			}
 			Player localPlayer = Player.m_localPlayer;
-			if ((Object)localPlayer == (Object)null || !((Character)localPlayer).IsTeleporting())
+			if (localPlayer == null || !localPlayer.IsTeleporting())
 			{
 				_waitingSince = -1f;
 				return;
@@ -37,7 +37,7 @@ namespace RenriVan.Episode3
 			{
 				__result = true;
 				_waitingSince = -1f;
-				Episode3Core.Log?.LogWarning((object)$"[TeleportRescue] Area not ready after {StuckThreshold}s of teleporting — forcing completion.");
+				Episode3Core.Log?.LogWarning($"[TeleportRescue] Area not ready after {StuckThreshold}s of teleporting — forcing completion.");
 			}
 		}
 	}
@@ -63,7 +63,7 @@ namespace RenriVan.Episode3
 				Reset();
 				return;
 			}
-			if ((Object)Player.m_localPlayer != (Object)null)
+			if (Player.m_localPlayer != null)
 			{
 				Reset();
 				return;
@@ -71,7 +71,7 @@ namespace RenriVan.Episode3
 			bool sessionLive = false;
 			try
 			{
-				sessionLive = (Object)ZNet.instance != (Object)null && (ZNet.instance.IsServer() || ZNet.instance.GetServerPeer() != null);
+				sessionLive = ZNet.instance != null && (ZNet.instance.IsServer() || ZNet.instance.GetServerPeer() != null);
 			}
 			catch
 			{
@@ -94,7 +94,7 @@ namespace RenriVan.Episode3
 				if (!_logged)
 				{
 					_logged = true;
-					Episode3Core.Log?.LogWarning((object)($"[SpawnRescue] Player stuck on loading screen >{StuckThreshold}s — forcing " + "InLoadingScreen=false to release the spawn. Remaining objects will stream in."));
+					Episode3Core.Log?.LogWarning($"[SpawnRescue] Player stuck on loading screen >{StuckThreshold}s — forcing " + "InLoadingScreen=false to release the spawn. Remaining objects will stream in.");
 				}
 			}
 		}
