@@ -167,7 +167,7 @@ namespace AuroraEventManager.Events
                 if (character.IsPlayer() || character.IsTamed() || character.IsBoss()) continue;
                 if (character.IsDead()) continue;
                 if (Vector3.Distance(character.transform.position, position) > radius) continue;
-                ZNetView view = ((Component)character).GetComponent<ZNetView>();
+                ZNetView view = character.GetComponent<ZNetView>();
                 // Only the owning peer applies the kill; others skip it so no creature is hit
                 // twice.
                 if (view == null || !view.IsValid() || !view.IsOwner()) continue;
@@ -180,7 +180,7 @@ namespace AuroraEventManager.Events
                     float dmg = Mathf.Max(9999999f, character.GetMaxHealth() * 100f);
                     hit.m_damage.m_damage = dmg;
                     hit.m_damage.m_blunt = dmg;
-                    hit.m_point = ((Component)character).transform.position;
+                    hit.m_point = character.transform.position;
                     hit.m_dir = Vector3.up;
                     hit.m_hitType = HitData.HitType.Self;
                     character.Damage(hit);
