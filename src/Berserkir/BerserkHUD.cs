@@ -430,7 +430,7 @@ namespace Berserkir
                 bx = healthRightX + 72f * s;
                 // GUI Y is inverted: GUI_Y = Screen.height - Unity_Y
                 // 54px below the bar's centre
-                by = (float)Screen.height - healthCentreY + 54f * s;
+                by = Screen.height - healthCentreY + 54f * s;
             }
             catch { }
         }
