@@ -38,7 +38,7 @@ namespace RenriVan.Episode3.Events
                 {
                     // Surge bonus is 10 coins plus 6 per level above 1; a level 3 kill pays 10 +
                     // 12 = 22.
-                    long surgeAmt = 10L + (long)(6L * (level - 1));
+                    long surgeAmt = 10L + 6L * (level - 1);
                     CapitalApi.AwardMisc(player.GetPlayerName(), surgeAmt);
                 }
 
