@@ -456,7 +456,7 @@ namespace RenriVan.Episode3.ExtraInventory
             var aem = AuroraEquipmentManager.Instance; var p = Player.m_localPlayer;
             // The item is dragged from the inventory that actually holds it. Aurora's gear storage
             // is checked first, then the player's inventory.
-            Inventory from = (aem?.Gear != null && aem.Gear.ContainsItem(it)) ? (Inventory)aem.Gear : p?.GetInventory();
+            Inventory from = (aem?.Gear != null && aem.Gear.ContainsItem(it)) ? aem.Gear : p?.GetInventory();
             if (from == null) return;
             if (_miSetupDrag == null) _miSetupDrag = AccessTools.Method(typeof(InventoryGui), "SetupDragItem", new[] { typeof(ItemDrop.ItemData), typeof(Inventory), typeof(int) });
             // The stack count is clamped to at least 1, so an item with a stack of zero still
