@@ -332,7 +332,7 @@ public class Episode3HUD : MonoBehaviour
         CRect(barX + barW / 2f, yN - 132, barW, 20, new UnityEngine.Color(0.03f, 0.025f, 0.02f, 0.92f));
         // The bar fills by progress into the current tier. Max(1, span) avoids dividing by zero
         // when span is 0. For example, cur 250 of span 1000 gives 0.25 × 570 = 142.5px of fill.
-        float fillW = barW * Mathf.Clamp01(cur / Mathf.Max(1f, (float)span));
+        float fillW = barW * Mathf.Clamp01(cur / Mathf.Max(1f, span));
         // Fills under 1px are skipped, so an empty bar shows only the groove.
         if (fillW > 1f) CRect(barX + fillW / 2f, yN - 132, fillW, 20, new UnityEngine.Color(0.95f, 0.70f, 0.20f, 0.95f));
         CLabel($"{cur:N0} / {span:N0}", new UnityEngine.Vector2(barX + barW / 2f, yN - 142), 12, ink, bold, TextAnchor.UpperCenter, barW);
@@ -1010,7 +1010,7 @@ public class Episode3HUD : MonoBehaviour
         GameObject panel = null;
         try { panel = gui.CreateWoodpanel(_joinPrompt.transform, new Vector2(0.5f, 0.5f), new Vector2(0.5f, 0.5f),
             Vector2.zero, 480, 300, false); } catch { }
-        var pc = panel != null ? (Transform)panel.transform : _joinPrompt.transform;
+        var pc = panel != null ? panel.transform : _joinPrompt.transform;
 
         Label(pc, playerName, new Vector2(0, -40), 24, new Color(0.96f, 0.9f, 0.7f), bold, TextAnchor.UpperCenter, 440);
         Label(pc, def != null ? $"<color={def.ColorHex}>{def.Name}</color>" : "No union",
@@ -1661,7 +1661,7 @@ public class Episode3HUD : MonoBehaviour
         GameObject panel = null;
         try { panel = gui.CreateWoodpanel(_joinPrompt.transform, new UnityEngine.Vector2(0.5f, 0.5f), new UnityEngine.Vector2(0.5f, 0.5f),
             UnityEngine.Vector2.zero, 540, 280, false); } catch { }
-        var pc = panel != null ? (Transform)panel.transform : _joinPrompt.transform;
+        var pc = panel != null ? panel.transform : _joinPrompt.transform;
 
         Label(pc, $"Join the <color={def.ColorHex}>{def.Name}</color>?", new UnityEngine.Vector2(0, -44), 24, new UnityEngine.Color(0.95f, 0.85f, 0.45f), bold, TextAnchor.UpperCenter, 500);
         Label(pc, $"<i>\"{def.Tagline}\"</i>", new UnityEngine.Vector2(0, -84), 13, gold, serif, TextAnchor.UpperCenter, 500);
