@@ -34,7 +34,7 @@ namespace RenriVan.Episode3.Unions
                 if (attacker.GetFaction() == Character.Faction.Players) return;
 
                 // Fortress ground, by whoever holds the ground the player stands on.
-                if (WarManager.TerritoryUnionAt((p as Component).transform.position) != UnionType.Fortress) return;
+                if (WarManager.TerritoryUnionAt(p.transform.position) != UnionType.Fortress) return;
 
                 // Only multipliers in [0, 1) apply; values of one or more, or negative, leave
                 // damage unchanged, so this can only reduce it.
