@@ -35,7 +35,7 @@ public static class AuroraIntroText {
         try {
             // The intro root is private, so it is read by reflection; a missing field or a
             // non-GameObject value leaves the vanilla art untouched.
-            var root = AccessTools.Field(typeof(TextViewer), "m_introRoot")?.GetValue((object)__instance) as UnityEngine.GameObject;
+            var root = AccessTools.Field(typeof(TextViewer), "m_introRoot")?.GetValue(__instance) as UnityEngine.GameObject;
             if (root == null) return;
             var images = root.GetComponentsInChildren<UnityEngine.UI.Image>(true);
             for (int i = 0; i < images.Length; i++) {
