@@ -121,26 +121,26 @@ namespace AuroraMainMenu
             _applied = true;
 
             // FindMountainPrefabs first (others depend on _prefabs).
-            jb("FindMountainPrefabs",      FindMountainPrefabs);
-            jb("DisableGlobalSnow",        DisableGlobalSnow);
-            jb("HideGreenMeadowGrass",     HideGreenMeadowGrass);
-            jb("HideMeadowRocks",          HideMeadowRocks);
+            RunStep("FindMountainPrefabs",      FindMountainPrefabs);
+            RunStep("DisableGlobalSnow",        DisableGlobalSnow);
+            RunStep("HideGreenMeadowGrass",     HideGreenMeadowGrass);
+            RunStep("HideMeadowRocks",          HideMeadowRocks);
             // Runs before HideClouds so the broad background sweep happens first and the cloud
             // pass only catches what is left active.
-            jb("HideBackgroundscene",      HideBackgroundscene);
-            jb("HideClouds",               HideClouds);
-            jb("TintTerrainGolden",        TintTerrainGolden);
-            jb("ReplacePinesWithBeech",    ReplacePinesWithBeech);
-            jb("ApplyPlainsLighting",      ApplyPlainsLighting);
-            jb("SpawnBloodMoon",           SpawnBloodMoon);
-            jb("PlaceHaldorNearFire",      PlaceHaldorNearFire);
-            jb("PlaceBogWitchBehindLogo",  PlaceBogWitchBehindLogo);
-            jb("PlaceHildirAndGolem",      PlaceHildirAndGolem);
-            jb("ScatterPlainsDecor",       ScatterPlainsDecor);
+            RunStep("HideBackgroundscene",      HideBackgroundscene);
+            RunStep("HideClouds",               HideClouds);
+            RunStep("TintTerrainGolden",        TintTerrainGolden);
+            RunStep("ReplacePinesWithBeech",    ReplacePinesWithBeech);
+            RunStep("ApplyPlainsLighting",      ApplyPlainsLighting);
+            RunStep("SpawnBloodMoon",           SpawnBloodMoon);
+            RunStep("PlaceHaldorNearFire",      PlaceHaldorNearFire);
+            RunStep("PlaceBogWitchBehindLogo",  PlaceBogWitchBehindLogo);
+            RunStep("PlaceHildirAndGolem",      PlaceHildirAndGolem);
+            RunStep("ScatterPlainsDecor",       ScatterPlainsDecor);
             // UI hiding and the hover hook run last, after all scenery steps, so a long scenery
             // step cannot leave the menu half-restyled with its UI already changed.
-            jb("HideMenuUIElements",       HideMenuUIElements);
-            jb("HookPlayAuroraHover",      HookPlayAuroraHover);
+            RunStep("HideMenuUIElements",       HideMenuUIElements);
+            RunStep("HookPlayAuroraHover",      HookPlayAuroraHover);
             UnityEngine.Debug.Log("[AuroraMenu] Plains scene applied (all steps attempted).");
         }
 
@@ -1660,7 +1660,7 @@ namespace AuroraMainMenu
 
         // Calls an init method under a per-step try/catch so a single failure can't
         // abort the rest of the Start coroutine.
-        internal static void jb(string name, Action a)
+        internal static void RunStep(string name, Action a)
         {
             UnityEngine.Debug.Log($"[AuroraMenu] >>> step: {name}");
             // A failed step is logged with its name and full exception, and the remaining steps
