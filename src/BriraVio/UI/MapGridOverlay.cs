@@ -95,7 +95,7 @@ namespace BriraVio.UI
         private List<Vector2> _cachedBorderWorldPoints = new List<Vector2>();
         private List<Vector2> _cachedScreenPoints = new List<Vector2>();
         private float _lastMapPanX = float.MinValue, _lastMapPanY = float.MinValue;
-        private float _lastMapZoom2 = float.MinValue;
+        private float _lastMapZoom = float.MinValue;
 
         #region Lifecycle
 
@@ -795,28 +795,28 @@ namespace BriraVio.UI
         {
             if (VoronoiGrid.Instance == null) return;
             Vector2 center  = VoronoiGrid.Instance.SpawnCenter;
-            float   townPx = LandlordConfig.SpawnProtectionRadius?.Value ?? 1000f;
+            float   townRadius = LandlordConfig.SpawnProtectionRadius?.Value ?? 1000f;
 
             Color32 disc = new Color32( 90, 165, 235,  46);
             Color32 brim = new Color32(140, 205, 255, 225);
 
             // SpawnCenter is a Vector2 whose y is passed on as the world z coordinate.
             Vector2 pCenter = WorldToTexPixel(new Vector2(center.x, center.y));
-            Vector2 pEdge   = WorldToTexPixel(new Vector2(center.x + townPx, center.y));
+            Vector2 pEdge   = WorldToTexPixel(new Vector2(center.x + townRadius, center.y));
             // Radius in texture pixels is measured along x only, which assumes equal scale on both
             // axes. At 24 m per pixel, 1000 m gives about 41.7 px. A disc under one pixel is not
             // drawn.
-            float rPx2 = Mathf.Abs(pEdge.x - pCenter.x);
-            if (rPx2 < 1f) return;
+            float rPx = Mathf.Abs(pEdge.x - pCenter.x);
+            if (rPx < 1f) return;
 
-            int minX = Mathf.FloorToInt(pCenter.x - rPx2);
-            int maxX = Mathf.CeilToInt (pCenter.x + rPx2);
-            int minY = Mathf.FloorToInt(pCenter.y - rPx2);
-            int maxY = Mathf.CeilToInt (pCenter.y + rPx2);
+            int minX = Mathf.FloorToInt(pCenter.x - rPx);
+            int maxX = Mathf.CeilToInt (pCenter.x + rPx);
+            int minY = Mathf.FloorToInt(pCenter.y - rPx);
+            int maxY = Mathf.CeilToInt (pCenter.y + rPx);
             // Pixels within 1.5 px of the disc's outer edge get the bright rim colour; everything
             // inside that takes the translucent body colour.
-            float rEdge = rPx2 - 1.5f;
-            float rEdge2 = rEdge * rEdge, rPx22 = rPx2 * rPx2;
+            float rEdge = rPx - 1.5f;
+            float rEdge2 = rEdge * rEdge, rPx2 = rPx * rPx;
 
             for (int y = minY; y <= maxY; y++)
             for (int x = minX; x <= maxX; x++)
@@ -826,7 +826,7 @@ namespace BriraVio.UI
                 if (cx*cx + cy*cy > _clipR2) continue;
                 float dx = x - pCenter.x, dy = y - pCenter.y;
                 float r2 = dx*dx + dy*dy;
-                if (r2 > rPx22) continue;
+                if (r2 > rPx2) continue;
                 buf[y * BorderTexSize + x] = (r2 >= rEdge2) ? brim : disc;
             }
         }
@@ -1105,11 +1105,11 @@ namespace BriraVio.UI
             // projection; otherwise the cached screen points are reused.
             if (Mathf.Abs(uvCheck.x - _lastMapPanX) > 0.0001f
                 || Mathf.Abs(uvCheck.y - _lastMapPanY) > 0.0001f
-                || Mathf.Abs(uvCheck.width - _lastMapZoom2) > 0.0001f)
+                || Mathf.Abs(uvCheck.width - _lastMapZoom) > 0.0001f)
             {
                 _lastMapPanX = uvCheck.x;
                 _lastMapPanY = uvCheck.y;
-                _lastMapZoom2 = uvCheck.width;
+                _lastMapZoom = uvCheck.width;
                 _cachedScreenPoints.Clear();
                 for (int i = 0; i < _cachedBorderWorldPoints.Count; i++)
                 {
