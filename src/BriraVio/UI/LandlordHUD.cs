@@ -1838,9 +1838,9 @@ namespace BriraVio.UI {
                     DrawVaultItemGrid(vault);
 
                     // Check if player has raid keys
-                    Inventory? inv2 = Player.m_localPlayer?.GetInventory();
-                    int[] raidKeys2 = VaultKeySetup.CountKeysInInventory(inv2);
-                    int raidKeyCount = raidKeys2[0] + raidKeys2[1] + raidKeys2[2];
+                    Inventory? inv = Player.m_localPlayer?.GetInventory();
+                    int[] raidKeys = VaultKeySetup.CountKeysInInventory(inv);
+                    int raidKeyCount = raidKeys[0] + raidKeys[1] + raidKeys[2];
                     if (raidKeyCount > 0) {
                         GUILayout.Space(4);
                         if (GUILayout.Button("Raid " + currentTerritory.OwnerName + "'s Vault", _buttonStyle, GUILayout.Height(30))) {
