@@ -120,7 +120,7 @@ namespace RenriVan.Episode3.Market
             int crystals = CapitalApi.LocalProfile != null ? CapitalApi.LocalProfile.UnionCrystals : 0;
             DrawWalletChip(290, -28, $"<color=#FFD86A>{coins:N0}</color> coins");
             DrawWalletChip(440, -28, $"<color=#9FE0FF>{crystals} ◆</color> crystals");
-            Rect2(0, -70, 1040, 1f, new Color(0.55f, 0.42f, 0.22f, 0.55f));
+            FillRect(0, -70, 1040, 1f, new Color(0.55f, 0.42f, 0.22f, 0.55f));
 
             // ---- Sidebar (below header nav, nothing overlaps) ----
             float leftRail = -458f;   // category and tab buttons
@@ -169,7 +169,7 @@ namespace RenriVan.Episode3.Market
             float hy = -88f;
             // Equals 300. It must match sx below so the header lines up with the buttons.
             float abar = right - 220f;   // SELL/BUY group's reference x
-            Rect2(panelCx, hy, rowW, 26, new Color(0.06f, 0.045f, 0.02f, 0.85f));
+            FillRect(panelCx, hy, rowW, 26, new Color(0.06f, 0.045f, 0.02f, 0.85f));
             Lbl("RESOURCE", new Vector2(left + 32, hy - 13), 12, gold, titleFont, TextAnchor.MiddleLeft, 220);
             Lbl("STOCK", new Vector2(left + 280, hy - 13), 12, gold, titleFont, TextAnchor.MiddleCenter, 70);
             Lbl("PRICE", new Vector2(left + 370, hy - 13), 12, gold, titleFont, TextAnchor.MiddleCenter, 120);
@@ -220,7 +220,7 @@ namespace RenriVan.Episode3.Market
             for (int ri = 0; ri < cats.Length; ri++)
             {
                 string item = cats[ri];
-                Rect2(panelCx, rowY + 19, rowW, 38, ri % 2 == 0 ? new Color(0.09f, 0.07f, 0.05f, 0.40f) : new Color(0.04f, 0.03f, 0.02f, 0.35f));
+                FillRect(panelCx, rowY + 19, rowW, 38, ri % 2 == 0 ? new Color(0.09f, 0.07f, 0.05f, 0.40f) : new Color(0.04f, 0.03f, 0.02f, 0.35f));
                 var sprite = TryIcon(item);
                 if (sprite != null) Icon(left + 22, rowY + 14, 28, sprite);
                 Lbl(Localize(item), new Vector2(left + 50, rowY), 14, new Color(0.95f, 0.9f, 0.74f), bodyFont, TextAnchor.MiddleLeft, 230);
@@ -251,7 +251,7 @@ namespace RenriVan.Episode3.Market
                     DrawTinyTradeButton("10", sx + 36f, rowY, () => SellN(it, Batch), new Color(0.36f, 0.58f, 0.34f));
                     DrawTinyTradeButton("50", sx + 72f, rowY, () => SellN(it, 50), new Color(0.36f, 0.58f, 0.34f));
                     // Separator
-                    Rect2(sx + 96f, rowY, 2f, 30f, new Color(0.5f, 0.42f, 0.25f, 0.6f));
+                    FillRect(sx + 96f, rowY, 2f, 30f, new Color(0.5f, 0.42f, 0.25f, 0.6f));
                     DrawTinyTradeButton("1", sx + 112f, rowY, () => BuyN(it, 1), new Color(0.74f, 0.54f, 0.2f));
                     DrawTinyTradeButton("10", sx + 148f, rowY, () => BuyN(it, Batch), new Color(0.74f, 0.54f, 0.2f));
                     DrawTinyTradeButton("50", sx + 184f, rowY, () => BuyN(it, 50), new Color(0.74f, 0.54f, 0.2f));
@@ -271,8 +271,8 @@ namespace RenriVan.Episode3.Market
         private void DrawSideButton(string label, float cx, float topY, float w, float h, bool active, System.Action onClick)
         {
             // The inner rect is 3 smaller and 1.5 lower, leaving a 1.5-unit border on each side.
-            Rect2(cx, topY, w, h, new Color(0.5f, 0.34f, 0.1f, 0.95f));                        // gold border
-            Rect2(cx, topY - 1.5f, w - 3f, h - 3f, active ? new Color(0.2f, 0.14f, 0.06f, 0.98f) : new Color(0.05f, 0.04f, 0.03f, 0.96f));
+            FillRect(cx, topY, w, h, new Color(0.5f, 0.34f, 0.1f, 0.95f));                        // gold border
+            FillRect(cx, topY - 1.5f, w - 3f, h - 3f, active ? new Color(0.2f, 0.14f, 0.06f, 0.98f) : new Color(0.05f, 0.04f, 0.03f, 0.96f));
             Lbl(label, new Vector2(cx, topY - h / 2f), 13,
                 active ? new Color(1f, 0.84f, 0.32f) : new Color(0.85f, 0.78f, 0.58f),
                 GUIManager.Instance.AveriaSerifBold, TextAnchor.MiddleCenter, w - 8);
@@ -294,8 +294,8 @@ namespace RenriVan.Episode3.Market
         }
         private void DrawWalletChip(float cx, float topY, string text)
         {
-            Rect2(cx, topY, 150f, 32f, new Color(0.55f, 0.38f, 0.1f, 0.95f));
-            Rect2(cx, topY - 1.5f, 147f, 29f, new Color(0.06f, 0.05f, 0.04f, 0.95f));
+            FillRect(cx, topY, 150f, 32f, new Color(0.55f, 0.38f, 0.1f, 0.95f));
+            FillRect(cx, topY - 1.5f, 147f, 29f, new Color(0.06f, 0.05f, 0.04f, 0.95f));
             Lbl(text, new Vector2(cx, topY - 16f), 13, new Color(0.95f, 0.9f, 0.7f),
                 GUIManager.Instance.AveriaSerifBold, TextAnchor.MiddleCenter, 145f);
         }
@@ -357,7 +357,7 @@ namespace RenriVan.Episode3.Market
                 int captured = idx;
                 go.GetComponent<Button>()?.onClick.AddListener(() => { _tab = captured; Rebuild(); });
                 // highlight active tab
-                if (_tab == idx) Rect2(xCenter, y + 14, 112f, 30f, new Color(1f, 0.84f, 0.32f, 0.18f));
+                if (_tab == idx) FillRect(xCenter, y + 14, 112f, 30f, new Color(1f, 0.84f, 0.32f, 0.18f));
             }
             catch { }
         }
@@ -393,7 +393,7 @@ namespace RenriVan.Episode3.Market
             foreach (var (item, cost) in offers)
             {
                 int discounted = UltimateDiscount.Apply(cost);
-                Rect2(0f, y, 1040, 44, i % 2 == 0 ? new Color(0.09f, 0.07f, 0.05f, 0.40f) : new Color(0.05f, 0.04f, 0.03f, 0.34f));
+                FillRect(0f, y, 1040, 44, i % 2 == 0 ? new Color(0.09f, 0.07f, 0.05f, 0.40f) : new Color(0.05f, 0.04f, 0.03f, 0.34f));
 
                 var sprite = TryIcon(item);
                 if (sprite != null) Icon(-500, y - 22 + 14, 32, sprite);
@@ -483,7 +483,7 @@ namespace RenriVan.Episode3.Market
             float y = -28f;
             foreach (var it in sellable)
             {
-                Rect2(0f, y + 26f, listW - 8f, 52f, new Color(0.09f, 0.07f, 0.05f, 0.40f));
+                FillRect(0f, y + 26f, listW - 8f, 52f, new Color(0.09f, 0.07f, 0.05f, 0.40f));
                 var sh = it.m_shared;
                 var icons = sh.m_icons;
                 if (icons != null && icons.Length > 0)
@@ -583,9 +583,9 @@ namespace RenriVan.Episode3.Market
 
                 var tier = EnchantTier(sv.Enchant);
                 // Coloured frame by enchant tier + wood card.
-                Rect2(cx, topY, 472f, 106f, new Color(tier.r, tier.g, tier.b, sv.Enchant >= 3 ? 0.85f : 0.5f));
-                Rect2(cx, topY - 3f, 466f, 100f, new Color(0.13f, 0.1f, 0.07f, 0.97f));
-                Rect2(left + 46f, topY - 20f, 66f, 66f, new Color(0f, 0f, 0f, 0.35f));
+                FillRect(cx, topY, 472f, 106f, new Color(tier.r, tier.g, tier.b, sv.Enchant >= 3 ? 0.85f : 0.5f));
+                FillRect(cx, topY - 3f, 466f, 100f, new Color(0.13f, 0.1f, 0.07f, 0.97f));
+                FillRect(left + 46f, topY - 20f, 66f, 66f, new Color(0f, 0f, 0f, 0.35f));
                 var sprite = TryIcon(sv.Prefab);
                 if (sprite != null) Icon(left + 46f, topY - 53f, 54f, sprite);
 
@@ -938,7 +938,7 @@ namespace RenriVan.Episode3.Market
             _objs.Add(go);
         }
 
-        private void Rect2(float cx, float topY, float w, float h, Color col)
+        private void FillRect(float cx, float topY, float w, float h, Color col)
         {
             var go = new GameObject("R");
             go.transform.SetParent(RowParent, false);
@@ -964,7 +964,7 @@ namespace RenriVan.Episode3.Market
             img.raycastTarget = false;
             var rt = go.GetComponent<RectTransform>();
             rt.anchorMin = rt.anchorMax = new Vector2(0.5f, 1f);
-            // Centre pivot, unlike Rect2: (cx, cy) is the icon's middle.
+            // Centre pivot, unlike FillRect: (cx, cy) is the icon's middle.
             rt.pivot = new Vector2(0.5f, 0.5f);
             rt.sizeDelta = new Vector2(size, size);
             rt.anchoredPosition = new Vector2(cx, cy);
