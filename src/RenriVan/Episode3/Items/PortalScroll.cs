@@ -133,7 +133,7 @@ namespace RenriVan.Episode3.Items
                 {
                     m_prefab = drop,
                     m_stack = 1,
-                    m_price = 250,
+                    m_price = PortalScroll.TraderPrice,
                     m_requiredGlobalKey = "",
                 });
             }
