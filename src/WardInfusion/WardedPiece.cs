@@ -425,7 +425,7 @@ namespace WardInfusion
                             return currentPeer.m_name;
                             
                         // Also try matching by player ID directly
-                        if ((long)currentPeer.m_characterID.ID == m_cachedOwner)
+                        if (currentPeer.m_characterID.ID == m_cachedOwner)
                             return currentPeer.m_name;
                     }
                 }

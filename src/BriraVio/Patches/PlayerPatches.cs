@@ -510,7 +510,7 @@ namespace BriraVio.Patches
                     {
                         ZPackage rewardPkg = new ZPackage();
                         rewardPkg.Write(foundTier);
-                        ZRoutedRpc.instance?.InvokeRoutedRPC(peerId, "BriraVio_GiveVaultKey", (object)rewardPkg);
+                        ZRoutedRpc.instance?.InvokeRoutedRPC(peerId, "BriraVio_GiveVaultKey", rewardPkg);
                         Plugin.Log.LogInfo($"Server: sent {foundTierName} Key to player {killerId} via RPC (peer {peerId})");
                     }
                     else

@@ -1706,7 +1706,7 @@ namespace BriraVio.UI {
             _raidKeyType = keyType;
             _raidTerritory = territory.GridPosition;
             // Duration scales with prestige and key type
-            float prestigeFactor = (float)Math.Max(30, 30 * territory.Prestige);
+            float prestigeFactor = Math.Max(30, 30 * territory.Prestige);
             float keyMult = keyType == 0 ? 1f : keyType == 1 ? 1.25f : 1.5f;
             _raidDuration = prestigeFactor * keyMult;
             _raidTimer = _raidDuration;
@@ -2755,8 +2755,8 @@ namespace BriraVio.UI {
         private void DrawSprite(Rect position, Sprite? sprite) {
             if (sprite == null || sprite.texture == null) return;
             Rect texRect = sprite.textureRect;
-            float texW = (float)sprite.texture.width;
-            float texH = (float)sprite.texture.height;
+            float texW = sprite.texture.width;
+            float texH = sprite.texture.height;
             Rect uvRect = new Rect(texRect.x / texW, texRect.y / texH, texRect.width / texW, texRect.height / texH);
             GUI.DrawTextureWithTexCoords(position, sprite.texture, uvRect);
         }

@@ -752,7 +752,7 @@ namespace RenriVan.Episode3.Market
             long cur = _askPrice.TryGetValue(key, out var v) ? v : 50;
             // The price never drops below 5. An ask of 10 minus 100 becomes 5. The rebuild
             // refreshes both the readout and the List button's captured price.
-            _askPrice[key] = (long)Mathf.Max(5, (int)(cur + delta));
+            _askPrice[key] = Mathf.Max(5, (int)(cur + delta));
             Rebuild();
         }
 
