@@ -105,7 +105,7 @@ namespace Berserkir
             if (__instance != Player.m_localPlayer) return true;
             if (!IsBerserking()) return true;
 
-            // Block weapon attacks (2H and 2H-Auto) if demon mesh is active
+            // Block weapon attacks if demon mesh is active
             if (BerserkPlugin.DemonPrefab == null) return true;
 
             return false;
