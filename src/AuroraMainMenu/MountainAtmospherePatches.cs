@@ -1274,7 +1274,7 @@ namespace AuroraMainMenu
                 {
                     // Eight stakes spaced 45 degrees apart, each jittered up to 15 degrees and
                     // placed 7 to 12 units out, e.g. index 2 lands between 90 and 105 degrees.
-                    float angle = (float)i * 45f + (float)rng.NextDouble() * 15f;
+                    float angle = i * 45f + (float)rng.NextDouble() * 15f;
                     float radius = 7f + (float)rng.NextDouble() * 5f;
                     float x = Mathf.Cos(angle * Mathf.Deg2Rad) * radius;
                     float z = Mathf.Sin(angle * Mathf.Deg2Rad) * radius;
