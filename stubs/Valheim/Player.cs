@@ -257,6 +257,9 @@ public class Player : Humanoid
         m_customData.Clear();
         for (int n = pkg.ReadInt(); n > 0; n--) m_customData[pkg.ReadString()] = pkg.ReadString();
         m_inventory.Load(pkg);
+        // Items saved as equipped are equipped again, so the hands and slots match their flags.
+        foreach (var item in new List<ItemDrop.ItemData>(m_inventory.GetAllItems()))
+            if (item.m_equipped) { item.m_equipped = false; EquipItem(item, false); }
         m_foods.Clear();
         for (int n = pkg.ReadInt(); n > 0; n--) m_foods[pkg.ReadString()] = pkg.ReadSingle();
         m_skills.Load(pkg);

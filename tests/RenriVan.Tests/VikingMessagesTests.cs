@@ -257,6 +257,7 @@ namespace RenriVan.Tests
             World.Boot();
             var peers = new[] { "Oddny", "Runolf", "Steinvor", "Thorgils" };
             foreach (string p in peers) StandInWorld.AddPeer(p);
+            var effects = Player.m_localPlayer.GetSEMan().GetStatusEffects().ToList();
             try
             {
                 string mine = PlaceOwn();
@@ -271,7 +272,12 @@ namespace RenriVan.Tests
                 string second = PlaceOwn();
                 foreach (string p in peers) PeerVotes(p, second, false);
             }
-            finally { foreach (string p in peers) StandInWorld.RemovePeer(p); }
+            finally
+            {
+                foreach (string p in peers) StandInWorld.RemovePeer(p);
+                // The new character gets back the effects the old one had (Trial Run, union buffs), for the tests after this one.
+                foreach (StatusEffect se in effects) Player.m_localPlayer.GetSEMan().AddStatusEffect(se);
+            }
         }
 
         [Fact]
