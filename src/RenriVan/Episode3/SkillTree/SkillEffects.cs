@@ -22,7 +22,7 @@ namespace RenriVan.Episode3.SkillTree
             StaminaRegen,     // +%
             BowDmg,           // +% (ItemData bow damage)
             TreeDmg,          // +% (TreeBase.Damage)
-            BossDmg,          // +% (Character.RPC_Damage vs boss)
+            BossDmg,          // +% (Character.Damage vs boss)
             CarryWeight,      // +flat kg
             FallDmg,          // -%
             Durability,       // +%
@@ -427,17 +427,17 @@ namespace RenriVan.Episode3.SkillTree
             }
         }
 
-        // ---- Damage to bosses: applied via Character.RPC_Damage ----
+        // ---- Damage to bosses: applied via Character.Damage ----
 
-        [HarmonyPatch(typeof(Character), "RPC_Damage")]
+        [HarmonyPatch(typeof(Character), "Damage")]
         public static class Patch_BossDmg
         {
             private static void Prefix(Character __instance, HitData hit)
             {
                 try
                 {
-                    // Runs on the boss's owner, and only hits whose attacker is the local player
-                    // are scaled; Patch_BossDmgSent scales hits on a boss owned elsewhere.
+                    // Runs where the hit starts, before it is sent to the boss's owner, and only
+                    // hits whose attacker is the local player are scaled.
                     if (hit == null || __instance == null || !__instance.IsBoss()) return;
                     var attacker = hit.GetAttacker() as Player;
                     if (!IsLocal(attacker)) return;
@@ -518,7 +518,7 @@ namespace RenriVan.Episode3.SkillTree
 
         // ---- Boss stagger: second layer over BossDmg on the same hook ----
 
-        [HarmonyPatch(typeof(Character), "RPC_Damage")]
+        [HarmonyPatch(typeof(Character), "Damage")]
         public static class Patch_BossStagger
         {
             private static void Prefix(Character __instance, HitData hit)
@@ -532,28 +532,6 @@ namespace RenriVan.Episode3.SkillTree
                     // Multiplies the stagger separately from the boss damage bonus on the same
                     // hook, so the two stack independently.
                     if (p > 0f) hit.m_staggerMultiplier *= 1f + p;
-                }
-                catch { }
-            }
-        }
-
-        // A hit on a boss another machine owns runs RPC_Damage there, where the attacker is not
-        // local, so both boss bonuses are applied here before the hit is sent.
-        [HarmonyPatch(typeof(Character), "Damage")]
-        public static class Patch_BossDmgSent
-        {
-            private static void Prefix(Character __instance, HitData hit)
-            {
-                try
-                {
-                    if (hit == null || __instance == null || !__instance.IsBoss()) return;
-                    if (!IsLocal(hit.GetAttacker() as Player)) return;
-                    ZNetView nview = __instance.GetComponent<ZNetView>();
-                    if (nview == null || nview.IsOwner()) return;
-                    float p = SkillEffects.Bonus(L(), SkillEffects.EffectKind.BossDmg);
-                    if (p > 0f) hit.m_damage.Modify(1f + p);
-                    float s = SkillEffects.Bonus(L(), SkillEffects.EffectKind.BossStagger);
-                    if (s > 0f) hit.m_staggerMultiplier *= 1f + s;
                 }
                 catch { }
             }
