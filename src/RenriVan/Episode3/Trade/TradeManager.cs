@@ -262,15 +262,7 @@ namespace RenriVan.Episode3.Trade
             if (!Active.MyReady || !Active.TheirReady) return;
 
             // Both ready — add their staged items; ours were already removed when staged.
-            var inv = Player.m_localPlayer?.GetInventory();
-
-            foreach (var s in Active.Theirs)
-            {
-                if (s == null || string.IsNullOrEmpty(s.Item) || s.Qty <= 0) continue;
-                var prefab = ObjectDB.instance?.GetItemPrefab(s.Item);
-                if (prefab != null)
-                    inv?.AddItem(prefab, s.Qty);
-            }
+            ReceiveTheirs();
 
             // Notify other side to finalize their half
             ZRoutedRpc.instance.InvokeRoutedRPC(Active.OtherUid, RPC_Complete,
@@ -281,6 +273,19 @@ namespace RenriVan.Episode3.Trade
                 0, null, false);
             CloseUi();
             Active = null;
+        }
+
+        /// <summary>Adds the partner's staged items to the local inventory.</summary>
+        private void ReceiveTheirs()
+        {
+            var inv = Player.m_localPlayer?.GetInventory();
+            foreach (var s in Active.Theirs)
+            {
+                if (s == null || string.IsNullOrEmpty(s.Item) || s.Qty <= 0) continue;
+                var prefab = ObjectDB.instance?.GetItemPrefab(s.Item);
+                if (prefab != null)
+                    inv?.AddItem(prefab, s.Qty);
+            }
         }
 
         void OnSlots(long sender, ZPackage pkg)
@@ -309,14 +314,7 @@ namespace RenriVan.Episode3.Trade
         void OnComplete(long sender, string fromName)
         {
             if (Active == null || sender != Active.OtherUid) return;
-            var inv = Player.m_localPlayer?.GetInventory();
-            foreach (var s in Active.Theirs)
-            {
-                if (s == null || string.IsNullOrEmpty(s.Item) || s.Qty <= 0) continue;
-                var prefab = ObjectDB.instance?.GetItemPrefab(s.Item);
-                if (prefab != null)
-                    inv?.AddItem(prefab, s.Qty);
-            }
+            ReceiveTheirs();
             Active = null;
             CloseUi();
             MessageHud.instance?.ShowMessage(MessageHud.MessageType.Center,
