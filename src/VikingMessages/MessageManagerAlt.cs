@@ -253,7 +253,8 @@ namespace VikingMessages
             try
             {
                 string id = pkg.ReadString();
-                if (_messages.ContainsKey(id))
+                // Only the message's author may remove it.
+                if (_messages.TryGetValue(id, out var msg) && msg.AuthorId == sender)
                 {
                     _messages.Remove(id);
                     if (ZNet.instance != null && ZNet.instance.IsServer())
