@@ -2028,7 +2028,7 @@ namespace BriraVio.Network
         #region Toll Income
 
         /// <summary>
-        /// Client reports toll income for a violation.
+        /// Reports toll income for a violation; the server applies only its own reports.
         /// </summary>
         public void ReportTollIncome(int gridX, int gridY, int amount, long ownerPlayerId)
         {
@@ -2049,11 +2049,12 @@ namespace BriraVio.Network
         }
 
         /// <summary>
-        /// Server receives toll income report.
+        /// Server receives toll income report. Tolls are charged on the server, so a report is
+        /// taken only from the server itself, never a client's amount.
         /// </summary>
         private void RPC_OnReportTollIncome(long sender, ZPackage pkg)
         {
-            if (!ZNet.instance.IsServer())
+            if (!ZNet.instance.IsServer() || sender != ZNet.GetUID())
                 return;
 
             int gridX = pkg.ReadInt();
