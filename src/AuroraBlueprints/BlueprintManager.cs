@@ -1112,6 +1112,10 @@ namespace AuroraBlueprints
                 return false;
             }
 
+            // Must run before the zeroing below, so the real cost is recorded, not the empty one,
+            // and before ActiveBlueprint is set, which CaptureOriginals skips.
+            CaptureOriginals(info, tmpPieceComp);
+
             // State is set only after every check has passed, so an abort above leaves nothing to
             // undo.
             ActiveBlueprint = info;
@@ -1120,9 +1124,6 @@ namespace AuroraBlueprints
             // Saved for RestoreAndClear; a previously saved healthy table is kept.
             if (OriginalHammerPieces == null || OriginalHammerPieces.Count < 10)
                 OriginalHammerPieces = currentPieces;
-
-            // Must run before the zeroing below, so the real cost is recorded, not the empty one.
-            CaptureOriginals(info, tmpPieceComp);
 
             // Zero requirements for one-click placement.
             tmpPieceComp.m_resources = new Piece.Requirement[0];

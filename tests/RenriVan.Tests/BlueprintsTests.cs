@@ -209,6 +209,39 @@ namespace RenriVan.Tests
         }
 
         [Fact]
+        public void ABlueprintRestoredFromTheCacheGetsItsCostBackWhenPutAway()
+        {
+            EnsureModdedPieces();
+            ClearBlueprintsAndTools();
+            BlueprintInfo info = BlueprintManager.Blueprints["ABP_bpt_wall"];
+            var piece = s_pieces["bpt_wall"].GetComponent<Piece>();
+            var cost = piece.m_resources;
+            try
+            {
+                // As RestoreFromCache leaves an entry: the piece prefab and its cost not known yet.
+                info.PiecePrefab = null;
+                info.OriginalRequirements = null;
+                var hammer = GiveHammer();
+                Assert.True(StandInWorld.Pickup("ABP_bpt_wall", 1));
+                Me.UseItem(Inv, Item("ABP_bpt_wall"), true);
+                Assert.True(BlueprintManager.HasActiveBlueprint);
+                StandInLoop.Run(1f);
+                Me.UnequipItem(hammer);
+                StandInLoop.Step();
+                Assert.False(BlueprintManager.HasActiveBlueprint);
+                Assert.Same(cost, piece.m_resources);
+            }
+            finally
+            {
+                piece.m_resources = cost;
+                info.PiecePrefab = s_pieces["bpt_wall"];
+                info.OriginalRequirements = cost;
+                ClearBlueprintsAndTools();
+                StandInLoop.Step();
+            }
+        }
+
+        [Fact]
         public void AStrippedBlueprintPieceCannotBeBuiltForFree()
         {
             EnsureModdedPieces();
