@@ -53,9 +53,13 @@ namespace AuroraProjectButter
     internal static class RelationsManager_CheckPermissionAsync_GhostFilter
     {
         [HarmonyPrefix]
-        public static bool Prefix(Splatform.PlatformUserID user)
+        public static bool Prefix(Splatform.PlatformUserID user, System.Action<bool> onResult)
         {
-            if (GhostUserIDRegistry.IsGhost(user.m_userID)) return false; // skip permission check for ghosts
+            if (GhostUserIDRegistry.IsGhost(user.m_userID))
+            {
+                onResult?.Invoke(true); // the caller still gets its answer: ghosts are allowed
+                return false; // skip permission check for ghosts
+            }
             return true;
         }
     }

@@ -245,6 +245,10 @@ namespace RenriVan.Tests
                 ZNet.PlayerInfo entry = ZNet.instance.GetPlayerList().Single(p => p.m_name == ghost);
                 Assert.Equal("Ghost_" + ghost, entry.m_userInfo.m_id.m_userID);
                 Assert.Equal(3f, Vector3.Distance(entry.m_position, Player.m_localPlayer.transform.position), 2);
+                // The platform's permission check for the ghost's id is skipped but still answers.
+                bool? allowed = null;
+                RelationsManager.CheckPermissionAsync(entry.m_userInfo.m_id, a => allowed = a);
+                Assert.True(allowed);
 
                 // The next list the server sends lacks it: it is put back (F2 list, map pins).
                 StandInWorld.AddPeer("Gyrd");
