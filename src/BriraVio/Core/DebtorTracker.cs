@@ -50,9 +50,6 @@ namespace BriraVio.Core
 
         private void Update()
         {
-            // Needs a local player, so a dedicated server without one never scans or broadcasts.
-            if (Player.m_localPlayer == null) return;
-
             // Server-side: periodically scan for debtor ward locations
             if (ZNet.instance?.IsServer() == true)
             {
@@ -71,7 +68,7 @@ namespace BriraVio.Core
                 }
             }
 
-            // Client-side: update minimap pins
+            // Client-side: update minimap pins (none without a local player)
             UpdateMinimapPins();
         }
 
