@@ -126,12 +126,14 @@ namespace Berserkir
             {
                 RecentlyHitByLocal.Add(__instance);
                 // Predicts a lethal hit before armor and resistances are applied, using the raw
-                // total. A kill counted here is removed from RecentlyHitByLocal, so the OnDestroy
-                // hook does not count it a second time.
+                // total. A kill counted here is removed from RecentlyHitByLocal and kept in
+                // KillsCounted, so neither a later hit nor the OnDeath and OnDestroy hooks count it
+                // a second time.
                 if (__instance.GetFaction() != Character.Faction.Players && !__instance.IsDead())
                 {
                     float incoming = hit.GetTotalDamage();
-                    if (incoming > 0f && __instance.GetHealth() - incoming <= 0f)
+                    if (incoming > 0f && __instance.GetHealth() - incoming <= 0f
+                        && KillsCounted.Add(__instance.GetHashCode()))
                     {
                         BerserkHUD.Instance?.OnMonsterKilled(__instance);
                         RecentlyHitByLocal.Remove(__instance);
@@ -207,6 +209,7 @@ namespace Berserkir
         /// </summary>
         private static readonly Dictionary<int, Character> LastAttacker = new Dictionary<int, Character>();
         private static readonly HashSet<Character> RecentlyHitByLocal = new HashSet<Character>();
+        private static readonly HashSet<int> KillsCounted = new HashSet<int>();
         private static int _m1Combo = 0;
 
         /// <summary>Застосовує перевірку стану берсерка (null/IsUnlocked/IsBerserking/LocalPlayer).</summary>
@@ -364,18 +367,20 @@ namespace Berserkir
         [HarmonyPrefix]
         public static void Character_OnDeath_Prefix(Character __instance)
         {
-            // Credits the kill only if the local player was the last recorded attacker. Both
-            // tracking entries are cleared for every non-player death.
+            // Credits the kill only if the local player was the last recorded attacker and the
+            // damage prefix has not counted it already. The tracking entries are cleared for every
+            // non-player death.
             if (Player.m_localPlayer == null) return;
             if (__instance is Player) return;
             if (__instance.GetFaction() == Character.Faction.Players) return;
 
             int key = __instance.GetHashCode();
             if (LastAttacker.TryGetValue(key, out Character attacker)
-                && attacker == Player.m_localPlayer)
+                && attacker == Player.m_localPlayer && !KillsCounted.Contains(key))
                 BerserkHUD.Instance?.OnMonsterKilled(__instance);
 
             LastAttacker.Remove(key);
+            KillsCounted.Remove(key);
             RecentlyHitByLocal.Remove(__instance);
         }
 
@@ -391,7 +396,7 @@ namespace Berserkir
             if (Player.m_localPlayer == null) return;
             if (__instance is Player) return;
             // Player.OnDeath() never calls OnDestroy, so no double-count with OnDeath prefix.
-            if (__instance.IsDead()) BerserkHUD.Instance?.OnMonsterKilled(__instance);
+            if (__instance.IsDead() && !KillsCounted.Remove(__instance.GetHashCode())) BerserkHUD.Instance?.OnMonsterKilled(__instance);
         }
 
         // ---------- Registration hooks ----------

@@ -180,6 +180,9 @@ namespace RenriVan.Tests
                 StandInWorld.Kill("Boar");
                 Assert.Equal(20.5f, Saved().RageProgress, 2);
                 Assert.Equal(1, Saved().RageCheckpoint);
+                // A resisted hit that only looked lethal, then the kill: counted once.
+                World.KillThroughResistance("Boar");
+                Assert.Equal(22.5f, Saved().RageProgress, 2);
 
                 // Out of combat the rage drains, but never below the last checkpoint.
                 SetRage(21f, 1);

@@ -160,6 +160,10 @@ namespace RenriVan.Tests
                 long misc = Profile.FromMisc;
                 Assert.True(StandInWorld.Kill("Boar"));
                 Assert.Equal(misc + CapitalApi.Boost(10), Profile.FromMisc);
+                // A resisted hit that only looked lethal, then the kill: paid once.
+                misc = Profile.FromMisc;
+                World.KillThroughResistance("Boar");
+                Assert.Equal(misc + CapitalApi.Boost(10), Profile.FromMisc);
 
                 Episode3Config.MidSeasonDays.Value = (int)SeasonClock.DaysElapsed + 5;
                 StandInLoop.Run(10.1f);

@@ -60,6 +60,30 @@ namespace RenriVan.Tests
             finally { if (!was) StandInWorld.Command("devcommands"); }
         }
 
+        /// <summary>
+        /// The player kills a creature that resists slash in two hits: the first looks lethal
+        /// before the resistance halves it, the second kills.
+        /// </summary>
+        public static void KillThroughResistance(string prefab)
+        {
+            Player me = Player.m_localPlayer;
+            Character c = StandInWorld.Spawn(prefab, me.transform.position + me.transform.forward * 3f).GetComponent<Character>();
+            var resist = ScriptableObject.CreateInstance<SE_Stats>();
+            resist.name = "test_resist_slash";
+            resist.m_mods.Add(new HitData.DamageModPair { m_type = HitData.DamageType.Slash, m_modifier = HitData.DamageModifier.Resistant });
+            c.GetSEMan().AddStatusEffect(resist);
+            StandInLoop.Step();
+            for (int i = 0; i < 2; i++)
+            {
+                var hit = new HitData();
+                hit.m_damage.m_slash = c.GetMaxHealth();
+                hit.SetAttacker(me);
+                c.Damage(hit);
+            }
+            Assert.True(c.IsDead());
+            StandInLoop.Step();
+        }
+
         private sealed class Tee : TextWriter
         {
             private readonly TextWriter _inner;

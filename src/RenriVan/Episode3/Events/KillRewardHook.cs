@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using RenriVan.Episode3.Capital;
 using RenriVan.Episode3.SkillTree;
 using RenriVan.Episode3.Unions;
@@ -13,6 +14,10 @@ namespace RenriVan.Episode3.Events
     [HarmonyPatch(typeof(Character), nameof(Character.Damage))]
     public static class KillRewardHook
     {
+        // Characters already paid for: later hits that also look lethal, before the first one's
+        // damage shows in health or after resistance kept it alive, pay nothing more.
+        private static readonly HashSet<int> Paid = new HashSet<int>();
+
         // Prefix gives the dying character (still alive here) + the killing HitData.
         private static void Prefix(Character __instance, HitData hit)
         {
@@ -28,6 +33,7 @@ namespace RenriVan.Episode3.Events
                 // A kill is predicted as health minus raw total damage at or below zero;
                 // resistances or blocking applied later can make this fire on a non-lethal hit.
                 if (dmg <= 0f || __instance.GetHealth() - dmg > 0f) return;         // this hit doesn't kill
+                if (!Paid.Add(__instance.GetInstanceID())) return;                  // this kill is paid already
 
                 // Level is floored at 1 so the level-scaled amounts never go below their base.
                 int level = Mathf.Max(1, __instance.GetLevel());
