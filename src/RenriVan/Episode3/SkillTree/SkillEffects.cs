@@ -487,6 +487,9 @@ namespace RenriVan.Episode3.SkillTree
                 {
                     var p = Player.m_localPlayer;
                     if (p == null) return;
+                    // A sapling this player is placing has no creator yet; one loaded from the
+                    // world or planted by another player already has its creator.
+                    if (__instance.GetComponent<Piece>()?.GetCreator() != 0L) return;
                     if (Episode3.Unions.UnionMembership.GetUnion(p) != Episode3.Unions.UnionType.Lumber) return;
                     if (Vector3.Distance(__instance.transform.position, p.transform.position) > 4f) return;
                     Episode3.Capital.CrystalActivity.Award(Episode3.Unions.UnionType.Lumber, 3f, p,
